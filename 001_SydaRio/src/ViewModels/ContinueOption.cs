@@ -1,0 +1,31 @@
+using System;
+
+namespace SydaRio.ViewModels
+{
+    /// <summary>
+    /// A choice offered on the ready page; Select passes Index to the workflow.
+    /// </summary>
+    public class ContinueOption
+    {
+        public ContinueOption(int index, string text, string description)
+        {
+            Index = index;
+            Text = text;
+            Description = description;
+        }
+
+        /// <summary>
+        /// Identifies the option to the workflow; Text and Description are only for display.
+        /// </summary>
+        public int Index { get; private set; }
+
+        public string Text { get; private set; }
+        public string Description { get; private set; }
+
+        public override string ToString()
+        {
+            return Text;
+        }
+
+    }
+}
