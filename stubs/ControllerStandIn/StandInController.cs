@@ -1,0 +1,81 @@
+// Stand-in for the maker's controller (a device, not rebuilt): one plain object per controller,
+// started by a test on its own 127.0.0.x address, with a folder as its file system and a small state.
+// Each protocol it answers lives in its own partial file (StandInController.<Protocol>.cs) and
+// implements the Start/Stop partial methods below; its answers come from this state.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+
+namespace ControllerStandIn
+{
+    public partial class StandInController : IDisposable
+    {
+        public StandInController(IPAddress address, string rootFolder)
+        {
+            Address = address;
+            RootFolder = Path.GetFullPath(rootFolder);
+            Directory.CreateDirectory(RootFolder);
+        }
+
+        public IPAddress Address { get; private set; }
+
+        /// <summary>The controller's file system.</summary>
+        public string RootFolder { get; }
+
+        /// <summary>A PFC (Linux, SSH) rather than a 750 with drives A:/S:.</summary>
+        public bool IsPfc { get; set; } = true;
+
+        public string OrderNumber { get; set; } = "750-8202";
+        public string FirmwareVersion { get; set; } = "03.10.08";
+        public string MacAddress { get; set; } = "00:30:DE:00:00:01";
+        public string SerialNumber { get; set; } = "SN0001";
+
+        /// <summary>Users of FTP, SSH and the web management, with their passwords.</summary>
+        public Dictionary<string, string> Users { get; } = new Dictionary<string, string>
+        {
+            { "root", "wago" },
+            { "admin", "wago" },
+            { "user", "user" },
+        };
+
+        /// <summary>False while the controller restarts; the services refuse or drop connections then.</summary>
+        public bool Online { get; set; } = true;
+
+        /// <summary>Drops every link for a moment, as a restart does.</summary>
+        public void Restart(TimeSpan downTime)
+        {
+            Online = false;
+            new System.Threading.Timer(_ => Online = true, null, downTime, System.Threading.Timeout.InfiniteTimeSpan);
+        }
+
+        public void Start()
+        {
+            StartWbc();
+            StartPlc();
+            StartFtp();
+            StartSsh();
+            StartHttp();
+        }
+
+        public void Dispose()
+        {
+            StopHttp();
+            StopSsh();
+            StopFtp();
+            StopPlc();
+            StopWbc();
+        }
+
+        partial void StartWbc();
+        partial void StopWbc();
+        partial void StartPlc();
+        partial void StopPlc();
+        partial void StartFtp();
+        partial void StopFtp();
+        partial void StartSsh();
+        partial void StopSsh();
+        partial void StartHttp();
+        partial void StopHttp();
+    }
+}
