@@ -67,6 +67,27 @@ namespace ControllerStandIn
             StopWbc();
         }
 
+        /// <summary>
+        /// Answers one shell command (an SSH exec) from the state. Each area's partial file answers
+        /// its own commands in its Run...Command method and leaves the result null for the others.
+        /// </summary>
+        public ShellResult RunShellCommand(string command)
+        {
+            ShellResult result = null;
+            RunSystemCommand(command, ref result);
+            if (result == null) RunConfigToolCommand(command, ref result);
+            if (result == null) RunFirmwareUpdateCommand(command, ref result);
+            if (result == null) RunBackupRestoreCommand(command, ref result);
+            if (result == null) RunPackageCommand(command, ref result);
+            return result ?? new ShellResult(127, "sh: " + command.Split(' ')[0] + ": not found\n");
+        }
+
+        partial void RunSystemCommand(string command, ref ShellResult result);
+        partial void RunConfigToolCommand(string command, ref ShellResult result);
+        partial void RunFirmwareUpdateCommand(string command, ref ShellResult result);
+        partial void RunBackupRestoreCommand(string command, ref ShellResult result);
+        partial void RunPackageCommand(string command, ref ShellResult result);
+
         partial void StartWbc();
         partial void StopWbc();
         partial void StartPlc();
@@ -77,5 +98,18 @@ namespace ControllerStandIn
         partial void StopSsh();
         partial void StartHttp();
         partial void StopHttp();
+    }
+
+    /// <summary>What a shell command gives back: its exit status and its output.</summary>
+    public sealed class ShellResult
+    {
+        public ShellResult(int exitStatus, string output)
+        {
+            ExitStatus = exitStatus;
+            Output = output;
+        }
+
+        public int ExitStatus { get; }
+        public string Output { get; }
     }
 }
