@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Ionic.Zip;
+using PlcHandlerNet;
 using SydaRio.ConfigurationFile;
 using SydaRio.ConfigurationFile.LicensesSection;
 using SydaRio.Workflow;
@@ -28,10 +29,12 @@ File2=Web
 [Download]
 File1=/etc/hosts
 ZipFile=1
+[Limitations]
+!CommandPrev=Stop, Reset
 [CommandSet1]
 Name=Stop and start
-CommandPrev=4
-CommandPost=8
+CommandPrev=1
+CommandPost=32
 Default=1
 [Licenses]
 Target=1
@@ -82,7 +85,10 @@ File1=tool.ipk;30
             var commandSet = configuration.GetCommandSetSections().Single(x => x.IsDefault);
             Assert.Equal(1, commandSet.Number);
             Assert.Equal("Stop and start", commandSet.CommandName);
-            Assert.Equal(4, commandSet.CommandPrev);
+            Assert.Equal(1, commandSet.CommandPrev);
+            Assert.Equal(PlcCommand.Stop | PlcCommand.Reset, configuration.LimitationsSection.CommandPrev);
+            Assert.True(configuration.LimitationsSection.IsEntryLocked("CommandPrev"));
+            Assert.Equal(PlcCommand.None, configuration.LimitationsSection.CommandPost);
 
             Assert.Equal(LicenseTarget.SdCard, configuration.LicensesSection.Target);
             var licence = configuration.LicensesSection.GetLicenses().Last();
@@ -113,6 +119,7 @@ File1=tool.ipk;30
             configuration.LicensesSection.ClearLicenses();
             configuration.LicensesSection.SetLicense("2759-0103", 3);
             configuration.BackupRestoreSection.AddBackupFile("backup.zip");
+            configuration.LimitationsSection.CommandPost = (PlcCommand)configuration.GetCommandSetSections().First().CommandPost;
             configuration.Save(path);
 
             var loaded = Package.Load(path).Configuration;
@@ -124,6 +131,8 @@ File1=tool.ipk;30
             Assert.Equal(3, loaded.ControllersSection.GetControllers().Last().Key);
             Assert.Equal("2759-0103", loaded.LicensesSection.GetLicenses().Single(x => x.Count == 3).ArticleNumber);
             Assert.Equal(new[] { "backup.zip" }, loaded.BackupRestoreSection.GetBackupFileNames());
+            Assert.Equal(PlcCommand.Start, loaded.LimitationsSection.CommandPost);
+            Assert.Equal(PlcCommand.Stop | PlcCommand.Reset, loaded.LimitationsSection.CommandPrev);
         }
 
         [Fact]
