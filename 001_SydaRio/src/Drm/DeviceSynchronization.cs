@@ -1,14 +1,11 @@
 using System;
 using Oblerio.DRM.Client;
 using Oblerio.DRM.Client.Contract;
-using Oblerio.DRM.Client.Contract.Device.Details;
 using Oblerio.DRM.Client.Contract.Device.Licensing;
 using Oblerio.DRM.Client.Contract.Device.Synchronization;
 using Oblerio.DRM.Client.DeviceSynchronization;
 using Oblerio.DRM.Client.DrmService;
-using SydaRio.Logging;
 using SydaRio.Properties;
-using SydaRio.Security;
 
 namespace SydaRio.Drm
 {

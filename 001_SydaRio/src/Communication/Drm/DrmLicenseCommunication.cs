@@ -6,7 +6,6 @@ using Oblerio.DRM.Client.Contract.Integration.Device;
 using Oblerio.DRM.Client.Contract.LicenseManagement;
 using SydaRio;
 using SydaRio.Drm;
-using SydaRio.Models;
 using SydaRio.ViewModels;
 
 namespace SydaRio.Communication.Drm

@@ -9,7 +9,7 @@ namespace SydaRio.Communication.Drm
     /// </summary>
     public interface ISydaRioDrmIntegration
     {
-        ILicenseRepository LicenseRepository { get; }
+        SydaRio.Drm.ILicenseRepository LicenseRepository { get; }
         ILicenseArticle FindArticle(string articleNumber);
         /// <summary>
         /// Looks up every article that belongs to one product code.
