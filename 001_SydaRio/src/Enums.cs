@@ -38,7 +38,8 @@ namespace SydaRio
     public enum ControllerConnectionType
     {
         Serial,
-        Ethernet
+        Ethernet,
+        None
     }
 
     public enum CommunicationErrorCode

@@ -7,8 +7,6 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using SydaRio.Communication.Ftp;
-using SydaRio.Communication.Http;
-using SydaRio.CustomControls;
 using SydaRio.Data;
 
 namespace SydaRio.Communication
@@ -137,7 +135,7 @@ namespace SydaRio.Communication
                 }
             }
 
-            if (controller.ConnectionType == ConnectionType.None)
+            if (controller.ConnectionType == ControllerConnectionType.None)
             {
                 return Unknown;
             }

@@ -262,6 +262,9 @@ namespace SydaRio.Communication
         Unknown,
         DriveA,
         DriveS,
+        UseXml = Unknown,
+        Flash = DriveA,
+        MemoryCard = DriveS,
     }
 
     public enum BackupRestoreSupport

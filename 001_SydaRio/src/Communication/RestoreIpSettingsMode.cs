@@ -6,6 +6,11 @@ namespace SydaRio.Communication
 	public enum RestoreIpSettingsMode
 	{
 		Default,
-		RestoreCfgFile
+		RestoreCfgFile,
+		// The names the callers use for Default: the IP settings are kept by the restore itself.
+		None = Default,
+		ScriptDownload = Default,
+		FromPlc = Default,
+		Old = Default
 	}
 }
