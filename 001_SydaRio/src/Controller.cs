@@ -16,7 +16,6 @@ using SydaRio.ViewModels;
 using SydaRio.ViewModels.Data;
 using SydaRio.ViewModels.FileSystem;
 using EnterpriseDT.Net.Ftp;
-using Oblerio.Net;
 using EnterpriseDT.Net.Ftp.Ssh;
 
 namespace SydaRio

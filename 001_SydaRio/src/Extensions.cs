@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
-using SydaRio.Controller;
 using System.Linq.Expressions;
 using SydaRio.Properties;
 

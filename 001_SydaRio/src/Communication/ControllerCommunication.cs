@@ -336,7 +336,7 @@ namespace SydaRio.Communication
                             // A local FTP error is reported as PathIsAFile. Every other FTP error
                             // leaves the FTP block and retries the same listing through the PLC
                             // handler, including on Ethernet.
-                            case FtpResultCode.LocalError:
+                            case FtpErrorCode.PathIsAFile:
                                 throw new ControllerCommunicationException(CommunicationErrorCode.PathIsAFile);
                         }
                         // all other errors: fall back to the PLC handler

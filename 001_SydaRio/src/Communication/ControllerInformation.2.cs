@@ -3,8 +3,6 @@ namespace SydaRio.Communication
 	using SydaRio.Communication.Ftp;
 	using SydaRio.Communication.PlcHandler;
 	using SydaRio.Data;
-	using SydaRio.Data.Settings;
-	using SydaRio.Infrastructure;
 	using SydaRio.Properties;
 
 	/// <summary>

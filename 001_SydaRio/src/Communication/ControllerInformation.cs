@@ -6,7 +6,7 @@ using System.Linq;
 using System.Reflection;
 using PlcHandlerNet;
 using SydaRio.Data;
-using WBCComm;
+using static SydaRio.Communication.WBCComm;
 
 namespace SydaRio.Communication
 {
@@ -41,7 +41,7 @@ namespace SydaRio.Communication
                     // an identification exists.
                     if (BaseSeries == BaseSeries.Standard750)
                     {
-                        if (Identification.FirmwareIndex >= 12 || Identification.RestoreIpSettingsMode != WbcRestoreIpSettingsMode.None)
+                        if (Identification.FirmwareIndex >= 12 || Identification.RestoreIpSettingsMode != RestoreIpSettingsMode.None)
                         {
                             return Communication != null && Communication.Type == ControllerConnectionType.Serial;
                         }
@@ -403,7 +403,7 @@ namespace SydaRio.Communication
             }
             catch (ControllerCommunicationException)
             {
-                if (Communication.CommunicationSettings.AllowSecuredPortFallbacks >= SecuredPortFallbackMethods.UseSsh)
+                if (Communication.CommunicationSettings.AllowSecuredPortFallbacks >= AllowSecuredPortFallback.Ssh)
                 {
                     try
                     {
@@ -411,7 +411,7 @@ namespace SydaRio.Communication
                     }
                     catch (SecuredPortsSshException)
                     {
-                        if (Communication.CommunicationSettings.AllowSecuredPortFallbacks >= SecuredPortFallbackMethods.UseWbm)
+                        if (Communication.CommunicationSettings.AllowSecuredPortFallbacks >= AllowSecuredPortFallback.Wbm)
                         {
                             Identification = Communication.SecuredPorts.ReadIdentificationWbm();
                         }

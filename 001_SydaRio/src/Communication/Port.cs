@@ -9,7 +9,7 @@ using System.IO;
 using System.Net;
 using HtmlAgilityPack;
 using System.Threading;
-using WBCComm;
+using static SydaRio.Communication.WBCComm;
 
 namespace SydaRio.Communication
 {

@@ -9,8 +9,8 @@ using System.Text;
 using System.Threading;
 using SydaRio.Data;
 using SydaRio.Properties;
-using RuntimeSupport = WBCComm.RuntimeSupport;
-using IpMode = WBCComm.IpMode;
+using RuntimeSupport = SydaRio.Communication.WBCComm.RuntimeSupport;
+using IpMode = SydaRio.Communication.WBCComm.IpMode;
 
 namespace SydaRio.Communication
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Oblerio.FirmwareUpdate.Series750;
 using SydaRio.Data;
-using WBCComm;
+using static SydaRio.Communication.WBCComm;
 
 namespace SydaRio.Communication
 {
