@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Oblerio.WBCConnection;
 using Oblerio.WBCErrors;
-using Oblerio.WAGOFBCIdent;
 using Oblerio.NodeTerminalInformation75x;
 
 namespace Oblerio.WBCCommNET
@@ -537,9 +536,9 @@ namespace Oblerio.WBCCommNET
 		{
 		}
 
-		private unsafe CServiceBase* ServicePtr()
+		private CServiceBase ServicePtr()
 		{
-			CServiceBase* result = m_ConnectionPtr.ServiceHandler();
+			CServiceBase result = m_ConnectionPtr.ServiceHandler();
 			return result;
 		}
 

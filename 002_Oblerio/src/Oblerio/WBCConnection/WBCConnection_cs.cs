@@ -4,11 +4,10 @@
 namespace Oblerio.WBCConnection
 {
     using System;
-    using System.ExceptionServices;
+    using System.Runtime.ExceptionServices;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using System.Threading;
-    using Oblerio.Invariant.WbcCommNet;
 
     // Oblerio.WBCConnection.CWBCConnection
     public partial class CWBCConnection : IDisposable
@@ -16,8 +15,8 @@ namespace Oblerio.WBCConnection
         // Fields
         public static uint NO_MODUL = 4294967295U;
         private Mutex m_SyncMutex;
-        private unsafe OBLERIO.CConnectionBase* m_ConnectionPtr;
-        private unsafe CServiceBase* m_ServicePtr;
+        private OBLERIO.CConnectionBase m_ConnectionPtr;
+        private CServiceBase m_ServicePtr;
         private uint m_nModulePosition;
         private ushort m_usCommunicationTimeout;
         private ushort m_usRestartTimeout;
@@ -147,11 +146,11 @@ namespace Oblerio.WBCConnection
             bResult = result != 0;
             return bResult;
         }
-        public unsafe CServiceBase* ServiceHandler()
+        public CServiceBase ServiceHandler()
         {
             // This returns the raw native pointer. It is not owned by the caller and becomes
             // invalid once the object is disposed.
-            CServiceBase* result = (CServiceBase*)this.m_ServicePtr;
+            CServiceBase result = this.m_ServicePtr;
             return result;
         }
         public virtual uint ModulePos()
@@ -257,7 +256,7 @@ namespace Oblerio.NodeTerminalInformation75x
 {
     using System;
     using System.Collections.Generic;
-    using System.ExceptionServices;
+    using System.Runtime.ExceptionServices;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using Oblerio.WBCConnection;
@@ -474,7 +473,7 @@ namespace Oblerio.NodeTerminalInformation75x
     public partial class CNodeHandler75x : IDisposable
     {
         // Fields
-        private unsafe CNodeTerminalInformation* m_pNodeScanner;
+        private CNodeTerminalInformation m_pNodeScanner;
         private uint m_dwLastError;
 
         // Constructors
@@ -507,12 +506,12 @@ namespace Oblerio.NodeTerminalInformation75x
         public unsafe uint GetLastError()
         {
             uint result;
-            // A cached nonzero error is kept. Only while it is 0 is the scanner's error field,
-            // read at byte offset 12, copied in. After that the value sticks, because nothing here
+            // A cached nonzero error is kept. Only while it is 0 is the scanner's error field
+            // copied in. After that the value sticks, because nothing here
             // resets it.
             if (((this.m_dwLastError == 0U) && (this.m_pNodeScanner != null)))
             {
-                uint errVal = *(uint*)((byte*)this.m_pNodeScanner + 12);
+                uint errVal = this.m_pNodeScanner.ErrorCode;
 
                 this.m_dwLastError = errVal;
             }

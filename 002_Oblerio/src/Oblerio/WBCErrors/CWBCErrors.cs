@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
-using Oblerio.WAGOFBCIdent;
 using Oblerio.WBCCommNET;
 
 
@@ -78,7 +77,7 @@ namespace Oblerio.WBCErrors
 	{
 		
 		// Fields
-		private unsafe OBLERIO.CWBCCommErrorsLookup* m_pLookup;
+		private OBLERIO.CWBCCommErrorsLookup m_pLookup;
 
 		private void ReleaseManagedResources()
 		{
