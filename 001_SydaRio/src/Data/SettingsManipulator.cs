@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using SydaRio.Communication;
-using SydaRio.Communication.WBCComm;
+using static SydaRio.Communication.WBCComm;
 
 namespace SydaRio.Data
 {

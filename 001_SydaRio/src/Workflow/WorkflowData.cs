@@ -33,6 +33,7 @@ namespace SydaRio.Workflow
             ExistingLicenseArticles = new Dictionary<string, int>();
             CommunicationSettings = settings;
             LicenseKeySelection = new LicenseKeySelection();
+            ZipEntries = new List<FileObject>();
         }
 
         public Package Package { get; set; }
@@ -40,7 +41,7 @@ namespace SydaRio.Workflow
         /// Throws if Package has not been set; every property backed by the configuration depends
         /// on it.
         /// </summary>
-        public File Configuration { get { return Package.Configuration; } }
+        public ConfigurationFile.File Configuration { get { return Package.Configuration; } }
 
         public List<Controller> Controllers { get; set; }
         public Controller SourceControllerForClone
