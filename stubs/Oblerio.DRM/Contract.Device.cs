@@ -39,9 +39,10 @@ namespace Oblerio.DRM.Client.Contract.Device.Synchronization
     {
         ReasonUnknown = 0,
         NoConnection,
-        CommunicationError,
+        DeviceCommunicationFailed,
+        /// <summary>The device lacks the storage the licences are to be written to.</summary>
         StorageNotAvailable,
-        ConflictsNotResolved,
+        UnresolvedConflicts,
     }
 
     public interface ILicenseAssignmentConflict
@@ -72,10 +73,10 @@ namespace Oblerio.DRM.Client.Contract.Device.Synchronization
 
     public enum LicenseAssignmentConflictType
     {
-        /// <summary>The licence to write is already on the device.</summary>
-        LicenseAlreadyOnDevice,
         /// <summary>The licence to write is assigned to another device.</summary>
         LicenseAssignedToOtherDevice,
+        /// <summary>The licence to remove is not on the device.</summary>
+        LicenseMissingOnDevice,
     }
 
     public interface ILicenseAssignmentConflictResolveInfo
@@ -83,7 +84,7 @@ namespace Oblerio.DRM.Client.Contract.Device.Synchronization
         Guid DeviceId { get; }
         LicenseAssignmentConflictType ConflictType { get; }
         IEnumerable<string> ConflictLicenseKeys { get; }
-        /// <summary>Set by the resolver to resolve the conflict (write anyway, or skip what is there already).</summary>
+        /// <summary>Set by the resolver to resolve the conflict: a licence assigned to another device is written all the same.</summary>
         bool ResolveConflict { get; set; }
     }
 

@@ -40,17 +40,18 @@ namespace Oblerio.DRM.Client.Contract.LicenseManagement
     {
         Unknown = 0,
         InvalidLicenseKey,
-        LicenseAlreadyExists,
-        OnlineOperationNotAllowed,
-        ServiceRefused,
+        AlreadyExisting,
+        /// <summary>The licence service could not be contacted, or refused.</summary>
+        ServiceNotAvailable,
     }
 
     public enum DeleteLicenseError
     {
         Unknown = 0,
-        LicenseNotFound,
-        OnlineOperationNotAllowed,
-        ServiceRefused,
+        NotExisting,
+        LicenseAssigned,
+        /// <summary>The licence service could not be contacted, or refused.</summary>
+        ServiceNotAvailable,
     }
 
     /// <summary>A recorded misuse of a licence.</summary>

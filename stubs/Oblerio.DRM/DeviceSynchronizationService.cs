@@ -38,7 +38,7 @@ namespace Oblerio.DRM.Client.DeviceSynchronization
                 foreach (var adjustment in adjustments)
                 {
                     var result = Synchronize(adjustment);
-                    for (int retry = 0; !result.IsSynchronizationSuccessful && result.FailedReason != DeviceSynchronizationFailedReason.ConflictsNotResolved
+                    for (int retry = 0; !result.IsSynchronizationSuccessful && result.FailedReason != DeviceSynchronizationFailedReason.UnresolvedConflicts
                                         && retrySettings != null && retry < retrySettings.RetryCount; retry++)
                     {
                         _logger.Warn(string.Format("Synchronization of device {0} failed ({1}), retrying", adjustment.DeviceId, result.FailedReason));
@@ -76,15 +76,14 @@ namespace Oblerio.DRM.Client.DeviceSynchronization
                     .SelectMany(d => _repository.FromEncryptedLicenseData(d.EncryptedLicenseDataFile, d.HardwareId))
                     .Select(l => l.LicenseKey).ToList();
 
-                // Conflicts: a licence to write that is on the device already, or bound to another device.
-                var toWrite = adjustment.LicensesToAssign.Where(l => !adjustment.LicensesToRemove.Any(r => r.IsTheSameLicense(l.LicenseKey))).ToList();
+                // A licence on the device already is not written again.
+                var toWrite = adjustment.LicensesToAssign
+                    .Where(l => !onDevice.Any(l.IsTheSameLicense) && !adjustment.LicensesToRemove.Any(r => r.IsTheSameLicense(l.LicenseKey))).ToList();
+                var toRemove = adjustment.LicensesToRemove.Where(l => onDevice.Any(l.IsTheSameLicense)).ToList();
+
+                // Conflicts: a licence to write that is bound to another device, a licence to remove that is not on the device.
                 var conflicts = new List<ConflictInfo>();
-                var alreadyOnDevice = toWrite.Where(l => onDevice.Any(l.IsTheSameLicense)).ToList();
-                if (alreadyOnDevice.Count > 0)
-                {
-                    conflicts.Add(new ConflictInfo(adjustment.DeviceId, LicenseAssignmentConflictType.LicenseAlreadyOnDevice, alreadyOnDevice));
-                }
-                var elsewhere = toWrite.Except(alreadyOnDevice).Where(l =>
+                var elsewhere = toWrite.Where(l =>
                 {
                     var known = _repository.Find(l.LicenseKey);
                     return known != null && known.Status == LicenseStatus.Assigned && known.HardwareId != null && known.HardwareId != hardwareId;
@@ -93,19 +92,21 @@ namespace Oblerio.DRM.Client.DeviceSynchronization
                 {
                     conflicts.Add(new ConflictInfo(adjustment.DeviceId, LicenseAssignmentConflictType.LicenseAssignedToOtherDevice, elsewhere));
                 }
+                var missing = adjustment.LicensesToRemove.Except(toRemove).ToList();
+                if (missing.Count > 0)
+                {
+                    conflicts.Add(new ConflictInfo(adjustment.DeviceId, LicenseAssignmentConflictType.LicenseMissingOnDevice, missing));
+                }
                 if (conflicts.Count > 0)
                 {
                     if (_integration.LicenseAssignmentConflictResolver.Resolve(conflicts) != LicenseAssignmentConflictResolveResult.Continue)
                     {
-                        result.FailedReason = DeviceSynchronizationFailedReason.ConflictsNotResolved;
+                        result.FailedReason = DeviceSynchronizationFailedReason.UnresolvedConflicts;
                         return result;
                     }
-                    // A licence on the device already is not written again; an unresolved conflict leaves its licences out.
-                    toWrite = toWrite.Except(alreadyOnDevice)
-                        .Where(l => conflicts.All(c => c.ResolveConflict || !c.Licenses.Contains(l))).ToList();
+                    // A licence bound to another device is written only when the resolver resolves that conflict.
+                    toWrite = toWrite.Where(l => conflicts.All(c => c.ResolveConflict || !c.Licenses.Contains(l))).ToList();
                 }
-
-                var toRemove = adjustment.LicensesToRemove.Where(l => onDevice.Any(l.IsTheSameLicense)).ToList();
 
                 if (toWrite.Count > 0)
                 {
@@ -132,7 +133,7 @@ namespace Oblerio.DRM.Client.DeviceSynchronization
             catch (AggregateException ex)
             {
                 _logger.Error("Device synchronization failed", ex);
-                result.FailedReason = DeviceSynchronizationFailedReason.CommunicationError;
+                result.FailedReason = DeviceSynchronizationFailedReason.DeviceCommunicationFailed;
                 result.DeviceCommunicationException = ex.Flatten().InnerExceptions.OfType<DeviceCommunicationException>().FirstOrDefault();
             }
             return result;

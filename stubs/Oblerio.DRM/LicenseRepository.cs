@@ -125,7 +125,7 @@ namespace Oblerio.DRM.Client.LicenseManagement
                     }
                     else if (Find(key) != null)
                     {
-                        errors.Add(new ErrorDetail(key, customerName, AddLicenseError.LicenseAlreadyExists));
+                        errors.Add(new ErrorDetail(key, customerName, AddLicenseError.AlreadyExisting));
                     }
                     else
                     {
@@ -139,7 +139,7 @@ namespace Oblerio.DRM.Client.LicenseManagement
                     cancellationToken.ThrowIfCancellationRequested();
                     if (!_environment.RequestOnlineOperationAgreement(OnlineOperation.ActivateLicense) || !_environment.CanContactOnlineService)
                     {
-                        errors.AddRange(toActivate.Select(k => new ErrorDetail(k, customerName, AddLicenseError.OnlineOperationNotAllowed)));
+                        errors.AddRange(toActivate.Select(k => new ErrorDetail(k, customerName, AddLicenseError.ServiceNotAvailable)));
                     }
                     else
                     {
@@ -150,7 +150,7 @@ namespace Oblerio.DRM.Client.LicenseManagement
                         catch (Exception ex)
                         {
                             _logger.Error("Licence activation failed", ex);
-                            errors.AddRange(toActivate.Select(k => new ErrorDetail(k, customerName, AddLicenseError.ServiceRefused)));
+                            errors.AddRange(toActivate.Select(k => new ErrorDetail(k, customerName, AddLicenseError.ServiceNotAvailable)));
                         }
                     }
                 }
@@ -173,9 +173,14 @@ namespace Oblerio.DRM.Client.LicenseManagement
                 foreach (var key in keys)
                 {
                     var license = Find(key);
-                    if (license == null || (license.Status == LicenseStatus.Assigned && !deleteAssigned))
+                    if (license == null)
                     {
-                        errors.Add(new ErrorDetail(key, DeleteLicenseError.LicenseNotFound));
+                        errors.Add(new ErrorDetail(key, DeleteLicenseError.NotExisting));
+                        continue;
+                    }
+                    if (license.Status == LicenseStatus.Assigned && !deleteAssigned)
+                    {
+                        errors.Add(new ErrorDetail(key, DeleteLicenseError.LicenseAssigned));
                         continue;
                     }
                     // An anonymous licence goes back to the licence service, so it can be used again.
@@ -183,7 +188,7 @@ namespace Oblerio.DRM.Client.LicenseManagement
                     {
                         if (!_environment.RequestOnlineOperationAgreement(OnlineOperation.ReturnLicense) || !_environment.CanContactOnlineService)
                         {
-                            errors.Add(new ErrorDetail(key, DeleteLicenseError.OnlineOperationNotAllowed));
+                            errors.Add(new ErrorDetail(key, DeleteLicenseError.ServiceNotAvailable));
                             continue;
                         }
                         try
@@ -193,7 +198,7 @@ namespace Oblerio.DRM.Client.LicenseManagement
                         catch (Exception ex)
                         {
                             _logger.Error("Licence return failed", ex);
-                            errors.Add(new ErrorDetail(key, DeleteLicenseError.ServiceRefused));
+                            errors.Add(new ErrorDetail(key, DeleteLicenseError.ServiceNotAvailable));
                             continue;
                         }
                     }
