@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using SydaRio.Configuration;
 
 namespace SydaRio.Dialogs
 {

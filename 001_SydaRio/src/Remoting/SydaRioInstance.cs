@@ -91,7 +91,7 @@ namespace SydaRio.Remoting
                         break;
 
                     case State.Failed:
-                    case State.Success:
+                    case State.Succeeded:
                         Progress = 100;
                         break;
                 }

@@ -7,6 +7,12 @@ namespace SydaRio.ViewModels
     /// </summary>
     public class ContinueOption
     {
+        /// <summary>
+        /// The indexes of the application-install options: with the configured licences, or the
+        /// application only.
+        /// </summary>
+        public const int SynchronizeLicenses = 0, ApplicationOnly = 1;
+
         public ContinueOption(int index, string text, string description)
         {
             Index = index;

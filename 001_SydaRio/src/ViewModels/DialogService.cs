@@ -212,9 +212,9 @@ namespace SydaRio.ViewModels
             return true;
         }
 
-        public System.Windows.MessageBoxResult ShowMessage(string text, string caption = null, System.Windows.MessageBoxButton buttons = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.Information)
+        public System.Windows.MessageBoxResult ShowMessage(string text, string caption = null, System.Windows.MessageBoxButton buttons = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage icon = System.Windows.MessageBoxImage.Information)
         {
-            return System.Windows.MessageBox.Show(text, caption ?? Resources.MessageBox_Caption_Error, buttons, image);
+            return System.Windows.MessageBox.Show(text, caption ?? Resources.MessageBox_Caption_Error, buttons, icon);
         }
     }
 }

@@ -36,6 +36,10 @@ namespace SydaRio.ViewModels
 	public enum LogEntryStatus
 	{
 		Info,
+		/// <summary>
+		/// A step still running, like Active.
+		/// </summary>
+		Other,
 		Active,
 		Success,
 		Warning,
@@ -89,7 +93,7 @@ namespace SydaRio.ViewModels
 		bool GetSelectedConfigurationFilePath(bool silentIfNoFiles, out string path);
 
 		MessageBoxResult ShowMessage(string text, string caption = null, MessageBoxButton buttons = MessageBoxButton.OK,
-			MessageBoxImage image = MessageBoxImage.Information);
+			MessageBoxImage icon = MessageBoxImage.Information);
 		
 	}
 }

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
-using Oblerio.DRM.Contract.Logging.Feature;
 using SydaRio.Communication;
 using SydaRio.Communication.Drm;
 using SydaRio.ConfigurationFile;
@@ -58,6 +57,7 @@ namespace SydaRio.ViewModels
         public override void Init(Workflow.Step<SydaRioStep> step)
         {
             base.Init(step);
+            DialogService = ViewModels.DialogService.Instance;
 
             if (IsOnline)
             {
@@ -72,7 +72,6 @@ namespace SydaRio.ViewModels
                     ThreadPool.QueueUserWorkItem((state) => Execute());
                 }
             }
-            DialogService = DialogService.Instance;
         }
 
         #region LogText

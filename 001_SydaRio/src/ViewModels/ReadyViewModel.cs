@@ -6,10 +6,9 @@ using SydaRio.ConfigurationFile;
 using SydaRio.ConfigurationFile.LicensesSection;
 using SydaRio.Workflow;
 using SydaRio.Communication;
-using SydaRio.Communication.WBCComm;
+using static SydaRio.Communication.WBCComm;
 using SydaRio.Drm;
 using SydaRio.ViewModels.FileSystem;
-using SydaRio.ViewModels.PlcCommunication;
 using Oblerio.DRM.Client.Contract.LicenseManagement;
 using SydaRio.Properties;
 using static SydaRio.Properties.Resources;
@@ -392,8 +391,8 @@ namespace SydaRio.ViewModels
                     // Adding options here keeps Init from adding the Next button.
                     if (isLicensed)
                     {
-                        ContinueOptions.Add(new ContinueOption (0, Resources.ReadyViewModel_ContinueOption_InstallApplicationWithLicenses_Title, Resources.ReadyViewModel_ContinueOption_InstallApplicationWithLicenses_Description));
-                        ContinueOptions.Add(new ContinueOption (1, Resources.ReadyViewModel_ContinueOption_InstallApplicationOnly_Title, Resources.ReadyViewModel_ContinueOption_InstallApplicationOnly_Description));
+                        ContinueOptions.Add(new ContinueOption (ContinueOption.SynchronizeLicenses, Resources.ReadyViewModel_ContinueOption_InstallApplicationWithLicenses_Title, Resources.ReadyViewModel_ContinueOption_InstallApplicationWithLicenses_Description));
+                        ContinueOptions.Add(new ContinueOption (ContinueOption.ApplicationOnly, Resources.ReadyViewModel_ContinueOption_InstallApplicationOnly_Title, Resources.ReadyViewModel_ContinueOption_InstallApplicationOnly_Description));
                     }
 
                     CreateReadyEntry(ReadyViewModel_EntryText_SelectedAction_InstallApplication, true);

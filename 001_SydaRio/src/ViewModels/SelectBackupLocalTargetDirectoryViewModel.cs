@@ -6,7 +6,6 @@ using System.Linq;
 
 using System.Windows;
 
-using SydaRio.Util;
 using SydaRio.ViewModels.FileSystem;
 using SydaRio.Workflow;
 
@@ -158,7 +157,7 @@ namespace SydaRio.ViewModels
                         // existing file of that name would be replaced.
                         string fileName = $"{controller.DisplayAddress}.zip";
 
-                        if (File.Exists(Path.Combine(selectedPath, fileName)))
+                        if (System.IO.File.Exists(Path.Combine(selectedPath, fileName)))
                         {
                             existingFiles.Add(fileName);
                         }
@@ -176,7 +175,7 @@ namespace SydaRio.ViewModels
                             int i = 1;
                             string fileName = $"{controller.DisplayAddress}({i}).zip";
 
-                            while (File.Exists(Path.Combine(selectedPath, fileName)))
+                            while (System.IO.File.Exists(Path.Combine(selectedPath, fileName)))
                             {
                                 fileName = $"{controller.DisplayAddress}({i++}).zip";
                             }

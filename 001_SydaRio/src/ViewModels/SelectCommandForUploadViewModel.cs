@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using SydaRio.Model;
 using SydaRio.Workflow;
 using PlcHandlerNet;
 namespace SydaRio.ViewModels
@@ -250,19 +249,19 @@ namespace SydaRio.ViewModels
                 {
                     if (Workflow.Data.MainWorkflow == MainWorkflow.Restore ? Workflow.Data.HasDefaultFiles(Workflow.Data.SelectedRestoreFile) : Workflow.Data.HasDefaultFiles(Workflow.Data.SelectedUploadFiles))
                     {
-                        AddButton(Model.PageButtons.Next);
+                        AddButton(PageButtons.Next);
                         InitWarningMessageText = "";
                         OnPropertyChanged(nameof(InitWarningMessageText));
                         return;
                     }
-                    RemoveButton(Model.PageButtons.Next);
+                    RemoveButton(PageButtons.Next);
                     InitWarningMessageText = Properties.Resources.CommandPage_InitWarningMessageText;
                     OnPropertyChanged(nameof(InitWarningMessageText));
                     return;
                 }
                 InitWarningMessageText = "";
                 OnPropertyChanged(nameof(InitWarningMessageText));
-                AddButton(Model.PageButtons.Next);
+                AddButton(PageButtons.Next);
             }
             else
             {

@@ -13,12 +13,10 @@ using System.Windows;
 using SydaRio.Communication;
 using SydaRio.Communication.Ftp;
 using SydaRio.ConfigurationFile;
-using SydaRio.Users;
 using SydaRio.Dialogs;
 using SydaRio.ViewModels.Dialogs;
 using SydaRio.ViewModels.Sequences;
 using SydaRio.Workflow;
-using WBM;
 using static SydaRio.Communication.BootP;
 using System.Runtime.CompilerServices;
 using SydaRio.ViewModels;
@@ -1391,7 +1389,7 @@ namespace SydaRio.ViewModels
 		{
 			get
 			{
-				return Controllers.Where(x => x.IsSelected).Select(x => x.BaseSeries).Distinct().Where(x => x != BaseSeries.Unset).Count() > 1;
+				return Controllers.Where(x => x.IsSelected).Select(x => x.BaseSeries).Distinct().Where(x => x != BaseSeries.Unknown).Count() > 1;
 			}
 		}
 
@@ -1435,7 +1433,7 @@ namespace SydaRio.ViewModels
 					AddButton(PageButtons.Back | PageButtons.Cancel);
 				}
 
-				// Backup is the only step that may mix controller series. BaseSeries.Unset items
+				// Backup is the only step that may mix controller series. BaseSeries.Unknown items
 				// are ignored when counting the distinct series.
 				if (Step.Type != SydaRioStep.SelectSourceControllersForBackup && AreMultipleTypesSelected)
 				{
@@ -2394,16 +2392,14 @@ namespace SydaRio.ViewModels
 						if (info == null && !finalAcceptanceMode && !viewItem.SecurityState.LoginSuccessful)
 						{
 							//Default user with default password
-							if (unsecure == AcceptHostKeyChoice.Accept || unsecure == AcceptHostKeyChoice.AcceptTemporarily)
+							if (unsecure == AcceptHostKeyChoice.AcceptPermanently || unsecure == AcceptHostKeyChoice.AcceptTemporarily)
 							{
-								// This runs only for Accept or AcceptTemporarily, so the permanent
-								// flag passed here is always false.
 								security.Accept(viewItem.IpAddress, null, unsecure == AcceptHostKeyChoice.AcceptPermanently);
 								reload.Add(viewItem);
 							}
 						}
 						else if (info != null && IsLoginRequired && !finalAcceptanceMode && !viewItem.SecurityState.LoginSuccessful
-							&& (unsecure == AcceptHostKeyChoice.Accept || unsecure == AcceptHostKeyChoice.AcceptTemporarily))
+							&& (unsecure == AcceptHostKeyChoice.AcceptPermanently || unsecure == AcceptHostKeyChoice.AcceptTemporarily))
 						{
 							//Default user with personalized password
 							security.Accept(viewItem.IpAddress, null, unsecure == AcceptHostKeyChoice.AcceptPermanently);
@@ -2412,7 +2408,7 @@ namespace SydaRio.ViewModels
 						else if (info != null)
 						{
 							//Default user or logged in user or no login and personalized password
-							if (unsecure == AcceptHostKeyChoice.Accept || unsecure == AcceptHostKeyChoice.AcceptTemporarily)
+							if (unsecure == AcceptHostKeyChoice.AcceptPermanently || unsecure == AcceptHostKeyChoice.AcceptTemporarily)
 							{
 								security.Accept(viewItem.IpAddress, info.Key, unsecure == AcceptHostKeyChoice.AcceptPermanently);
 							}

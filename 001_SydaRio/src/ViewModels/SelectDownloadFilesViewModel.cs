@@ -7,7 +7,6 @@ using SydaRio.ViewModels.FileSystem;
 using SydaRio.Workflow;
 using System.Collections.Generic;
 using System.Linq;
-using SydaRio.Common;
 using Settings = SydaRio.Properties.Settings;
 
 namespace SydaRio.ViewModels

@@ -10,7 +10,6 @@ using SydaRio.Properties;
 using SydaRio.ViewModels.FileSystem;
 using SydaRio.Workflow;
 using System.Collections;
-using SydaRio.Cmc;
 
 namespace SydaRio.ViewModels
 {

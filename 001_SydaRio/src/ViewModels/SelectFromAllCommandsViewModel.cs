@@ -5,7 +5,6 @@ using SydaRio.Workflow;
 using System.Collections.Generic;
 using System.Linq;
 using SydaRio.Properties;
-using SydaRio.Common;
 
 namespace SydaRio.ViewModels
 {

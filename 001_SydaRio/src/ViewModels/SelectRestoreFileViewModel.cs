@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using SydaRio.Communication;
 using SydaRio.Dialogs;
 using SydaRio.Properties;
-using SydaRio.ViewModels.Communication;
 using SydaRio.ViewModels.Dialogs;
 using SydaRio.Workflow;
 using SydaRio.ViewModels.FileSystem;

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
-using SydaRio.Configuration;
 using SydaRio.Dialogs;
 using SydaRio.Workflow;
 using SydaRio.Properties;
-using SydaRio.ViewModels.Communication;
 using SydaRio.Communication;
 
 namespace SydaRio.ViewModels

@@ -8,8 +8,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using SydaRio.Communication;
 using SydaRio.ConfigurationFile;
-using SydaRio.Forms;
-using SydaRio.Headers;
 using SydaRio.Properties;
 using SydaRio.ViewModels.FileSystem;
 using SydaRio.Workflow;
@@ -207,7 +205,7 @@ namespace SydaRio.ViewModels.Sequences
                 {
                     // Serial connections are closed before a reset, so that Reboot can handle the
                     // link itself.
-                    if (Controller.Communication.Type == ControllerCommunicationType.SerialCommunication)
+                    if (Controller.Communication.Type == ControllerConnectionType.Serial)
                     {
                         Controller.Communication.ClosePlc();
                     }

@@ -155,9 +155,9 @@ namespace SydaRio.ViewModels.Sequences
                             remoteFiles.Add("firmware_backup_retain");
                         _fileCount = remoteFiles.Count;
                         Controller.DownloadFiles(remoteFiles.Select(x => new ControllerFileObject(tmpDirectory, x, null, null, false)).Cast<FileObject>().ToList(),
-                            updateSubItems: true, includeDirectories: true,
-                            overwriteFiles: Data.Configuration.CommonSection.OverwriteFile,
-                            destDir: destDirBackup, doUnzip: Data.BackupIncludesInternalData, cancellationToken: CancellationToken);
+                            isForCompleteBackup: true, isZipRequired: true,
+                            overwriteZipFile: Data.Configuration.CommonSection.OverwriteFile,
+                            targetDirectory: destDirBackup, backupIncludesInternalData: Data.BackupIncludesInternalData, cancel: CancellationToken);
                     }
                     else if (Controller.HasDrives)
                     {
@@ -177,18 +177,18 @@ namespace SydaRio.ViewModels.Sequences
                             roots = new List<FileObject> { ControllerFileSystemModel.CreateRoot("A:") };
                         }
                         Controller.DownloadFiles(roots,
-                            updateSubItems: true, includeDirectories: true,
-                            overwriteFiles: Data.Configuration.CommonSection.OverwriteFile,
-                            destDir: destDirBackup, doUnzip: Data.BackupIncludesInternalData, cancellationToken: CancellationToken);
+                            isForCompleteBackup: true, isZipRequired: true,
+                            overwriteZipFile: Data.Configuration.CommonSection.OverwriteFile,
+                            targetDirectory: destDirBackup, backupIncludesInternalData: Data.BackupIncludesInternalData, cancel: CancellationToken);
                     }
                     else
                     {
                         // Controllers with neither PFC firmware nor drives are copied from the
                         // root "/".
                         Controller.DownloadFiles(new List<FileObject> { ControllerFileSystemModel.CreateRoot("/") },
-                            updateSubItems: true, includeDirectories: true,
-                            overwriteFiles: Data.Configuration.CommonSection.OverwriteFile,
-                            destDir: destDirBackup, doUnzip: Data.BackupIncludesInternalData, cancellationToken: CancellationToken);
+                            isForCompleteBackup: true, isZipRequired: true,
+                            overwriteZipFile: Data.Configuration.CommonSection.OverwriteFile,
+                            targetDirectory: destDirBackup, backupIncludesInternalData: Data.BackupIncludesInternalData, cancel: CancellationToken);
                     }
                 }
                 finally

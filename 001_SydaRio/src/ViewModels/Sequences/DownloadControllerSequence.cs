@@ -52,9 +52,9 @@ namespace SydaRio.ViewModels.Sequences
                         // Entries whose path is "..." are never downloaded. Directories are
                         // included only when zip is selected, and nothing is unzipped.
                         Controller.DownloadFiles(Data.SelectedDownloadFiles.Where(x => x.Path.Path != "...").ToList(),
-                            updateSubItems: false, includeDirectories: Data.IsZipSelected,
-                            overwriteFiles: Data.Configuration.CommonSection.OverwriteFile,
-                            destDir: Data.SelectedLocalTargetDirectory, doUnzip: false, cancellationToken: CancellationToken);
+                            isForCompleteBackup: false, isZipRequired: Data.IsZipSelected,
+                            overwriteZipFile: Data.Configuration.CommonSection.OverwriteFile,
+                            targetDirectory: Data.SelectedLocalTargetDirectory, backupIncludesInternalData: false, cancel: CancellationToken);
                     }
                     finally
                     {

@@ -342,7 +342,7 @@ namespace SydaRio.ViewModels.Sequences
             // other files.
             if (BackupRestoreRetain)
             {
-                if (!this.Controller.InitPfcBackup(backupRetain: true, startApplication: false))
+                if (!this.Controller.InitPfcBackup(withRetain: true, withRegularBackup: false))
                 {
                     throw new ApplicationException(Resources.LogViewModel_EntryText_CouldNotBackupRetain);
                 }
@@ -379,7 +379,7 @@ namespace SydaRio.ViewModels.Sequences
             {
                 CreateLogEntry(LogEntryStatus.Info, Resources.LogViewModel_EntryText_UploadingBackupFiles);
                 // The upload is skipped when the local backup archive does not exist.
-                if (File.Exists(this.Controller.FilePath))
+                if (System.IO.File.Exists(this.Controller.FilePath))
                 {
                     this.Controller.UploadBackupFiles(ZipFileHelper.ExtractZipFile(this.Controller.FilePath), false, CancellationToken);
                 }

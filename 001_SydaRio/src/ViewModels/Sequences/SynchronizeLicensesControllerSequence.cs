@@ -88,7 +88,7 @@ namespace SydaRio.ViewModels.Sequences
                     var assignment = new DrmDeviceLicensesAssignment
                     {
                         DeviceId = _drm.GetDeviceId(Controller.Communication),
-                        Storage = Data.Configuration.LicensesSection.Target == LicenseTarget.Runtime ? StorageLocation.Runtime : StorageLocation.Codesys
+                        Storage = Data.Configuration.LicensesSection.Target == LicenseTarget.Flash ? StorageLocation.Device : StorageLocation.MemoryCard
                     };
                     assignments.Add(assignment);
 

@@ -5,12 +5,9 @@ using System.Threading;
 
 using Oblerio.FirmwareUpdate.Series750;
 using Oblerio.FirmwareUpdate.Series750.Interfaces;
-using Oblerio.DRM.Contract.Receiving;
 
 using SydaRio.Communication;
 using SydaRio.Data;
-using SydaRio.Data.Model.Configuration;
-using SydaRio.DRM;
 using SydaRio.FirmwareUpdate;
 using SydaRio.Properties;
 
@@ -150,7 +147,7 @@ namespace SydaRio.ViewModels.Sequences
 		}
 
 		#region Private
-		private void update_Progress(object sender, ProgressEventArgs e)
+		private void update_Progress(object sender, Oblerio.FirmwareUpdate.Series750.ProgressEventArgs e)
 		{
 			switch (e.InfoType)
 			{
@@ -177,7 +174,7 @@ namespace SydaRio.ViewModels.Sequences
 		/// </summary>
 		private void Controller_ProgressChanged(object sender, ProgressChangedEventArgs e)
 		{
-			if (e.FileStatus != null && e.FileStatus.Status == FileStatus.TransferStarted)
+			if (e.FileStatus != null && e.FileStatus.Status == FileStatus.UploadStarted)
 			{
 				Progress = 14;
 			}

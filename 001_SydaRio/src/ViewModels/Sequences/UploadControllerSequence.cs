@@ -273,8 +273,8 @@ namespace SydaRio.ViewModels.Sequences
                     var dataFiles = zipEntriesToUpload.Where(x => !string.IsNullOrEmpty(x.Value)).ToList();
                     if (dataFiles.Count > 0)
                     {
-                      ol = dataFiles.Count;
-                      om = 0;
+                      uploadFileCount = dataFiles.Count;
+                      uploadedFileCount = 0;
                       Controller.ProgressChanged += Controller_ProgressChanged;
                       try
                       {
@@ -358,10 +358,10 @@ namespace SydaRio.ViewModels.Sequences
 
       if (e.FileStatus.Status == FileStatus.UploadWasSuccessful || e.FileStatus.Status == FileStatus.UploadFailed)
       {
-        om++;
-        // With factor 2, 2 of 4 files done gives 30 + 200 / 4 / 2 = 55. When om reaches ol the
+        uploadedFileCount++;
+        // With factor 2, 2 of 4 files done gives 30 + 200 / 4 / 2 = 55. When uploadedFileCount reaches uploadFileCount the
         // result is 80, or 55 with factor 4.
-        Progress = 30 + om * 100 / ol / factor;
+        Progress = 30 + uploadedFileCount * 100 / uploadFileCount / factor;
       }
     }
 
