@@ -4,6 +4,7 @@
 // RSA host key and Diffie-Hellman.
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Security.Claims;
 using System.Text;
 using System.Threading;
@@ -95,7 +96,11 @@ namespace ControllerStandIn
             _sshServer = null;
         }
 
-        /// <summary>Runs sftp-server over the folder and pipes the channel to it both ways.</summary>
+        /// <summary>
+        /// Runs sftp-server in the folder and pipes the channel to it both ways. sftp-server -d only
+        /// starts there, so every path the client names is moved into the folder on the way, and
+        /// REALPATH is answered here with the path as the controller sees it.
+        /// </summary>
         private void PipeSftpServer(SshChannel channel, SshStream stream)
         {
             var process = Process.Start(new ProcessStartInfo(SftpServerPath, $"-d \"{RootFolder}\"")
@@ -104,9 +109,26 @@ namespace ControllerStandIn
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
             });
+            var toClient = new SemaphoreSlim(1);
+            Func<byte[], Task> sendToClient = async packet =>
+            {
+                await toClient.WaitAsync();
+                try { await WriteSftpPacketAsync(stream, packet); }
+                finally { toClient.Release(); }
+            };
             Task.Run(async () =>
             {
-                try { await stream.CopyToAsync(process.StandardInput.BaseStream, 32768); }
+                try
+                {
+                    byte[] packet;
+                    while ((packet = await ReadSftpPacketAsync(stream)) != null)
+                    {
+                        if (packet[0] == SftpRealPath)
+                            await sendToClient(SftpRealPathReply(packet));
+                        else
+                            await WriteSftpPacketAsync(process.StandardInput.BaseStream, MapSftpRequest(packet));
+                    }
+                }
                 catch (Exception) { /* channel closed */ }
                 try { process.StandardInput.Close(); } catch (Exception) { }
             });
@@ -114,12 +136,13 @@ namespace ControllerStandIn
             {
                 try
                 {
-                    var buffer = new byte[32768];
-                    int read;
-                    while ((read = await process.StandardOutput.BaseStream.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                    byte[] packet;
+                    while ((packet = await ReadSftpPacketAsync(process.StandardOutput.BaseStream)) != null)
                     {
-                        await stream.WriteAsync(buffer, 0, read);
-                        await stream.FlushAsync();
+                        // no extensions offered: the paths in their requests would not be moved into the folder
+                        if (packet[0] == SftpVersion)
+                            Array.Resize(ref packet, 5);
+                        await sendToClient(packet);
                     }
                     await channel.CloseAsync(CancellationToken.None);
                 }
@@ -130,6 +153,89 @@ namespace ControllerStandIn
                     process.Dispose();
                 }
             });
+        }
+
+        private const byte SftpVersion = 2, SftpRealPath = 16, SftpName = 104;
+
+        /// <summary>How many paths follow the request id, by SFTP (version 3) packet type.</summary>
+        private static int SftpPathCount(byte type)
+        {
+            switch (type)
+            {
+                case 3: case 7: case 9: case 11: case 13: case 14: case 15: case 17: case 19: return 1; // OPEN LSTAT SETSTAT OPENDIR REMOVE MKDIR RMDIR STAT READLINK
+                case 18: case 20: return 2; // RENAME SYMLINK
+                default: return 0;
+            }
+        }
+
+        private byte[] MapSftpRequest(byte[] packet)
+        {
+            var count = SftpPathCount(packet[0]);
+            if (count == 0) return packet;
+            var output = new MemoryStream();
+            output.Write(packet, 0, 5); // type and request id
+            var offset = 5;
+            for (var i = 0; i < count; i++)
+                WriteSftpString(output, FtpLocalPath("/", ReadSftpString(packet, ref offset)));
+            output.Write(packet, offset, packet.Length - offset);
+            return output.ToArray();
+        }
+
+        private static byte[] SftpRealPathReply(byte[] request)
+        {
+            var offset = 5;
+            var path = FtpVirtualPath("/", ReadSftpString(request, ref offset));
+            var output = new MemoryStream();
+            output.WriteByte(SftpName);
+            output.Write(request, 1, 4); // request id
+            output.Write(new byte[] { 0, 0, 0, 1 }, 0, 4); // one name
+            WriteSftpString(output, path);
+            WriteSftpString(output, "");
+            output.Write(new byte[4], 0, 4); // no attributes
+            return output.ToArray();
+        }
+
+        private static string ReadSftpString(byte[] packet, ref int offset)
+        {
+            var length = (packet[offset] << 24) | (packet[offset + 1] << 16) | (packet[offset + 2] << 8) | packet[offset + 3];
+            var text = Encoding.UTF8.GetString(packet, offset + 4, length);
+            offset += 4 + length;
+            return text;
+        }
+
+        private static void WriteSftpString(Stream output, string text)
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            output.Write(BigEndian(bytes.Length), 0, 4);
+            output.Write(bytes, 0, bytes.Length);
+        }
+
+        private static byte[] BigEndian(int value)
+        {
+            return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
+        }
+
+        private static async Task<byte[]> ReadSftpPacketAsync(Stream input)
+        {
+            var header = await ReadFullyAsync(input, 4);
+            if (header == null) return null;
+            return await ReadFullyAsync(input, (header[0] << 24) | (header[1] << 16) | (header[2] << 8) | header[3]);
+        }
+
+        private static async Task<byte[]> ReadFullyAsync(Stream input, int length)
+        {
+            var buffer = new byte[length];
+            for (int done = 0, read; done < length; done += read)
+                if ((read = await input.ReadAsync(buffer, done, length - done)) == 0)
+                    return null;
+            return buffer;
+        }
+
+        private static async Task WriteSftpPacketAsync(Stream output, byte[] packet)
+        {
+            await output.WriteAsync(BigEndian(packet.Length), 0, 4);
+            await output.WriteAsync(packet, 0, packet.Length);
+            await output.FlushAsync();
         }
 
         /// <summary>An RSA host key that names itself ssh-rsa in its key blob, whatever signature algorithm is used.</summary>
