@@ -30,6 +30,10 @@ namespace ControllerStandIn
         public string FirmwareVersion { get; set; } = "03.10.08";
         public string MacAddress { get; set; } = "00:30:DE:00:00:01";
         public string SerialNumber { get; set; } = "SN0001";
+        public string Description { get; set; } = "Controller PFC G2";
+        public string HardwareVersion { get; set; } = "01";
+        public string FirmwareLoaderVersion { get; set; } = "01.02.03";
+        public string Psn { get; set; } = "PSN0001";
 
         /// <summary>Users of FTP, SSH and the web management, with their passwords.</summary>
         public Dictionary<string, string> Users { get; } = new Dictionary<string, string>
@@ -46,8 +50,11 @@ namespace ControllerStandIn
         public void Restart(TimeSpan downTime)
         {
             Online = false;
-            new System.Threading.Timer(_ => Online = true, null, downTime, System.Threading.Timeout.InfiniteTimeSpan);
+            restartTimer = new System.Threading.Timer(_ => Online = true, null, downTime, System.Threading.Timeout.InfiniteTimeSpan);
         }
+
+        // Held so that the collector doesn't take the timer before it fires.
+        private System.Threading.Timer restartTimer;
 
         public void Start()
         {

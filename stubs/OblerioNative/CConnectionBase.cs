@@ -9,6 +9,7 @@ using System.IO.Ports;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace OBLERIO
 {
@@ -29,14 +30,17 @@ namespace OBLERIO
         private TcpClient m_tcp;
         private SerialPort m_serial;
         private Stream m_stream;
+        /// <summary>Where requests are written: m_stream, or for a device path a stream of its own.</summary>
+        private Stream m_output;
 
         public CConnectionBase(string sType, string sSettings, ushort usCommTimeout, ushort usRestartTimeout, ushort usConnectRetries)
         {
             m_sType = sType;
             m_sSettings = sSettings;
-            // Timeouts are given in seconds; 0 means the default of 5.
+            // Timeouts are given in seconds; 0 means the default of 5. A failed open is tried again
+            // once a second, usConnectRetries times (e.g. while the controller restarts).
             m_nTimeoutMs = (usCommTimeout == 0 ? 5 : usCommTimeout) * 1000;
-            m_nConnectRetries = usConnectRetries + usRestartTimeout;
+            m_nConnectRetries = usConnectRetries;
         }
 
         public uint LastError { get; private set; }
@@ -56,7 +60,15 @@ namespace OBLERIO
             {
                 try
                 {
-                    if (m_sType == "RS232")
+                    if (m_sType == "RS232" && m_sSettings.StartsWith("/"))
+                    {
+                        // A device path, e.g. one end of a socat pty pair: Mono's SerialPort can't
+                        // open a pseudo-terminal (it sets the DTR line, which a pty lacks), and
+                        // Mono's FileStream writes back what it has read, so each way has its own.
+                        m_stream = new FileStream(m_sSettings, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+                        m_output = new FileStream(m_sSettings, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
+                    }
+                    else if (m_sType == "RS232")
                     {
                         m_serial = new SerialPort(m_sSettings, 38400, Parity.None, 8, StopBits.One);
                         m_serial.ReadTimeout = m_nTimeoutMs;
@@ -93,7 +105,13 @@ namespace OBLERIO
 
         public bool Close()
         {
+            if (m_output != null)
+            {
+                m_stream.Close();
+                m_output.Close();
+            }
             m_stream = null;
+            m_output = null;
             if (m_tcp != null)
             {
                 m_tcp.Close();
@@ -118,24 +136,30 @@ namespace OBLERIO
             try
             {
                 byte[] request = Encoding.UTF8.GetBytes(sRequest + "\n");
-                m_stream.Write(request, 0, request.Length);
-                m_stream.Flush();
+                Stream output = m_output ?? m_stream;
+                output.Write(request, 0, request.Length);
+                output.Flush();
                 var answer = new MemoryStream();
+                var buffer = new byte[256];
                 while (true)
                 {
-                    int b = m_stream.ReadByte();
-                    if (b < 0)
+                    Task<int> read = m_stream.ReadAsync(buffer, 0, buffer.Length);
+                    if (!read.Wait(m_nTimeoutMs))
+                    {
+                        throw new TimeoutException();
+                    }
+                    if (read.Result == 0)
                     {
                         // The controller closed the link (e.g. it restarts).
                         Close();
                         LastError = ERROR_LINK_CLOSED;
                         return null;
                     }
-                    if (b == '\n')
+                    answer.Write(buffer, 0, read.Result);
+                    if (buffer[read.Result - 1] == '\n')
                     {
-                        return Encoding.UTF8.GetString(answer.ToArray()).TrimEnd('\r');
+                        return Encoding.UTF8.GetString(answer.ToArray()).TrimEnd('\n', '\r');
                     }
-                    answer.WriteByte((byte)b);
                 }
             }
             catch (Exception)
