@@ -68,7 +68,7 @@ namespace SydaRio.Communication
             {
                 foreach (var data in _securityData.Values.Where(x => x.ConfiguredState == SecurityState.AcceptedPermanently))
                 {
-                    file.Write($"{data.Address} {data.KnownKey.ToStringOpenSSH("")}");
+                    file.WriteLine($"{data.Address} {data.KnownKey.ToStringOpenSSH("")}");
                 }
             }
         }
