@@ -95,7 +95,8 @@ namespace SydaRio
             string path = Environment.GetCommandLineArgs().Skip(1).FirstOrDefault(a => File.Exists(a));
             if (string.IsNullOrEmpty(path) && !DialogService.Instance.GetSelectedConfigurationFilePath(true, out path))
             {
-                this.Close();
+                // Deferred: Start also runs from the constructor, where a window can't close yet.
+                this.Dispatcher.BeginInvoke(new Action(this.Close));
                 return;
             }
             ReloadWorkflow(path);

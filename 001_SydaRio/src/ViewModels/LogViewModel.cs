@@ -493,7 +493,7 @@ namespace SydaRio.ViewModels
                         {
                             CreateLogEntry(LogEntryType.Error, LogEntryStatus.Error, Properties.Resources.LogViewModel_EntryText_SequenceCancelled);
                             // These early returns still run finally, but they skip the final
-                            // result entry, so the remoting state stays at Preparing.
+                            // result entry; finally reports the run as failed to the remoting client.
                             return;
                         }
                         if (!string.IsNullOrEmpty(controller.Type))
@@ -827,6 +827,12 @@ namespace SydaRio.ViewModels
                     {
                         entry.ShowRunIndicator = false;
                     }
+                }
+                // A run that stopped early has no end state yet.
+                if (Remoting.InstanceManager.Instance.State == SydaRio.Remoting.Interface.State.Preparing
+                    || Remoting.InstanceManager.Instance.State == SydaRio.Remoting.Interface.State.Active)
+                {
+                    Remoting.InstanceManager.Instance.State = SydaRio.Remoting.Interface.State.Failed;
                 }
                 RemoveBusy();
                 UpdateButtons();

@@ -27,10 +27,12 @@ namespace SydaRio.ViewModels
 
 		public Dispatcher Dispatcher { get; set; }
 
+		/// <summary>
+		/// Pages update their buttons at the end of their own Init, once their state is built.
+		/// </summary>
 		public virtual void Init(Step<T> step)
 		{
 			Step = step;
-			UpdateButtons();
 		}
 
 		public virtual void FinishInit()

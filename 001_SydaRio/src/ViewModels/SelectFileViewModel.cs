@@ -404,7 +404,6 @@ namespace SydaRio.ViewModels
         public virtual void Skip()
         {
             IsStepSelected = false;
-            Accept();
             Workflow.GoNext();
         }
 

@@ -44,13 +44,10 @@ namespace SydaRio.ViewModels
 
 		public bool HasSelectedItem => FindSelectedItem(RootItems, true) != null;
 
-		/// <summary>
-		/// The model is made before the base runs UpdateButtons, which reads it.
-		/// </summary>
 		public override void Init(Step<SydaRioStep> step)
 		{
-			Model = CreateFileSystemModel();
 			base.Init(step);
+			Model = CreateFileSystemModel();
 			DoInit();
 			ReloadSelections();
 			UpdateButtons();
