@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using SydaRio.Communication;
-using SydaRio.Helper;
 using SydaRio.ViewModels;
 
 namespace SydaRio.Pages

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using SydaRio.Helper;
 using SydaRio.ViewModels.FileSystem;
 using SydaRio.Communication;
 using SydaRio.ViewModels;
