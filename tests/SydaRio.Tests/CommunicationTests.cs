@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using ControllerStandIn;
 using SydaRio.Communication;
 using SydaRio.Communication.Ftp;
@@ -95,6 +96,25 @@ namespace SydaRio.Tests
                 Assert.Equal("hall", entry.Name);
                 Assert.Equal(new[] { "750-8202", "750-890", null }, found.Select(x => x.Identification?.Type));
                 Assert.Equal(new[] { BaseSeries.Pfc, BaseSeries.Standard750, BaseSeries.Unknown }, found.Select(x => x.BaseSeries).ToArray());
+            }
+        }
+
+        [Fact]
+        public void SearchReportsADeviceOfAnotherMakerAndASilentAddressAsNoControllerAndFinishes()
+        {
+            using (StartPfc("127.0.0.70", c => c.MacAddress = "00:11:22:00:00:70"))
+            {
+                var ping = new ControllerPing(Settings()) { Finished = new CountdownEvent(1) };
+                var responses = new List<ControllerRespondedEventArgs>();
+                ping.ControllerResponded += (s, e) => { lock (responses) responses.Add(e); };
+
+                Assert.True(ping.PreparePingExecution(new EthernetEntry("127.0.0.[70-71]")));
+                ping.StartPing();
+
+                Assert.True(ping.Finished.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(new[] { "127.0.0.70", "127.0.0.71" }, responses.Select(x => x.Controller.IpAddress).OrderBy(x => x).ToArray());
+                Assert.All(responses, x => Assert.False(x.ControllerExists));
+                Assert.False(ping.IsRunning);
             }
         }
 

@@ -826,9 +826,13 @@ namespace SydaRio.Communication
             private static object GetLock(string address)
             {
                 object lockHandle;
-                if (!_plcLocks.TryGetValue(address, out lockHandle))
+                // Identification threads of a search open PLC links at the same time.
+                lock (_plcLocks)
                 {
-                    _plcLocks.Add(address, lockHandle = new object());
+                    if (!_plcLocks.TryGetValue(address, out lockHandle))
+                    {
+                        _plcLocks.Add(address, lockHandle = new object());
+                    }
                 }
                 return lockHandle;
             }

@@ -202,7 +202,8 @@ namespace SydaRio.Communication
         private void ping_Completed(object sender, PingCompletedEventArgs e)
         {
             var entry = (PingEntry) e.UserState;
-            entry.Status = e.Reply.Status;
+            // A cancelled or failed send has no reply.
+            entry.Status = e.Reply?.Status ?? IPStatus.Unknown;
             OnPingCompleted(entry);
         }
 
@@ -377,6 +378,11 @@ namespace SydaRio.Communication
             // If the previous check was ok, fetch information from device
             if (IsCancelling)
             {
+                // Counted down like any other result, so Finished is still signalled.
+                lock (_resultLock)
+                {
+                    UpdateProgress();
+                }
                 return;
             }
 
