@@ -119,6 +119,26 @@ namespace SydaRio.Tests
         }
 
         [Fact]
+        public void TheConfigurationsLimitationsAreCheckedAgainstAController()
+        {
+            using (StartPfc("127.0.0.72"))
+            {
+                var info = Identify("127.0.0.72", Settings());
+                Func<string, ViewModels.ControllerLimitations> limit = lines => new ViewModels.ControllerLimitations(
+                    ConfigurationFile.File.Load(new StringReader("[Limitations]\n" + lines)).LimitationsSection, info);
+
+                Assert.True(limit("IP=127.0.0.[70-79]\nMAC=00-30-de-00-00-72\nCTRL=750-8202\nFW=03.10").MatchesLimitations());
+                var other = limit("IP=127.0.1.*\nMAC=00:30:DE:00:00:01\nCTRL=750-8100\nFW=04");
+                Assert.False(other.MatchesLimitations());
+                Assert.Equal(ViewModels.ControllerLimitations.Errors.IpAddressMismatch | ViewModels.ControllerLimitations.Errors.MacAddressMismatch
+                    | ViewModels.ControllerLimitations.Errors.TypeMismatch | ViewModels.ControllerLimitations.Errors.FirmwareMismatch, other.ValidationStatus);
+                var invalid = limit("IP=127.0.0");
+                Assert.False(invalid.MatchesLimitations());
+                Assert.Equal(ViewModels.ControllerLimitations.Errors.IpAddressInvalid, invalid.ValidationStatus);
+            }
+        }
+
+        [Fact]
         public void IdentificationFallsBackToSshWhenWbcIsRefusedAndOnlyIfAllowed()
         {
             using (var controller = StartPfc("127.0.0.63", c => c.IoCheckPortEnabled = false))
