@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using ControllerStandIn;
 using SydaRio.Communication;
 using SydaRio.Communication.Ftp;
@@ -95,6 +96,45 @@ namespace SydaRio.Tests
                 Assert.Equal("hall", entry.Name);
                 Assert.Equal(new[] { "750-8202", "750-890", null }, found.Select(x => x.Identification?.Type));
                 Assert.Equal(new[] { BaseSeries.Pfc, BaseSeries.Standard750, BaseSeries.Unknown }, found.Select(x => x.BaseSeries).ToArray());
+            }
+        }
+
+        [Fact]
+        public void SearchReportsADeviceOfAnotherMakerAndASilentAddressAsNoControllerAndFinishes()
+        {
+            using (StartPfc("127.0.0.70", c => c.MacAddress = "00:11:22:00:00:70"))
+            {
+                var ping = new ControllerPing(Settings()) { Finished = new CountdownEvent(1) };
+                var responses = new List<ControllerRespondedEventArgs>();
+                ping.ControllerResponded += (s, e) => { lock (responses) responses.Add(e); };
+
+                Assert.True(ping.PreparePingExecution(new EthernetEntry("127.0.0.[70-71]")));
+                ping.StartPing();
+
+                Assert.True(ping.Finished.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(new[] { "127.0.0.70", "127.0.0.71" }, responses.Select(x => x.Controller.IpAddress).OrderBy(x => x).ToArray());
+                Assert.All(responses, x => Assert.False(x.ControllerExists));
+                Assert.False(ping.IsRunning);
+            }
+        }
+
+        [Fact]
+        public void TheConfigurationsLimitationsAreCheckedAgainstAController()
+        {
+            using (StartPfc("127.0.0.72"))
+            {
+                var info = Identify("127.0.0.72", Settings());
+                Func<string, ViewModels.ControllerLimitations> limit = lines => new ViewModels.ControllerLimitations(
+                    ConfigurationFile.File.Load(new StringReader("[Limitations]\n" + lines)).LimitationsSection, info);
+
+                Assert.True(limit("IP=127.0.0.[70-79]\nMAC=00-30-de-00-00-72\nCTRL=750-8202\nFW=03.10").MatchesLimitations());
+                var other = limit("IP=127.0.1.*\nMAC=00:30:DE:00:00:01\nCTRL=750-8100\nFW=04");
+                Assert.False(other.MatchesLimitations());
+                Assert.Equal(ViewModels.ControllerLimitations.Errors.IpAddressMismatch | ViewModels.ControllerLimitations.Errors.MacAddressMismatch
+                    | ViewModels.ControllerLimitations.Errors.TypeMismatch | ViewModels.ControllerLimitations.Errors.FirmwareMismatch, other.ValidationStatus);
+                var invalid = limit("IP=127.0.0");
+                Assert.False(invalid.MatchesLimitations());
+                Assert.Equal(ViewModels.ControllerLimitations.Errors.IpAddressInvalid, invalid.ValidationStatus);
             }
         }
 
