@@ -97,7 +97,7 @@ namespace SydaRio.Communication.Ftp
 
             _existingDirectoryCache.Clear();
 
-            var credentialType = pfc ? CredentialType.PfcCredentials : CredentialType.DeviceCredentials;
+            var credentialType = pfc ? CredentialType.Pfc : CredentialType.Standard;
 
             Credentials credentials;
             var info = CommunicationSettings.Security.GetInfo(Uri.Host);
