@@ -23,20 +23,24 @@ namespace ControllerStandIn
         private const string SftpServerPath = "/usr/lib/openssh/sftp-server";
 
         private SshServer _sshServer;
-        private IKeyPair _sshHostKey = new SshRsaHostKey();
+        /// <summary>One key for all stand-ins until renewed, as devices share their factory key; made once, as that takes a while.</summary>
+        private static readonly Lazy<IKeyPair> FactorySshHostKey = new Lazy<IKeyPair>(() => new SshRsaHostKey());
+        private IKeyPair _renewedSshHostKey;
+
+        private IKeyPair SshHostKeyPair => _renewedSshHostKey ?? FactorySshHostKey.Value;
 
         /// <summary>The SSH port; 22 as on the device.</summary>
         public int SshPort { get; set; } = 22;
 
         /// <summary>The host key's public part as an OpenSSH line ("ssh-rsa base64").</summary>
-        public string SshHostKey => "ssh-rsa " + Convert.ToBase64String(_sshHostKey.GetPublicKeyBytes(Rsa.KeyAlgorithmName).ToArray());
+        public string SshHostKey => "ssh-rsa " + Convert.ToBase64String(SshHostKeyPair.GetPublicKeyBytes(Rsa.KeyAlgorithmName).ToArray());
 
         /// <summary>Gives the controller a new host key, as a reinstalled device has; new sessions get it.</summary>
         public void RenewSshHostKey()
         {
-            _sshHostKey = new SshRsaHostKey();
+            _renewedSshHostKey = new SshRsaHostKey();
             if (_sshServer != null)
-                _sshServer.Credentials = new SshServerCredentials(_sshHostKey);
+                _sshServer.Credentials = new SshServerCredentials(_renewedSshHostKey);
         }
 
         partial void StartSsh()
@@ -47,7 +51,7 @@ namespace ControllerStandIn
             configuration.KeyExchangeAlgorithms.Add(SshAlgorithms.KeyExchange.DHGroup14Sha256);
             _sshServer = new SshServer(configuration, new TraceSource("StandInController.Ssh"))
             {
-                Credentials = new SshServerCredentials(_sshHostKey),
+                Credentials = new SshServerCredentials(SshHostKeyPair),
             };
             _sshServer.SessionOpened += (s, session) =>
             {
