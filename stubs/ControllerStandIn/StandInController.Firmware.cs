@@ -26,6 +26,7 @@ namespace ControllerStandIn
         private string _fwState = "inactive";
         private int _fwProgress, _fwErrorCode;
         private string _fwErrorText = "", _fwPackageFolder, _fwNewVersion;
+        private int _fwNewIndex;
         private TimeSpan? _fwUploadTimeout;
         private DateTime _fwPreparedAt;
         private Timer _fwTimer;
@@ -117,7 +118,7 @@ namespace ControllerStandIn
                 case "confirm":
                     if (_fwState != "unconfirmed")
                         return 4;
-                    SetFirmwareUpdateState("finished", "firmware " + FirmwareVersion + " confirmed");
+                    SetFirmwareUpdateState("finished", "firmware " + FirmwareVersionWithIndex + " confirmed");
                     return 0;
 
                 case "reset":
@@ -133,7 +134,7 @@ namespace ControllerStandIn
                     return 0;
 
                 case "info":
-                    output.Append("firmware-version=").Append(FirmwareVersion).Append('\n');
+                    output.Append("firmware-version=").Append(FirmwareVersionWithIndex).Append('\n');
                     return 0;
 
                 default:
@@ -154,7 +155,8 @@ namespace ControllerStandIn
                     {
                         var root = XDocument.Load(controlFile).Root;
                         var description = root.Element("FirmwareDescription");
-                        _fwNewVersion = string.Format("{0}({1:00})", (string)description.Attribute("Revision"), (int)description.Attribute("ReleaseIndex"));
+                        _fwNewVersion = (string)description.Attribute("Revision");
+                        _fwNewIndex = (int)description.Attribute("ReleaseIndex");
                         if (!root.Elements("Device").Any(d => string.Equals((string)d.Attribute("OrderNumber"), OrderNumber, StringComparison.OrdinalIgnoreCase)))
                         {
                             FirmwareUpdateFailed(2, "package is not meant for " + OrderNumber);
@@ -178,10 +180,13 @@ namespace ControllerStandIn
 
                 StopFirmwareUpdateTimer();
                 FirmwareVersion = _fwNewVersion;
-                SetFirmwareUpdateState("unconfirmed", "firmware " + _fwNewVersion + " installed, restarting");
+                WbcFirmwareIndex = _fwNewIndex;
+                SetFirmwareUpdateState("unconfirmed", "firmware " + FirmwareVersionWithIndex + " installed, restarting");
                 Restart(FirmwareUpdateRestart);
             }
         }
+
+        private string FirmwareVersionWithIndex => FirmwareVersion + "(" + WbcFirmwareIndex + ")";
 
         private void FirmwareUpdateFailed(int code, string text)
         {
