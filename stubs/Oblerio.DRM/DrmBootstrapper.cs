@@ -33,7 +33,7 @@ namespace Oblerio.DRM.Client
 
                 var articles = new LicenseArticleRepository(Path.Combine(folder, "drm.articles"));
                 var service = new DrmServiceSynchronizer(integration.Environment, logger);
-                var repository = new LicenseRepository(Path.Combine(folder, "drm.licenses"), integration.Environment, articles, service, logger);
+                var repository = new LicenseRepository(Path.Combine(folder, "drm.licenses"), articles, service, logger);
                 LicenseManagementServices = new LicenseManagementServices(repository, articles, service);
                 RuntimeLicensingServices = new RuntimeLicensingServices(new DeviceSynchronizationService(integration, repository, logger));
                 return true;

@@ -25,12 +25,19 @@ namespace Oblerio.DRM.Client.DrmService
         {
             return Task.Run(() =>
             {
-                if (!_environment.RequestOnlineOperationAgreement(OnlineOperation.SynchronizeRepository) || !_environment.CanContactOnlineService)
+                if (!IsOnlineAllowed(OnlineOperation.SynchronizeRepository))
                 {
                     throw new ServiceConnectionErrorException("Contacting the licence service is not allowed.");
                 }
                 Call("synchronize");
             });
+        }
+
+        /// <summary>Whether the service may be contacted; the host is asked only while it may not.</summary>
+        internal bool IsOnlineAllowed(OnlineOperation operation)
+        {
+            return _environment.CanContactOnlineService
+                   || (_environment.RequestOnlineOperationAgreement(operation) && _environment.CanContactOnlineService);
         }
 
         /// <summary>Sends one request to the licence service, which refuses it.</summary>

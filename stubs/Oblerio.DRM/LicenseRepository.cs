@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblerio.DRM.Client.Contract.Integration;
 using Oblerio.DRM.Client.Contract.LicenseManagement;
 using Oblerio.DRM.Client.DrmService;
 using Oblerio.DRM.Contract.Data;
@@ -27,16 +26,14 @@ namespace Oblerio.DRM.Client.LicenseManagement
 
         private readonly object _lock = new object();
         private readonly string _path;
-        private readonly IEnvironment _environment;
         private readonly LicenseArticleRepository _articles;
         private readonly DrmServiceSynchronizer _service;
         private readonly ILogger _logger;
         private List<License> _licenses = new List<License>();
 
-        internal LicenseRepository(string path, IEnvironment environment, LicenseArticleRepository articles, DrmServiceSynchronizer service, ILogger logger)
+        internal LicenseRepository(string path, LicenseArticleRepository articles, DrmServiceSynchronizer service, ILogger logger)
         {
             _path = path;
-            _environment = environment;
             _articles = articles;
             _service = service;
             _logger = logger;
@@ -137,7 +134,7 @@ namespace Oblerio.DRM.Client.LicenseManagement
                 if (toActivate.Count > 0)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    if (!_environment.RequestOnlineOperationAgreement(OnlineOperation.ActivateLicense) || !_environment.CanContactOnlineService)
+                    if (!_service.IsOnlineAllowed(OnlineOperation.ActivateLicense))
                     {
                         errors.AddRange(toActivate.Select(k => new ErrorDetail(k, customerName, AddLicenseError.ServiceNotAvailable)));
                     }
@@ -186,7 +183,7 @@ namespace Oblerio.DRM.Client.LicenseManagement
                     // An anonymous licence goes back to the licence service, so it can be used again.
                     if (license.RegistrationType == LicenseRegistrationType.Anonymous && returnAnonymous)
                     {
-                        if (!_environment.RequestOnlineOperationAgreement(OnlineOperation.ReturnLicense) || !_environment.CanContactOnlineService)
+                        if (!_service.IsOnlineAllowed(OnlineOperation.ReturnLicense))
                         {
                             errors.Add(new ErrorDetail(key, DeleteLicenseError.ServiceNotAvailable));
                             continue;
