@@ -173,6 +173,8 @@ namespace ControllerStandIn
                 line.SetLength(0);
                 if (!Online)
                 {
+                    // Restarting: a network link drops, a serial line stays silent.
+                    if (network) return;
                     continue;
                 }
                 string answer;
