@@ -113,6 +113,7 @@ namespace ControllerStandIn
         private void WbcListen()
         {
             wbcListener = new TcpListener(Address, WbcPort);
+            wbcListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             wbcListener.Start();
             TcpListener listener = wbcListener;
             new Thread(() => WbcAccept(listener)) { IsBackground = true }.Start();
@@ -182,6 +183,12 @@ namespace ControllerStandIn
                 {
                     answer = WbcAnswer(request.Split('\t'));
                 }
+                // Restarting: connections are refused until the controller is back.
+                bool restarting = network && !Online;
+                if (restarting)
+                {
+                    lock (wbcLinks) wbcListener.Stop();
+                }
                 byte[] data = Encoding.UTF8.GetBytes(answer + "\n");
                 try
                 {
@@ -192,15 +199,10 @@ namespace ControllerStandIn
                 {
                     return;
                 }
-                if (network && !Online)
+                if (restarting)
                 {
-                    // Restarting: every network link drops and connections are refused until the
-                    // controller is back.
-                    lock (wbcLinks)
-                    {
-                        wbcListener.Stop();
-                        wbcLinks.ForEach(link => link.Close());
-                    }
+                    // Every network link drops.
+                    lock (wbcLinks) wbcLinks.ForEach(link => link.Close());
                     new Thread(() =>
                     {
                         while (!Online && !wbcStopping) Thread.Sleep(50);
