@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Ionic.Zip;
 using SydaRio.ViewModels;
+using SydaRio.Workflow;
 using Xunit;
 
 namespace SydaRio.Tests
@@ -46,6 +47,28 @@ namespace SydaRio.Tests
                 foreach (var path in filtered.Values.Concat(all.Values).Where(x => x != ""))
                     File.Delete(path);
             }
+        }
+        /// <summary>
+        /// Keys reserved on the licence-keys page: one per controller and article, null returns the
+        /// article to automatic assignment, and nothing is reserved while the page is switched off.
+        /// </summary>
+        [Fact]
+        public void LicenseKeysAreReservedPerController()
+        {
+            var selection = new LicenseKeySelection { IsSelectLicenseKeysEnabled = true };
+            selection.Set("127.0.0.1", "2759-0101", "KEY-A");
+            selection.Set("127.0.0.1", "2759-0101", "KEY-B");
+            selection.Set("127.0.0.2", "2759-0101", "KEY-C");
+            selection.Set("127.0.0.2", "2759-0202", "KEY-D");
+            selection.Set("127.0.0.2", "2759-0202", null);
+
+            Assert.Equal("KEY-B", selection.Get("127.0.0.1", "2759-0101"));
+            Assert.Null(selection.Get("127.0.0.2", "2759-0202"));
+            Assert.Equal(new[] { "KEY-C" }, selection.GetKeysReservedForController("127.0.0.2"));
+            Assert.Equal(new[] { "KEY-B" }, selection.GetKeysReservedForControllerOtherThan("127.0.0.2"));
+
+            selection.IsSelectLicenseKeysEnabled = false;
+            Assert.Empty(selection.GetKeysReservedForController("127.0.0.1"));
         }
     }
 }
