@@ -89,6 +89,16 @@ namespace SydaRio.ViewModels
 				UpdateButtons();
 		}
 
+		/// <summary>
+		/// Reads the disk again; the selection starts anew.
+		/// </summary>
+		public override void RefreshFileView()
+		{
+			Model = CreateFileSystemModel();
+			ReloadSelections();
+			UpdateButtons();
+		}
+
 		public override void RemoveSelection()
 		{
 			Model.RemoveSelection();
