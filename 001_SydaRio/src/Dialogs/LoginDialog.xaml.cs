@@ -18,6 +18,8 @@ namespace SydaRio.Dialogs
         /// </summary>
         private void okButton_Click(object sender, RoutedEventArgs e)
         {
+            // A PasswordBox can't be bound, so its text is handed to the model here.
+            ((SydaRio.ViewModels.Dialogs.QueryLoginViewModel)DataContext).Password = PasswordBox.Password;
             DialogResult = true;
             Close();
         }
