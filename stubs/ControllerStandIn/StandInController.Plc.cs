@@ -2,9 +2,10 @@
 // protocol on TCP port PlcPort (see stubs/PlcHandlerNet/Plc.cs). It answers from the controller's
 // state: logins against Users, the application's run state, the PLC commands (a reset restarts the
 // controller, which drops the links for a moment), browser commands, and files in its folder.
-// A 750 has drives: A: is the subfolder A (created with its PLC directory at start), S: the
-// subfolder S, which exists while an SD card is in. A path without a drive is on A:, a bare file
-// name is in the PLC directory. A PFC has no drives; its paths start at the folder.
+// A 750 has drives: A: is the subfolder "A:" (created with its PLC directory at start), S: the
+// subfolder "S:", which exists while an SD card is in (the FTP server names them alike). A path
+// without a drive is on A:, a bare file name is in the PLC directory. A PFC has no drives; its
+// paths start at the folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -395,7 +396,7 @@ namespace ControllerStandIn
             {
                 return RootFolder;
             }
-            var root = Path.Combine(RootFolder, drive.Value.ToString());
+            var root = Path.Combine(RootFolder, drive.Value + ":");
             return IsPfc || !DriveSizes.ContainsKey(drive.Value) || (drive != 'A' && !Directory.Exists(root)) ? null : root;
         }
 
