@@ -66,7 +66,7 @@ namespace Oblerio.DRM.Client.LicenseManagement
                         HardwareId = f[4].Length == 0 ? null : f[4],
                         MacAddress = f[5].Length == 0 ? null : f[5],
                         CustomerName = f[6].Length == 0 ? null : f[6],
-                        ArticleInfo = _articles.FindLicenseArticle(f[1]),
+                        Articles = _articles,
                     });
                 }
             }
@@ -232,7 +232,7 @@ namespace Oblerio.DRM.Client.LicenseManagement
                     RegistrationType = known?.RegistrationType ?? (f[3].Length == 0 ? LicenseRegistrationType.Anonymous : LicenseRegistrationType.Personal),
                     Status = LicenseStatus.Assigned,
                     MacAddress = known?.MacAddress,
-                    ArticleInfo = _articles.FindLicenseArticle(f[1]),
+                    Articles = _articles,
                 };
             }).ToList();
         }

@@ -24,7 +24,9 @@ namespace Oblerio.DRM.Client.LicenseManagement
 
     internal class License : ILicense
     {
-        public ILicenseArticle ArticleInfo { get; set; }
+        /// <summary>The catalogue the article is looked up in, when it is asked for.</summary>
+        public LicenseArticleRepository Articles { get; set; }
+        public ILicenseArticle ArticleInfo => Articles?.FindLicenseArticle(ArticleNumber);
         public string ArticleNumber { get; set; }
         public string LicenseKey { get; set; }
         public LicenseStatus Status { get; set; }
