@@ -1,8 +1,8 @@
 // Part of the controller stand-in (a device, not rebuilt): its firmware-update tool,
-// "/etc/config-tools/fwupdate <command> [name=value ...]", as the update sequence of the firmware-update
+// "/usr/sbin/fwupdate <command> [name=value ...]", as the update sequence of the firmware-update
 // library calls it over SSH (the protocol is described in stubs/Oblerio.FirmwareUpdate/ConfigTool.cs).
 // The update reads the uploaded package's control.xml, checks that it is meant for this controller,
-// installs for a moment, restarts and then runs the package's firmware version until it is confirmed.
+// installs for a moment and then runs the package's firmware version until it is confirmed.
 // Its state can be reset; it keeps a log; FirmwareUpdateFailure makes the installation fail.
 using System;
 using System.Collections.Generic;
@@ -17,9 +17,8 @@ namespace ControllerStandIn
 {
     public partial class StandInController
     {
-        private const string FirmwareToolPath = "/etc/config-tools/fwupdate";
+        private const string FirmwareToolPath = "/usr/sbin/fwupdate";
         private static readonly TimeSpan FirmwareUpdateStep = TimeSpan.FromMilliseconds(200);
-        private static readonly TimeSpan FirmwareUpdateRestart = TimeSpan.FromSeconds(1);
 
         private readonly object _fwLock = new object();
         private readonly List<string> _fwLog = new List<string>();
@@ -142,7 +141,7 @@ namespace ControllerStandIn
             }
         }
 
-        /// <summary>One step of the installation: check the package, install, restart into the new firmware.</summary>
+        /// <summary>One step of the installation: check the package, install, run the new firmware.</summary>
         private void FirmwareUpdateTick(string controlFile)
         {
             lock (_fwLock)
@@ -181,8 +180,7 @@ namespace ControllerStandIn
                 StopFirmwareUpdateTimer();
                 FirmwareVersion = _fwNewVersion;
                 WbcFirmwareIndex = _fwNewIndex;
-                SetFirmwareUpdateState("unconfirmed", "firmware " + FirmwareVersionWithIndex + " installed, restarting");
-                Restart(FirmwareUpdateRestart);
+                SetFirmwareUpdateState("unconfirmed", "firmware " + FirmwareVersionWithIndex + " installed");
             }
         }
 

@@ -1,5 +1,5 @@
 // Part of the stand-in for the maker's firmware-update library: how it calls the update tool on the
-// controller over SSH. The tool, "/etc/config-tools/fwupdate <command> [name=value ...]", answers with
+// controller over SSH. The tool, "/usr/sbin/fwupdate <command> [name=value ...]", answers with
 // "name=value" lines and its exit code (a ConfigToolError) on the last line:
 //   status               state=<inactive|prepared|updating|unconfirmed|finished|error>, progress=<0-100>,
 //                        error-code=<UpdateError>, error-text=<text>
@@ -36,7 +36,7 @@ namespace Oblerio.FirmwareUpdate.Series750
 
     internal static class ConfigTool
     {
-        internal const string ToolPath = "/etc/config-tools/fwupdate";
+        internal const string ToolPath = "/usr/sbin/fwupdate";
 
         internal static ConfigToolResult Run(IController controller, string arguments, TimeSpan timeout)
         {
