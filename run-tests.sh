@@ -17,6 +17,7 @@ ip netns add $ns &&
 ip -n $ns link set lo up &&
 ip -n $ns link add veth-server type veth peer name veth-controller &&
 ip -n $ns addr add 10.77.0.1/24 dev veth-server &&
+ip -n $ns addr add 10.77.0.3/24 dev veth-server &&
 ip -n $ns addr add 10.77.0.2/24 dev veth-controller &&
 ip -n $ns addr add 10.77.0.10/24 dev veth-controller &&
 ip -n $ns link set veth-server up &&

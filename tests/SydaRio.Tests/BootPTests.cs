@@ -12,16 +12,15 @@ namespace SydaRio.Tests
 {
     /// <summary>
     /// BootP/DHCP sends broadcasts, so these run inside the network namespace that run-tests.sh
-    /// makes: the server on 10.77.0.1, the controller on 10.77.0.2 with room for 10.77.0.10-11.
+    /// makes: the servers on 10.77.0.1 and 10.77.0.3, the controller on 10.77.0.2 with room for
+    /// 10.77.0.10.
     /// </summary>
     [Trait("Category", "NetworkNamespace")]
     public class BootPTests
     {
-        private static readonly IPAddress ServerAddress = IPAddress.Parse("10.77.0.1");
-
-        private static BootP StartServer(bool isBootP, BlockingCollection<Status> statuses, List<BootPEventArgs> found)
+        private static BootP StartServer(bool isBootP, IPAddress serverAddress, BlockingCollection<Status> statuses, List<BootPEventArgs> found)
         {
-            var bootP = new BootP { IsBootP = isBootP, SelectedIp = BootP.AvailableIpAddresses.Single(x => x.IPAddress.Equals(ServerAddress)) };
+            var bootP = new BootP { IsBootP = isBootP, SelectedIp = BootP.AvailableIpAddresses.Single(x => x.IPAddress.Equals(serverAddress)) };
             bootP.BootpProcessChanged += (s, e) => statuses.Add(e.Status);
             bootP.MacAddressFound += (s, e) => found.Add(e);
             bootP.AddPairToDictionary("00-30-de-00-00-11", "10.77.0.10");
@@ -35,11 +34,13 @@ namespace SydaRio.Tests
         {
             var statuses = new BlockingCollection<Status>();
             var found = new List<BootPEventArgs>();
-            var bootP = StartServer(false, statuses, found);
+            var server = IPAddress.Parse("10.77.0.1");
+            // The DHCP server stays on: DhcpServer.Stop waits through WPF's dispatcher, which Mono lacks.
+            StartServer(false, server, statuses, found);
             using (var controller = new StandInController(IPAddress.Parse("10.77.0.2"), Path.Combine(Path.GetTempPath(), "bootp-dhcp")) { MacAddress = "00:30:DE:00:00:11" })
             {
                 controller.Start();
-                Assert.Equal("10.77.0.10", controller.RequestAddress(true, ServerAddress, TimeSpan.FromSeconds(5))?.ToString());
+                Assert.Equal("10.77.0.10", controller.RequestAddress(true, server, TimeSpan.FromSeconds(5))?.ToString());
 
                 var steps = new List<Status>();
                 Status status;
@@ -48,10 +49,9 @@ namespace SydaRio.Tests
                     Assert.True(statuses.TryTake(out status, TimeSpan.FromSeconds(30)));
                     steps.Add(status);
                 } while (status > Status.Ok);
-                bootP.IsActivated = false;
 
                 Assert.Equal(new[] { Status.WritingIpAddressToController, Status.SavingControllerParameters, Status.SettingIpAddressToStaticConfig,
-                    Status.RestartingController, Status.ReconnectingToController, Status.Ok }, steps);
+                    Status.RestartingController, Status.ReconnectingToController, Status.Ok }, steps.ToArray());
                 Assert.Contains(found, x => x.MacAddress == "00:30:DE:00:00:11" && x.Ip == "10.77.0.10" && x.IsReadyForStaticConfiguration);
             }
         }
@@ -60,10 +60,11 @@ namespace SydaRio.Tests
         public void BootPRequestFromAnUnknownMacIsReportedAndNotAnswered()
         {
             var found = new List<BootPEventArgs>();
-            var bootP = StartServer(true, new BlockingCollection<Status>(), found);
+            var server = IPAddress.Parse("10.77.0.3");
+            var bootP = StartServer(true, server, new BlockingCollection<Status>(), found);
             using (var controller = new StandInController(IPAddress.Parse("10.77.0.2"), Path.Combine(Path.GetTempPath(), "bootp-unknown")) { MacAddress = "00:30:DE:00:00:99" })
             {
-                Assert.Null(controller.RequestAddress(false, ServerAddress, TimeSpan.FromSeconds(2)));
+                Assert.Null(controller.RequestAddress(false, server, TimeSpan.FromSeconds(2)));
                 bootP.IsActivated = false;
                 Assert.Contains(found, x => x.MacAddress == "00:30:DE:00:00:99" && x.Ip == null && !x.IsReadyForStaticConfiguration);
             }

@@ -227,7 +227,7 @@ namespace SydaRio.Communication
 			WBCComm wbc;
 			try
 			{
-				wbc = new WBCComm("TCPIP", ip, false, false);
+				wbc = new WBCComm("TCPIP", ip, false, true);
 			}
 			catch (Exception)
 			{
