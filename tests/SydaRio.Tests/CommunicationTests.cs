@@ -57,7 +57,7 @@ namespace SydaRio.Tests
                 c.IsPfc = false;
                 c.OrderNumber = "750-890";
                 c.Description = "ETHERNET Controller G4";
-                Directory.CreateDirectory(Path.Combine(c.RootFolder, "S"));
+                Directory.CreateDirectory(Path.Combine(c.RootFolder, "S:"));
             });
         }
 
