@@ -82,9 +82,9 @@ namespace ControllerStandIn
         {
             ShellResult result = null;
             RunSystemCommand(command, ref result);
+            if (result == null) RunBackupRestoreCommand(command, ref result);
             if (result == null) RunConfigToolCommand(command, ref result);
             if (result == null) RunFirmwareUpdateCommand(command, ref result);
-            if (result == null) RunBackupRestoreCommand(command, ref result);
             if (result == null) RunPackageCommand(command, ref result);
             return result ?? new ShellResult(127, "sh: " + command.Split(' ')[0] + ": not found\n");
         }
