@@ -2,10 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using ControllerStandIn;
+using Oblerio.DRM.Client.Contract.Device.Synchronization;
 using Oblerio.DRM.Client.Contract.LicenseManagement;
+using SydaRio.Communication;
+using SydaRio.Communication.Ftp;
 using SydaRio.Communication.Drm;
 using SydaRio.Data;
 using SydaRio.Drm;
@@ -169,6 +174,49 @@ namespace SydaRio.Tests
             Assert.StartsWith("\uFEFF" + Resources.SelectController_Column_IP + ";", lines[0]);
             Assert.Equal($"127.0.0.41;00:30:DE:00:00:01;;{Runtime};Runtime PLC 300;{Key('E', 2).ShortenLicenseKey()};Contoso;", lines[1]);
             Assert.StartsWith("127.0.0.42;", lines[2]);
+        }
+
+        [Fact]
+        public void SynchronizationRemovesALicenceFromTheControllerAndWritesOneFromTheRepository()
+        {
+            PlaceLicenses(
+                $"{Key('F', 1)};{Runtime};Free;Personal;;;Contoso",
+                $"{Key('G', 1)};{Visu};Assigned;Personal;;;Contoso");
+            var drm = NewDrm();
+            var licenses = drm.LicenseRepository.GetLicenses().ToList();
+            var statuses = new List<string>();
+            drm.LicenseRepository.LicensesStatusUpdated += (s, e) => statuses.AddRange(e.AffectedLicenses.Select(l => $"{l.LicenseKey[0]}={l.Status}"));
+            using (var standIn = new StandInController(IPAddress.Parse("127.0.0.40"), Path.Combine(_folder, "controller")))
+            {
+                // The VISU licence is on the controller, in the licence stand-in's plain block.
+                standIn.WbcLicenses[0] = new List<WbcLicense>
+                {
+                    new WbcLicense("Contoso", Encoding.UTF8.GetBytes($"LICENSE;{Key('G', 1).ShortenLicenseKey()};{Key('G', 1)};{Visu};;Contoso\n"))
+                };
+                standIn.Start();
+                var controller = new Controller(new CommunicationSettings(null, new FtpSettings(), null)) { Address = "127.0.0.40", ConnectionType = ControllerConnectionType.Ethernet };
+                controller.Information.ReadIdentification();
+                var comm = controller.Communication;
+
+                using (var licensesComm = new DrmLicenseCommunication(comm, controller.Information, drm, null))
+                {
+                    var onController = licensesComm.ReadLicenses().ToList();
+                    var assignment = new DrmDeviceLicensesAssignment { DeviceId = drm.GetDeviceId(comm), Storage = StorageLocation.Device };
+                    assignment.Add(licenses[0]);
+                    assignment.Remove(onController.Single());
+
+                    var result = drm.Synchronization.SynchronizeAsync(new[] { assignment }, new RetrySettings()).Result.DeviceSynchronizationResults.Single();
+
+                    Assert.True(result.IsSynchronizationSuccessful, result.FailedReason.ToString());
+                    Assert.Equal(Key('G', 1), onController[0].LicenseKey);
+                    Assert.Equal(new[] { Key('F', 1) }, licensesComm.LastReadLicenses.Select(l => l.LicenseKey));
+                }
+            }
+
+            Assert.Equal(new[] { "F=Assigned", "G=Reset" }, statuses);
+            var stored = NewDrm().LicenseRepository.GetLicenses().ToList();
+            Assert.Equal(new[] { LicenseStatus.Assigned, LicenseStatus.Reset }, stored.Select(l => l.Status).ToArray());
+            Assert.NotNull(stored[0].HardwareId);
         }
     }
 }
