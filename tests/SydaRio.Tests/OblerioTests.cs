@@ -6,15 +6,17 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using ControllerStandIn;
+using Oblerio.DRM.Client.Contract.LicenseManagement;
 using Oblerio.NodeTerminalInformation75x;
 using Oblerio.WBCCommNET;
 using Oblerio.WBCConnection;
 using Oblerio.WBCErrors;
+using SydaRio.Communication;
 using Xunit;
 
 namespace SydaRio.Tests
 {
-    /// <summary>002's classes against the controller stand-in (addresses 127.0.0.10-19).</summary>
+    /// <summary>002's classes, and 001's WBCComm over them, against the controller stand-in (127.0.0.10-19).</summary>
     public class OblerioTests
     {
         private static StandInController StartController(string address)
@@ -42,18 +44,16 @@ namespace SydaRio.Tests
         [Fact]
         public void IdentificationAndRuntimeSystemsAreRead()
         {
-            using (var controller = StartController("127.0.0.10"))
-            using (var connection = Connect("TCPIP", "127.0.0.10"))
-            using (var wbc = new CWBCCommNET(connection))
+            using (StartController("127.0.0.10"))
+            using (var wbc = new WBCComm("TCPIP", "127.0.0.10", true))
             {
-                string[] ident = ReadIdentification(wbc);
-                Assert.Equal("750-8202", ident[0]);
-                Assert.Equal("03.10.08(22)", ident[3]);
-                Assert.StartsWith("00:30:DE", ident[7]);
-                Assert.Equal("127.0.0.10", ident[8]);
-                Assert.True(wbc.IsCoDeSysV3Supported());
-                Assert.True(wbc.IsCoDeSysV3Active());
-                Assert.False(wbc.IsERuntimeSupported());
+                WbcControllerIdentification ident = wbc.GetControllerIdentification();
+                Assert.Equal("750-8202", ident.Type);
+                Assert.Equal(22, ident.FirmwareIndex);
+                Assert.StartsWith("00:30:DE", ident.MacAddress);
+                Assert.Equal(WBCComm.RuntimeSupport.SupportsCodesys2 | WBCComm.RuntimeSupport.SupportsCodesys3 | WBCComm.RuntimeSupport.Codesys3Active,
+                    ident.RuntimeSupport);
+                Assert.Equal(WBCComm.IpMode.Static, ident.IpMode);
             }
         }
 
@@ -139,29 +139,26 @@ namespace SydaRio.Tests
         [Fact]
         public void LicencesChangeOnlyInsideATransaction()
         {
-            using (var controller = StartController("127.0.0.15"))
-            using (var connection = Connect("TCPIP", "127.0.0.15"))
-            using (var wbc = new CWBCCommNET(connection))
+            using (StartController("127.0.0.15"))
+            using (var wbc = new WBCComm("TCPIP", "127.0.0.15", false))
             {
                 byte[] licence = Enumerable.Range(1, 37).Select(i => (byte)i).ToArray();
-                Assert.False(wbc.AddLicense(0, "Customer", licence));
-                Assert.Equal(StandInController.WbcErrorNoLicenseTransaction, wbc.GetLastError());
+                Assert.False(wbc.WriteLicense(StorageLocation.Flash, "Customer", licence));
 
-                uint reserved = 0;
-                Assert.True(wbc.BeginLicenseOperations());
-                Assert.True(wbc.AddLicense(0, "Customer", licence));
-                Assert.True(wbc.CommitLicenseOperations(ref reserved));
-                IDictionary<ushort, byte[]> licences = new Dictionary<ushort, byte[]>();
-                Assert.True(wbc.GetLicenses(ref licences));
-                Assert.Equal(licence, licences[0]);
-                string[] keys = null;
-                Assert.True(wbc.GetShortenedLicenseKeys(ref keys));
+                using (wbc.UseLicenseOperation())
+                {
+                    Assert.True(wbc.WriteLicense(StorageLocation.Flash, "Customer", licence));
+                }
+                var licences = wbc.ReadLicenses(out byte[] deviceHardwareId, out byte[] sdHardwareId, out string[] keys);
+                Assert.Equal(licence, licences.Single().EncryptedLicenseDataFile);
+                Assert.Equal(StorageLocation.Flash, licences.Single().StorageLocation);
+                Assert.Equal(deviceHardwareId, licences.Single().HardwareId);
 
-                Assert.True(wbc.BeginLicenseOperations());
-                Assert.True(wbc.RemoveLicense(keys.Single()));
-                Assert.True(wbc.CommitLicenseOperations(ref reserved));
-                Assert.True(wbc.GetShortenedLicenseKeys(ref keys));
-                Assert.Empty(keys);
+                using (wbc.UseLicenseOperation())
+                {
+                    Assert.True(wbc.RemoveLicenses(keys));
+                }
+                Assert.Empty(wbc.GetLicenseKeys());
             }
         }
 
