@@ -38,6 +38,8 @@ namespace Oblerio.DRM.Client.LicenseManagement
             _service = service;
             _logger = logger;
             Load();
+            // The licences' articles may have changed with the catalogue.
+            _articles.Reloaded += (s, e) => RepositoryUpdated?.Invoke(this, EventArgs.Empty);
         }
 
         public event EventHandler<LicensesChangedEventArgs> LicensesAdded;
@@ -45,7 +47,7 @@ namespace Oblerio.DRM.Client.LicenseManagement
         public event EventHandler<LicensesChangedEventArgs> LicensesStatusUpdated;
         public event EventHandler RepositoryUpdated;
 
-        internal void Load()
+        private void Load()
         {
             var licenses = new List<License>();
             if (File.Exists(_path))
@@ -83,12 +85,6 @@ namespace Oblerio.DRM.Client.LicenseManagement
             lines.AddRange(_licenses.Select(l => string.Join(";", l.LicenseKey, l.ArticleNumber, l.Status, l.RegistrationType,
                 l.HardwareId, l.MacAddress, l.CustomerName)));
             File.WriteAllLines(_path, lines, Encoding.UTF8);
-        }
-
-        internal void Reload()
-        {
-            Load();
-            RepositoryUpdated?.Invoke(this, EventArgs.Empty);
         }
 
         public IEnumerable<ILicense> GetLicenses()

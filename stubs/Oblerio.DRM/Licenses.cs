@@ -95,7 +95,11 @@ namespace Oblerio.DRM.Client.LicenseManagement
                 }
             }
             _articles = articles;
+            Reloaded?.Invoke(this, EventArgs.Empty);
         }
+
+        /// <summary>Raised when the catalogue has been read again.</summary>
+        internal event EventHandler Reloaded;
 
         public ILicenseArticle FindLicenseArticle(string articleNumber)
         {
