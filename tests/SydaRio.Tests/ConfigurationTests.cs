@@ -5,6 +5,7 @@ using Ionic.Zip;
 using PlcHandlerNet;
 using SydaRio.ConfigurationFile;
 using SydaRio.ConfigurationFile.LicensesSection;
+using SydaRio.ViewModels.FileSystem;
 using SydaRio.Workflow;
 using Xunit;
 
@@ -182,6 +183,34 @@ File1=tool.ipk;30
                 zip.Save(path);
             }
             Assert.Null(Package.Load(path));
+        }
+
+        [Fact]
+        public void ZipSelectedFromThePackageFillsWorkflowData()
+        {
+            var inner = new MemoryStream();
+            using (var zip = new ZipFile())
+            {
+                zip.AddEntry("PLC/default.prg", new byte[7]);
+                zip.AddEntry("PLC/default.chk", new byte[5]);
+                zip.Save(inner);
+            }
+            var path = Path.Combine(_folder, "upload.wupload");
+            using (var zip = new ZipFile())
+            {
+                zip.AddEntry("package.cfg", "[Upload]\nFile1=app.zip\n");
+                zip.AddEntry("app.zip", inner.ToArray());
+                zip.Save(path);
+            }
+
+            var data = new WorkflowData(null) { Package = Package.Load(path) };
+            data.SelectedUploadFiles = data.Configuration.UploadSection.GetUploadFileNames().Select(x => (FileObject)new LocalFileObject(x, x, false)).ToList();
+            data.UpdateZipFileEntries();
+
+            Assert.Equal(new[] { "PLC/default.prg", "PLC/default.chk" }, data.ZipEntries.Select(x => x.Path.Path));
+            Assert.Equal(12, data.SizeOfSelectedUploadFiles);
+            // The default program inside the zip counts as a complete default program.
+            Assert.True(data.HasDefaultFiles(data.SelectedUploadFiles));
         }
     }
 }
