@@ -23,6 +23,7 @@ namespace ControllerStandIn
         partial void StartFtp()
         {
             _ftpListener = new TcpListener(Address, FtpPort);
+            _ftpListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _ftpListener.Start();
             var listener = _ftpListener;
             new Thread(() =>

@@ -41,6 +41,7 @@ namespace ControllerStandIn
             Directory.CreateDirectory(Path.Combine(PlcRoot(IsPfc ? (char?)null : 'A'), "PLC"));
             _plcStopping = false;
             _plcListener = new TcpListener(Address, PlcPort);
+            _plcListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _plcListener.Start();
             _plcThread = new Thread(AcceptPlcLinks) { IsBackground = true };
             _plcThread.Start();

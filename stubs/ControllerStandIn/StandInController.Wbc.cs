@@ -373,8 +373,9 @@ namespace ControllerStandIn
                     case "LICKEYS":
                         return WbcOk(WbcLicenses.Values.SelectMany(l => l).Select(l => l.ShortenedKey));
                     case "LICENSES":
-                        return WbcOk(WbcLicenses.Where(s => s.Value.Count > 0)
-                            .Select(s => s.Key + ":" + WbcHex(s.Value.SelectMany(l => l.Data))));
+                        // Every present storage answers, an empty one with no data.
+                        return WbcOk(new ushort[] { 0, 1 }.Where(k => k == 0 || WbcSdCardInserted)
+                            .Select(k => k + ":" + WbcHex((WbcLicenses.TryGetValue(k, out var l) ? l : new List<WbcLicense>()).SelectMany(x => x.Data))));
                     case "HARDWAREIDS":
                         var ids = new List<object> { "0:" + WbcHex(WbcId(MacAddress + SerialNumber)) };
                         if (WbcSdCardInserted) ids.Add("1:" + WbcHex(WbcId(WbcSdCardSerial)));
@@ -486,7 +487,7 @@ namespace ControllerStandIn
         public string CustomerName { get; }
         public byte[] Data { get; }
 
-        /// <summary>The key the controller shows for the licence: its first 8 bytes in hex.</summary>
-        public string ShortenedKey => string.Concat(Data.Take(8).Select(b => b.ToString("X2")));
+        /// <summary>The key the controller shows for the licence: the second field of its data line.</summary>
+        public string ShortenedKey => Encoding.UTF8.GetString(Data).Split(';').ElementAtOrDefault(1);
     }
 }

@@ -176,7 +176,7 @@ namespace SydaRio.Tests
             Assert.StartsWith("127.0.0.42;", lines[2]);
         }
 
-        [Fact(Skip = "Waits for the controller stand-in to know a licence by the shortened key in its block (branch wbc, shared/notes/drm-licence-blocks.md)")]
+        [Fact]
         public void SynchronizationRemovesALicenceFromTheControllerAndWritesOneFromTheRepository()
         {
             PlaceLicenses(
