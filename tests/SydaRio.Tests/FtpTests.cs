@@ -36,21 +36,24 @@ namespace SydaRio.Tests
             return controller;
         }
 
-        private FtpClient Client(StandInController controller, Logins logins, SecurityManager security = null)
+        private FtpClient Client(StandInController controller, Logins logins, SecurityManager security = null, FtpSettings ftpSettings = null)
         {
-            var settings = new CommunicationSettings(logins, new FtpSettings(), security ?? new SecurityManager(() => false, null));
+            var settings = new CommunicationSettings(logins, ftpSettings ?? new FtpSettings(), security ?? new SecurityManager(() => false, null));
             return new FtpClient(new Uri("ftp://" + controller.Address), settings);
         }
 
         [Theory]
-        [InlineData("127.0.0.20", false)]
-        [InlineData("127.0.0.21", true)]
-        public void UploadListDownloadAndDeleteFileAndDirectory(string address, bool sftp)
+        [InlineData("127.0.0.20", false, false)]
+        [InlineData("127.0.0.28", false, true)]
+        [InlineData("127.0.0.21", true, false)]
+        public void UploadListDownloadAndDeleteFileAndDirectory(string address, bool sftp, bool activeFtp)
         {
             var controller = StartController(address);
-            var client = Client(controller, new Logins(new Credentials("admin", "wago")));
+            var ftpSettings = new FtpSettings { IsActiveFtpModeSelected = activeFtp, IsLimitationOptionForLocalPortsSelected = activeFtp, LowerFtpPort = "40020", HighestFtpPort = "40029" };
+            var client = Client(controller, new Logins(new Credentials("admin", "wago")), null, ftpSettings);
             Assert.True(client.Connect(sftp));
             Assert.Equal(sftp, client.IsSftp);
+            Assert.Equal(activeFtp, client.IsActiveFtp);
 
             var content = Encoding.UTF8.GetBytes("hello controller");
             Assert.True(client.CreateNewDirectory("/dir", true));
