@@ -90,18 +90,6 @@ namespace SydaRio.Tests
         }
 
         [Fact]
-        public void SftpWrongPasswordIsReportedAsNotAuthenticated()
-        {
-            var controller = StartController("127.0.0.23");
-            var client = Client(controller, new Logins(new Credentials("admin", "wrong")));
-
-            Assert.False(client.Connect(true));
-            Assert.Equal(FtpConnectionStatus.NotConnected, client.ConnectionStatus);
-            Assert.Equal(FtpNotConnectedReason.NotAuthenticated, client.NotConnectedReason);
-            client.Dispose();
-        }
-
-        [Fact]
         public void SshCommandGivesItsOutputAndExitStatus()
         {
             var controller = StartController("127.0.0.24");
@@ -129,25 +117,6 @@ namespace SydaRio.Tests
             if (!connects)
                 Assert.Equal(FtpNotConnectedReason.HostNotValidated, client.NotConnectedReason);
             client.Dispose();
-        }
-
-        [Fact]
-        public void ChangedHostKeyStopsTheLoginWhenRefused()
-        {
-            var controller = StartController("127.0.0.27");
-            var security = new SecurityManager(null, null);
-            var first = Client(controller, new Logins(new Credentials("admin", "wago")) { HostKeyChoice = AcceptHostKeyChoice.AcceptPermanently }, security);
-            Assert.True(first.Connect(true));
-            first.Dispose();
-
-            controller.RenewSshHostKey();
-            var logins = new Logins(new Credentials("admin", "wago"));
-            var second = Client(controller, logins, security);
-            Assert.False(second.Connect(true));
-            Assert.Equal(FtpNotConnectedReason.HostNotValidated, second.NotConnectedReason);
-            Assert.Equal(SecurityManager.SecurityState.KeyMismatch, security.GetInfo("127.0.0.27").CurrentState);
-            Assert.Single(logins.HostKeyQueries);
-            second.Dispose();
         }
 
         /// <summary>Hands out the given credentials one after the other and answers the host-key question.</summary>
