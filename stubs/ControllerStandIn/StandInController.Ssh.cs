@@ -5,6 +5,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Claims;
 using System.Text;
 using System.Threading;
@@ -23,6 +25,7 @@ namespace ControllerStandIn
         private const string SftpServerPath = "/usr/lib/openssh/sftp-server";
 
         private SshServer _sshServer;
+        private TcpListener _sshListener;
         /// <summary>One key for all stand-ins until renewed, as devices share their factory key; made once, as that takes a while.</summary>
         private static readonly Lazy<IKeyPair> FactorySshHostKey = new Lazy<IKeyPair>(() => new SshRsaHostKey());
         private IKeyPair _renewedSshHostKey;
@@ -91,6 +94,10 @@ namespace ControllerStandIn
                     }
                 };
             };
+            // listening before Start returns, so that a client never finds the port closed
+            _sshListener = new TcpListener(Address, SshPort);
+            _sshListener.Start();
+            _sshServer.TcpListenerFactory = new StartedListener(_sshListener);
             _ = _sshServer.AcceptSessionsAsync(SshPort, Address);
         }
 
@@ -98,6 +105,8 @@ namespace ControllerStandIn
         {
             _sshServer?.Dispose();
             _sshServer = null;
+            _sshListener?.Stop();
+            _sshListener = null;
         }
 
         /// <summary>
@@ -240,6 +249,22 @@ namespace ControllerStandIn
             await output.WriteAsync(BigEndian(packet.Length), 0, 4);
             await output.WriteAsync(packet, 0, packet.Length);
             await output.FlushAsync();
+        }
+
+        /// <summary>Hands the server the listener that is already listening.</summary>
+        private sealed class StartedListener : ITcpListenerFactory
+        {
+            private readonly TcpListener _listener;
+
+            public StartedListener(TcpListener listener)
+            {
+                _listener = listener;
+            }
+
+            public Task<TcpListener> CreateTcpListenerAsync(IPAddress localIPAddress, int localPort, bool canChangePort, TraceSource trace, CancellationToken cancellation)
+            {
+                return Task.FromResult(_listener);
+            }
         }
 
         /// <summary>An RSA host key that names itself ssh-rsa in its key blob, whatever signature algorithm is used.</summary>
