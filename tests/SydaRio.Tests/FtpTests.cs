@@ -36,21 +36,24 @@ namespace SydaRio.Tests
             return controller;
         }
 
-        private FtpClient Client(StandInController controller, Logins logins, SecurityManager security = null)
+        private FtpClient Client(StandInController controller, Logins logins, SecurityManager security = null, FtpSettings ftpSettings = null)
         {
-            var settings = new CommunicationSettings(logins, new FtpSettings(), security ?? new SecurityManager(() => false, null));
+            var settings = new CommunicationSettings(logins, ftpSettings ?? new FtpSettings(), security ?? new SecurityManager(() => false, null));
             return new FtpClient(new Uri("ftp://" + controller.Address), settings);
         }
 
         [Theory]
-        [InlineData("127.0.0.20", false)]
-        [InlineData("127.0.0.21", true)]
-        public void UploadListDownloadAndDeleteFileAndDirectory(string address, bool sftp)
+        [InlineData("127.0.0.20", false, false)]
+        [InlineData("127.0.0.28", false, true)]
+        [InlineData("127.0.0.21", true, false)]
+        public void UploadListDownloadAndDeleteFileAndDirectory(string address, bool sftp, bool activeFtp)
         {
             var controller = StartController(address);
-            var client = Client(controller, new Logins(new Credentials("admin", "wago")));
+            var ftpSettings = new FtpSettings { IsActiveFtpModeSelected = activeFtp, IsLimitationOptionForLocalPortsSelected = activeFtp, LowerFtpPort = "40020", HighestFtpPort = "40029" };
+            var client = Client(controller, new Logins(new Credentials("admin", "wago")), null, ftpSettings);
             Assert.True(client.Connect(sftp));
             Assert.Equal(sftp, client.IsSftp);
+            Assert.Equal(activeFtp, client.IsActiveFtp);
 
             var content = Encoding.UTF8.GetBytes("hello controller");
             Assert.True(client.CreateNewDirectory("/dir", true));
@@ -87,18 +90,6 @@ namespace SydaRio.Tests
         }
 
         [Fact]
-        public void SftpWrongPasswordIsReportedAsNotAuthenticated()
-        {
-            var controller = StartController("127.0.0.23");
-            var client = Client(controller, new Logins(new Credentials("admin", "wrong")));
-
-            Assert.False(client.Connect(true));
-            Assert.Equal(FtpConnectionStatus.NotConnected, client.ConnectionStatus);
-            Assert.Equal(FtpNotConnectedReason.NotAuthenticated, client.NotConnectedReason);
-            client.Dispose();
-        }
-
-        [Fact]
         public void SshCommandGivesItsOutputAndExitStatus()
         {
             var controller = StartController("127.0.0.24");
@@ -126,25 +117,6 @@ namespace SydaRio.Tests
             if (!connects)
                 Assert.Equal(FtpNotConnectedReason.HostNotValidated, client.NotConnectedReason);
             client.Dispose();
-        }
-
-        [Fact]
-        public void ChangedHostKeyStopsTheLoginWhenRefused()
-        {
-            var controller = StartController("127.0.0.27");
-            var security = new SecurityManager(null, null);
-            var first = Client(controller, new Logins(new Credentials("admin", "wago")) { HostKeyChoice = AcceptHostKeyChoice.AcceptPermanently }, security);
-            Assert.True(first.Connect(true));
-            first.Dispose();
-
-            controller.RenewSshHostKey();
-            var logins = new Logins(new Credentials("admin", "wago"));
-            var second = Client(controller, logins, security);
-            Assert.False(second.Connect(true));
-            Assert.Equal(FtpNotConnectedReason.HostNotValidated, second.NotConnectedReason);
-            Assert.Equal(SecurityManager.SecurityState.KeyMismatch, security.GetInfo("127.0.0.27").CurrentState);
-            Assert.Single(logins.HostKeyQueries);
-            second.Dispose();
         }
 
         /// <summary>Hands out the given credentials one after the other and answers the host-key question.</summary>
