@@ -346,9 +346,17 @@ namespace SydaRio.ViewModels
 
 			System.Threading.Tasks.Task.Factory.StartNew(() =>
 			{
-				_drm.SynchronizeWithService();
+				try
+				{
+					_drm.SynchronizeWithService();
+				}
+				catch (System.Exception ex)
+				{
+					// A refused or unreachable service is shown to the user.
+					DialogService.Instance.ShowMessage((ex.InnerException ?? ex).Message, icon: MessageBoxImage.Error);
+				}
 				// The busy state and the guard are reset on the dispatcher after the service call
-				// returns.
+				// returns or fails.
 				DoDispatched(() =>
 				{
 					RemoveBusy();

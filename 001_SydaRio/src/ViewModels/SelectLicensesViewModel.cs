@@ -63,7 +63,7 @@ namespace SydaRio.ViewModels
 
       Licenses = stockLicenses.GroupBy(l => l.ArticleNumber)
         .Select(l => new SelectLicenseItem(maxNumber, l.Key,
-          l.First().ArticleInfo.ArticleDescription, l.Count(), l.First().ArticleInfo.IsFlexible, !LicenseExists(l.Key)))
+          l.First().ArticleInfo?.ArticleDescription ?? "", l.Count(), l.First().ArticleInfo?.IsFlexible ?? true, !LicenseExists(l.Key)))
         .ToList();
 
       foreach (var existingLicense in Workflow.Data.ExistingLicenseArticles)
@@ -98,6 +98,9 @@ namespace SydaRio.ViewModels
       SelectedStorageIndex = Workflow.Data.Configuration.LicensesSection.Target == 0
         ? 0
         : 1;
+
+      // Like the other pages' choices, the storage can be changed unless the configuration locks it.
+      CanSelectStorage = !Workflow.Data.Configuration.LicensesSection.IsEntryLocked("Target");
 
       IsCreateUsageListEnabled = Workflow.Data.IsCreateUsageListEnabled;
 

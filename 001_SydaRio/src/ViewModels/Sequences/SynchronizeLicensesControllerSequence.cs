@@ -135,7 +135,7 @@ namespace SydaRio.ViewModels.Sequences
                                         // skipped. A count of -3 therefore removes up to three
                                         // distinct matching licenses and warns once for each one
                                         // it cannot find.
-                                        var matching = licensesOnController.FirstOrDefault(x => LicenseLocker.MatchesLicense(originalArticleNumber, x.ArticleInfo.ArticleNumber) && !assignment.LicensesToRemove.Any(r => r.IsTheSameLicense(x.LicenseKey)));
+                                        var matching = licensesOnController.FirstOrDefault(x => LicenseLocker.MatchesLicense(originalArticleNumber, x.ArticleNumber) && !assignment.LicensesToRemove.Any(r => r.IsTheSameLicense(x.LicenseKey)));
                                         if (matching != null)
                                         {
                                             assignment.Remove(matching);
@@ -160,7 +160,7 @@ namespace SydaRio.ViewModels.Sequences
                                 // A non-flexible article that already matches a license on the
                                 // controller is not assigned again. In that case it is only warned
                                 // about, and it is also kept out of the deferred lock list.
-                                if (article != null && !article.IsFlexible && licensesOnController.Any(x => LicenseLocker.MatchesLicense(originalArticleNumber, x.ArticleInfo.ArticleNumber)))
+                                if (article != null && !article.IsFlexible && licensesOnController.Any(x => LicenseLocker.MatchesLicense(originalArticleNumber, x.ArticleNumber)))
                                 {
                                     CreateLogEntry(LogEntryStatus.Warning, string.Format(Resources.Drm_DeviceSynchronization_ExplicitLicenseAlreadyAssigned, originalArticleNumber.NormalizedShort, article.ArticleDescription));
                                     continue;
@@ -245,7 +245,7 @@ namespace SydaRio.ViewModels.Sequences
                             // over that text.
                             if (result != null && result.FailedReason != DeviceSynchronizationFailedReason.ReasonUnknown)
                             {
-                                var reason = string.Format(Resources.Drm_DeviceSynchronization_SynchronizationNotSuccessful, Resources.ResourceManager.GetString($"Drm_DeviceSynchronizationFailedReason_{result.FailedReason}", Resources.Culture));
+                                var reason = Resources.ResourceManager.GetString($"Drm_DeviceSynchronizationFailedReason_{result.FailedReason}", Resources.Culture);
                                 
                                 if (result.DeviceCommunicationException != null)
                                 {
@@ -264,10 +264,10 @@ namespace SydaRio.ViewModels.Sequences
                             failed = true;
                         }
 
-                        // LastReadLicenses is expected to reflect the state after synchronization.
-                        // Licenses whose article info marks them hidden are left out of both the
-                        // log and the usage.
-                        var licensesOnController1 = licensesComm.LastReadLicenses.Where(x => x.ArticleInfo == null || x.ArticleInfo.Display).ToList();
+                        // LastReadLicenses reflects the state after synchronization; it stays null
+                        // when the licenses could not be read. Licenses whose article info marks
+                        // them hidden are left out of both the log and the usage.
+                        var licensesOnController1 = licensesComm.LastReadLicenses?.Where(x => x.ArticleInfo == null || x.ArticleInfo.Display).ToList();
                         PrintLicenses(licensesOnController1);
                         AddUsage(licensesOnController1);
 
@@ -367,7 +367,7 @@ namespace SydaRio.ViewModels.Sequences
         /// <param name="licenses">The licenses to mark as used</param>
         private void AddUsage(IEnumerable<ILicense> licenses)
         {
-            foreach (var license in licenses)
+            foreach (var license in licenses ?? Enumerable.Empty<ILicense>())
             {
                 // The MAC address comes from the controller identification when it is present.
                 // Otherwise the MAC recorded on each license is used.
