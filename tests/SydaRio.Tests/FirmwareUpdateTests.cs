@@ -1,8 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using ControllerStandIn;
 using Ionic.Zip;
+using Oblerio.FirmwareUpdate.Series750;
+using SydaRio.Communication;
+using SydaRio.Communication.Ftp;
 using SydaRio.Data;
 using SydaRio.FirmwareUpdate;
+using SydaRio.ViewModels.Dialogs;
 using Xunit;
 
 namespace SydaRio.Tests
@@ -26,6 +34,13 @@ namespace SydaRio.Tests
             return path;
         }
 
+        private static StandInController StartPfc(string address)
+        {
+            var controller = new StandInController(IPAddress.Parse(address), Path.Combine(Path.GetTempPath(), "fwu-" + address));
+            controller.Start();
+            return controller;
+        }
+
         [Fact]
         public void PackageIsAcceptedOnlyForTheControllersItNames()
         {
@@ -38,6 +53,87 @@ namespace SydaRio.Tests
                 Assert.False(file.AllowsUpdate(new OrderNumber("750-8202"), new Version(3, 11, 2), 4));
                 Assert.False(file.AllowsUpdate(new OrderNumber("750-8212"), new Version(3, 10, 8), 4));
                 Assert.False(file.AllowsUpdate(new OrderNumber("750-8202"), new Version(3, 10, 8), 1));
+            }
+        }
+
+        /// <summary>Hands out the stand-in's login; there is nobody to ask for another.</summary>
+        private class TestLoginHandler : ILoginHandler
+        {
+            public Credentials GetCredentials(CredentialType type, string controllerString, LoginType loginType) => new Credentials("root", "wago");
+            public void Invalidate(CredentialType type) { }
+            public void PushCredentials(CredentialType type, Credentials credentials, string controllerString) { }
+            public void InitDefaultCredentials() { }
+            public bool CanQueryUser => false;
+            public void SetKnownGood(CredentialType type, string controllerString, Credentials credentials) { }
+            public AcceptHostKeyChoice QueryAcceptHostKey(string address) => AcceptHostKeyChoice.Deny;
+        }
+
+        private static readonly FirmwareUpdateTiming Timing = new FirmwareUpdateTiming(TimeSpan.FromMilliseconds(100),
+            TimeSpan.FromSeconds(20), TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
+
+        /// <summary>The program's controller for a PFC stand-in, and the update sequence working through its ControllerImpl.</summary>
+        private static Controller Connect(StandInController device, out SecurityManager security, out FirmwareUpdateSequence sequence, List<SequenceErrorInfo> errors)
+        {
+            security = new SecurityManager(null, null);
+            security.HandleSecurity += (s, e) => { e.Choice = AcceptHostKeyChoice.AcceptTemporarily; e.Handled = true; };
+            var settings = new CommunicationSettings(new TestLoginHandler(), new FtpSettings { UseSftpIfSupported = true }, security);
+            var controller = new Controller(settings) { Address = device.Address.ToString(), ConnectionType = ControllerConnectionType.Ethernet };
+
+            sequence = new FirmwareUpdateSequence(new ControllerImpl(controller, security, 1), Timing);
+            sequence.Progress += (s, e) => { if (e.InfoType == ProgressType.Error) errors.Add(e.ErrorInfo); };
+            return controller;
+        }
+
+        private static bool RunUpdate(FirmwareUpdateSequence sequence)
+        {
+            using (var file = new FirmwareUpdateFile(CreatePackage()))
+            {
+                if (!sequence.PrepareUpdate(true, default, default) || !sequence.DownloadFirmware(file, default, default))
+                    return false;
+            }
+            return sequence.Update(default, default);
+        }
+
+        [Fact]
+        public void UpdateInstallsThePackagesFirmwareOnTheController()
+        {
+            using (var device = StartPfc("127.0.0.50"))
+            {
+                var errors = new List<SequenceErrorInfo>();
+                var controller = Connect(device, out _, out var sequence, errors);
+
+                Assert.True(RunUpdate(sequence), string.Join("; ", errors.Select(x => x.ToPrettyString())));
+                Assert.True(controller.FetchControllerIdentification());
+                Assert.Equal("03.11.02(23)", controller.Information.Identification.SoftwareVersion);
+            }
+        }
+
+        [Fact]
+        public void FailedUpdateIsReportedAndTheDiagnosticsReadAndResetTheControllersState()
+        {
+            using (var device = StartPfc("127.0.0.51"))
+            {
+                device.FirmwareUpdateFailure = "flash write error";
+                var errors = new List<SequenceErrorInfo>();
+                var controller = Connect(device, out var security, out var sequence, errors);
+
+                Assert.False(RunUpdate(sequence));
+                var error = Assert.Single(errors);
+                Assert.Equal(SequenceError.UpdateFailed, error.SequenceError);
+                Assert.Contains("flash write error", error.ToPrettyString());
+
+                var diagnostics = controller.CreateDiagnosticsService(Timing, security);
+                using (controller.Communication.UseSshWithUnlock())
+                {
+                    var info = diagnostics.GetCurrentDiagnosticsInfo();
+                    Assert.Equal(FirmwareUpdateDiagnosticsState.Bad, info.DiagnosticsState);
+                    Assert.Equal(FirmwareUpdateDeviceState.Error, info.DeviceState);
+                    Assert.Contains(diagnostics.GetLogLines(), x => x.EndsWith("update failed (4): flash write error"));
+
+                    diagnostics.ResetDeviceToDefaultState(out info);
+                    Assert.Equal(FirmwareUpdateDiagnosticsState.Good, info.DiagnosticsState);
+                    Assert.Equal("03.10.08(22)", diagnostics.GetFirmwareRelatedDeviceInfos().FirmwareVersion);
+                }
             }
         }
     }
