@@ -5,6 +5,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Claims;
@@ -52,6 +53,11 @@ namespace ControllerStandIn
             // DH group 14 alone: the 4096-bit group 16 takes seconds per login under Mono
             configuration.KeyExchangeAlgorithms.Clear();
             configuration.KeyExchangeAlgorithms.Add(SshAlgorithms.KeyExchange.DHGroup14Sha256);
+            foreach (var rsa in configuration.PublicKeyAlgorithms.OfType<Rsa>().ToList())
+            {
+                configuration.PublicKeyAlgorithms.Remove(rsa);
+                configuration.PublicKeyAlgorithms.Add(new OneSignatureAtATimeRsa(rsa.Name, rsa.HashAlgorithmName));
+            }
             _sshServer = new SshServer(configuration, new TraceSource("StandInController.Ssh"))
             {
                 Credentials = new SshServerCredentials(SshHostKeyPair),
@@ -264,6 +270,36 @@ namespace ControllerStandIn
             public Task<TcpListener> CreateTcpListenerAsync(IPAddress localIPAddress, int localPort, bool canChangePort, TraceSource trace, CancellationToken cancellation)
             {
                 return Task.FromResult(_listener);
+            }
+        }
+
+        /// <summary>RSA that signs with one key for one session at a time: under Mono, a key signing for several sessions at once gives bad signatures.</summary>
+        private sealed class OneSignatureAtATimeRsa : Rsa
+        {
+            public OneSignatureAtATimeRsa(string name, string hashAlgorithmName) : base(name, hashAlgorithmName) { }
+
+            public override ISigner CreateSigner(IKeyPair keyPair) => new Signer(base.CreateSigner(keyPair), keyPair);
+
+            private sealed class Signer : ISigner
+            {
+                private readonly ISigner _signer;
+                private readonly object _key;
+
+                public Signer(ISigner signer, object key)
+                {
+                    _signer = signer;
+                    _key = key;
+                }
+
+                public int DigestLength => _signer.DigestLength;
+
+                public void Sign(SshBuffer data, SshBuffer signature)
+                {
+                    lock (_key)
+                        _signer.Sign(data, signature);
+                }
+
+                public void Dispose() => _signer.Dispose();
             }
         }
 
