@@ -5,6 +5,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Claims;
 using System.Text;
 using System.Threading;
@@ -23,6 +26,7 @@ namespace ControllerStandIn
         private const string SftpServerPath = "/usr/lib/openssh/sftp-server";
 
         private SshServer _sshServer;
+        private TcpListener _sshListener;
         /// <summary>One key for all stand-ins until renewed, as devices share their factory key; made once, as that takes a while.</summary>
         private static readonly Lazy<IKeyPair> FactorySshHostKey = new Lazy<IKeyPair>(() => new SshRsaHostKey());
         private IKeyPair _renewedSshHostKey;
@@ -49,6 +53,11 @@ namespace ControllerStandIn
             // DH group 14 alone: the 4096-bit group 16 takes seconds per login under Mono
             configuration.KeyExchangeAlgorithms.Clear();
             configuration.KeyExchangeAlgorithms.Add(SshAlgorithms.KeyExchange.DHGroup14Sha256);
+            foreach (var rsa in configuration.PublicKeyAlgorithms.OfType<Rsa>().ToList())
+            {
+                configuration.PublicKeyAlgorithms.Remove(rsa);
+                configuration.PublicKeyAlgorithms.Add(new OneSignatureAtATimeRsa(rsa.Name, rsa.HashAlgorithmName));
+            }
             _sshServer = new SshServer(configuration, new TraceSource("StandInController.Ssh"))
             {
                 Credentials = new SshServerCredentials(SshHostKeyPair),
@@ -91,6 +100,10 @@ namespace ControllerStandIn
                     }
                 };
             };
+            // listening before Start returns, so that a client never finds the port closed
+            _sshListener = new TcpListener(Address, SshPort);
+            _sshListener.Start();
+            _sshServer.TcpListenerFactory = new StartedListener(_sshListener);
             _ = _sshServer.AcceptSessionsAsync(SshPort, Address);
         }
 
@@ -98,6 +111,8 @@ namespace ControllerStandIn
         {
             _sshServer?.Dispose();
             _sshServer = null;
+            _sshListener?.Stop();
+            _sshListener = null;
         }
 
         /// <summary>
@@ -240,6 +255,52 @@ namespace ControllerStandIn
             await output.WriteAsync(BigEndian(packet.Length), 0, 4);
             await output.WriteAsync(packet, 0, packet.Length);
             await output.FlushAsync();
+        }
+
+        /// <summary>Hands the server the listener that is already listening.</summary>
+        private sealed class StartedListener : ITcpListenerFactory
+        {
+            private readonly TcpListener _listener;
+
+            public StartedListener(TcpListener listener)
+            {
+                _listener = listener;
+            }
+
+            public Task<TcpListener> CreateTcpListenerAsync(IPAddress localIPAddress, int localPort, bool canChangePort, TraceSource trace, CancellationToken cancellation)
+            {
+                return Task.FromResult(_listener);
+            }
+        }
+
+        /// <summary>RSA that signs with one key for one session at a time: under Mono, a key signing for several sessions at once gives bad signatures.</summary>
+        private sealed class OneSignatureAtATimeRsa : Rsa
+        {
+            public OneSignatureAtATimeRsa(string name, string hashAlgorithmName) : base(name, hashAlgorithmName) { }
+
+            public override ISigner CreateSigner(IKeyPair keyPair) => new Signer(base.CreateSigner(keyPair), keyPair);
+
+            private sealed class Signer : ISigner
+            {
+                private readonly ISigner _signer;
+                private readonly object _key;
+
+                public Signer(ISigner signer, object key)
+                {
+                    _signer = signer;
+                    _key = key;
+                }
+
+                public int DigestLength => _signer.DigestLength;
+
+                public void Sign(SshBuffer data, SshBuffer signature)
+                {
+                    lock (_key)
+                        _signer.Sign(data, signature);
+                }
+
+                public void Dispose() => _signer.Dispose();
+            }
         }
 
         /// <summary>An RSA host key that names itself ssh-rsa in its key blob, whatever signature algorithm is used.</summary>
