@@ -43,7 +43,6 @@ namespace SydaRio.Tests
 
         internal static StandInController StartPfc(string address, Action<StandInController> setup = null)
         {
-            Console.Error.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff ") + "start " + address);
             var folder = Path.Combine(Path.GetTempPath(), "jobs-" + address);
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
@@ -72,16 +71,15 @@ namespace SydaRio.Tests
         }
 
         /// <summary>A controller identified and read as the sequences find it, trusting every host key.</summary>
-        internal static Controller Connect(string address, string password = "wago")
+        internal static Controller Connect(string address, string password = "wago", bool sftp = true)
         {
             var security = new SecurityManager(null, null);
             security.HandleSecurity += (s, e) => { e.Choice = AcceptHostKeyChoice.AcceptTemporarily; e.Handled = true; };
-            var settings = new CommunicationSettings(new TestLoginHandler("admin", password), new FtpSettings { UseSftpIfSupported = true }, security);
+            var settings = new CommunicationSettings(new TestLoginHandler("admin", password), new FtpSettings { UseSftpIfSupported = sftp }, security);
             var controller = new Controller(settings) { Address = address, ConnectionType = ControllerConnectionType.Ethernet };
+            FileSystemModel.Dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
             Assert.True(controller.FetchControllerIdentification());
             controller.Information.ReadInformation(true, controller.Information.BaseSeries != BaseSeries.Pfc, false);
-            controller.ProgressChanged += (s, e) => Console.Error.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff ") + (e.LogEntry?.Text ?? e.FileStatus?.Status + " " + e.FileStatus?.Path));
-            Console.Error.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff ") + "connected " + address);
             return controller;
         }
 
@@ -112,9 +110,7 @@ namespace SydaRio.Tests
 
                 // CreateBackupControllerSequence: the firmware backup with retain, then the files into a zip
                 var controller = Connect("127.0.0.80");
-                var stat = controller.InitPfcBackup(true, true);
-                Console.Error.WriteLine(controller.Communication.ExecuteSecureShellCommand("sudo /etc/config-tools/terminate_codesys 15; echo $?"));
-                Assert.True(stat);
+                Assert.True(controller.InitPfcBackup(true, true));
                 controller.DownloadFiles(new[] { "firmware_backup_settings", "firmware_backup_codesys.tgz", "firmware_backup_rootfs.tgz", "firmware_backup_retain" }
                     .Select(x => new ControllerFileObject(ControllerFileSystemModel.CreateRoot("/tmp") as ControllerFileObject, x, null, null, false)).Cast<FileObject>().ToList(),
                     true, true, true, folder, true);
@@ -135,6 +131,209 @@ namespace SydaRio.Tests
                 Assert.Equal(new[] { "tool" }, target.InstalledPackages);
                 Assert.Equal("127.0.0.81", target.WbcConfiguredIp);
                 Assert.Equal("127.0.0.2", target.WbcGateway);
+            }
+        }
+        [Fact]
+        public void ABackupOfA750WithDrivesRestoresOntoAnother750WithItsOwnIpSettings()
+        {
+            using (var source = Start750("127.0.0.82"))
+            using (var target = Start750("127.0.0.83"))
+            {
+                WriteFile(Path.Combine(source.RootFolder, "A:", "PLC", "default.prg"), "program");
+                WriteFile(Path.Combine(source.RootFolder, "S:", "data", "log.txt"), "log");
+                var folder = NewFolder("750-backup");
+
+                // CreateBackupControllerSequence, full backup: the internal data through PLC browser commands, then S: and A:
+                var controller = Connect("127.0.0.82", sftp: false);
+                Assert.True(controller.InitInternalDataBackup(false));
+                var until = DateTime.Now.AddSeconds(10);
+                while (!controller.CheckBackupFinished())
+                {
+                    Assert.True(DateTime.Now < until);
+                    Thread.Sleep(100);
+                }
+                controller.DownloadFiles(Files("A:/PLC/default.prg", "A:/COPY/PLC/default.prg", "S:/data/log.txt"), true, true, true, folder, true);
+                var zip = Path.Combine(folder, "127.0.0.82.zip");
+                Assert.Equal("750-890;03.10.08(22)", ZipFileHelper.ExtractComment(zip));
+
+                // RestoreControllerSequence, full restore keeping the IP settings in a restore.cfg
+                var restore = Connect("127.0.0.83", sftp: false);
+                var files = ZipFileHelper.ExtractZipFile(zip);
+                Assert.Contains("A:/COPY/PLC/default.prg", files.Keys);
+                Assert.Contains("S:/data/log.txt", files.Keys);
+                var cfg = Path.GetTempFileName();
+                SettingsManipulator.CreateIpSettingsCfgFile(cfg, restore.Information);
+                files.Add((restore.Information.BackupLocation == BackupLocation.DriveS ? "S" : "A") + ":/backup/restore.cfg", cfg);
+                restore.UploadBackupFiles(files, true);
+                WriteFile(Path.Combine(target.RootFolder, "A:", "PLC", "default.prg"), "other");
+                Assert.True(restore.InitInternalDataRestore(false));
+
+                Assert.Equal("program", File.ReadAllText(Path.Combine(target.RootFolder, "A:", "PLC", "default.prg")));
+                Assert.Equal("log", File.ReadAllText(Path.Combine(target.RootFolder, "S:", "data", "log.txt")));
+                Assert.Contains("\"ip_address\" : \"127.0.0.83\"", File.ReadAllText(Directory.GetFiles(target.RootFolder, "restore.cfg", SearchOption.AllDirectories).Single()));
+            }
+        }
+
+        /// <summary>
+        /// Files as the file pages select them. Folders can't be listed under Mono: the file system
+        /// model adds each child through Dispatcher.Invoke(Action, DispatcherPriority), which Mono's
+        /// WindowsBase lacks.
+        /// </summary>
+        private static List<FileObject> Files(params string[] paths)
+        {
+            return paths.Select(x => new ControllerFileObject(ControllerFileSystemModel.CreateRoot(x.Substring(0, x.LastIndexOf('/'))) as ControllerFileObject,
+                x.Substring(x.LastIndexOf('/') + 1), null, null, false)).Cast<FileObject>().ToList();
+        }
+
+        /// <summary>UploadControllerSequence.ExecuteFileUpload with a zip: its files, then its folders.</summary>
+        private static void UploadZip(Controller controller, string zip, string targetDirectory)
+        {
+            var entries = ZipFileHelper.ExtractZipFile(File.OpenRead(zip)).ToDictionary(x => new RemoteFilePath(x.Key), x => x.Value);
+            controller.UploadFiles(entries.Where(x => x.Value != "").Select(x => new UploadFileData
+            {
+                File = new LocalFileObject(x.Key.Path, x.Key.WithoutDrive.Path, false),
+                Stream = File.OpenRead(x.Value)
+            }).ToList(), targetDirectory, CancellationToken.None);
+            controller.UploadFolders(entries.Where(x => x.Value == "").Select(x => new UploadFileData
+            {
+                File = new LocalFileObject(x.Key.Path, x.Key.WithoutDrive.Path, true)
+            }).ToList(), targetDirectory, CancellationToken.None);
+        }
+
+        private static string MakeZip(string name, params string[] entries)
+        {
+            var path = Path.Combine(NewFolder(name), name + ".zip");
+            using (var zip = new Ionic.Zip.ZipFile())
+            {
+                foreach (var entry in entries)
+                    if (entry.EndsWith("/")) zip.AddDirectoryByName(entry); else zip.AddEntry(entry, "content of " + entry);
+                zip.Save(path);
+            }
+            return path;
+        }
+
+        [Fact]
+        public void FilesAndFoldersAreUploadedOntoAPfcBySftpWithTheirDirectoriesCreated()
+        {
+            using (var pfc = StartPfc("127.0.0.84"))
+            {
+                UploadZip(Connect("127.0.0.84"), MakeZip("upload-pfc", "app/conf/a.txt", "b.txt", "app/empty/"), "/home/user");
+
+                Assert.Equal("content of app/conf/a.txt", File.ReadAllText(Path.Combine(pfc.RootFolder, "home", "user", "app", "conf", "a.txt")));
+                Assert.Equal("content of b.txt", File.ReadAllText(Path.Combine(pfc.RootFolder, "home", "user", "b.txt")));
+                Assert.True(Directory.Exists(Path.Combine(pfc.RootFolder, "home", "user", "app", "empty")));
+            }
+        }
+
+        [Fact]
+        public void PlcCommandsBeforeAndAfterAnUploadIntoThePlcDirectoryOfA750()
+        {
+            using (var wago750 = Start750("127.0.0.85"))
+            {
+                var controller = Connect("127.0.0.85", sftp: false);
+                using (controller.Communication.UsePlc())
+                {
+                    Assert.True(controller.SendCommandViaPlcHandler(PlcHandlerNet.PlcCommand.Stop));
+                    Assert.False(wago750.ApplicationRunning);
+                    UploadZip(controller, MakeZip("upload-750", "PLC/upload.prg", "data/d.txt"), "A:/");
+                    Assert.True(controller.SendCommandViaPlcHandler(PlcHandlerNet.PlcCommand.Load));
+                    Assert.True(controller.SendCommandViaPlcHandler(PlcHandlerNet.PlcCommand.Start));
+                }
+
+                Assert.True(wago750.ApplicationRunning);
+                Assert.Equal("content of PLC/upload.prg", File.ReadAllText(Path.Combine(wago750.RootFolder, "A:", "PLC", "default.prg")));
+                Assert.Equal("content of data/d.txt", File.ReadAllText(Path.Combine(wago750.RootFolder, "A:", "data", "d.txt")));
+            }
+        }
+
+        [Fact]
+        public void FilesAreDownloadedIntoZipsThatGetANewNumberUnlessOverwritten()
+        {
+            using (var pfc = StartPfc("127.0.0.86"))
+            {
+                WriteFile(Path.Combine(pfc.RootFolder, "home", "user", "a", "x.txt"), "x");
+                WriteFile(Path.Combine(pfc.RootFolder, "home", "user", "y.txt"), "y");
+                var folder = NewFolder("download");
+                var controller = Connect("127.0.0.86");
+                Func<List<FileObject>> files = () => Files("/home/user/a/x.txt", "/home/user/y.txt");
+
+                // (into a folder, the paths are joined with backslashes, which only Windows takes)
+                controller.DownloadFiles(files(), false, true, false, folder);
+                controller.DownloadFiles(files(), false, true, false, folder);
+                controller.DownloadFiles(files(), false, true, false, folder);
+                controller.DownloadFiles(files(), false, true, true, folder);
+
+                Assert.Equal(new[] { "127.0.0.86(1).zip", "127.0.0.86(2).zip", "127.0.0.86.zip" },
+                    Directory.GetFileSystemEntries(folder).Select(Path.GetFileName).OrderBy(x => x));
+                Assert.Equal(new[] { "home/user/a/x.txt", "home/user/y.txt" },
+                    ZipFileHelper.ExtractZipFile(Path.Combine(folder, "127.0.0.86(2).zip")).Keys.Select(x => x.TrimStart('/')).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
+        public void PackagesScriptsRuntimeRetainDataAndPasswordsOfAPfc()
+        {
+            using (var pfc = StartPfc("127.0.0.87", c => { c.WbcActiveRuntimeSystem = 2; c.RetainData = new byte[] { 1 }; }))
+            {
+                var controller = Connect("127.0.0.87");
+                Func<string, string, bool> upload = (name, text) => controller.UploadFileWithProgress(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text)), name, "/tmp/");
+
+                Assert.True(upload("tool_1.0_arm.ipk", "package"));
+                Assert.True(controller.InstallIpkFile("tool_1.0_arm.ipk", TimeSpan.Zero));
+                pfc.HasOpkg = false;
+                Assert.True(upload("old_1.0_arm.ipk", "package"));
+                Assert.True(controller.InstallIpkFile("old_1.0_arm.ipk", TimeSpan.Zero));
+                Assert.False(controller.InstallIpkFile("missing.ipk", TimeSpan.Zero));
+                Assert.Equal(new[] { "tool", "old" }, pfc.InstalledPackages);
+                Assert.False(File.Exists(Path.Combine(pfc.RootFolder, "tmp", "tool_1.0_arm.ipk")));
+
+                Assert.True(upload("stop it.sh", "#!/bin/sh\n/etc/init.d/runtime stop\n"));
+                Assert.True(controller.ExecuteScriptFile("stop it.sh", TimeSpan.Zero));
+                Assert.False(pfc.ApplicationRunning);
+                Assert.True(upload("fail.sh", "exit 3\n"));
+                Assert.False(controller.ExecuteScriptFile("fail.sh", TimeSpan.Zero));
+
+                // a CODESYS 2 runtime is switched to CODESYS 3
+                Assert.True(controller.VerifyEruntime());
+                Assert.Equal(3, pfc.WbcActiveRuntimeSystem);
+                Assert.True(controller.DeleteRetain());
+                Assert.Empty(pfc.RetainData);
+
+                Assert.True(controller.ChangePassword("admin", "new 'secret'"));
+                Assert.Equal("new 'secret'", pfc.Users["admin"]);
+                Assert.Equal(BaseSeries.Pfc, Connect("127.0.0.87", "new 'secret'").Information.BaseSeries);
+            }
+        }
+
+        [Fact]
+        public void A750RebootsOverWbcAndAnswersAgain()
+        {
+            using (var wago750 = Start750("127.0.0.88"))
+            {
+                var controller = Connect("127.0.0.88", sftp: false);
+                wago750.WbcRestartDownTime = TimeSpan.FromMilliseconds(800);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+
+                Assert.True(controller.Reboot(TimeSpan.FromSeconds(20)));
+                Assert.True(watch.Elapsed > TimeSpan.FromMilliseconds(800));
+                Assert.True(wago750.Online);
+                Assert.True(controller.FetchControllerIdentification());
+            }
+        }
+    }
+
+    /// <summary>A PFC's reboot over SSH: apart, as the controller waits a fixed 40 s before it looks for the controller again.</summary>
+    public class PfcRebootJobTest
+    {
+        [Fact]
+        public void APfcRebootsOverSshAndAnswersAgain()
+        {
+            using (var pfc = JobTests.StartPfc("127.0.0.89"))
+            {
+                var controller = JobTests.Connect("127.0.0.89");
+
+                Assert.True(controller.Reboot(TimeSpan.FromSeconds(60)));
+                Assert.False(File.Exists(Path.Combine(pfc.RootFolder, "tmp", "wupl-reboot-marker")));
             }
         }
     }

@@ -36,9 +36,9 @@ namespace SydaRio.Tests
             Assert.Equal("750-8202;03.01.07(13)", ZipFileHelper.ExtractComment(_zipPath));
 
             var all = ZipFileHelper.ExtractZipFile(_zipPath);
-            Assert.Equal(new[] { "tmp/firmware_backup_settings", "{$DriveA}/PLC", "{$DriveA}/PLC/default.prg" }, all.Keys.OrderBy(x => x, StringComparer.Ordinal));
-            Assert.Equal("", all["{$DriveA}/PLC"]);
-            Assert.Equal("program", File.ReadAllText(all["{$DriveA}/PLC/default.prg"]));
+            Assert.Equal(new[] { "A:/PLC", "A:/PLC/default.prg", "tmp/firmware_backup_settings" }, all.Keys.OrderBy(x => x, StringComparer.Ordinal));
+            Assert.Equal("", all["A:/PLC"]);
+            Assert.Equal("program", File.ReadAllText(all["A:/PLC/default.prg"]));
 
             using (var stream = File.OpenRead(_zipPath))
             {

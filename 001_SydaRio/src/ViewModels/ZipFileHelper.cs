@@ -20,8 +20,8 @@ namespace SydaRio.ViewModels
 		}
 
 		/// <summary>
-		/// Entry name (with '/') to the temporary file it was extracted to; a folder entry has an
-		/// empty value. The filter, when given, picks the entry names to extract. The caller
+		/// Entry name (with '/', and the drive placeholders of a backup as A: and S:) to the
+		/// temporary file it was extracted to; a folder entry has an empty value. The filter, when given, picks the entry names to extract. The caller
 		/// deletes the files.
 		/// </summary>
 		public static Dictionary<string, string> ExtractZipFile(string zipPath, Func<string, bool> filter = null)
@@ -45,7 +45,7 @@ namespace SydaRio.ViewModels
 			var files = new Dictionary<string, string>();
 			foreach (ZipEntry entry in zip)
 			{
-				var name = entry.IsDirectory ? entry.FileName.TrimEnd('/') : entry.FileName;
+				var name = (entry.IsDirectory ? entry.FileName.TrimEnd('/') : entry.FileName).Replace("{$DriveA}", "A:").Replace("{$DriveS}", "S:");
 				if (filter != null && !filter(name))
 					continue;
 
