@@ -102,6 +102,7 @@ namespace ControllerStandIn
             };
             // listening before Start returns, so that a client never finds the port closed
             _sshListener = new TcpListener(Address, SshPort);
+            _sshListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _sshListener.Start();
             _sshServer.TcpListenerFactory = new StartedListener(_sshListener);
             _ = _sshServer.AcceptSessionsAsync(SshPort, Address);
