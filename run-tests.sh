@@ -8,17 +8,21 @@ dotnet build SydaRio.sln -nologo -v q || exit 1
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 tests=tests/SydaRio.Tests/bin/Debug/net48/SydaRio.Tests.dll
 
-# The controller stand-in's HTTPS certificate (for its addresses 127.0.0.x), made once beside the
-# tests and trusted in Mono's certificate store, as a machine trusts its controllers' certificates
-# (Mono checks an address against the DNS names only; cert-sync keeps the one certificate a name
-# gives, so each new one is named anew).
-cert="$(dirname "$tests")/StandInController"
-if [ ! -f "$cert.pfx" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=controller stand-in $(date +%s)" -keyout "$cert.key" -out "$cert.crt" \
-        -addext "subjectAltName=$(seq -s, -f 'IP:127.0.0.%g' 1 254),$(seq -s, -f 'DNS:127.0.0.%g' 1 254)" 2>/dev/null &&
-    openssl pkcs12 -export -legacy -passout pass: -inkey "$cert.key" -in "$cert.crt" -out "$cert.pfx" &&
-    cert-sync --quiet --user "$cert.crt" >/dev/null || exit 1
+# The controller stand-in's HTTPS certificate for its addresses 127.0.0.x (Mono checks an address
+# against the DNS names only): made once for the machine and trusted in Mono's certificate store, as
+# a machine trusts its controllers' certificates; the stand-in reads it beside the tests. cert-sync
+# drops from the user store what the list it is given lacks, so every checkout shares this one and
+# syncs it on each run; each new one gets a name of its own, which cert-sync needs to replace one.
+certs="${XDG_CONFIG_HOME:-$HOME/.config}/sydario-standin"
+if [ ! -f "$certs/StandInController.pfx" ]; then
+    mkdir -p "$certs" &&
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=controller stand-in $(date +%s)" \
+        -addext "subjectAltName=$(seq -s, -f 'IP:127.0.0.%g' 1 254),$(seq -s, -f 'DNS:127.0.0.%g' 1 254)" \
+        -keyout "$certs/StandInController.key" -out "$certs/StandInController.crt" 2>/dev/null &&
+    openssl pkcs12 -export -legacy -passout pass: -inkey "$certs/StandInController.key" -in "$certs/StandInController.crt" \
+        -out "$certs/StandInController.pfx" || exit 1
 fi
+cert-sync --quiet --user "$certs/StandInController.crt" >/dev/null && cp "$certs/StandInController.pfx" "$(dirname "$tests")/" || exit 1
 
 mono "$runner" "$tests" -noshadow -notrait Category=NetworkNamespace -xml test-results.xml "$@"
 status=$?

@@ -71,6 +71,7 @@ namespace ControllerStandIn
         private TcpListener StartHttpListener(int port, bool secure)
         {
             var listener = new TcpListener(Address, port);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             new Thread(() =>
             {
