@@ -24,7 +24,8 @@ if [ ! -f "$certs/StandInController.pfx" ]; then
 fi
 cert-sync --quiet --user "$certs/StandInController.crt" >/dev/null && cp "$certs/StandInController.pfx" "$(dirname "$tests")/" || exit 1
 
-mono "$runner" "$tests" -noshadow -notrait Category=NetworkNamespace -xml test-results.xml "$@"
+# One test class at a time: the stand-ins' SSH logins under Mono time out when every class logs in at once.
+mono "$runner" "$tests" -noshadow -parallel none -notrait Category=NetworkNamespace -xml test-results.xml "$@"
 status=$?
 [ $# -gt 0 ] && exit $status
 
