@@ -36,6 +36,9 @@ namespace ControllerStandIn
         /// <summary>The firmware has opkg; older firmware has ipkg instead.</summary>
         public bool HasOpkg { get; set; } = true;
 
+        /// <summary>The PLC runtime refuses commands on a link nobody has logged in on (port authentication).</summary>
+        public bool PlcCommandsNeedLogin { get; set; }
+
         /// <summary>The installed packages, by name.</summary>
         public List<string> InstalledPackages { get; } = new List<string>();
 

@@ -151,7 +151,7 @@ namespace ControllerStandIn
                     }
                     else if (verb == "COMMAND")
                     {
-                        code = RunPlcCommand(fields[1], out restart) ? "Ok" : "ErrorGeneral";
+                        code = PlcCommandsNeedLogin && user == null ? "ErrorAuthenticationFailed" : RunPlcCommand(fields[1], out restart) ? "Ok" : "ErrorGeneral";
                     }
                     else if (verb == "PUT")
                     {

@@ -226,7 +226,7 @@ namespace SydaRio.Tests
         }
 
         [Fact]
-        public void PlcCommandsBeforeAndAfterAnUploadIntoThePlcDirectoryOfA750()
+        public void PlcCommandsBeforeAndAfterAnUploadIntoThePlcDirectoryOfA750WithTheLoginARefusedStartAsksFor()
         {
             using (var wago750 = Start750("127.0.0.85"))
             {
@@ -237,7 +237,17 @@ namespace SydaRio.Tests
                     Assert.False(wago750.ApplicationRunning);
                     UploadZip(controller, MakeZip("upload-750", "PLC/upload.prg", "data/d.txt"), "A:/");
                     Assert.True(controller.SendCommandViaPlcHandler(PlcHandlerNet.PlcCommand.Load));
+                }
+                // ControllerSequence.ExecuteCommands: a refused Start is sent again after a login
+                wago750.PlcCommandsNeedLogin = true;
+                wago750.WbcActiveRuntimeSystem = 2;
+                controller = Connect("127.0.0.85", sftp: false);
+                using (controller.Communication.UsePlc())
+                {
+                    Assert.False(controller.SendCommandViaPlcHandler(PlcHandlerNet.PlcCommand.Start));
+                    Assert.Equal(PlcHandlerNet.LoginState.LoggedIn, controller.Login(false));
                     Assert.True(controller.SendCommandViaPlcHandler(PlcHandlerNet.PlcCommand.Start));
+                    Assert.True(controller.Logout());
                 }
 
                 Assert.True(wago750.ApplicationRunning);
