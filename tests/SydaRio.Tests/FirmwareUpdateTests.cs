@@ -56,17 +56,6 @@ namespace SydaRio.Tests
             }
         }
 
-        /// <summary>Hands out the stand-in's login; there is nobody to ask for another.</summary>
-        private class TestLoginHandler : ILoginHandler
-        {
-            public Credentials GetCredentials(CredentialType type, string controllerString, LoginType loginType) => new Credentials("root", "wago");
-            public void Invalidate(CredentialType type) { }
-            public void PushCredentials(CredentialType type, Credentials credentials, string controllerString) { }
-            public void InitDefaultCredentials() { }
-            public bool CanQueryUser => false;
-            public void SetKnownGood(CredentialType type, string controllerString, Credentials credentials) { }
-            public AcceptHostKeyChoice QueryAcceptHostKey(string address) => AcceptHostKeyChoice.Deny;
-        }
 
         private static readonly FirmwareUpdateTiming Timing = new FirmwareUpdateTiming(TimeSpan.FromMilliseconds(100),
             TimeSpan.FromSeconds(20), TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
@@ -76,7 +65,7 @@ namespace SydaRio.Tests
         {
             security = new SecurityManager(null, null);
             security.HandleSecurity += (s, e) => { e.Choice = AcceptHostKeyChoice.AcceptTemporarily; e.Handled = true; };
-            var settings = new CommunicationSettings(new TestLoginHandler(), new FtpSettings { UseSftpIfSupported = true }, security);
+            var settings = new CommunicationSettings(new TestLoginHandler("root", "wago"), new FtpSettings { UseSftpIfSupported = true }, security);
             var controller = new Controller(settings) { Address = device.Address.ToString(), ConnectionType = ControllerConnectionType.Ethernet };
 
             sequence = new FirmwareUpdateSequence(new ControllerImpl(controller, security, 1), Timing);

@@ -19,25 +19,6 @@ namespace SydaRio.Tests
     /// </summary>
     public class WebManagementTests
     {
-        /// <summary>Hands out one login; once it is refused, there is nobody to ask for another.</summary>
-        private class TestLoginHandler : ILoginHandler
-        {
-            private readonly Credentials _credentials;
-            private bool _invalidated;
-
-            public TestLoginHandler(string password)
-            {
-                _credentials = new Credentials("admin", password);
-            }
-
-            public Credentials GetCredentials(CredentialType type, string controllerString, LoginType loginType) => _invalidated ? null : _credentials;
-            public void Invalidate(CredentialType type) => _invalidated = true;
-            public void PushCredentials(CredentialType type, Credentials credentials, string controllerString) { }
-            public void InitDefaultCredentials() { }
-            public bool CanQueryUser => false;
-            public void SetKnownGood(CredentialType type, string controllerString, Credentials credentials) { }
-            public AcceptHostKeyChoice QueryAcceptHostKey(string address) => AcceptHostKeyChoice.Deny;
-        }
 
         /// <summary>Starts a PFC, or a 750 given its order number and description; setup runs after the start.</summary>
         private static StandInController Start(string address, Action<StandInController> setup = null, string orderNumber = null, string description = null)
@@ -61,7 +42,7 @@ namespace SydaRio.Tests
         {
             var security = new SecurityManager(null, null);
             security.HandleSecurity += (s, e) => { e.Choice = AcceptHostKeyChoice.AcceptTemporarily; e.Handled = true; };
-            var settings = new CommunicationSettings(new TestLoginHandler(password), new FtpSettings { UseSftpIfSupported = true }, security)
+            var settings = new CommunicationSettings(new TestLoginHandler("admin", password), new FtpSettings { UseSftpIfSupported = true }, security)
             {
                 AllowSecuredPortFallbacks = fallback
             };
