@@ -5,6 +5,7 @@ using Ionic.Zip;
 using PlcHandlerNet;
 using SydaRio.ConfigurationFile;
 using SydaRio.ConfigurationFile.LicensesSection;
+using SydaRio.ViewModels;
 using SydaRio.ViewModels.FileSystem;
 using SydaRio.Workflow;
 using Xunit;
@@ -134,6 +135,22 @@ File1=tool.ipk;30
             Assert.Equal(new[] { "backup.zip" }, loaded.BackupRestoreSection.GetBackupFileNames());
             Assert.Equal(PlcCommand.Start, loaded.LimitationsSection.CommandPost);
             Assert.Equal(PlcCommand.Stop | PlcCommand.Reset, loaded.LimitationsSection.CommandPrev);
+        }
+
+        [Fact]
+        public void LockGivenToAnEntryTheFileLacksIsSaved()
+        {
+            var configuration = new SydaRio.ConfigurationFile.File();
+            // As the configuration mode's lock list and then the target directory page do it.
+            new ConfigurationData(configuration.UploadSection.GetEntry("TargetDirectory")).IsLocked = true;
+            Assert.False(new ConfigurationData(configuration.BackupRestoreSection.GetEntry("File1")).IsLocked);
+            configuration.UploadSection.TargetDirectory = "/home/";
+            var writer = new StringWriter();
+            configuration.Save(writer);
+            Assert.Equal("[Upload]|!TargetDirectory=/home/||", writer.ToString().Replace(Environment.NewLine, "|"));
+
+            var path = Write("new.cfg", writer.ToString());
+            Assert.True(Package.Load(path).Configuration.UploadSection.IsTargetDirectoryLocked);
         }
 
         [Fact]

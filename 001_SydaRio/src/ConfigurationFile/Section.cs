@@ -14,6 +14,7 @@ namespace SydaRio.ConfigurationFile
         private static readonly Regex _numberedName = new Regex(@"^(\D+)(\d+)$");
 
         private readonly List<Entry> _entries = new List<Entry>();
+        private readonly List<Entry> _offeredEntries = new List<Entry>();
 
         public Section(string name)
         {
@@ -29,11 +30,17 @@ namespace SydaRio.ConfigurationFile
 
         /// <summary>
         /// Never null: a missing entry comes back as an empty, unlocked entry that is not part of
-        /// the section.
+        /// the section until a value is set; it joins it then with the lock it was given.
         /// </summary>
         public Entry GetEntry(string name)
         {
-            return FindEntry(name) ?? new Entry(this, name, "");
+            lock (_entries)
+            {
+                var entry = FindEntry(name) ?? _offeredEntries.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (entry == null)
+                    _offeredEntries.Add(entry = CreateEntry(name, "", false));
+                return entry;
+            }
         }
 
         public bool IsEntryLocked(string name)
@@ -62,11 +69,22 @@ namespace SydaRio.ConfigurationFile
                     return;
                 }
 
-                var match = _numberedName.Match(name);
-                _entries.Add(match.Success
-                    ? CreateNumberedEntry(match.Groups[1].Value, int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture), value, isLocked)
-                    : new UserLockEntry(this, name, value, isLocked));
+                entry = _offeredEntries.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (entry != null)
+                {
+                    _offeredEntries.Remove(entry);
+                    entry.Value = value;
+                }
+                _entries.Add(entry ?? CreateEntry(name, value, isLocked));
             }
+        }
+
+        private Entry CreateEntry(string name, string value, bool isLocked)
+        {
+            var match = _numberedName.Match(name);
+            return match.Success
+                ? CreateNumberedEntry(match.Groups[1].Value, int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture), value, isLocked)
+                : new UserLockEntry(this, name, value, isLocked);
         }
 
         protected virtual NumberedEntry CreateNumberedEntry(string baseName, int number, string value, bool isLocked)
