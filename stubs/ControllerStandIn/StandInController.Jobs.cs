@@ -94,14 +94,15 @@ namespace ControllerStandIn
                     }
                     else if (args.Contains("--daemonize") && parameters.TryGetValue("upload-dir", out uploadDir) && parts.Count > 0)
                     {
+                        // The restart is part of the restore: "finished" is reported once the controller is back.
                         _restoreStatus = "running";
                         Task.Delay(RestoreDuration).ContinueWith(_ =>
                         {
                             var log = new StringBuilder();
                             var code = RestoreBackupParts(parts, uploadDir, log);
-                            _restoreStatus = code == 0 ? "finished" : "failed: " + log.ToString().Trim();
                             if (code == 0)
-                                Reboot();
+                                RebootNow();
+                            _restoreStatus = code == 0 ? "finished" : "failed: " + log.ToString().Trim();
                         });
                         exit = 0;
                     }
@@ -244,18 +245,20 @@ namespace ControllerStandIn
         /// </summary>
         private void Reboot()
         {
+            Task.Delay(100).ContinueWith(_ => RebootNow());
+        }
+
+        private void RebootNow()
+        {
             var tmp = Path.Combine(RootFolder, "tmp");
-            Task.Delay(100).ContinueWith(_ =>
-            {
-                Restart(RebootDownTime);
-                StopSsh();
-                if (Directory.Exists(tmp))
-                    Directory.Delete(tmp, true);
-                Directory.CreateDirectory(tmp);
-                Task.Delay(RebootDownTime).Wait();
-                if (SshServiceEnabled)
-                    StartSsh();
-            });
+            Restart(RebootDownTime);
+            StopSsh();
+            if (Directory.Exists(tmp))
+                Directory.Delete(tmp, true);
+            Directory.CreateDirectory(tmp);
+            Task.Delay(RebootDownTime).Wait();
+            if (SshServiceEnabled)
+                StartSsh();
         }
 
         private int WriteBackupParts(IEnumerable<string> parts, string directory, StringBuilder output)

@@ -168,7 +168,7 @@ namespace SydaRio.Tests
         }
 
         /// <summary>UploadControllerSequence.ExecuteFileUpload with a zip: its files, then its folders.</summary>
-        private static void UploadZip(Controller controller, string zip, string targetDirectory)
+        internal static void UploadZip(Controller controller, string zip, string targetDirectory)
         {
             var entries = ZipFileHelper.ExtractZipFile(File.OpenRead(zip)).ToDictionary(x => new RemoteFilePath(x.Key), x => x.Value);
             controller.UploadFiles(entries.Where(x => x.Value != "").Select(x => new UploadFileData
@@ -182,7 +182,7 @@ namespace SydaRio.Tests
             }).ToList(), targetDirectory, CancellationToken.None);
         }
 
-        private static string MakeZip(string name, params string[] entries)
+        internal static string MakeZip(string name, params string[] entries)
         {
             var path = Path.Combine(NewFolder(name), name + ".zip");
             using (var zip = new Ionic.Zip.ZipFile())
@@ -314,18 +314,58 @@ namespace SydaRio.Tests
         }
     }
 
-    /// <summary>A PFC's reboot over SSH: apart, as the controller waits a fixed 40 s before it looks for the controller again.</summary>
-    public class PfcRebootJobTest
+    /// <summary>
+    /// InstallApplicationSequence's steps on two PFCs at once, each phase in its own SSH unlock
+    /// scope: the settings with the IP kept and the project (both daemonized restores that restart
+    /// the controller), the files, the reboot over SSH. Apart, as a PFC's reboot waits a fixed 40 s
+    /// before it looks for the controller again.
+    /// </summary>
+    public class InstallApplicationJobTest
     {
         [Fact]
-        public void APfcRebootsOverSshAndAnswersAgain()
+        public void AnApplicationWithSettingsProjectAndFilesIsInstalledOnTwoPfcs()
         {
-            using (var pfc = JobTests.StartPfc("127.0.0.89"))
+            // the targets restore and restart at the stand-in's own pace
+            Action<StandInController> pace = c => { c.RebootDownTime = TimeSpan.FromSeconds(2); c.RestoreDuration = TimeSpan.FromSeconds(1); };
+            using (var source = JobTests.StartPfc("127.0.0.90", c => c.WbcActiveRuntimeSystem = 2))
+            using (var first = JobTests.StartPfc("127.0.0.91", pace))
+            using (var second = JobTests.StartPfc("127.0.0.92", pace))
             {
-                var controller = JobTests.Connect("127.0.0.89");
+                Directory.CreateDirectory(Path.Combine(source.RootFolder, "PLC"));
+                File.WriteAllText(Path.Combine(source.RootFolder, "PLC", "default.prg"), "program");
+                Assert.True(JobTests.Connect("127.0.0.90").InitPfcBackup(false));
+                var package = Path.Combine(source.RootFolder, "tmp");
+                var zip = JobTests.MakeZip("install", "app/a.txt");
 
-                Assert.True(controller.Reboot(TimeSpan.FromSeconds(60)));
-                Assert.False(File.Exists(Path.Combine(pfc.RootFolder, "tmp", "wupl-reboot-marker")));
+                System.Threading.Tasks.Parallel.ForEach(new[] { "127.0.0.91", "127.0.0.92" }, address =>
+                {
+                    var controller = JobTests.Connect(address);
+                    using (controller.Communication.UnlockSshIfRequired(true))
+                    {
+                        using (var settings = File.OpenRead(Path.Combine(package, "firmware_backup_settings")))
+                        using (var kept = SettingsManipulator.ReplaceIpSettingsInStream(settings, true, controller.Information))
+                            Assert.True(controller.UploadFileWithProgress(kept, "firmware_backup_settings", "/tmp/"));
+                        Assert.True(controller.InitPfcRestore(false, true, new List<string> { "/tmp/firmware_backup_settings" }));
+                    }
+                    using (controller.Communication.UnlockSshIfRequired(true))
+                    {
+                        using (var project = File.OpenRead(Path.Combine(package, "firmware_backup_codesys.tgz")))
+                            Assert.True(controller.UploadFileWithProgress(project, "firmware_backup_codesys.tgz", "/tmp/"));
+                        Assert.True(controller.InitPfcRestore(false, true, new List<string> { "/tmp/firmware_backup_codesys.tgz" }));
+                        JobTests.UploadZip(controller, zip, "/home/user");
+                    }
+                    using (controller.Communication.UnlockSshIfRequired(true))
+                        Assert.True(controller.Reboot(TimeSpan.FromSeconds(120)));
+                });
+
+                foreach (var target in new[] { first, second })
+                {
+                    Assert.Equal(target.Address.ToString(), target.WbcConfiguredIp);
+                    Assert.Equal(2, target.WbcActiveRuntimeSystem);
+                    Assert.Equal("program", File.ReadAllText(Path.Combine(target.RootFolder, "PLC", "default.prg")));
+                    Assert.Equal("content of app/a.txt", File.ReadAllText(Path.Combine(target.RootFolder, "home", "user", "app", "a.txt")));
+                    Assert.False(File.Exists(Path.Combine(target.RootFolder, "tmp", "wupl-reboot-marker")));
+                }
             }
         }
     }
