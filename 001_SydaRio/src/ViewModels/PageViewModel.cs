@@ -46,6 +46,8 @@ namespace SydaRio.ViewModels
 		{
 			Init(Step);
 			FinishInit();
+			// The window reads the page's state again, such as its lock icon.
+			OnPropertyChanged(string.Empty);
 		}
 
 		public virtual bool Accept()
