@@ -65,8 +65,10 @@ namespace OBLERIO
                         // A device path, e.g. one end of a socat pty pair: Mono's SerialPort can't
                         // open a pseudo-terminal (it sets the DTR line, which a pty lacks), and
                         // Mono's FileStream writes back what it has read, so each way has its own.
-                        m_stream = new FileStream(m_sSettings, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
-                        m_output = new FileStream(m_sSettings, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
+                        // Each way shares with the other only, so the device is this link's alone
+                        // while it is open, as a COM port is (the PLC handler's link opens it alike).
+                        m_stream = new FileStream(m_sSettings, FileMode.Open, FileAccess.Read, FileShare.Write, 1);
+                        m_output = new FileStream(m_sSettings, FileMode.Open, FileAccess.Write, FileShare.Read, 1);
                     }
                     else if (m_sType == "RS232")
                     {

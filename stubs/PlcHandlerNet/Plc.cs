@@ -1,7 +1,8 @@
 // Stands for the outside PLC handler library's connection class (PlcHandlerNet.Plc): only the
 // members the project calls, written from its callers. It reads the ini file the project fills
 // (key=value lines: Transport tcp|serial, Address, Port, Baudrate, Runtime, User, Password) and
-// carries each call as one line of our own protocol to the controller's PLC runtime:
+// carries each call as one line of our own protocol to the controller's PLC runtime, over TCP, a
+// serial port, or a device path (e.g. one end of a socat pty pair):
 //   request:  VERB<TAB>argument...<LF>, for PUT followed by the file's bytes
 //   reply:    <Code> <length><LF> followed by <length> bytes (text as UTF-8, or a file)
 using System;
@@ -21,6 +22,8 @@ namespace PlcHandlerNet
         private TcpClient _tcp;
         private SerialPort _serial;
         private Stream _stream;
+        /// <summary>Where requests are written: _stream, or for a device path a stream of its own.</summary>
+        private Stream _output;
         private bool _opened;
 
         public Plc(string iniFilePath)
@@ -54,7 +57,17 @@ namespace PlcHandlerNet
             Close();
             try
             {
-                if (string.Equals(Setting("Transport"), "serial", StringComparison.OrdinalIgnoreCase))
+                var serial = string.Equals(Setting("Transport"), "serial", StringComparison.OrdinalIgnoreCase);
+                if (serial && Setting("Address").StartsWith("/"))
+                {
+                    // A device path, opened as OblerioNative's CConnectionBase opens one: once for
+                    // each way, as Mono's SerialPort can't open a pseudo-terminal and its
+                    // FileStream writes back what it has read. Each way shares with the other
+                    // only, so the device is this link's alone while it is open, as a COM port is.
+                    _stream = new FileStream(Setting("Address"), FileMode.Open, FileAccess.Read, FileShare.Write, 1);
+                    _output = new FileStream(Setting("Address"), FileMode.Open, FileAccess.Write, FileShare.Read, 1);
+                }
+                else if (serial)
                 {
                     _serial = new SerialPort(Setting("Address"), int.Parse(Setting("Baudrate") ?? "38400"))
                     {
@@ -283,18 +296,19 @@ namespace PlcHandlerNet
         private Reply Exchange(string verb, byte[] data, string[] arguments)
         {
             var request = Encoding.UTF8.GetBytes(verb + (arguments.Length > 0 ? "\t" + string.Join("\t", arguments) : "") + "\n");
-            _stream.Write(request, 0, request.Length);
+            var output = _output ?? _stream;
+            output.Write(request, 0, request.Length);
             if (data != null)
             {
-                _stream.Write(data, 0, data.Length);
+                output.Write(data, 0, data.Length);
             }
-            _stream.Flush();
+            output.Flush();
 
             var header = ReadLine().Split(' ');
             var body = new byte[int.Parse(header[1])];
             for (var read = 0; read < body.Length;)
             {
-                var count = _stream.Read(body, read, body.Length - read);
+                var count = Read(body, read, body.Length - read);
                 if (count <= 0)
                 {
                     throw new IOException("Link closed.");
@@ -307,9 +321,10 @@ namespace PlcHandlerNet
         private string ReadLine()
         {
             var bytes = new List<byte>();
+            var one = new byte[1];
             while (true)
             {
-                var b = _stream.ReadByte();
+                var b = Read(one, 0, 1) > 0 ? one[0] : -1;
                 if (b < 0)
                 {
                     throw new IOException("Link closed.");
@@ -322,10 +337,27 @@ namespace PlcHandlerNet
             }
         }
 
+        /// <summary>Reads from the link; a device path has no timeout of its own, so it is waited for here.</summary>
+        private int Read(byte[] buffer, int offset, int count)
+        {
+            if (_output == null)
+            {
+                return _stream.Read(buffer, offset, count);
+            }
+            var read = _stream.ReadAsync(buffer, offset, count);
+            if (!read.Wait(TimeoutMs))
+            {
+                throw new TimeoutException();
+            }
+            return read.Result;
+        }
+
         private void Close()
         {
             _stream?.Dispose();
             _stream = null;
+            _output?.Dispose();
+            _output = null;
             _tcp?.Close();
             _tcp = null;
             _serial?.Dispose();
