@@ -1,5 +1,6 @@
 // Stand-in for the controller's PLC runtime, as the PLC handler library reaches it: our own line
-// protocol on TCP port PlcPort (see stubs/PlcHandlerNet/Plc.cs). It answers from the controller's
+// protocol on TCP port PlcPort (see stubs/PlcHandlerNet/Plc.cs) and on the serial line
+// WbcSerialPort, which it shares with WBC. It answers from the controller's
 // state: logins against Users, the application's run state, the PLC commands (a reset restarts the
 // controller, which drops the links for a moment), browser commands, and files in its folder.
 // A 750 has drives: A: is the subfolder "A:" (created with its PLC directory at start), S: the
@@ -35,6 +36,9 @@ namespace ControllerStandIn
         private readonly List<TcpClient> _plcLinks = new List<TcpClient>();
         private string _backupState = "idle";
         private bool _stoppedForBackup;
+        // The state of the one PLC link on the serial line.
+        private string _plcSerialUser;
+        private bool _plcSerialGreeted;
 
         partial void StartPlc()
         {
@@ -111,91 +115,9 @@ namespace ControllerStandIn
                 while (true)
                 {
                     var request = ReadPlcLine(stream);
-                    if (request == null)
+                    if (request == null || !AnswerPlcRequest(request, stream, stream, ref user, ref greeted))
                     {
                         break;
-                    }
-                    var fields = request.Split('\t');
-                    var code = "Ok";
-                    var reply = new byte[0];
-                    var restart = false;
-                    var verb = fields[0];
-                    if (verb == "HELLO")
-                    {
-                        // A CODESYS 3 runtime checks the credentials on connect; an older one has
-                        // no connect login.
-                        greeted = fields[1] != "3" || IsPlcUser(fields[2], fields[3]);
-                        user = fields[1] == "3" && greeted ? fields[2] : null;
-                        code = greeted ? "Ok" : "ErrorAuthenticationFailed";
-                    }
-                    else if (!greeted)
-                    {
-                        code = "ErrorCommunication";
-                    }
-                    else if (verb == "STATUS" || verb == "RUNNING")
-                    {
-                        reply = Encoding.UTF8.GetBytes(ApplicationRunning ? "running" : "stopped");
-                    }
-                    else if (verb == "LOGIN")
-                    {
-                        user = IsPlcUser(fields[1], fields[2]) ? fields[1] : null;
-                        code = user == null ? "InvalidCredentials" : user == "admin" ? "Success" : "BROWSER_GUEST";
-                    }
-                    else if (verb == "LOGOUT")
-                    {
-                        user = null;
-                    }
-                    else if (verb == "BROWSE")
-                    {
-                        reply = Encoding.UTF8.GetBytes(RunBrowserCommand(fields[1], user == "admin"));
-                    }
-                    else if (verb == "COMMAND")
-                    {
-                        code = PlcCommandsNeedLogin && user == null ? "ErrorAuthenticationFailed" : RunPlcCommand(fields[1], out restart) ? "Ok" : "ErrorGeneral";
-                    }
-                    else if (verb == "PUT")
-                    {
-                        var data = ReadPlcBytes(stream, int.Parse(fields[2]));
-                        code = PlcFileOperation(fields[1], path => File.WriteAllBytes(path, data));
-                    }
-                    else if (verb == "GET")
-                    {
-                        code = PlcFileOperation(fields[1], path => reply = File.ReadAllBytes(path));
-                    }
-                    else if (verb == "DELETE")
-                    {
-                        code = PlcFileOperation(fields[1], path =>
-                        {
-                            if (!File.Exists(path)) throw new FileNotFoundException();
-                            File.Delete(path);
-                        });
-                    }
-                    else if (verb == "LIST")
-                    {
-                        code = PlcFileOperation(fields[1], path => reply = Encoding.UTF8.GetBytes(string.Concat(
-                            Directory.GetDirectories(path).Select(d => "d " + Path.GetFileName(d) + "\n").Concat(
-                            Directory.GetFiles(path).Select(f => "f " + Path.GetFileName(f) + "\n")))));
-                    }
-                    else if (verb == "RMDIR")
-                    {
-                        code = PlcFileOperation(fields[1], path => Directory.Delete(path));
-                    }
-                    else if (verb != "BYE")
-                    {
-                        code = "ErrorGeneral";
-                    }
-
-                    var header = Encoding.UTF8.GetBytes(code + " " + reply.Length + "\n");
-                    stream.Write(header, 0, header.Length);
-                    stream.Write(reply, 0, reply.Length);
-                    if (verb == "BYE")
-                    {
-                        break;
-                    }
-                    if (restart)
-                    {
-                        Restart(ResetDownTime);
-                        DropPlcLinks();
                     }
                 }
             }
@@ -211,6 +133,115 @@ namespace ControllerStandIn
                 }
                 client.Close();
             }
+        }
+
+        /// <summary>Answers a PLC request that came on the serial line; its link ends with BYE, the line stays.</summary>
+        private void AnswerPlcOnSerialLine(string request, Stream stream, Stream output)
+        {
+            try
+            {
+                if (!AnswerPlcRequest(request, stream, output, ref _plcSerialUser, ref _plcSerialGreeted))
+                {
+                    _plcSerialUser = null;
+                    _plcSerialGreeted = false;
+                }
+            }
+            catch (Exception)
+            {
+                // A broken request goes unanswered.
+            }
+        }
+
+        /// <summary>
+        /// Answers one request on output; a PUT's file follows the request in stream. user and
+        /// greeted are the link's state. False once the link says BYE.
+        /// </summary>
+        private bool AnswerPlcRequest(string request, Stream stream, Stream output, ref string user, ref bool greeted)
+        {
+            var fields = request.Split('\t');
+            var code = "Ok";
+            var reply = new byte[0];
+            var restart = false;
+            var verb = fields[0];
+            if (verb == "HELLO")
+            {
+                // A CODESYS 3 runtime checks the credentials on connect; an older one has
+                // no connect login.
+                greeted = fields[1] != "3" || IsPlcUser(fields[2], fields[3]);
+                user = fields[1] == "3" && greeted ? fields[2] : null;
+                code = greeted ? "Ok" : "ErrorAuthenticationFailed";
+            }
+            else if (!greeted)
+            {
+                code = "ErrorCommunication";
+            }
+            else if (verb == "STATUS" || verb == "RUNNING")
+            {
+                reply = Encoding.UTF8.GetBytes(ApplicationRunning ? "running" : "stopped");
+            }
+            else if (verb == "LOGIN")
+            {
+                user = IsPlcUser(fields[1], fields[2]) ? fields[1] : null;
+                code = user == null ? "InvalidCredentials" : user == "admin" ? "Success" : "BROWSER_GUEST";
+            }
+            else if (verb == "LOGOUT")
+            {
+                user = null;
+            }
+            else if (verb == "BROWSE")
+            {
+                reply = Encoding.UTF8.GetBytes(RunBrowserCommand(fields[1], user == "admin"));
+            }
+            else if (verb == "COMMAND")
+            {
+                code = PlcCommandsNeedLogin && user == null ? "ErrorAuthenticationFailed" : RunPlcCommand(fields[1], out restart) ? "Ok" : "ErrorGeneral";
+            }
+            else if (verb == "PUT")
+            {
+                var data = ReadPlcBytes(stream, int.Parse(fields[2]));
+                code = PlcFileOperation(fields[1], path => File.WriteAllBytes(path, data));
+            }
+            else if (verb == "GET")
+            {
+                code = PlcFileOperation(fields[1], path => reply = File.ReadAllBytes(path));
+            }
+            else if (verb == "DELETE")
+            {
+                code = PlcFileOperation(fields[1], path =>
+                {
+                    if (!File.Exists(path)) throw new FileNotFoundException();
+                    File.Delete(path);
+                });
+            }
+            else if (verb == "LIST")
+            {
+                code = PlcFileOperation(fields[1], path => reply = Encoding.UTF8.GetBytes(string.Concat(
+                    Directory.GetDirectories(path).Select(d => "d " + Path.GetFileName(d) + "\n").Concat(
+                    Directory.GetFiles(path).Select(f => "f " + Path.GetFileName(f) + "\n")))));
+            }
+            else if (verb == "RMDIR")
+            {
+                code = PlcFileOperation(fields[1], path => Directory.Delete(path));
+            }
+            else if (verb != "BYE")
+            {
+                code = "ErrorGeneral";
+            }
+
+            var header = Encoding.UTF8.GetBytes(code + " " + reply.Length + "\n");
+            output.Write(header, 0, header.Length);
+            output.Write(reply, 0, reply.Length);
+            output.Flush();
+            if (verb == "BYE")
+            {
+                return false;
+            }
+            if (restart)
+            {
+                Restart(ResetDownTime);
+                DropPlcLinks();
+            }
+            return true;
         }
 
         private bool IsPlcUser(string user, string password)

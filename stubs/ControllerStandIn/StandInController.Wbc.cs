@@ -1,6 +1,7 @@
 // The controller stand-in's side of the WBC protocol: the line protocol of the stand-in for the
 // native half of 002 (stubs/OblerioNative/CConnectionBase.cs), on TCP port 12321 of its address and,
-// when WbcSerialPort names a device (e.g. one end of a socat pty pair), on that serial line.
+// when WbcSerialPort names a device (e.g. one end of a socat pty pair), on that serial line, which
+// carries the PLC protocol as well (StandInController.Plc.cs), as a controller's one serial port does.
 // Requests are "<module position>\t<service>\t<argument>...", answers "OK\t<value>..." or
 // "ERR\t<error code, hex>"; every answer comes from the state below.
 using System;
@@ -30,7 +31,7 @@ namespace ControllerStandIn
         /// <summary>Process image size of the coupler, in bits, per direction.</summary>
         private const int WbcProcessImageBits = 4096;
 
-        /// <summary>A serial device on which the protocol is answered as well (null: none).</summary>
+        /// <summary>A serial device on which this protocol and the PLC protocol are answered as well (null: none).</summary>
         public string WbcSerialPort { get; set; }
 
         public TimeSpan WbcRestartDownTime { get; set; } = TimeSpan.FromSeconds(2);
@@ -176,6 +177,13 @@ namespace ControllerStandIn
                 {
                     // Restarting: a network link drops, a serial line stays silent.
                     if (network) return;
+                    continue;
+                }
+                if (!network && !char.IsDigit(request.FirstOrDefault()))
+                {
+                    // The PLC protocol shares the serial line: its requests start with a verb,
+                    // WBC's with a module position.
+                    AnswerPlcOnSerialLine(request, stream, output);
                     continue;
                 }
                 string answer;
