@@ -17,8 +17,8 @@ namespace SydaRio.Tests
 {
     /// <summary>
     /// The file and command jobs, at the Controller calls each sequence makes, in the sequence's
-    /// order, against controller stand-ins on 127.0.0.80-99 (the sequences hold WPF-bound view
-    /// models, which Mono can't load).
+    /// order, against controller stand-ins on 127.0.0.80-99 and, on a serial line, 127.0.0.110 (the
+    /// sequences hold WPF-bound view models, which Mono can't load).
     /// </summary>
     public class JobTests
     {
@@ -41,7 +41,7 @@ namespace SydaRio.Tests
             return controller;
         }
 
-        internal static StandInController Start750(string address)
+        internal static StandInController Start750(string address, Action<StandInController> setup = null)
         {
             return StartPfc(address, c =>
             {
@@ -49,6 +49,7 @@ namespace SydaRio.Tests
                 c.OrderNumber = "750-890";
                 c.Description = "ETHERNET Controller G4";
                 Directory.CreateDirectory(Path.Combine(c.RootFolder, "S:"));
+                setup?.Invoke(c);
             });
         }
 
@@ -310,6 +311,58 @@ namespace SydaRio.Tests
                 Assert.True(watch.Elapsed > TimeSpan.FromMilliseconds(800));
                 Assert.True(wago750.Online);
                 Assert.True(controller.FetchControllerIdentification());
+            }
+        }
+
+        [Fact]
+        public void A750OnASerialLineIsFoundAndTakesAndGivesFilesThroughThePlcHandler()
+        {
+            // a socat pty pair: the stand-in on one end, the program on the other as its COM port
+            var line = NewFolder("serial-line");
+            string controllerEnd = Path.Combine(line, "controller"), programEnd = Path.Combine(line, "program");
+            using (var socat = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("socat",
+                $"pty,raw,echo=0,link={controllerEnd} pty,raw,echo=0,link={programEnd}") { UseShellExecute = false }))
+            {
+                try
+                {
+                    var until = DateTime.Now.AddSeconds(5);
+                    while (!(File.Exists(controllerEnd) && File.Exists(programEnd)) && DateTime.Now < until)
+                        Thread.Sleep(50);
+                    using (var wago750 = Start750("127.0.0.110", c => c.WbcSerialPort = controllerEnd))
+                    {
+                        // SelectControllerViewModel.GetSerialControllerState, then the controller its row makes
+                        var settings = new CommunicationSettings(new TestLoginHandler("admin", "wago"), new FtpSettings(), new SecurityManager(null, null));
+                        var information = new ControllerCommunication(settings) { Type = ControllerConnectionType.Serial, Address = programEnd }.Information;
+                        information.ReadIdentification();
+                        Assert.Equal(BaseSeries.Standard750, information.BaseSeries);
+                        Assert.True(information.Communication.Poke());
+                        information.ReadInformation(true, true, false);
+                        Assert.Equal(SdCard.Available, information.SdCard);
+                        var controller = new Controller(information);
+
+                        var bytes = Enumerable.Range(0, 256).Select(x => (byte)x).ToArray();
+                        controller.UploadFiles(new[] { "a.bin", "b.txt" }.Select(x => new UploadFileData
+                        {
+                            File = new LocalFileObject("/" + x, x, false),
+                            Stream = new MemoryStream(x == "a.bin" ? bytes : System.Text.Encoding.UTF8.GetBytes("text\r\n"))
+                        }).ToList(), "A:/data", CancellationToken.None);
+                        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(wago750.RootFolder, "A:", "data", "a.bin")));
+
+                        // the zip is named after the port, here a path, whose folders are made first
+                        var folder = NewFolder("serial-download");
+                        var zip = Path.Combine(folder, "Controller " + programEnd + ".zip");
+                        Directory.CreateDirectory(Path.GetDirectoryName(zip));
+                        controller.DownloadFiles(Files("A:/data/a.bin", "A:/data/b.txt"), false, true, true, folder);
+                        var files = ZipFileHelper.ExtractZipFile(zip);
+                        Assert.Equal(bytes, File.ReadAllBytes(files.Single(x => x.Key.EndsWith("a.bin")).Value));
+                        Assert.Equal("text\r\n", File.ReadAllText(files.Single(x => x.Key.EndsWith("b.txt")).Value));
+                    }
+                }
+                finally
+                {
+                    socat.Kill();
+                    socat.WaitForExit(5000);
+                }
             }
         }
     }
