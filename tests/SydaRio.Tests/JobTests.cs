@@ -75,7 +75,7 @@ namespace SydaRio.Tests
             return folder;
         }
 
-        private static void WriteFile(string path, string text)
+        internal static void WriteFile(string path, string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
@@ -318,52 +318,38 @@ namespace SydaRio.Tests
         public void A750OnASerialLineIsFoundAndTakesAndGivesFilesThroughThePlcHandler()
         {
             // a socat pty pair: the stand-in on one end, the program on the other as its COM port
-            var line = NewFolder("serial-line");
-            string controllerEnd = Path.Combine(line, "controller"), programEnd = Path.Combine(line, "program");
-            using (var socat = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("socat",
-                $"pty,raw,echo=0,link={controllerEnd} pty,raw,echo=0,link={programEnd}") { UseShellExecute = false }))
+            OblerioTests.OnSerialLine(NewFolder("serial-line"), (controllerEnd, programEnd) =>
             {
-                try
+                using (var wago750 = Start750("127.0.0.110", c => c.WbcSerialPort = controllerEnd))
                 {
-                    var until = DateTime.Now.AddSeconds(5);
-                    while (!(File.Exists(controllerEnd) && File.Exists(programEnd)) && DateTime.Now < until)
-                        Thread.Sleep(50);
-                    using (var wago750 = Start750("127.0.0.110", c => c.WbcSerialPort = controllerEnd))
+                    // SelectControllerViewModel.GetSerialControllerState, then the controller its row makes
+                    var settings = new CommunicationSettings(new TestLoginHandler("admin", "wago"), new FtpSettings(), new SecurityManager(null, null));
+                    var information = new ControllerCommunication(settings) { Type = ControllerConnectionType.Serial, Address = programEnd }.Information;
+                    information.ReadIdentification();
+                    Assert.Equal(BaseSeries.Standard750, information.BaseSeries);
+                    Assert.True(information.Communication.Poke());
+                    information.ReadInformation(true, true, false);
+                    Assert.Equal(SdCard.Available, information.SdCard);
+                    var controller = new Controller(information);
+
+                    var bytes = Enumerable.Range(0, 256).Select(x => (byte)x).ToArray();
+                    controller.UploadFiles(new[] { "a.bin", "b.txt" }.Select(x => new UploadFileData
                     {
-                        // SelectControllerViewModel.GetSerialControllerState, then the controller its row makes
-                        var settings = new CommunicationSettings(new TestLoginHandler("admin", "wago"), new FtpSettings(), new SecurityManager(null, null));
-                        var information = new ControllerCommunication(settings) { Type = ControllerConnectionType.Serial, Address = programEnd }.Information;
-                        information.ReadIdentification();
-                        Assert.Equal(BaseSeries.Standard750, information.BaseSeries);
-                        Assert.True(information.Communication.Poke());
-                        information.ReadInformation(true, true, false);
-                        Assert.Equal(SdCard.Available, information.SdCard);
-                        var controller = new Controller(information);
+                        File = new LocalFileObject("/" + x, x, false),
+                        Stream = new MemoryStream(x == "a.bin" ? bytes : System.Text.Encoding.UTF8.GetBytes("text\r\n"))
+                    }).ToList(), "A:/data", CancellationToken.None);
+                    Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(wago750.RootFolder, "A:", "data", "a.bin")));
 
-                        var bytes = Enumerable.Range(0, 256).Select(x => (byte)x).ToArray();
-                        controller.UploadFiles(new[] { "a.bin", "b.txt" }.Select(x => new UploadFileData
-                        {
-                            File = new LocalFileObject("/" + x, x, false),
-                            Stream = new MemoryStream(x == "a.bin" ? bytes : System.Text.Encoding.UTF8.GetBytes("text\r\n"))
-                        }).ToList(), "A:/data", CancellationToken.None);
-                        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(wago750.RootFolder, "A:", "data", "a.bin")));
-
-                        // the zip is named after the port, here a path, whose folders are made first
-                        var folder = NewFolder("serial-download");
-                        var zip = Path.Combine(folder, "Controller " + programEnd + ".zip");
-                        Directory.CreateDirectory(Path.GetDirectoryName(zip));
-                        controller.DownloadFiles(Files("A:/data/a.bin", "A:/data/b.txt"), false, true, true, folder);
-                        var files = ZipFileHelper.ExtractZipFile(zip);
-                        Assert.Equal(bytes, File.ReadAllBytes(files.Single(x => x.Key.EndsWith("a.bin")).Value));
-                        Assert.Equal("text\r\n", File.ReadAllText(files.Single(x => x.Key.EndsWith("b.txt")).Value));
-                    }
+                    // the zip is named after the port, here a path, whose folders are made first
+                    var folder = NewFolder("serial-download");
+                    var zip = Path.Combine(folder, "Controller " + programEnd + ".zip");
+                    Directory.CreateDirectory(Path.GetDirectoryName(zip));
+                    controller.DownloadFiles(Files("A:/data/a.bin", "A:/data/b.txt"), false, true, true, folder);
+                    var files = ZipFileHelper.ExtractZipFile(zip);
+                    Assert.Equal(bytes, File.ReadAllBytes(files.Single(x => x.Key.EndsWith("a.bin")).Value));
+                    Assert.Equal("text\r\n", File.ReadAllText(files.Single(x => x.Key.EndsWith("b.txt")).Value));
                 }
-                finally
-                {
-                    socat.Kill();
-                    socat.WaitForExit(5000);
-                }
-            }
+            });
         }
     }
 
@@ -384,8 +370,7 @@ namespace SydaRio.Tests
             using (var first = JobTests.StartPfc("127.0.0.91", pace))
             using (var second = JobTests.StartPfc("127.0.0.92", pace))
             {
-                Directory.CreateDirectory(Path.Combine(source.RootFolder, "PLC"));
-                File.WriteAllText(Path.Combine(source.RootFolder, "PLC", "default.prg"), "program");
+                JobTests.WriteFile(Path.Combine(source.RootFolder, "PLC", "default.prg"), "program");
                 Assert.True(JobTests.Connect("127.0.0.90").InitPfcBackup(false));
                 var package = Path.Combine(source.RootFolder, "tmp");
                 var zip = JobTests.MakeZip("install", "app/a.txt");

@@ -192,6 +192,23 @@ namespace SydaRio.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "wbc-serial-" + Process.GetCurrentProcess().Id);
             Directory.CreateDirectory(folder);
+            OnSerialLine(folder, (controllerEnd, programEnd) =>
+            {
+                using (var controller = new StandInController(IPAddress.Parse("127.0.0.16"), folder) { WbcSerialPort = controllerEnd })
+                {
+                    controller.Start();
+                    using (var connection = Connect("RS232", programEnd))
+                    using (var wbc = new CWBCCommNET(connection))
+                    {
+                        Assert.Equal("750-8202", ReadIdentification(wbc)[0]);
+                    }
+                }
+            });
+        }
+
+        /// <summary>Runs test on a socat pty pair in folder, given the controller's end and the program's end.</summary>
+        internal static void OnSerialLine(string folder, Action<string, string> test)
+        {
             string controllerEnd = Path.Combine(folder, "controller"), programEnd = Path.Combine(folder, "program");
             using (var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={controllerEnd} pty,raw,echo=0,link={programEnd}") { UseShellExecute = false }))
             {
@@ -202,15 +219,7 @@ namespace SydaRio.Tests
                     {
                         Thread.Sleep(50);
                     }
-                    using (var controller = new StandInController(IPAddress.Parse("127.0.0.16"), folder) { WbcSerialPort = controllerEnd })
-                    {
-                        controller.Start();
-                        using (var connection = Connect("RS232", programEnd))
-                        using (var wbc = new CWBCCommNET(connection))
-                        {
-                            Assert.Equal("750-8202", ReadIdentification(wbc)[0]);
-                        }
-                    }
+                    test(controllerEnd, programEnd);
                 }
                 finally
                 {

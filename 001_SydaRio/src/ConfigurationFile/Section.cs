@@ -36,7 +36,7 @@ namespace SydaRio.ConfigurationFile
         {
             lock (_entries)
             {
-                var entry = FindEntry(name) ?? _offeredEntries.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+                var entry = FindEntry(name) ?? FindEntry(_offeredEntries, name);
                 if (entry == null)
                     _offeredEntries.Add(entry = CreateEntry(name, "", false));
                 return entry;
@@ -52,7 +52,12 @@ namespace SydaRio.ConfigurationFile
         internal Entry FindEntry(string name)
         {
             lock (_entries)
-                return _entries.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+                return FindEntry(_entries, name);
+        }
+
+        private static Entry FindEntry(IEnumerable<Entry> entries, string name)
+        {
+            return entries.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -69,7 +74,7 @@ namespace SydaRio.ConfigurationFile
                     return;
                 }
 
-                entry = _offeredEntries.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+                entry = FindEntry(_offeredEntries, name);
                 if (entry != null)
                 {
                     _offeredEntries.Remove(entry);
