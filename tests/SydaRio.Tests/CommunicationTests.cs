@@ -155,6 +155,19 @@ namespace SydaRio.Tests
         }
 
         [Fact]
+        public void A750WithoutAnSdDriveIsNotTakenForFullBackupSupport()
+        {
+            using (var controller = Start750("127.0.0.120"))
+            {
+                Directory.Delete(Path.Combine(controller.RootFolder, "S:"));
+                var wago750 = Identify("127.0.0.120", Settings());
+                wago750.ReadInformation(true, false, false);
+                Assert.Equal(SdCard.NotSupported, wago750.SdCard);
+                Assert.NotEqual(BackupRestoreSupport.FullSupport, wago750.BackupRestoreSupport);
+            }
+        }
+
+        [Fact]
         public void PortAuthenticationOfACodesys2PfcIsCheckedDisabledAndEnabledAgain()
         {
             using (var controller = StartPfc("127.0.0.66", c => c.WbcActiveRuntimeSystem = 2))

@@ -348,6 +348,12 @@ namespace SydaRio.Tests
                     var files = ZipFileHelper.ExtractZipFile(zip);
                     Assert.Equal(bytes, File.ReadAllBytes(files.Single(x => x.Key.EndsWith("a.bin")).Value));
                     Assert.Equal("text\r\n", File.ReadAllText(files.Single(x => x.Key.EndsWith("b.txt")).Value));
+
+                    // a directory removed over the serial line is that one, not its parent
+                    Assert.True(information.Communication.CreateDirectory("A:/data/old", false));
+                    Assert.True(information.Communication.DeleteDirectory("A:/data/old"));
+                    Assert.False(Directory.Exists(Path.Combine(wago750.RootFolder, "A:", "data", "old")));
+                    Assert.True(File.Exists(Path.Combine(wago750.RootFolder, "A:", "data", "a.bin")));
                 }
             });
         }

@@ -313,6 +313,7 @@ namespace SydaRio.Communication
                         {
                             FilePath parent = root.GetDirectory();
                             string search = root.GetFileName();
+                            root = parent.ToRemote();
                             var parentEntries = _openFtp.GetDirectoryContents(parent.ToString()).ToList();
                             var searchPattern = "^" + Regex.Escape(search).Replace(@"\*", ".+") + "$";
                             var searchRegex = new Regex(searchPattern);
@@ -414,9 +415,7 @@ namespace SydaRio.Communication
                 {
                     if (Information.SupportsPlcMultipleDirectory)
                     {
-                        // The path passed to the PLC handler is the parent of targetDirectory, not
-                        // targetDirectory itself.
-                        return _openPlc.DeleteDirectory(targetPath.GetDirectory().Path) == PlcHandlerNet.Error.ErrOk;
+                        return _openPlc.DeleteDirectory(targetDirectory) == PlcHandlerNet.Error.ErrOk;
                     }
                 }
                 return false;
@@ -807,7 +806,16 @@ namespace SydaRio.Communication
                 _hasOpened = _com._openPlc == null;
                 if (_hasOpened)
                 {
-                    _com.OpenPlc();
+                    try
+                    {
+                        _com.OpenPlc();
+                    }
+                    catch
+                    {
+                        // Nobody disposes an opener whose constructor throws.
+                        Dispose();
+                        throw;
+                    }
                 }
             }
 

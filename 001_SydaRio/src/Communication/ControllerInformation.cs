@@ -142,13 +142,18 @@ namespace SydaRio.Communication
                     // afterwards, but only when the disable call succeeded.
                     if (Communication.DisablePortAuthentication(false))
                     {
-                        ReadPlcInformation();
-                        if (!Communication.HasPossiblePortAuthenticationError)
+                        try
                         {
-                            PlcPortAuthenticationState = PlcPortAuthenticationState.Enabled;
+                            ReadPlcInformation();
+                            if (!Communication.HasPossiblePortAuthenticationError)
+                            {
+                                PlcPortAuthenticationState = PlcPortAuthenticationState.Enabled;
+                            }
                         }
-
-                        Communication.EnablePortAuthentication(false);
+                        finally
+                        {
+                            Communication.EnablePortAuthentication(false);
+                        }
                     }
                 }
             }
@@ -166,7 +171,7 @@ namespace SydaRio.Communication
             {
                 // If an SD drive is found over SFTP, backup support is raised to FullSupport.
                 ReadSdSftpDrives();
-                if (SdCard != SdCard.Unknown)
+                if (SdCard == SdCard.Available)
                 {
                     BackupRestoreSupport = BackupRestoreSupport.FullSupport;
                 }

@@ -48,7 +48,7 @@ namespace SydaRio.Communication
 
         public OrderNumber OrderNumber { get; private set; }
 
-        public string Type => _identificationStrings[0];
+        public string Type => _identificationStrings.FirstOrDefault();
 
         public string BaseType => OrderNumber.NormalizedMain;
 

@@ -213,8 +213,7 @@ namespace SydaRio.Communication.PlcHandler
 
         public Error DeleteDirectory(string targetDirectoryPath)
         {
-            // Unlike the other file calls, this path is passed on without SanitizePath.
-            return _plc.DeleteDirectory(targetDirectoryPath);
+            return _plc.DeleteDirectory(SanitizePath(targetDirectoryPath));
         }
 
         /// <summary>
@@ -267,11 +266,11 @@ namespace SydaRio.Communication.PlcHandler
         }
 
         /// <summary>
-        /// Throws if Connect was never called, because _plc is still null.
+        /// Does nothing if Connect never created a Plc.
         /// </summary>
         public void Dispose()
         {
-            _plc.Dispose();
+            _plc?.Dispose();
         }
     }
 }
