@@ -15,7 +15,7 @@ namespace SydaRio.Tests
 {
     /// <summary>
     /// Finding, identifying and securing controllers through ControllerPing, ControllerCommunication,
-    /// ControllerInformation and Controller, against controller stand-ins on 127.0.0.60-79.
+    /// ControllerInformation and Controller, against controller stand-ins on 127.0.0.60-79 and 127.0.0.120.
     /// </summary>
     public class CommunicationTests
     {
