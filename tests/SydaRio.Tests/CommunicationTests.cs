@@ -15,7 +15,7 @@ namespace SydaRio.Tests
 {
     /// <summary>
     /// Finding, identifying and securing controllers through ControllerPing, ControllerCommunication,
-    /// ControllerInformation and Controller, against controller stand-ins on 127.0.0.60-79.
+    /// ControllerInformation and Controller, against controller stand-ins on 127.0.0.60-79 and 127.0.0.120.
     /// </summary>
     public class CommunicationTests
     {
@@ -151,6 +151,19 @@ namespace SydaRio.Tests
                 Assert.Equal(BackupRestoreSupport.FullSupport, wago750.BackupRestoreSupport);
                 Assert.Equal(SdCard.Available, wago750.SdCard);
                 Assert.Equal(PlcPortAuthenticationState.Disabled, wago750.PlcPortAuthenticationState);
+            }
+        }
+
+        [Fact]
+        public void A750WithoutAnSdDriveIsNotTakenForFullBackupSupport()
+        {
+            using (var controller = Start750("127.0.0.120"))
+            {
+                Directory.Delete(Path.Combine(controller.RootFolder, "S:"));
+                var wago750 = Identify("127.0.0.120", Settings());
+                wago750.ReadInformation(true, false, false);
+                Assert.Equal(SdCard.NotSupported, wago750.SdCard);
+                Assert.NotEqual(BackupRestoreSupport.FullSupport, wago750.BackupRestoreSupport);
             }
         }
 
