@@ -239,6 +239,17 @@ namespace SydaRio.Tests
             }
         }
 
+        /// <summary>A file path on drive A, with or without a leading slash, as the transfers choose PLC handler or FTP by it.</summary>
+        [Theory]
+        [InlineData("A:/PLC/default.prg")]
+        [InlineData("/A:/PLC/default.prg")]
+        public void AFileInThePlcDirectoryIsKnownWithOrWithoutALeadingSlash(string path)
+        {
+            var file = new RemoteFilePath(path);
+            Assert.Equal("/PLC/default.prg", file.WithoutDrive.Path);
+            Assert.True(file.IsInPlcDirectory);
+        }
+
         [Fact]
         public void FilesAreDownloadedIntoZipsThatGetANewNumberUnlessOverwritten()
         {

@@ -197,10 +197,12 @@ namespace SydaRio.ViewModels
         {
             Model = new FileSystem.ControllerFileSystemModel(Controllers[SelectedControllerIndex]);
             // Root loading runs on a pool thread so the controller query does not block the UI;
-            // the model is replaced before the work is queued.
+            // the new model is taken before the work is queued, so a later replacement is not
+            // filled instead.
+            var model = Model;
             ThreadPool.QueueUserWorkItem(state =>
             {
-                Model.AddRoots();
+                model.AddRoots();
             });
         }
 

@@ -293,12 +293,13 @@ namespace SydaRio.ViewModels
                             }
                         }
                     };
-                    // Reading RootItems before any model is set creates a default FileSystemModel.
+                    // Reading RootItems before any model is set creates a default FileSystemModel,
+                    // whose setter fills RootItems itself.
                     if (Model == null)
                     {
                         Model = new FileSystemModel();
                     }
-                    foreach (FileObject dirRoot in Model.DirectoryRoots)
+                    else foreach (FileObject dirRoot in Model.DirectoryRoots)
                     {
                         _rootItems.Add(new FileSystemTreeViewItem(dirRoot, IsMultiselect, DisplayDirectories));
                     }
@@ -508,9 +509,10 @@ namespace SydaRio.ViewModels
                             Thread.Sleep(10);
                             Dispatcher.Invoke(new System.Action(delegate { }), System.Windows.Threading.DispatcherPriority.Background);
                         }
-                        // The handler is detached before Dispose, so nothing the old model raises
+                        // The handlers are detached before Dispose, so nothing the old model raises
                         // while shutting down reaches this page.
                         _model.PropertyChanged -= item_PropertyChanged;
+                        _model.DirectoryRoots.CollectionChanged -= DirectoryRoots_CollectionChanged;
                         _model.Dispose();
                     }
                     _model = value;
@@ -520,7 +522,9 @@ namespace SydaRio.ViewModels
                     _model.PropertyChanged += item_PropertyChanged;
                     OnPropertyChanged(nameof(Model));
                     // The rebuild goes through RootItems, so the collection's own handler attaches
-                    // item_PropertyChanged to each new item.
+                    // item_PropertyChanged to each new item. Clear raises only Reset, so the old
+                    // items are detached first.
+                    foreach (var ri in RootItems) ri.PropertyChanged -= item_PropertyChanged;
                     RootItems.Clear();
                     RootItems.AddRange(_model.DirectoryRoots.Select(dr => new FileSystemTreeViewItem(dr, IsMultiselect, DisplayDirectories)));
 
@@ -557,6 +561,7 @@ namespace SydaRio.ViewModels
             }
             else if (e.Action == NotifyCollectionChangedAction.Reset)
             {
+                foreach (var ri in RootItems) ri.PropertyChanged -= item_PropertyChanged;
                 RootItems.Clear();
                 RootItems.AddRange(_model.DirectoryRoots.Select(dr => new FileSystemTreeViewItem(dr, IsMultiselect, DisplayDirectories)));
             }

@@ -272,10 +272,12 @@ namespace SydaRio.ViewModels
             this.Model = new FileSystem.ControllerFileSystemModel(Controllers[SelectedControllerIndex]);
 
             // Loading the roots can be slow, so it runs off the UI thread. The buttons are
-            // refreshed on the dispatcher once the roots are in.
+            // refreshed on the dispatcher once the roots are in. The new model is taken before
+            // the work is queued, so a later replacement is not filled instead.
+            var model = Model;
             ThreadPool.QueueUserWorkItem((state) =>
             {
-                Model.AddRoots();
+                model.AddRoots();
 
                 DoDispatched(() =>
                 {
@@ -520,7 +522,9 @@ namespace SydaRio.ViewModels
                         {
                             _hasEnoughFreeDiskSpace = true;
 
-                            SetStatusText("", false);
+                            // Only a low-space warning is cleared; an overwrite warning stays.
+                            if (StatusLines.Any(l => l.Text == Resources.SelectFileViewModel_StatusText_Warning_NotEnoughDiskSpace))
+                                SetStatusText("", false);
                         }
                     });
             }

@@ -16,10 +16,10 @@ namespace SydaRio.ViewModels {
     /// </summary>
     public class SelectUpdateFileViewModel : SelectSingleFileViewModel {
         /// <summary>
-        /// The dots are unescaped, so any character is accepted between the one- or two-digit
-        /// parts. The optional "(NN)" suffix is captured as the firmware index.
+        /// Three one- or two-digit parts separated by dots. The optional "(NN)" suffix is captured
+        /// as the firmware index.
         /// </summary>
-        private static Regex versionRegex = new Regex(@"([0-9][0-9]?.[0-9][0-9]?.[0-9][0-9]?)(?:\(([0-9][0-9])\))?");
+        private static Regex versionRegex = new Regex(@"([0-9][0-9]?\.[0-9][0-9]?\.[0-9][0-9]?)(?:\(([0-9][0-9])\))?");
 
         public override string MainTitle {
             get { return Resources.Wizard_MainTitle_SelectUpdateFile; }
@@ -88,9 +88,7 @@ namespace SydaRio.ViewModels {
                 return false;
             }
 
-            // Version.Parse can throw for text such as "1x2x3", where the unescaped dots matched
-            // other characters. The throw reaches the catch in OnCheckSelectedFile, which then
-            // reports the file as invalid.
+            // The pattern matches only dot-separated groups, so Version.Parse gets a valid version.
             version = Version.Parse(match.Groups[1].Value);
 
             // A missing or unparsable index yields 0, while the version itself still counts as

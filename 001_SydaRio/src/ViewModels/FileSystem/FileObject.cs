@@ -380,12 +380,12 @@ namespace SydaRio.ViewModels.FileSystem
         /// </summary>
         public void RemoveFileName()
         {
-            // Only roots that are or may be directories are changed. The absolute path is
+            // Only roots that are or may be files are changed. The absolute path is
             // shortened to its directory, or, without one, the name is replaced by the directory
             // of Path.
             if (IsRoot)
             {
-                if (IsDirectory != false)
+                if (IsDirectory != true)
                 {
                     if (_absolutePath != null)
                     {

@@ -273,12 +273,11 @@ namespace SydaRio.ViewModels.FileSystem
             {
                 if (File != null && _children == null)
                 {
-                    // Children is built lazily from the current FileObject children. The handler
-                    // below only sees later changes. Each added item is subscribed for forwarding.
+                    // Children is built lazily from the current FileObject children, added after
+                    // the handler below. Each added item is subscribed for forwarding.
                     // Items without a file, such as the dummy, and files when only directories are
                     // shown, stay out of FilteredChildren.
-                    _children = new ObservableCollection<FileSystemTreeViewItem>(
-                        File.Children.Select(f => new FileSystemTreeViewItem(f, IsMultiselect, DisplayOnlyDirectories)));
+                    _children = new ObservableCollection<FileSystemTreeViewItem>();
 
                     _filteredChildren = new ObservableCollection<FileSystemTreeViewItem>();
                     _children.CollectionChanged += (s, e) =>
@@ -308,6 +307,10 @@ namespace SydaRio.ViewModels.FileSystem
                             }
                         }
                     };
+                    foreach (FileObject f in File.Children)
+                    {
+                        _children.Add(new FileSystemTreeViewItem(f, IsMultiselect, DisplayOnlyDirectories));
+                    }
                 }
                 return _children;
             }
@@ -499,13 +502,13 @@ namespace SydaRio.ViewModels.FileSystem
                 DoDispatched(() =>
                 {
                     // DoDispatched runs synchronously, so mustRead is already set when it is
-                    // tested below. In multiselect mode, the children are cleared only while the
-                    // dummy is the only entry. Otherwise the dummy alone is removed. Either way, a
+                    // tested below. In multiselect mode, the dummy is removed only while it is the
+                    // only entry. Otherwise the dummy alone is removed. Either way, a
                     // second expansion reads nothing.
                     if (_children.Count == 1 && _children[0] == Dummy &&
                         IsMultiselect)
                     {
-                        _children.Clear();
+                        _children.Remove(Dummy);
                         mustRead = true;
                     }
                     else if (!IsMultiselect)
@@ -549,8 +552,7 @@ namespace SydaRio.ViewModels.FileSystem
                                 {
                                     foreach (FileObject child in File.Children)
                                     {
-                                        FileSystemTreeViewItem cc = FindItemForPath(
-                                            System.IO.Path.Combine(File.Name, child.Name).Trim(System.IO.Path.DirectorySeparatorChar));
+                                        FileSystemTreeViewItem cc = FindItemForPath(child.Path.Path);
                                         if (cc != null)
                                         {
                                             cc.IsSelected = true;

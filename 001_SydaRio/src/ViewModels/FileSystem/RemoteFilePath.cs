@@ -70,10 +70,10 @@ namespace SydaRio.ViewModels.FileSystem
         public override bool IsOnDriveA { get { return Path.Trim('/').StartsWith("A:", System.StringComparison.InvariantCultureIgnoreCase); } }
         public override bool IsOnDriveS { get { return Path.Trim('/').StartsWith("S:", System.StringComparison.InvariantCultureIgnoreCase); } }
         /// <summary>
-        /// Drops the two-character drive prefix; this only works when the path does not start with
-        /// a slash, because "/A:/x" would lose "/A" instead.
+        /// Drops the two-character drive prefix after any leading slashes, so "A:/x" and "/A:/x"
+        /// both give "/x".
         /// </summary>
-        public RemoteFilePath WithoutDrive { get { return new RemoteFilePath(IsOnAnyDrive ? Path.Substring(2) : Path); } }
+        public RemoteFilePath WithoutDrive { get { return new RemoteFilePath(IsOnAnyDrive ? Path.TrimStart('/').Substring(2) : Path); } }
         /// <summary>
         /// True for a single segment, e.g. "A:", "S:/" or a bare name off any drive.
         /// </summary>

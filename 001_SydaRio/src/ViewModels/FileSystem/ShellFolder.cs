@@ -28,6 +28,7 @@ namespace SydaRio.ViewModels.FileSystem
                 desktop.BindToObject(_pidl, IntPtr.Zero, ref Shell32.Guid_IShellFolder.IID_IShellFolder, out _internal);
                 desktop.GetDisplayNameOf(_pidl, Shell32.ESHGDN.SHGDN_NORMAL, out Shell32.STRRET strRet);
                 DisplayName = Marshal.PtrToStringAuto(strRet.data.pStr);
+                Marshal.FreeCoTaskMem(strRet.data.pOleStr);
 
                 Marshal.ReleaseComObject(desktop);
             }
@@ -68,10 +69,12 @@ namespace SydaRio.ViewModels.FileSystem
                         break;
                     _internal.GetDisplayNameOf(pidl, Shell32.ESHGDN.SHGDN_NORMAL, out Shell32.STRRET strRet);
                     var folder = Marshal.PtrToStringAuto(strRet.data.pStr);
+                    Marshal.FreeCoTaskMem(strRet.data.pOleStr);
                     // The FORPARSING name gives the absolute path used to spot known folders that
                     // are already listed.
                     _internal.GetDisplayNameOf(pidl, Shell32.ESHGDN.SHGDN_FORPARSING, out strRet);
                     var absFolder = Marshal.PtrToStringAuto(strRet.data.pStr);
+                    Marshal.FreeCoTaskMem(strRet.data.pOleStr);
 
                     _internal.BindToObject(pidl, IntPtr.Zero, ref Shell32.Guid_IShellFolder.IID_IShellFolder, out Shell32.IShellFolder subfolder);
                     returnedFolders.Add(new ShellFolder(this, subfolder, Shell32.ILCombine(_pidl, pidl))
@@ -79,6 +82,8 @@ namespace SydaRio.ViewModels.FileSystem
                         DisplayName = folder,
                         AbsolutePath = absFolder
                     });
+                    // ILCombine made a copy, so the relative pidl from the enumerator is freed.
+                    Marshal.FreeCoTaskMem(pidl);
                 }
                 Marshal.ReleaseComObject(result);
                 // At the root, known folders not already shown among the drives are added in
@@ -104,13 +109,15 @@ namespace SydaRio.ViewModels.FileSystem
                     {
                         desktop.GetDisplayNameOf(pidl, Shell32.ESHGDN.SHGDN_FORPARSING, out Shell32.STRRET strRet);
                         var absFolder = Marshal.PtrToStringAuto(strRet.data.pStr);
+                        Marshal.FreeCoTaskMem(strRet.data.pOleStr);
 
                         if (!returnedFolders.Any(r => r.AbsolutePath == absFolder))
                         {
-                            desktop.BindToObject(_pidl, IntPtr.Zero, ref Shell32.Guid_IShellFolder.IID_IShellFolder, out Shell32.IShellFolder folder);
+                            desktop.BindToObject(pidl, IntPtr.Zero, ref Shell32.Guid_IShellFolder.IID_IShellFolder, out Shell32.IShellFolder folder);
 
                             desktop.GetDisplayNameOf(pidl, Shell32.ESHGDN.SHGDN_NORMAL, out strRet);
                             var val = Marshal.PtrToStringAuto(strRet.data.pStr);
+                            Marshal.FreeCoTaskMem(strRet.data.pOleStr);
 
                             sortLater.Add(new ShellFolder(this, folder, pidl)
                             {
