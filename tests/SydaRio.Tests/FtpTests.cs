@@ -90,6 +90,40 @@ namespace SydaRio.Tests
         }
 
         [Fact]
+        public void FtpLoginRefusedWithNobodyToAskIsNotAuthenticated()
+        {
+            var controller = StartController("127.0.0.140");
+            Client(controller, new Logins()).Dispose();
+
+            var client = Client(controller, new Logins(new Credentials("admin", "wrong")));
+            Assert.False(client.Connect());
+            Assert.Equal(FtpNotConnectedReason.NotAuthenticated, client.NotConnectedReason);
+            client.Dispose();
+        }
+
+        [Fact]
+        public void UploadReplacesAFileAndGoesToTheDirectoryAskedForAfterAFailureAndAReconnect()
+        {
+            var controller = StartController("127.0.0.141");
+            Directory.CreateDirectory(Path.Combine(controller.RootFolder, "dir"));
+            File.WriteAllText(Path.Combine(controller.RootFolder, "dir", "a.txt"), "old");
+            var client = Client(controller, new Logins(new Credentials("admin", "wago"), new Credentials("admin", "wago")));
+            Assert.True(client.Connect());
+            Func<string, FTPFile> file = name => new FTPFile(new MemoryStream(Encoding.UTF8.GetBytes("new content")), name);
+
+            using (var cancel = new CancellationTokenSource())
+                Assert.Equal(FtpResult.Ok, client.UploadFile(file("a.txt"), "/dir", cancel.Token));
+            Assert.Equal("new content", File.ReadAllText(Path.Combine(controller.RootFolder, "dir", "a.txt")));
+
+            Assert.Equal(FtpResult.Error, client.UploadFile(file("b.txt"), "/missing"));
+            Assert.Equal(FtpResult.Error, client.UploadFile(file("b.txt"), "/missing"));
+            Assert.True(client.Connect());
+            Assert.Equal(FtpResult.Ok, client.UploadFile(file("b.txt"), "/dir"));
+            Assert.True(File.Exists(Path.Combine(controller.RootFolder, "dir", "b.txt")));
+            client.Dispose();
+        }
+
+        [Fact]
         public void SshCommandGivesItsOutputAndExitStatus()
         {
             var controller = StartController("127.0.0.24");
@@ -116,6 +150,26 @@ namespace SydaRio.Tests
             Assert.Equal(controller.SshHostKey + "\n", security.GetInfo(address).Key.ToStringOpenSSH(""));
             if (!connects)
                 Assert.Equal(FtpNotConnectedReason.HostNotValidated, client.NotConnectedReason);
+            client.Dispose();
+        }
+
+        [Theory]
+        [InlineData("127.0.0.142", true, "wago")]
+        [InlineData("127.0.0.143", false, "oblerio")]
+        public void AcceptAllAndDenyAllDecideForANewHostKey(string address, bool acceptAll, string password)
+        {
+            var controller = StartController(address);
+            controller.Users["admin"] = password;
+            var logins = new Logins(new Credentials("admin", password));
+            var security = new SecurityManager(null, null);
+            if (acceptAll)
+                security.AcceptAll();
+            else
+                security.DenyAll();
+            var client = Client(controller, logins, security);
+
+            Assert.Equal(acceptAll, client.Connect(true));
+            Assert.Empty(logins.HostKeyQueries);
             client.Dispose();
         }
 

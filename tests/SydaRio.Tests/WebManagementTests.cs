@@ -96,15 +96,17 @@ namespace SydaRio.Tests
             }
         }
 
-        [Fact]
-        public void TheSshPortIsUnlockedForAJobAndLockedAgain()
+        [Theory]
+        [InlineData("127.0.0.103", "wago")]
+        [InlineData("127.0.0.144", "wa\"g\\o")]
+        public void TheSshPortIsUnlockedForAJobAndLockedAgain(string address, string password)
         {
-            using (var controller = Start("127.0.0.103", c => { c.SshServiceEnabled = false; c.FirewallEnabled = true; c.SshFirewallOpen = false; }))
+            using (var controller = Start(address, c => { c.SshServiceEnabled = false; c.FirewallEnabled = true; c.SshFirewallOpen = false; c.Users["admin"] = password; }))
             {
-                Assert.Throws<ControllerCommunicationException>(() => Identify("127.0.0.103", password: "wrong").Communication.UseSshWithUnlock());
+                Assert.Throws<ControllerCommunicationException>(() => Identify(address, password: "wrong").Communication.UseSshWithUnlock());
                 Assert.False(controller.SshServiceEnabled);
 
-                var comm = Identify("127.0.0.103").Communication;
+                var comm = Identify(address, password).Communication;
                 using (comm.UseSshWithUnlock())
                 {
                     Assert.True(comm.IsSshConnected);

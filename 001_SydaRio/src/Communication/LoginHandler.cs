@@ -25,10 +25,13 @@ namespace SydaRio.Communication
             lock (_mutex)
             {
                 // Without RememberLogin, moving to a different controller drops the login last
-                // used; this indexes _currentCredentials before its null check, so
+                // used, once; this indexes _currentCredentials before its null check, so
                 // InitDefaultCredentials must run first.
                 if (!DialogService.Instance.RememberLogin && _lastControllers[type] != "" && controllerString != _lastControllers[type])
+                {
                     _currentCredentials[type].RemoveAt(0);
+                    _lastControllers[type] = "";
+                }
 
                 if (_currentCredentials == null)
                     return null;
@@ -71,37 +74,46 @@ namespace SydaRio.Communication
         /// </summary>
         public void Invalidate(CredentialType type)
         {
-            if (_currentCredentials[type].Count > 0)
-                _currentCredentials[type].RemoveAt(0);
+            lock (_mutex)
+            {
+                if (_currentCredentials[type].Count > 0)
+                    _currentCredentials[type].RemoveAt(0);
 
-            _lastControllers[type] = "";
+                _lastControllers[type] = "";
+            }
         }
 
         public void SetKnownGood(CredentialType type, string controllerString, Credentials credentials)
         {
-            var lookup = _knownGoodCredentials[type];
-
-            // A null login removes the controller's known-good entry instead of storing null.
-            if (credentials != null)
+            lock (_mutex)
             {
-                if (!lookup.ContainsKey(controllerString))
-                    lookup.Add(controllerString, credentials);
-                else
-                    lookup[controllerString] = credentials;
+                var lookup = _knownGoodCredentials[type];
+
+                // A null login removes the controller's known-good entry instead of storing null.
+                if (credentials != null)
+                {
+                    if (!lookup.ContainsKey(controllerString))
+                        lookup.Add(controllerString, credentials);
+                    else
+                        lookup[controllerString] = credentials;
+                }
+                else if (lookup.ContainsKey(controllerString))
+                    lookup.Remove(controllerString);
             }
-            else if (lookup.ContainsKey(controllerString))
-                lookup.Remove(controllerString);
         }
 
         public void PushCredentials(CredentialType type, Credentials credentials, string controllerString)
         {
-            var cred = _currentCredentials[type].FirstOrDefault();
+            lock (_mutex)
+            {
+                var cred = _currentCredentials[type].FirstOrDefault();
 
-            // The same user and password at the front is not inserted twice.
-            if (cred == null || cred.User != credentials.User || cred.Password != credentials.Password)
-                _currentCredentials[type].Insert(0, credentials);
+                // The same user and password at the front is not inserted twice.
+                if (cred == null || cred.User != credentials.User || cred.Password != credentials.Password)
+                    _currentCredentials[type].Insert(0, credentials);
 
-            _lastControllers[type] = controllerString;
+                _lastControllers[type] = controllerString;
+            }
         }
 
         Credentials QueryLogin(LoginType type, string controllerString)

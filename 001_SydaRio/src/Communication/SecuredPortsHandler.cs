@@ -315,7 +315,8 @@ namespace SydaRio.Communication
                             // The interface name comes from the device's firewall backup, so it is
                             // quoted before it goes into the shell command. For a'b the result is
                             // 'a'\''b'.
-                            ExecuteConfigTool("sudo /etc/config-tools/firewall iocheck --set-if {1} {0}; echo $?", QuoteShellArgument(unlocked.Key), unlock ? "on" : "off");
+                            if (ExecuteConfigTool("sudo /etc/config-tools/firewall iocheck --set-if {1} {0}; echo $?", QuoteShellArgument(unlocked.Key), unlock ? "on" : "off") == null)
+                                throw new ControllerCommunicationException(Resources.LogViewModel_EntryText_CouldNotApplyIoCheckFirewall);
                             applyChanges = true;
                         }
 
@@ -501,7 +502,7 @@ namespace SydaRio.Communication
             if (response != null)
             {
                 var responseJson = JsonConvert.DeserializeObject<ConfigToolJson>(response);
-                if (responseJson != null && responseJson.aDeviceResponse.Count > 0)
+                if (responseJson != null && responseJson.aDeviceResponse != null && responseJson.aDeviceResponse.Count > 0)
                 {
                     return responseJson.aDeviceResponse[0].resultString;
                 }
@@ -512,7 +513,8 @@ namespace SydaRio.Communication
 
         /// <summary>
         /// Asks for credentials until the login succeeds or the handler returns null. On status 20
-        /// the stored credentials are invalidated and cleared as known-good before asking again.
+        /// the stored credentials are invalidated and cleared as known-good before asking again;
+        /// any other answer fails the login.
         /// </summary>
         private bool LoginWbm()
         {
@@ -520,13 +522,13 @@ namespace SydaRio.Communication
 
             while (credentials != null) // exit branch: credentials == null
             {
-                var request = CreateWbmPostRequest("/wbm/login.php", string.Format("{{\"username\":\"{0}\",\"password\":\"{1}\"}}", credentials.User, credentials.Password));
+                var request = CreateWbmPostRequest("/wbm/login.php", JsonConvert.SerializeObject(new { username = credentials.User, password = credentials.Password }));
                 var response = GetRequest(request);
 
                 // Falls back to the newer login path when the old one gives no response.
                 if (response == null)
                 {
-                    request = CreateWbmPostRequest("/wbm/php/authentication/login.php", string.Format("{{\"username\":\"{0}\",\"password\":\"{1}\"}}", credentials.User, credentials.Password));
+                    request = CreateWbmPostRequest("/wbm/php/authentication/login.php", JsonConvert.SerializeObject(new { username = credentials.User, password = credentials.Password }));
                     response = GetRequest(request);
                 }
 
@@ -550,8 +552,12 @@ namespace SydaRio.Communication
                             credentials = _login.GetCredentials(CredentialType.Standard, Communication.Address, LoginType.Wbm);
                             if (credentials == null)
                                 return false;
+                            continue;
                         }
                     }
+
+                    // Any other answer is a failed login.
+                    break;
                 }
                 else
                 {
@@ -664,7 +670,8 @@ namespace SydaRio.Communication
                         var applyChanges = false;
                         foreach (var unlocked in SshPort.FirewallPortEnabled.Where(x => x.Key != "WAN" && !x.Value))
                         {
-                            CallConfigToolWbm("firewall", new[] { "ssh", "--set-if", unlock ? "on" : "off", unlocked.Key }, false);
+                            if (CallConfigToolWbm("firewall", new[] { "ssh", "--set-if", unlock ? "on" : "off", unlocked.Key }, false) == null)
+                                throw new ControllerCommunicationException(Resources.LogViewModel_EntryText_CouldNotApplySshFirewall);
                             applyChanges = true;
                         }
 

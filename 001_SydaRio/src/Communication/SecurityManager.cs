@@ -42,12 +42,16 @@ namespace SydaRio.Communication
                         var index = entry.IndexOf(' ');
                         if (index >= 0 && index <= entry.Length)
                         {
-                            var address = entry.Substring(0, index);
-                            var key = KeyFromEntry(entry.Substring(index + 1));
+                            try
+                            {
+                                var address = entry.Substring(0, index);
+                                var key = KeyFromEntry(entry.Substring(index + 1));
 
-                            var data = GetData(address, key);
-                            data.SetConfiguredState(SecurityState.AcceptedPermanently);
-                            data.SetKnownKey(key);
+                                var data = GetData(address, key);
+                                data.SetConfiguredState(SecurityState.AcceptedPermanently);
+                                data.SetKnownKey(key);
+                            }
+                            catch { }
                         }
                     }
                 }
@@ -121,6 +125,7 @@ namespace SydaRio.Communication
                 {
                     if (_overrideAll == OverrideAll.Accept) Accept(client.Uri.Host, key, false);
                     else if (_overrideAll == OverrideAll.Deny) Deny(client.Uri.Host, key);
+                    data = GetData(client.Uri.Host, key);
                 }
 
                 if (data.ConfiguredState == SecurityState.AcceptedPermanently || data.ConfiguredState == SecurityState.AcceptedOnce)

@@ -194,9 +194,8 @@ namespace SydaRio.ViewModels
                 SelectedFileName = candidates.FirstOrDefault(x => x == Settings.Default.LastSelectedConfigurationFile) ?? candidates.First(),
                 UseSelectedFile = true
             };
-            var w = new SelectConfigurationFileDialog() { DataContext = vm };
             bool? d = null;
-            DoDispatched(() => d = w.ShowDialog());
+            DoDispatched(() => d = new SelectConfigurationFileDialog() { DataContext = vm }.ShowDialog());
 
             // Only an explicit cancel aborts; a null result is treated like confirmation.
             if (d == false)

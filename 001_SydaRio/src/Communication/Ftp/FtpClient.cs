@@ -96,6 +96,7 @@ namespace SydaRio.Communication.Ftp
             }
 
             _existingDirectoryCache.Clear();
+            oldDir = "";
 
             var credentialType = pfc ? CredentialType.Pfc : CredentialType.Standard;
 
@@ -155,6 +156,7 @@ namespace SydaRio.Communication.Ftp
                 }
                 catch (FTPAuthenticationException faex)
                 {
+                    NotConnectedReason = FtpNotConnectedReason.NotAuthenticated;
                     OnLoginEventOccurred(false, Connection.ServerAddress, credentials.User);
                     Debug.WriteLine($"Login using \"{credentials.User}\" on host \"{Connection.ServerAddress}\" failed!");
                     LoginHandler.Invalidate(credentialType);
@@ -234,8 +236,8 @@ namespace SydaRio.Communication.Ftp
 		public void Dispose()
 		{
 			_isDisposed = true;
-			Connection.Close(Connection.Protocol == FileTransferProtocol.SFTP);
-			Connection.Dispose();
+			Connection?.Close(Connection.Protocol == FileTransferProtocol.SFTP);
+			Connection?.Dispose();
 		}
 
         public IEnumerable<RemoteDeviceDirEntry> GetDirectoryContents(string dir)
@@ -376,7 +378,6 @@ namespace SydaRio.Communication.Ftp
                     Connection.KeepAliveTransfer = true;
                     Connection.KeepAlivePeriodSecs = 10;
                     Connection.RetryCount = 3;
-                    Connection.ResumeNextTransfer();
 
                     if (file.SourceStream != null)
                         task =
@@ -439,12 +440,12 @@ namespace SydaRio.Communication.Ftp
 
 			if(!targetDirectoryPath.Equals(oldDir))
 			{
-		        oldDir = targetDirectoryPath;
 				try
 				{
 					if (!Connection.ChangeWorkingDirectory(targetDirectoryPath) &&
 					    !Connection.ChangeWorkingDirectory(targetDirectoryPath.ToUpper()))
 						return false;
+					oldDir = targetDirectoryPath;
 				}
 				catch (FTPException ftp)
 				{
