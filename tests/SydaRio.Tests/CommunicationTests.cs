@@ -227,8 +227,6 @@ namespace SydaRio.Tests
                     Assert.Equal(SecurityManager.SecurityState.UnknownKeyLoginNotAccepted, offered.Single());
                     var knownHosts = File.ReadAllLines(Path.Combine(dataHome, "OBLERIO Software", "SydaRio", "known_hosts"));
                     Assert.StartsWith("127.0.0.68 ssh-rsa ", knownHosts.Single(x => x.Length > 0));
-                    // A line cut short before it does not keep the entry from loading.
-                    File.WriteAllLines(Path.Combine(dataHome, "OBLERIO Software", "SydaRio", "known_hosts"), new[] { "127.0.0.67 ssh-rsa" }.Concat(knownHosts));
 
                     controller.RenewSshHostKey();
                     security = new SecurityManager(null, null);

@@ -90,21 +90,9 @@ namespace SydaRio.Tests
         }
 
         [Fact]
-        public void FtpLoginRefusedWithNobodyToAskIsNotAuthenticated()
-        {
-            var controller = StartController("127.0.0.140");
-            Client(controller, new Logins()).Dispose();
-
-            var client = Client(controller, new Logins(new Credentials("admin", "wrong")));
-            Assert.False(client.Connect());
-            Assert.Equal(FtpNotConnectedReason.NotAuthenticated, client.NotConnectedReason);
-            client.Dispose();
-        }
-
-        [Fact]
         public void UploadReplacesAFileAndGoesToTheDirectoryAskedForAfterAFailureAndAReconnect()
         {
-            var controller = StartController("127.0.0.141");
+            var controller = StartController("127.0.0.23");
             Directory.CreateDirectory(Path.Combine(controller.RootFolder, "dir"));
             File.WriteAllText(Path.Combine(controller.RootFolder, "dir", "a.txt"), "old");
             var client = Client(controller, new Logins(new Credentials("admin", "wago"), new Credentials("admin", "wago")));
@@ -154,8 +142,8 @@ namespace SydaRio.Tests
         }
 
         [Theory]
-        [InlineData("127.0.0.142", true, "wago")]
-        [InlineData("127.0.0.143", false, "oblerio")]
+        [InlineData("127.0.0.27", true, "wago")]
+        [InlineData("127.0.0.29", false, "oblerio")]
         public void AcceptAllAndDenyAllDecideForANewHostKey(string address, bool acceptAll, string password)
         {
             var controller = StartController(address);

@@ -98,7 +98,7 @@ namespace SydaRio.Tests
 
         [Theory]
         [InlineData("127.0.0.103", "wago")]
-        [InlineData("127.0.0.144", "wa\"g\\o")]
+        [InlineData("127.0.0.105", "wa\"g\\o")]
         public void TheSshPortIsUnlockedForAJobAndLockedAgain(string address, string password)
         {
             using (var controller = Start(address, c => { c.SshServiceEnabled = false; c.FirewallEnabled = true; c.SshFirewallOpen = false; c.Users["admin"] = password; }))
