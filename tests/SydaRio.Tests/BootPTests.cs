@@ -4,8 +4,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using ControllerStandIn;
+using DhcpDotNet;
 using SydaRio.Communication;
+using SydaRio.Communication.Dhcp;
 using Xunit;
 
 namespace SydaRio.Tests
@@ -67,6 +72,48 @@ namespace SydaRio.Tests
                 Assert.Null(controller.RequestAddress(false, server, TimeSpan.FromSeconds(2)));
                 bootP.IsActivated = false;
                 Assert.Contains(found, x => x.MacAddress == "00:30:DE:00:00:99" && x.Ip == null && !x.IsReadyForStaticConfiguration);
+            }
+        }
+
+        [Fact]
+        public void AMalformedPacketIsDroppedAndADiscoverWithAPadOptionIsAnswered()
+        {
+            var server = IPAddress.Parse("10.77.0.2");
+            // Stays on, as above.
+            StartServer(false, server, new BlockingCollection<Status>(), new List<BootPEventArgs>());
+            using (var client = new UdpClient(new IPEndPoint(IPAddress.Any, 68)))
+            {
+                client.Client.ReceiveTimeout = 5000;
+                // A message type option without a value, then a Discover whose options begin with a pad.
+                foreach (var options in new[] { new byte[] { 53, 0 }, new byte[] { 0, 53, 1, 1 } })
+                {
+                    var bytes = new Dhcpv4Packet { op = 1, htype = 1, hlen = 6, xid = new byte[] { 1, 2, 3, 4 }, chaddr = new byte[] { 0, 0x30, 0xde, 0, 0, 0x11 }, dhcpOptions = options }.buildPacket();
+                    client.Send(bytes, bytes.Length, new IPEndPoint(server, 67));
+                }
+                IPEndPoint remote = null;
+                var offer = new Dhcpv4Packet();
+                Assert.True(offer.parsePacket(client.Receive(ref remote)));
+                Assert.Equal("10.77.0.10", new IPAddress(offer.yiaddr).ToString());
+            }
+        }
+
+        [Fact]
+        public void ADhcpServerThatAnswersLateIsFound()
+        {
+            // Bound to the broadcast address, it hears the Discover beside the servers on 67 of the other tests.
+            using (var server = new UdpClient(new IPEndPoint(IPAddress.Broadcast, 67)))
+            using (var sender = new UdpClient())
+            {
+                Task.Run(() =>
+                {
+                    IPEndPoint remote = null;
+                    var discover = new Dhcpv4Packet();
+                    discover.parsePacket(server.Receive(ref remote));
+                    Thread.Sleep(300);
+                    var offer = new Dhcpv4Packet { op = 2, htype = 1, hlen = 6, xid = discover.xid, chaddr = discover.chaddr, dhcpOptions = new byte[] { 53, 1, 2 } }.buildPacket();
+                    sender.Send(offer, offer.Length, remote);
+                });
+                Assert.True(new DhcpTester().FindDhcpServer(IPAddress.Parse("10.77.0.3")));
             }
         }
     }

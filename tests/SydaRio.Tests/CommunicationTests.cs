@@ -100,6 +100,63 @@ namespace SydaRio.Tests
         }
 
         [Fact]
+        public void SearchReportsAControllerThatStopsAnsweringWhileItIsReadAsNoControllerAndFinishes()
+        {
+            using (var controller = Start750("127.0.0.130"))
+            {
+                var ping = new ControllerPing(Settings()) { Finished = new CountdownEvent(1), RequirePlc = true };
+                var responses = new List<ControllerRespondedEventArgs>();
+                ping.ControllerResponded += (s, e) => { lock (responses) responses.Add(e); };
+                string reading = string.Format(Properties.Resources.SelectController_CommunicationEventType_ReadingInformation, "127.0.0.130");
+                ping.PropertyChanged += (s, e) => { if (e.PropertyName == "ProgressText" && ping.ProgressText == reading) controller.Dispose(); };
+
+                Assert.True(ping.PreparePingExecution(new EthernetEntry("127.0.0.130")));
+                ping.StartPing();
+
+                Assert.True(ping.Finished.Wait(TimeSpan.FromSeconds(60)));
+                Assert.False(Assert.Single(responses).ControllerExists);
+                Assert.False(ping.IsRunning);
+            }
+        }
+
+        [Fact]
+        public void SearchCancelledWhileTheLastControllerIsIdentifiedFinishes()
+        {
+            using (StartPfc("127.0.0.131"))
+            {
+                var ping = new ControllerPing(Settings()) { Finished = new CountdownEvent(1) };
+                var responses = new List<ControllerRespondedEventArgs>();
+                ping.ControllerResponded += (s, e) => { lock (responses) responses.Add(e); };
+                ping.PropertyChanged += (s, e) => { if (e.PropertyName == "ProgressText" && !string.IsNullOrEmpty(ping.ProgressText)) ping.IsCancelling = true; };
+
+                Assert.True(ping.PreparePingExecution(new EthernetEntry("127.0.0.131")));
+                ping.StartPing();
+
+                Assert.True(ping.Finished.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Empty(responses);
+                Assert.False(ping.IsRunning);
+            }
+        }
+
+        /// <summary>SelectControllerViewModel counts a serial probe on its thread while CheckPort's pool thread counts another.</summary>
+        [Fact]
+        public void TheSerialLinesBusyCountHoldsWhenThreadsCountAtOnce()
+        {
+            var serial = new SerialCommunication();
+            serial.AddBusy();
+            var threads = Enumerable.Range(0, 2).Select(_ => new Thread(() =>
+            {
+                for (int i = 0; i < 100000; i++) { serial.AddBusy(); serial.RemoveBusy(); }
+            })).ToList();
+            threads.ForEach(x => x.Start());
+            threads.ForEach(x => x.Join());
+
+            Assert.True(serial.IsBusy);
+            serial.RemoveBusy();
+            Assert.False(serial.IsBusy);
+        }
+
+        [Fact]
         public void TheConfigurationsLimitationsAreCheckedAgainstAController()
         {
             using (StartPfc("127.0.0.72"))

@@ -45,6 +45,9 @@ namespace SydaRio.Communication
         {
             _controller = controller;
             this.LoginHandler = controller.Communication.CommunicationSettings.LoginHandler;
+            // Unknown until the device's page gives the value.
+            FreeDiskSpace = -1;
+            TotalDiskSpace = -1;
         }
 
         private ILoginHandler LoginHandler { get; set; }

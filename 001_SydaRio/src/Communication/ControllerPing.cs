@@ -324,7 +324,12 @@ namespace SydaRio.Communication
             {
                 if (Finished.CurrentCount == 0 || IsCancelling)
                 {
-                    // We already cancelled - die
+                    // We already cancelled - die, counted down like any other result, so Finished
+                    // is still signalled.
+                    if (Finished.CurrentCount > 0)
+                    {
+                        UpdateProgress();
+                    }
                     return;
                 }
             }
@@ -392,6 +397,21 @@ namespace SydaRio.Communication
                 AddProgress(info.Communication.Address, CommunicationEventType.ReadingInformation);
                 // onlyMissing is true, so the identification just read is reused.
                 info.ReadInformation(true, RequirePlc, RequireSecurity);
+            }
+            catch
+            {
+                // A device that stops answering is reported and counted like one that can't be
+                // identified.
+                OnControllerResponded(new ControllerViewItem()
+                {
+                    IsSelected = false, CurrentIpAddress = entry.Address.ToString(),
+                    IpAddress = entry.Address.ToString(), FoundBy = ControllerFoundBy.Filter, UserComment = entry.Comment
+                }, false);
+                lock (_resultLock)
+                {
+                    UpdateProgress();
+                }
+                return;
             }
             finally
             {

@@ -181,8 +181,16 @@ namespace SydaRio.Communication
                 // A redirect after the post counts as success and is not followed.
                 request.AllowAutoRedirect = false;
 
-                using (var stream = request.GetRequestStream())
-                    stream.Write(dataBytes, 0, dataBytes.Length);
+                // An unreachable controller ends the tries as a failed request does.
+                try
+                {
+                    using (var stream = request.GetRequestStream())
+                        stream.Write(dataBytes, 0, dataBytes.Length);
+                }
+                catch (WebException)
+                {
+                    return null;
+                }
 
                 return request;
             };
@@ -269,12 +277,17 @@ namespace SydaRio.Communication
                     if (response == null)
                         return null;
 
+                    // The error response is closed at once, so that its connection is free for the
+                    // next try.
+                    var statusCode = response.StatusCode;
+                    response.Close();
+
                     // Status codes 200 or 302 reaching here are treated as success, with empty
                     // content.
-                    if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Found)
+                    if (statusCode == HttpStatusCode.OK || statusCode == HttpStatusCode.Found)
                         return "";
 
-                    if (response.StatusCode == HttpStatusCode.NotFound)
+                    if (statusCode == HttpStatusCode.NotFound)
                     {
                         version++;
                         continue;

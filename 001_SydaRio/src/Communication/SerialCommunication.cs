@@ -67,9 +67,9 @@ namespace SydaRio.Communication
 
 		public void AddBusy()
 		{
-			_busyCounter++;
-			// Only the step from 0 to 1 raises IsBusy, so nested calls stay silent.
-			if (_busyCounter == 1)
+			// Counted atomically, since CheckPort's pool thread and other threads count at the same
+			// time. Only the step from 0 to 1 raises IsBusy, so nested calls stay silent.
+			if (Interlocked.Increment(ref _busyCounter) == 1)
 			{
 				this.OnPropertyChanged(nameof(this.IsBusy));
 			}
@@ -77,10 +77,10 @@ namespace SydaRio.Communication
 
 		public void RemoveBusy()
 		{
-			_busyCounter--;
-			if (_busyCounter <= 0)
+			if (Interlocked.Decrement(ref _busyCounter) <= 0)
 			{
-				_busyCounter = 0;
+				// An unmatched call is undone, unless another thread has counted since.
+				Interlocked.CompareExchange(ref _busyCounter, 0, -1);
 				this.OnPropertyChanged(nameof(this.IsBusy));
 			}
 		}

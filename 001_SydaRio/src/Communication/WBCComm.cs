@@ -49,7 +49,7 @@ namespace SydaRio.Communication
             {
                 // Blocks the calling thread, with no timeout, until any other blocking instance
                 // has been disposed.
-                Monitor.Enter(_mutex);
+                _mutex.Wait();
             }
             try
             {
@@ -88,8 +88,9 @@ namespace SydaRio.Communication
             {
                 // Releases the lock on every failure, because a constructor that throws yields no
                 // object whose Dispose could release it.
+                Connection?.Dispose();
                 if (blockOthers) {
-                    Monitor.Exit(_mutex);
+                    _mutex.Release();
                 }
                 throw;
             }
@@ -370,7 +371,7 @@ namespace SydaRio.Communication
         /// Error texts are built once for the UI culture that is current when the type is first
         /// used.
         /// </summary>
-        private static readonly CWBCErrors _errors = new CWBCErrors((uint) CultureInfo.CurrentCulture.LCID);
+        private static readonly CWBCErrors _errors = new CWBCErrors((uint) CultureInfo.CurrentUICulture.LCID);
         public enum LicenseState
         {
             Licensed = 0,
@@ -526,18 +527,20 @@ namespace SydaRio.Communication
             return true;
         }
 
-        private static readonly object _mutex = new object();
+        // A semaphore rather than a monitor, so that another thread than the constructor's can release it.
+        private static readonly SemaphoreSlim _mutex = new SemaphoreSlim(1, 1);
         private bool _blockingMutex;
 
         public void Dispose()
         {
-            // The connection is disposed only when it is still connected. If it is open but not
-            // connected, it is left without being closed or disposed.
-            if (this.Connection != null && this.Connection.IsConnected(0))
+            // The connection is closed and disposed whether or not it is still connected, e.g.
+            // after the link dropped; a second Dispose finds nothing left to release.
+            if (this.Connection != null)
             {
                 this.Connection.Disconnect();
                 this.Connection.Close();
                 this.Connection.Dispose();
+                this.Connection = null;
             }
 
             // If wbcComm is null, the method returns before the lock is released.
@@ -547,9 +550,10 @@ namespace SydaRio.Communication
             } else
             {
                 this.wbcComm.Dispose();
+                this.wbcComm = null;
             }
             if (this._blockingMutex) { 
-                Monitor.Exit(_mutex);
+                _mutex.Release();
             }
         }
     }

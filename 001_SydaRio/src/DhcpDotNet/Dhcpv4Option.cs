@@ -41,6 +41,10 @@ namespace DhcpDotNet
                         byte tmpOptLengt = 0;
                         byte[] tmpValue = null;
 
+                        if ( tmpOptId.Equals(0) ) {
+                            // Pad: a single byte without length or value.
+                            continue;
+                        }
                         if ( !tmpOptId.Equals(255) ) {
                             tmpOptLengt = bReader.ReadByte();
                             // Near the end of the payload this can return fewer bytes than

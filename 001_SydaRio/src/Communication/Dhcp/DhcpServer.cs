@@ -40,8 +40,8 @@ namespace SydaRio.Communication.Dhcp
                 {
                     var t = _client.ReceiveAsync();
                     try {
-                        // Cancelling the token makes Wait throw, and any exception, including a
-                        // socket error, ends the loop rather than retrying.
+                        // Cancelling the token makes Wait throw, and that or a socket error ends
+                        // the loop rather than retrying; a packet that fails to be handled is dropped.
                         t.Wait(_token.Token);
                         var recvPacket = new Dhcpv4Packet();
                         if (recvPacket.parsePacket(t.Result.Buffer))
@@ -49,7 +49,7 @@ namespace SydaRio.Communication.Dhcp
                             Handle(recvPacket, t.Result.RemoteEndPoint);
                         }
                     } catch (Exception) {
-                        break;
+                        if (t.Status != TaskStatus.RanToCompletion) break;
                     }
                 }
             }).ContinueWith(result =>

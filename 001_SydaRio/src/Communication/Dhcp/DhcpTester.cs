@@ -45,15 +45,17 @@ namespace SydaRio.Communication.Dhcp
                 sw.Start();
 
                 var timeout = TimeSpan.FromSeconds(1);
+                Task<UdpReceiveResult> pending = null;
 
                 while (sw.Elapsed < timeout)
                 {
-                    var t = client.ReceiveAsync();
+                    var t = pending = pending ?? client.ReceiveAsync();
                     var recvPacket = new Dhcpv4Packet();
-                    // A receive that does not finish in 100 ms is abandoned and a new one started,
-                    // so the one-second limit is checked often.
+                    // A receive that does not finish in 100 ms is waited for again in the next
+                    // round, so the one-second limit is checked often.
                     if(t.Wait(TimeSpan.FromMilliseconds(100)))
                     {
+                        pending = null;
                         if (recvPacket.parsePacket(t.Result.Buffer))
                         {
                             var parser = new Dhcpv4Option();
