@@ -15,7 +15,7 @@ namespace SydaRio.Tests
 {
     /// <summary>
     /// Finding, identifying and securing controllers through ControllerPing, ControllerCommunication,
-    /// ControllerInformation and Controller, against controller stand-ins on 127.0.0.60-79 and 127.0.0.120.
+    /// ControllerInformation and Controller, against controller stand-ins on 127.0.0.60-79.
     /// </summary>
     public class CommunicationTests
     {
@@ -102,15 +102,15 @@ namespace SydaRio.Tests
         [Fact]
         public void SearchReportsAControllerThatStopsAnsweringWhileItIsReadAsNoControllerAndFinishes()
         {
-            using (var controller = Start750("127.0.0.130"))
+            using (var controller = Start750("127.0.0.74"))
             {
                 var ping = new ControllerPing(Settings()) { Finished = new CountdownEvent(1), RequirePlc = true };
                 var responses = new List<ControllerRespondedEventArgs>();
                 ping.ControllerResponded += (s, e) => { lock (responses) responses.Add(e); };
-                string reading = string.Format(Properties.Resources.SelectController_CommunicationEventType_ReadingInformation, "127.0.0.130");
+                string reading = string.Format(Properties.Resources.SelectController_CommunicationEventType_ReadingInformation, "127.0.0.74");
                 ping.PropertyChanged += (s, e) => { if (e.PropertyName == "ProgressText" && ping.ProgressText == reading) controller.Dispose(); };
 
-                Assert.True(ping.PreparePingExecution(new EthernetEntry("127.0.0.130")));
+                Assert.True(ping.PreparePingExecution(new EthernetEntry("127.0.0.74")));
                 ping.StartPing();
 
                 Assert.True(ping.Finished.Wait(TimeSpan.FromSeconds(60)));
@@ -122,14 +122,14 @@ namespace SydaRio.Tests
         [Fact]
         public void SearchCancelledWhileTheLastControllerIsIdentifiedFinishes()
         {
-            using (StartPfc("127.0.0.131"))
+            using (StartPfc("127.0.0.75"))
             {
                 var ping = new ControllerPing(Settings()) { Finished = new CountdownEvent(1) };
                 var responses = new List<ControllerRespondedEventArgs>();
                 ping.ControllerResponded += (s, e) => { lock (responses) responses.Add(e); };
                 ping.PropertyChanged += (s, e) => { if (e.PropertyName == "ProgressText" && !string.IsNullOrEmpty(ping.ProgressText)) ping.IsCancelling = true; };
 
-                Assert.True(ping.PreparePingExecution(new EthernetEntry("127.0.0.131")));
+                Assert.True(ping.PreparePingExecution(new EthernetEntry("127.0.0.75")));
                 ping.StartPing();
 
                 Assert.True(ping.Finished.Wait(TimeSpan.FromSeconds(30)));
@@ -214,10 +214,10 @@ namespace SydaRio.Tests
         [Fact]
         public void A750WithoutAnSdDriveIsNotTakenForFullBackupSupport()
         {
-            using (var controller = Start750("127.0.0.120"))
+            using (var controller = Start750("127.0.0.73"))
             {
                 Directory.Delete(Path.Combine(controller.RootFolder, "S:"));
-                var wago750 = Identify("127.0.0.120", Settings());
+                var wago750 = Identify("127.0.0.73", Settings());
                 wago750.ReadInformation(true, false, false);
                 Assert.Equal(SdCard.NotSupported, wago750.SdCard);
                 Assert.NotEqual(BackupRestoreSupport.FullSupport, wago750.BackupRestoreSupport);

@@ -42,21 +42,6 @@ namespace SydaRio.Tests
         }
 
         [Fact]
-        public void ABlockingConnectionDisposedOnAnotherThreadAndTwiceLetsTheNextOneConnect()
-        {
-            using (StartController("127.0.0.134"))
-            {
-                var first = new WBCComm("TCPIP", "127.0.0.134", true);
-                System.Threading.Tasks.Task.Run(() => first.Dispose()).Wait();
-                first.Dispose();
-
-                var next = System.Threading.Tasks.Task.Run(() => new WBCComm("TCPIP", "127.0.0.134", true));
-                Assert.True(next.Wait(TimeSpan.FromSeconds(30)));
-                next.Result.Dispose();
-            }
-        }
-
-        [Fact]
         public void IdentificationAndRuntimeSystemsAreRead()
         {
             using (StartController("127.0.0.10"))

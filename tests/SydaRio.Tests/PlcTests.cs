@@ -138,12 +138,12 @@ namespace SydaRio.Tests
         public void AHandlerThatCannotConnectIsDisposedAndLeavesItsAddressToTheNextUser()
         {
             // a connection type without a PLC handler ini: Connect throws before it makes a Plc
-            using (var handler = new PlcHandler("127.0.0.120", ControllerConnectionType.None))
+            using (var handler = new PlcHandler("127.0.0.35", ControllerConnectionType.None))
             {
                 Assert.Throws<ArgumentNullException>(() => handler.Connect(new CommunicationSettings(new LoginHandlerStub(), null, null)));
             }
 
-            var communication = new ControllerCommunication(new CommunicationSettings(new LoginHandlerStub(), null, null)) { Address = "127.0.0.121", Type = ControllerConnectionType.None };
+            var communication = new ControllerCommunication(new CommunicationSettings(new LoginHandlerStub(), null, null)) { Address = "127.0.0.36", Type = ControllerConnectionType.None };
             Assert.Throws<ArgumentNullException>(() => communication.Poke());
             var other = System.Threading.Tasks.Task.Run(() => Assert.Throws<ArgumentNullException>(() => communication.Poke()));
             Assert.True(other.Wait(TimeSpan.FromSeconds(10)));
