@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -166,7 +167,7 @@ namespace SydaRio
                 return assembly;
             }
 
-            assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x => x.GetName() == fullAssemblyName);
+            assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x => x.GetName().FullName == fullAssemblyName.FullName);
             if (assembly == null)
             {
                 assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x => x.GetName().Name == assemblyName
@@ -191,7 +192,7 @@ namespace SydaRio
 
         private string _drmAssemblyLoadPath;
         private HashSet<string> _assemblyResourceNames;
-        private Dictionary<string, Assembly> _assemblyCache = new Dictionary<string, Assembly>();
+        private ConcurrentDictionary<string, Assembly> _assemblyCache = new ConcurrentDictionary<string, Assembly>();
 
         private static string _logDirectoryRegistryPath = @"Software\OBLERIO Software\SydaRio";
         private static string _productName = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false).Cast<AssemblyProductAttribute>().First().Product;

@@ -1138,7 +1138,7 @@ namespace SydaRio
                     return false;
                 }
 
-                this.OnProgressChanged(initialDirectory.GetFileName(), FileStatus.CreatedDirectorySuccessfully);
+                this.OnProgressChanged(rootDir.Path, FileStatus.CreatedDirectorySuccessfully);
             }
 
             return true;
@@ -1461,7 +1461,7 @@ namespace SydaRio
                 var curPart = 0;
                 // Progress is the share of finished parts. With retain and all three regular
                 // parts, partCount is 4 and the reports are 0, 25, 50, 75 and 100.
-                this.OnBackupRestoreProgressChanged((curPart * 100) / partCount);
+                this.OnBackupRestoreProgressChanged((curPart * 100) / Math.Max(partCount, 1));
 
                 string lines;
 
@@ -1920,7 +1920,7 @@ namespace SydaRio
         /// <returns>True on success, false if the installation failed or on any other error</returns>
         public bool InstallIpkFile(string fileName, TimeSpan timeout)
         {
-            this.CreateLogEntry(LogEntryStatus.Info, string.Format(Resources.LogViewModel_EntryText_IpkInstallingFile, fileName));
+            this.CreateLogEntry(LogEntryStatus.Info, Resources.LogViewModel_EntryText_IpkInstallingFile, fileName);
 
             // The file name is quoted after /tmp/. A zero timeout means PfcRebootTimeoutMs (120
             // s).
@@ -1949,8 +1949,8 @@ namespace SydaRio
                     // status line, and -1 as the code when none was read.
                     if (!code.HasValue || code.Value != 0)
                     {
-                        this.CreateLogEntry(LogEntryStatus.Error, resultmessage);
-                        this.CreateLogEntry(LogEntryStatus.Error, string.Format(Resources.LogViewModel_EntryText_IpkInstallingFileFailed, fileName, code ?? -1));
+                        this.CreateLogEntry(LogEntryStatus.Error, resultmessage, null);
+                        this.CreateLogEntry(LogEntryStatus.Error, Resources.LogViewModel_EntryText_IpkInstallingFileFailed, fileName, code ?? -1);
                         return false;
                     }
                 }
@@ -1961,7 +1961,7 @@ namespace SydaRio
                 }
             }
 
-            this.CreateLogEntry(LogEntryStatus.Info, string.Format(Resources.LogViewModel_EntryText_IpkInstallingFileSuccessful, fileName));
+            this.CreateLogEntry(LogEntryStatus.Info, Resources.LogViewModel_EntryText_IpkInstallingFileSuccessful, fileName);
             return true;
         }
 
@@ -1971,7 +1971,7 @@ namespace SydaRio
         /// <param name="fileName">The filename. File must be in /tmp/.</param>
         public bool ExecuteScriptFile(string fileName, TimeSpan timeout)
         {
-            this.CreateLogEntry(LogEntryStatus.Info, string.Format(Resources.LogViewModel_EntryText_ExecutingScriptFile, fileName));
+            this.CreateLogEntry(LogEntryStatus.Info, Resources.LogViewModel_EntryText_ExecutingScriptFile, fileName);
 
             using (this.Communication.UseSsh())
             {
@@ -1987,8 +1987,8 @@ namespace SydaRio
                 {
                     if (!code.HasValue || code.Value != 0)
                     {
-                        this.CreateLogEntry(LogEntryStatus.Error, resultmessage);
-                        this.CreateLogEntry(LogEntryStatus.Error, string.Format(Resources.LogViewModel_EntryText_ExecutingScriptFileFailed, fileName, code ?? -1));
+                        this.CreateLogEntry(LogEntryStatus.Error, resultmessage, null);
+                        this.CreateLogEntry(LogEntryStatus.Error, Resources.LogViewModel_EntryText_ExecutingScriptFileFailed, fileName, code ?? -1);
                         return false;
                     }
                 }
@@ -1999,7 +1999,7 @@ namespace SydaRio
                 }
             }
 
-            this.CreateLogEntry(LogEntryStatus.Info, string.Format(Resources.LogViewModel_EntryText_ExecutingScriptFileSuccessful, fileName));
+            this.CreateLogEntry(LogEntryStatus.Info, Resources.LogViewModel_EntryText_ExecutingScriptFileSuccessful, fileName);
             return true;
         }
 

@@ -69,7 +69,10 @@ namespace SydaRio
 		}
 		public static void ClearRecent()
 		{
-			RecentEntries.Clear();
+			lock (_lock)
+			{
+				RecentEntries.Clear();
+			}
 			_instance.OnPropertyChanged("WorstRecentStatus");
 		}
 		public LogEntryStatus WorstRecentStatus
@@ -247,11 +250,14 @@ namespace SydaRio
 		}
 		static void LoadRecent()
 		{
-			_recentEntries.Clear();
-			// Only the newest file is loaded.
-			foreach (String filename in GetLogFileNames().Take(1))
+			lock (_lock)
 			{
-				_recentEntries.AddRange(Load(filename));
+				_recentEntries.Clear();
+				// Only the newest file is loaded.
+				foreach (String filename in GetLogFileNames().Take(1))
+				{
+					_recentEntries.AddRange(Load(filename));
+				}
 			}
 			_instance.OnPropertyChanged("RecentEntries");
 			// Recent date is date of newest log file

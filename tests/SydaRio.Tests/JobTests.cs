@@ -277,6 +277,8 @@ namespace SydaRio.Tests
                 Assert.True(upload("old_1.0_arm.ipk", "package"));
                 Assert.True(controller.InstallIpkFile("old_1.0_arm.ipk", TimeSpan.Zero));
                 Assert.False(controller.InstallIpkFile("missing.ipk", TimeSpan.Zero));
+                // a failure whose output holds braces is logged as it is, and reported as false
+                Assert.False(controller.InstallIpkFile("missing{1}.ipk", TimeSpan.Zero));
                 Assert.Equal(new[] { "tool", "old" }, pfc.InstalledPackages);
                 Assert.False(File.Exists(Path.Combine(pfc.RootFolder, "tmp", "tool_1.0_arm.ipk")));
 
@@ -285,10 +287,14 @@ namespace SydaRio.Tests
                 Assert.False(pfc.ApplicationRunning);
                 Assert.True(upload("fail.sh", "exit 3\n"));
                 Assert.False(controller.ExecuteScriptFile("fail.sh", TimeSpan.Zero));
+                Assert.True(upload("braces.sh", "echo {failed}\nexit 3\n"));
+                Assert.False(controller.ExecuteScriptFile("braces.sh", TimeSpan.Zero));
 
                 // a CODESYS 2 runtime is switched to CODESYS 3
                 Assert.True(controller.VerifyEruntime());
                 Assert.Equal(3, pfc.WbcActiveRuntimeSystem);
+                // a backup with no part to make reports its progress and succeeds
+                Assert.True(controller.InitPfcBackup(false, false));
                 Assert.True(controller.DeleteRetain());
                 Assert.Empty(pfc.RetainData);
 

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using Microsoft.Win32;
 using SydaRio.Remoting;
 using SydaRio.Remoting.Interface;
 using Xunit;
@@ -47,6 +48,35 @@ namespace SydaRio.Tests
             finally
             {
                 stop.Invoke(null, null);
+            }
+        }
+
+        /// <summary>
+        /// An instance started with the identifier of another running instance serves nothing and
+        /// ends without error, leaving the other instance's registry value for its clients (Mono
+        /// keeps the registry in a folder of its own).
+        /// </summary>
+        [Fact]
+        public void AnInstanceWhoseIdentifierIsTakenEndsAndLeavesTheOwnersValue()
+        {
+            var id = Guid.NewGuid().ToString("B");
+            using (var parent = Registry.CurrentUser.CreateSubKey(InstanceManager.BaseRegistryKey))
+            using (var child = parent.CreateSubKey(InstanceManager.RemotingSubKey, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryOptions.Volatile))
+                child.SetValue(id, 1);
+            // a process of its own: its identifier from /remoteid=, no server of an earlier test
+            typeof(InstanceManager).GetProperty(nameof(InstanceManager.Identifier)).SetValue(null, id);
+            typeof(InstanceManager).GetField("_channel", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            try
+            {
+                InstanceManager.Register();
+                InstanceManager.Unregister();
+                using (var child = Registry.CurrentUser.OpenSubKey(InstanceManager.BaseRegistryKey + "\\" + InstanceManager.RemotingSubKey))
+                    Assert.Contains(id, child.GetValueNames());
+            }
+            finally
+            {
+                using (var child = Registry.CurrentUser.OpenSubKey(InstanceManager.BaseRegistryKey + "\\" + InstanceManager.RemotingSubKey, true))
+                    child.DeleteValue(id, false);
             }
         }
     }

@@ -117,8 +117,8 @@ namespace SydaRio.Drm
             }
             catch (AggregateException ex)
             {
-                // Only AddLicenseException is turned into an error result. Any other fault falls
-                // through to the empty result below.
+                // Only AddLicenseException is turned into an error result. Any other fault is
+                // written out and falls through to the empty result below.
                 if (ex.InnerException is AddLicenseException)
                 {
                     foreach (var detail in (ex.InnerException as AddLicenseException).AddLicenseErrorDetails)
@@ -128,6 +128,7 @@ namespace SydaRio.Drm
                     Console.WriteLine(ex.InnerException.ToString());
                     return new LicenseAddResult((ex.InnerException as AddLicenseException).AddLicenseErrorDetails.FirstOrDefault());
                 }
+                Console.WriteLine(ex.InnerException.ToString());
             }
 
             // Reached when the client returns null or no licenses, or when the fault was not an
@@ -145,8 +146,8 @@ namespace SydaRio.Drm
             }
             catch (AggregateException ex)
             {
-                // Only DeleteLicenseException yields an error result. Other faults end in the
-                // empty result.
+                // Only DeleteLicenseException yields an error result. Other faults are written out
+                // and end in the empty result.
                 if (ex.InnerException is DeleteLicenseException)
                 {
                     var dex = ex.InnerException as DeleteLicenseException;
@@ -157,6 +158,7 @@ namespace SydaRio.Drm
                     Console.WriteLine(ex.InnerException.ToString());
                     return new LicenseRemoveResult(dex.DeleteLicenseErrorDetails.FirstOrDefault());
                 }
+                Console.WriteLine(ex.InnerException.ToString());
             }
 
             return new LicenseRemoveResult();

@@ -224,12 +224,20 @@ namespace SydaRio.FirmwareUpdate
 
             /// <summary>
             /// The handler is subscribed before the connection opens because host key checks happen
-            /// during connect. If UseSsh throws, the handler stays subscribed.
+            /// during connect. If UseSsh throws, the handler is unsubscribed again.
             /// </summary>
             internal Connector(ControllerImpl impl)
             {
                 impl._security.HandleSecurity += impl.security_handleSecurity;
-                _connection = impl.Communication.UseSsh();
+                try
+                {
+                    _connection = impl.Communication.UseSsh();
+                }
+                catch
+                {
+                    impl._security.HandleSecurity -= impl.security_handleSecurity;
+                    throw;
+                }
                 _impl = impl;
             }
 

@@ -97,8 +97,9 @@ namespace SydaRio.Remoting
         /// </summary>
         public static void Unregister()
         {
-            // Nothing was registered, so there is no value to delete or server to stop.
-            if (string.IsNullOrEmpty(Identifier))
+            // Nothing was registered, or Register returned early because another instance owns
+            // the identifier, so there is no value of this instance to delete or server to stop.
+            if (string.IsNullOrEmpty(Identifier) || _channel == null)
             {
                 return;
             }
@@ -109,8 +110,6 @@ namespace SydaRio.Remoting
                 key.DeleteValue(Identifier, false);
             }
 
-            // Reached even when Register returned early, in which case _channel and _instance were
-            // never set.
             StopServer();
         }
         #endregion

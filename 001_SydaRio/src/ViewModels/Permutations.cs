@@ -112,8 +112,8 @@ namespace SydaRio.ViewModels
 		}
 
 		/// <summary>
-		/// Returns 256 for the wildcard, although GetPermutations yields 254 values for it; every
-		/// other segment counts as 1.
+		/// Returns 254 for the wildcard, the values GetPermutations yields for it; every other
+		/// segment counts as 1.
 		/// </summary>
 		public static uint GetPermutationCount(string segment)
 		{
@@ -124,7 +124,7 @@ namespace SydaRio.ViewModels
 			}
 			if (segment == "*")
 			{
-				return 256;
+				return 254;
 			}
 			return 1;
 		}

@@ -150,7 +150,7 @@ namespace SydaRio.Communication.Drm
         {
             // The counter is raised on the calling thread, before the task is scheduled, so
             // Dispose also waits for work that has not started yet.
-            _active++;
+            System.Threading.Interlocked.Increment(ref _active);
             return Task.Factory.StartNew(() =>
             {
                 try
@@ -178,7 +178,7 @@ namespace SydaRio.Communication.Drm
                 }
                 finally
                 {
-                    _active--;
+                    System.Threading.Interlocked.Decrement(ref _active);
                 }
                 // Reached only when no license state could be read.
                 throw new DeviceCommunicationException(_deviceId);
@@ -192,7 +192,7 @@ namespace SydaRio.Communication.Drm
         /// <returns>A task which could be awaited.</returns>
         public Task WriteLicensesToDeviceAsync(IEnumerable<ILicenseData> licenseData)
         {
-            _active++;
+            System.Threading.Interlocked.Increment(ref _active);
             // The input is enumerated once on the calling thread, so the task works on a fixed
             // snapshot.
             var tmp = licenseData.ToList();
@@ -232,7 +232,7 @@ namespace SydaRio.Communication.Drm
                 }
                 finally
                 {
-                    _active--;
+                    System.Threading.Interlocked.Decrement(ref _active);
                 }
             });
         }
@@ -244,7 +244,7 @@ namespace SydaRio.Communication.Drm
         /// <returns>A task which could be awaited.</returns>
         public Task RemoveLicensesFromDeviceAsync(IEnumerable<ILicenseRemovalData> licenses)
         {
-            _active++;
+            System.Threading.Interlocked.Increment(ref _active);
             // The input is captured as a list before the task starts, for the same reason as in
             // the write method.
             var tmp = licenses.ToList();
@@ -279,7 +279,7 @@ namespace SydaRio.Communication.Drm
                 }
                 finally
                 {
-                    _active--;
+                    System.Threading.Interlocked.Decrement(ref _active);
                 }
             });
         }

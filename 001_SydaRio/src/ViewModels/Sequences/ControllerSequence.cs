@@ -94,8 +94,13 @@ namespace SydaRio.ViewModels.Sequences
 
         protected virtual bool DoExecute() => false;
 
-        private void SignalFinished() =>
-            _waitFinishedEvent.Signal();
+        private void SignalFinished()
+        {
+            // Under the same lock as AddExecute, so the count cannot reach zero between its
+            // IsSet check and AddCount.
+            lock (_waitFinishedEventMutex)
+                _waitFinishedEvent.Signal();
+        }
 
         private static void AddExecute()
         {

@@ -81,30 +81,35 @@ namespace SydaRio.ViewModels.Sequences
                             Controller.SendCommandViaPlcHandler(PlcHandlerNet.PlcCommand.BAK_AS_STOPAPPLICATION);
                             System.Threading.Thread.Sleep(1000);
                         }
-                        if (Controller.InitInternalDataBackup(false))
+                        try
                         {
-                            CreateLogEntry(LogEntryStatus.Info, Properties.Resources.LogViewModel_EntryText_BackupWaiting);
-                            // Polls once per second with no timeout. The cancel check is the only
-                            // way out of the loop before the controller reports that the backup is
-                            // finished.
-                            while (!Controller.CheckBackupFinished())
+                            if (Controller.InitInternalDataBackup(false))
                             {
-                                System.Threading.Thread.Sleep(1000);
-                                Model.CheckCancel();
+                                CreateLogEntry(LogEntryStatus.Info, Properties.Resources.LogViewModel_EntryText_BackupWaiting);
+                                // Polls once per second with no timeout. The cancel check is the only
+                                // way out of the loop before the controller reports that the backup is
+                                // finished.
+                                while (!Controller.CheckBackupFinished())
+                                {
+                                    System.Threading.Thread.Sleep(1000);
+                                    Model.CheckCancel();
+                                }
+
+                                CreateLogEntry(LogEntryStatus.Success, Properties.Resources.LogViewModel_EntryText_BackupSuccess);
                             }
-
-                            CreateLogEntry(LogEntryStatus.Success, Properties.Resources.LogViewModel_EntryText_BackupSuccess);
+                            else
+                            {
+                                CreateLogEntry(LogEntryStatus.Error, Properties.Resources.LogViewModel_EntryText_BackupFailed);
+                            }
                         }
-                        else
+                        finally
                         {
-                            CreateLogEntry(LogEntryStatus.Error, Properties.Resources.LogViewModel_EntryText_BackupFailed);
-                        }
-
-                        // The restart runs whether the backup succeeded or failed.
-                        if (restartApplication)
-                        {
-                            Controller.SendCommandViaPlcHandler(PlcHandlerNet.PlcCommand.BAK_AS_RESTARTIFSTOPPED);
-                            System.Threading.Thread.Sleep(1000);
+                            // The restart runs whether the backup succeeded, failed or was cancelled.
+                            if (restartApplication)
+                            {
+                                Controller.SendCommandViaPlcHandler(PlcHandlerNet.PlcCommand.BAK_AS_RESTARTIFSTOPPED);
+                                System.Threading.Thread.Sleep(1000);
+                            }
                         }
                     }
                 }

@@ -249,7 +249,7 @@ namespace SydaRio.ViewModels.Sequences
     /// Matches a path such as "A:/settings/750-881.xml" anywhere within the key, with either slash
     /// direction.
     /// </summary>
-    private static readonly Regex _settingsFileRegex = new Regex(@"(({\\$Drive[AS]})|([AS]:))[/\\]settings[/\\]750-[0-9][0-9][0-9].xml");
+    private static readonly Regex _settingsFileRegex = new Regex(@"(({\$Drive[AS]})|([AS]:))[/\\]settings[/\\]750-[0-9][0-9][0-9].xml");
 
 #endregion
   }
