@@ -136,7 +136,7 @@ namespace SydaRio
 
         void _communication_LogMessageReceived(object sender, SydaRio.Communication.MessageEventArgs e)
         {
-            this.CreateLogEntry(LogEntryStatus.Info, e.Message);
+            this.CreateLogEntry(LogEntryStatus.Info, e.Message, null);
         }
 
         public IDialogService DialogService { get; set; }
