@@ -109,21 +109,27 @@ namespace SydaRio
             this.Workflow.Init();
 
             this.DataContext = this.Workflow;
+            // A workflow loaded again is subscribed once, as is the frame.
+            this.Workflow.PropertyChanged -= this.Workflow_PropertyChanged;
             this.Workflow.PropertyChanged += this.Workflow_PropertyChanged;
-            mainFrame.Navigated += (s, e) =>
-            {
-                // Keeps the frame's journal empty, so going back happens only through the
-                // workflow.
-                mainFrame.NavigationService.RemoveBackEntry();
-            };
+            mainFrame.Navigated -= this.MainFrame_Navigated;
+            mainFrame.Navigated += this.MainFrame_Navigated;
 
             this.Workflow.LoginHandler.InitDefaultCredentials();
             this.Workflow.Begin();
         }
 
+        private void MainFrame_Navigated(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            // Keeps the frame's journal empty, so going back happens only through the
+            // workflow.
+            mainFrame.NavigationService.RemoveBackEntry();
+        }
+
         private void Workflow_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == "CurrentPage")
+            // A replaced workflow no longer drives the frame.
+            if (e.PropertyName == "CurrentPage" && sender == this.Workflow)
             {
                 mainFrame.NavigationService.Content = this.Workflow.CurrentPage;
             }

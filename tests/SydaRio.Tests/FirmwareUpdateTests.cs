@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using ControllerStandIn;
 using Ionic.Zip;
 using Oblerio.FirmwareUpdate.Series750;
@@ -10,6 +11,7 @@ using SydaRio.Communication;
 using SydaRio.Communication.Ftp;
 using SydaRio.Data;
 using SydaRio.FirmwareUpdate;
+using SydaRio.ViewModels;
 using SydaRio.ViewModels.Dialogs;
 using Xunit;
 
@@ -123,6 +125,53 @@ namespace SydaRio.Tests
                     Assert.Equal(FirmwareUpdateDiagnosticsState.Good, info.DiagnosticsState);
                     Assert.Equal("03.10.08(22)", diagnostics.GetFirmwareRelatedDeviceInfos().FirmwareVersion);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The update state of a controller's row in the controller list. Mono's WindowsBase lacks the weak-event
+        /// manager that the row's Information setter asks for after keeping the information.
+        /// </summary>
+        private static ControllerUpdateStatus UpdateStatus(StandInController device)
+        {
+            var controller = Connect(device, out var security, out _, new List<SequenceErrorInfo>());
+            Assert.True(controller.FetchControllerIdentification());
+            var item = new ControllerViewItem { IpAddress = device.Address.ToString() };
+            try { item.Information = controller.Information; } catch (NotImplementedException) { }
+            item.SecurityState = new ControllerSecurityStatus(item, security, () => false);
+            return new ControllerUpdateStatus(item, ConfigurationFile.File.Load(new StringReader("[Timings]\n")));
+        }
+
+        [Fact]
+        public void UpdateStatesAreQueriedOneAtATimeAndACancelledQueryIsSkippedUnlessRequestedAgain()
+        {
+            using (var first = StartPfc("127.0.0.170"))
+            using (var second = StartPfc("127.0.0.171"))
+            using (var third = StartPfc("127.0.0.172"))
+            {
+                var a = UpdateStatus(first);
+                var b = UpdateStatus(second);
+                var c = UpdateStatus(third);
+
+                // b and c are queued before a's query has started on the busy thread pool; they wait
+                // behind it, so their cancels (a log fetch, a reset) reach them.
+                var busy = new ManualResetEventSlim();
+                for (int i = 0; i < 64; i++)
+                    ThreadPool.QueueUserWorkItem(_ => busy.Wait());
+                a.QueueUpdate();
+                b.QueueUpdate();
+                c.QueueUpdate();
+                b.CancelUpdate();
+                c.CancelUpdate();
+                busy.Set();
+                Assert.False(b.WaitingForUpdateState);
+                b.QueueUpdate();
+                Assert.True(b.WaitingForUpdateState);
+
+                Assert.True(SpinWait.SpinUntil(() => !a.WaitingForUpdateState && !b.WaitingForUpdateState, TimeSpan.FromSeconds(60)));
+                Assert.Equal(ControllerUpdateStatus.State.Good, a._state);
+                Assert.Equal(ControllerUpdateStatus.State.Good, b._state);
+                Assert.False(SpinWait.SpinUntil(() => c.UpdateStateText != null, TimeSpan.FromSeconds(2)));
             }
         }
     }

@@ -374,8 +374,9 @@ namespace SydaRio.ViewModels
                 }
             }
             // Disposal runs on a thread-pool thread, so it may finish after Accept has returned
-            // true.
-            ThreadPool.QueueUserWorkItem(state => Model.Dispose());
+            // true. The model is taken now, so a newer one is not the one disposed.
+            var model = Model;
+            ThreadPool.QueueUserWorkItem(state => model.Dispose());
             return true;
         }
 

@@ -54,8 +54,8 @@ namespace SydaRio.ViewModels
         private bool _queryVersion;
         /// <summary>
         /// This is the instance whose Update is running. While it is set, Next starts nothing, so
-        /// only one controller is queried at a time. Update sets it first and clears it in its
-        /// finally.
+        /// only one controller is queried at a time. Next sets it under the queue's lock when it
+        /// takes an entry, and Update clears it in its finally.
         /// </summary>
         private static ControllerUpdateStatus _active;
         private bool _waitingForUpdateState;
@@ -135,13 +135,15 @@ namespace SydaRio.ViewModels
         {
             lock (_updateQueue)
             {
-                // An instance is queued at most once. A second call while it is still queued does
-                // nothing, and its withVersion argument is ignored. Once Next dequeues it, it can
-                // be queued again.
-                if (!_updateQueue.Contains(this))
+                // An instance is queued at most once. A second call while it is still queued and
+                // waiting does nothing, and its withVersion argument is ignored. A queued entry
+                // whose waiting flag was cleared by CancelUpdate waits again.
+                bool queued = _updateQueue.Contains(this);
+                if (!queued || !WaitingForUpdateState)
                 {
                     _queryVersion = withVersion;
-                    _updateQueue.Enqueue(this);
+                    if (!queued)
+                        _updateQueue.Enqueue(this);
                     WaitingForUpdateState = true;
 
                     // Next runs while this thread still holds the lock. Monitor locks are
@@ -198,18 +200,21 @@ namespace SydaRio.ViewModels
 
         private static void Next()
         {
-            if (_active != null)
-                return;
             ControllerUpdateStatus s = null;
             lock (_updateQueue)
             {
+                if (_active != null)
+                    return;
                 // This loop skips entries whose WaitingForUpdateState was cleared by CancelUpdate
                 // and stops at the first one still waiting. If the queue runs out on a cancelled
-                // entry, that entry is still updated.
+                // entry, nothing is updated.
                 while (_updateQueue.Count > 0 && (s == null || !s.WaitingForUpdateState))
                 {
                     s = _updateQueue.Dequeue();
                 }
+                if (s != null && !s.WaitingForUpdateState)
+                    s = null;
+                _active = s;
             }
             if (s != null)
                 ThreadPool.QueueUserWorkItem(_ =>
@@ -379,14 +384,16 @@ namespace SydaRio.ViewModels
                     catch (ConfigToolQueryException ex)
                     {
                         // A numeric exit code is shown as its ConfigToolError text, and a
-                        // non-numeric one is shown as is. All other failures are silent.
+                        // non-numeric one is shown as is. Other failures show their message.
                         int tmp;
                         MessageBox.Show(String.Format("Error retrieving log: {0}",
                             int.TryParse(ex.ExitCode, out tmp) ? ((ConfigToolError)tmp).ToPrettyString() : ex.ExitCode),
                             Resources.MessageBox_Caption_Error, MessageBoxButton.OK, MessageBoxImage.Error);
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        MessageBox.Show(String.Format("Error retrieving log: {0}", ex.Message),
+                            Resources.MessageBox_Caption_Error, MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                     finally
                     {

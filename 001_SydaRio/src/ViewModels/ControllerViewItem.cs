@@ -370,6 +370,8 @@ namespace SydaRio.ViewModels
                     _isUpdatingIpAddress = value;
                     OnPropertyChanged("IsUpdatingIpAddress");
                     OnPropertyChanged("IsIpAddressReadOnly");
+                    OnPropertyChanged("IsBootPInfoIconVisible");
+                    OnPropertyChanged("HasBootPError");
                 }
             }
         }

@@ -283,11 +283,11 @@ namespace SydaRio.ViewModels
 
         public LogEntry CreateLogEntry(LogEntryType logEntryType, LogEntryStatus status, string text, params object[] args)
         {
-            // args is never null for a params call unless null is passed explicitly, so
-            // string.Format normally runs; literal braces in text must then be doubled.
+            // string.Format runs only when arguments are given; text without arguments is taken
+            // as it is, braces included.
             var entry = new LogEntry
             {
-                Text = args != null ? string.Format(text, args) : text,
+                Text = args != null && args.Length > 0 ? string.Format(text, args) : text,
                 Status = status,
                 Type = logEntryType
             };
@@ -820,14 +820,18 @@ namespace SydaRio.ViewModels
                 Workflow.Data.CommunicationSettings.Security.HandleSecurity -= Security_HandleSecurity;
                 Workflow.Data.CommunicationSettings.Security.IsInExecution = false;
 
-                // After the run, no entry may keep showing the run indicator.
-                if (Entries.Count > 0)
+                // After the run, no entry may keep showing the run indicator. The map belongs to
+                // the dispatcher thread, where the entries are added.
+                DoDispatched(() =>
                 {
-                    foreach (var entry in _lastEntryPerController.Values)
+                    if (Entries.Count > 0)
                     {
-                        entry.ShowRunIndicator = false;
+                        foreach (var entry in _lastEntryPerController.Values)
+                        {
+                            entry.ShowRunIndicator = false;
+                        }
                     }
-                }
+                });
                 // A run that stopped early has no end state yet.
                 if (Remoting.InstanceManager.Instance.State == SydaRio.Remoting.Interface.State.Preparing
                     || Remoting.InstanceManager.Instance.State == SydaRio.Remoting.Interface.State.Active)

@@ -241,6 +241,10 @@ namespace SydaRio.ViewModels
         {
             IsActive = false;
             SetStatusText("", false);
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message, Properties.Resources.MessageBox_Caption_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             OnPropertyChanged(nameof(IsBackupIncludesSdCardVisible));
             OnPropertyChanged(nameof(IsNothingBusy));
             UpdateButtons();

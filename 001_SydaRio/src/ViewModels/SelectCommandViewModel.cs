@@ -67,11 +67,11 @@ namespace SydaRio.ViewModels
         public override void Init(Step<SydaRioStep> step)
         {
             base.Init(step);
-            OnPropertyChanged("IsLockIconVisible");
             // Reloading may select a default set, which itself calls UpdateLock; the call after it
             // covers the case where no set is marked default.
             ReloadCommandSets();
             UpdateLock();
+            OnPropertyChanged("IsLockIconVisible");
         }
 
         private void ReloadCommandSets()

@@ -1226,6 +1226,11 @@ namespace SydaRio.ViewModels
 							}
 							catch
 							{
+								// No search started for this address, so its busy flag is taken back.
+								if (IsOnline)
+								{
+									RemoveBusy();
+								}
 							}
 						}
 					}
@@ -1596,7 +1601,8 @@ namespace SydaRio.ViewModels
 				}
 				catch
 				{
-
+					// A controller whose information could not be read is not available.
+					IsSerialControllerAvailable = false;
 				}
 
 				OnPropertyChanged("IsSerialControllerAvailable");
@@ -1834,7 +1840,7 @@ namespace SydaRio.ViewModels
 				{
 					// Controllers with automatic port authentication disabling but no login block
 					// Accept.
-					var withoutLogin = Controllers.Where(x => x.PortAuthenticationState.AutoEnabledButNoLogin).ToList();
+					var withoutLogin = Controllers.Where(x => x.PortAuthenticationState != null && x.PortAuthenticationState.AutoEnabledButNoLogin).ToList();
 					if (withoutLogin.Count > 0)
 					{
 						DoDispatched(() =>

@@ -425,12 +425,12 @@ namespace SydaRio.ViewModels
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 // Any other failure, including a missing key in GetTempFilePathsForFiles, ends up
-                // here. The completion handler then returns with no message, and the wizard goes
-                // on.
+                // here. The completion handler then shows its message and the wizard goes back.
                 _hasError = true;
+                e.Result = ex.Message;
             }
             finally
             {
@@ -451,6 +451,8 @@ namespace SydaRio.ViewModels
 
             if (_hasError)
             {
+                MessageBox.Show((string)e.Result, Resources.MessageBox_Caption_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                Workflow.GoBack();
                 return;
             }
 
