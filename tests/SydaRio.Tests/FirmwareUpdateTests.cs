@@ -145,9 +145,9 @@ namespace SydaRio.Tests
         [Fact]
         public void UpdateStatesAreQueriedOneAtATimeAndACancelledQueryIsSkippedUnlessRequestedAgain()
         {
-            using (var first = StartPfc("127.0.0.170"))
-            using (var second = StartPfc("127.0.0.171"))
-            using (var third = StartPfc("127.0.0.172"))
+            using (var first = StartPfc("127.0.0.52"))
+            using (var second = StartPfc("127.0.0.53"))
+            using (var third = StartPfc("127.0.0.54"))
             {
                 var a = UpdateStatus(first);
                 var b = UpdateStatus(second);
