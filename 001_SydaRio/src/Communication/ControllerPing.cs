@@ -316,6 +316,22 @@ namespace SydaRio.Communication
             OnPropertyChanged("ProgressText");
         }
 
+        /// <summary>
+        /// Reports a device that is not identified as one of the maker's controllers and counts it as done.
+        /// </summary>
+        private void ReportNoController(PingEntry entry)
+        {
+            OnControllerResponded(new ControllerViewItem()
+            {
+                IsSelected = false, CurrentIpAddress = entry.Address.ToString(),
+                IpAddress = entry.Address.ToString(), FoundBy = ControllerFoundBy.Filter, UserComment = entry.Comment
+            }, false);
+            lock (_resultLock)
+            {
+                UpdateProgress();
+            }
+        }
+
         private void IdentifyNextDevice(object obj)
         {
             var entry = (PingEntry)obj;
@@ -368,15 +384,7 @@ namespace SydaRio.Communication
             if (info == null || info.Identification == null || string.IsNullOrEmpty(info.Identification.MacAddress) 
                 || !info.Identification.MacAddress.StartsWith("00:30:de", StringComparison.InvariantCultureIgnoreCase))
             {
-                OnControllerResponded(new ControllerViewItem()
-                {
-                    IsSelected = false, CurrentIpAddress = entry.Address.ToString(),
-                    IpAddress = entry.Address.ToString(), FoundBy = ControllerFoundBy.Filter, UserComment = entry.Comment
-                }, false);
-                lock (_resultLock)
-                {
-                    UpdateProgress();
-                }
+                ReportNoController(entry);
                 return;
             }
 
@@ -402,15 +410,7 @@ namespace SydaRio.Communication
             {
                 // A device that stops answering is reported and counted like one that can't be
                 // identified.
-                OnControllerResponded(new ControllerViewItem()
-                {
-                    IsSelected = false, CurrentIpAddress = entry.Address.ToString(),
-                    IpAddress = entry.Address.ToString(), FoundBy = ControllerFoundBy.Filter, UserComment = entry.Comment
-                }, false);
-                lock (_resultLock)
-                {
-                    UpdateProgress();
-                }
+                ReportNoController(entry);
                 return;
             }
             finally
