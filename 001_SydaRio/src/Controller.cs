@@ -90,16 +90,15 @@ namespace SydaRio
         }
 
         /// <summary>
-        /// args is null only when a caller passes null explicitly. A call without extra arguments
-        /// gets an empty array, so text still runs through string.Format and literal braces must be
-        /// doubled.
+        /// string.Format runs only when arguments are given; text without arguments is taken as it
+        /// is, braces included.
         /// </summary>
         internal void CreateLogEntry(LogEntryStatus status, string text, params object[] args)
         {
             OnProgressChanged(null, new LogEntry
             {
                 Status = status,
-                Text = $"[{this}] {((args != null) ? string.Format(text, args) : text)}"
+                Text = $"[{this}] {((args != null && args.Length > 0) ? string.Format(text, args) : text)}"
             });
         }
 
@@ -108,7 +107,7 @@ namespace SydaRio
             OnProgressChanged(null, new LogEntry
             {
                 Status = status,
-                Text = $"[{this}] {((args != null) ? string.Format(text, args) : text)}",
+                Text = $"[{this}] {((args != null && args.Length > 0) ? string.Format(text, args) : text)}",
                 Type = logEntryType
             });
         }
@@ -136,7 +135,7 @@ namespace SydaRio
 
         void _communication_LogMessageReceived(object sender, SydaRio.Communication.MessageEventArgs e)
         {
-            this.CreateLogEntry(LogEntryStatus.Info, e.Message, null);
+            this.CreateLogEntry(LogEntryStatus.Info, e.Message);
         }
 
         public IDialogService DialogService { get; set; }
@@ -1949,7 +1948,7 @@ namespace SydaRio
                     // status line, and -1 as the code when none was read.
                     if (!code.HasValue || code.Value != 0)
                     {
-                        this.CreateLogEntry(LogEntryStatus.Error, resultmessage, null);
+                        this.CreateLogEntry(LogEntryStatus.Error, resultmessage);
                         this.CreateLogEntry(LogEntryStatus.Error, Resources.LogViewModel_EntryText_IpkInstallingFileFailed, fileName, code ?? -1);
                         return false;
                     }
@@ -1987,7 +1986,7 @@ namespace SydaRio
                 {
                     if (!code.HasValue || code.Value != 0)
                     {
-                        this.CreateLogEntry(LogEntryStatus.Error, resultmessage, null);
+                        this.CreateLogEntry(LogEntryStatus.Error, resultmessage);
                         this.CreateLogEntry(LogEntryStatus.Error, Resources.LogViewModel_EntryText_ExecutingScriptFileFailed, fileName, code ?? -1);
                         return false;
                     }
