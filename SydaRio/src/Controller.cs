@@ -421,14 +421,14 @@ namespace SydaRio
                         }
 
                         // Without drives, S: content is dropped because it cannot be reached.
-                        var files2 = allFiles.Where(x => HasDrives || !x.Path.IsOnDriveS).ToList();
+                        var reachableFiles = allFiles.Where(x => HasDrives || !x.Path.IsOnDriveS).ToList();
 
-                        OnDownloadFileCountUpdated(files2.Count);
+                        OnDownloadFileCountUpdated(reachableFiles.Count);
 
                         var sw = new Stopwatch();
                         sw.Start();
 
-                        foreach (var file in files2)
+                        foreach (var file in reachableFiles)
                         {
                             if (file.IsDirectory != true)
                             {
@@ -490,7 +490,7 @@ namespace SydaRio
                             }
                             // Paths are uppercased, so the match ignores case; e.g.
                             // "S:/copy/a.txt" matches "S:/COPY".
-                            var copyFilesToBeDeleted = files2.FindAll(p => p.Path.Path.ToUpper().StartsWith(sSearchCopy) || (p.Path.Path.ToUpper().StartsWith(sSearchSettings)));
+                            var copyFilesToBeDeleted = reachableFiles.FindAll(p => p.Path.Path.ToUpper().StartsWith(sSearchCopy) || (p.Path.Path.ToUpper().StartsWith(sSearchSettings)));
 
                             // Assemble a list of generic FileObjects from the ControllerFileObjects
                             List<SydaRio.ViewModels.FileSystem.FileObject> toBeDeletedList = new List<SydaRio.ViewModels.FileSystem.FileObject>();
@@ -873,16 +873,16 @@ namespace SydaRio
                 try
                 {
                     // The drive roots and "/" are taken out, so only their content is deleted.
-                    var rootsS = filesListToDelete.Where(x =>
+                    var roots = filesListToDelete.Where(x =>
                             x.Name == "S:" ||
                             x.Name == "S:/" ||
                             x.Name == "A:" ||
                             x.Name == "A:/" ||
                             x.Name == "/").ToList();
 
-                    if (rootsS.Any())
+                    if (roots.Any())
                     {
-                        foreach (FileObject fileObject in rootsS)
+                        foreach (FileObject fileObject in roots)
                         {
                             filesListToDelete.Remove(fileObject);
                         }
@@ -1699,7 +1699,7 @@ namespace SydaRio
         /// </summary>
         public bool InitPfcRestore(bool withRetain, bool waitForReboot, List<string> targetFiles, CancellationToken cancel = default(CancellationToken))
         {
-            bool msgReceived = false;
+            bool isAsyncRestore = false;
 
             using (this.Communication.UseSsh())
             {
@@ -1771,15 +1771,15 @@ namespace SydaRio
                     {
                         // Check if "firmware_restore_admin" is available and use asynchronous command in this case
                         code = GetExitCode(this.ExecuteBrSshCommand(SudoPrefix + $"test -f /etc/config-tools/firmware_restore_admin;echo $?", PokeTimeoutMs));
-                        // msgReceived is true only when test -f found firmware_restore_admin and
+                        // isAsyncRestore is true only when test -f found firmware_restore_admin and
                         // returned 0. It selects the daemonized script, the 30 s acknowledgement
                         // timeout and the polling below.
-                        msgReceived = (code == 0);
+                        isAsyncRestore = (code == 0);
 
-                        var fwRestoreScipt = msgReceived ? "firmware_restore_admin --daemonize" : "firmware_restore";
+                        var fwRestoreScipt = isAsyncRestore ? "firmware_restore_admin --daemonize" : "firmware_restore";
                         // The synchronous firmware_restore runs to completion inside this call, so
                         // it gets the full 20-minute timeout.
-                        var cmdAckReceiveTimeout = msgReceived ? PokeTimeoutMs : BackupRestoreTimeoutMs;
+                        var cmdAckReceiveTimeout = isAsyncRestore ? PokeTimeoutMs : BackupRestoreTimeoutMs;
 
                         // Example with settings and codesys: "firmware_restore package-settings=1
                         // package-codesys=1 device-medium=network upload-dir=/tmp; echo $?", with
@@ -1802,12 +1802,12 @@ namespace SydaRio
                         {
                             throw;
                         }
-                        var lastLine = this.GetExitCode(exc.Message);
-                        if (!lastLine.HasValue)
+                        var exitCode = this.GetExitCode(exc.Message);
+                        if (!exitCode.HasValue)
                         {
                             throw;
                         }
-                        code = lastLine;
+                        code = exitCode;
                         if (code != 0)
                         {
                             return false;
@@ -1823,7 +1823,7 @@ namespace SydaRio
             }
 
             // If asynchronous command was successful, poll status every 2 seconds until job completion and update progressBar
-            if (msgReceived)
+            if (isAsyncRestore)
             {
                 // Only reached with firmware_restore_admin, after the first SSH scope has closed.
                 // waitForReboot is not applied on this path.
@@ -2136,19 +2136,19 @@ namespace SydaRio
                     if (failIfLoginFails && (loginState != PlcHandlerNet.LoginState.Success && loginState != PlcHandlerNet.LoginState.AlreadyLoggedIn))
                         return false;
 
-                    var command = this.Communication.ExecutePlcBrowserCommand("backup");
-                    if (String.IsNullOrEmpty(command) || command.Contains("Not authenticated"))
+                    var reply = this.Communication.ExecutePlcBrowserCommand("backup");
+                    if (String.IsNullOrEmpty(reply) || reply.Contains("Not authenticated"))
                     {
                         return false;
                     }
 
-                    if (command.Contains("Backup failed"))
+                    if (reply.Contains("Backup failed"))
                     {
                         return false;
                     }
 
                     // Only the exact exit-code-0 text counts as started; any other reply is false.
-                    if (command.Contains("Backup returned exitcode 0."))
+                    if (reply.Contains("Backup returned exitcode 0."))
                     {
                         return true;
                     }
@@ -2193,14 +2193,14 @@ namespace SydaRio
                         return false;
                     }
 
-                    var command = this.Communication.ExecutePlcBrowserCommand("gbs");
-                    if (String.IsNullOrEmpty(command) || command.Contains("Not authenticated"))
+                    var reply = this.Communication.ExecutePlcBrowserCommand("gbs");
+                    if (String.IsNullOrEmpty(reply) || reply.Contains("Not authenticated"))
                     {
                         return false;
                     }
 
                     // The match ignores case; a reply without "finished" gives false.
-                    if (command.ToLower().Contains("finished"))
+                    if (reply.ToLower().Contains("finished"))
                     {
                         return true;
                     }
@@ -2224,25 +2224,25 @@ namespace SydaRio
                     return false;
                 }
 
-                var command = this.Communication.ExecutePlcBrowserCommand("restore");
+                var reply = this.Communication.ExecutePlcBrowserCommand("restore");
                 // An empty reply counts as started, and so does a reply that just echoes
                 // "restore".
-                if (String.IsNullOrEmpty(command))
+                if (String.IsNullOrEmpty(reply))
                 {
                     return true;
                 }
 
-                if (command.Contains("Not authenticated"))
+                if (reply.Contains("Not authenticated"))
                 {
                     return false;
                 }
 
-                if (command.Contains("failed"))
+                if (reply.Contains("failed"))
                 {
                     return false;
                 }
 
-                if (command.ToLower().Trim() == "restore")
+                if (reply.ToLower().Trim() == "restore")
                 {
                     return true;
                 }
