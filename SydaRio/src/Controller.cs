@@ -866,14 +866,12 @@ namespace SydaRio
                 filesToDelete.AddRange(this.GetAllControllerFilesRecursive(fileObject, cancel));
             }
 
-            List<FileObject> filesListToDelete = filesToDelete;
-
-            if (filesListToDelete.Count > 0)
+            if (filesToDelete.Count > 0)
             {
                 try
                 {
                     // The drive roots and "/" are taken out, so only their content is deleted.
-                    var roots = filesListToDelete.Where(x =>
+                    var roots = filesToDelete.Where(x =>
                             x.Name == "S:" ||
                             x.Name == "S:/" ||
                             x.Name == "A:" ||
@@ -884,17 +882,17 @@ namespace SydaRio
                     {
                         foreach (FileObject fileObject in roots)
                         {
-                            filesListToDelete.Remove(fileObject);
+                            filesToDelete.Remove(fileObject);
                         }
                     }
 
                 }
                 catch
                 {
-                    return filesListToDelete;
+                    return filesToDelete;
                 }
             }
-            return filesListToDelete;
+            return filesToDelete;
         }
 
         public void UploadFiles(IEnumerable<UploadFileData> files, string targetDirectory, CancellationToken cancel)
