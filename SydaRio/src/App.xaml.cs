@@ -56,8 +56,7 @@ namespace SydaRio
             string drmLoadPathParameter = Environment.GetCommandLineArgs().FirstOrDefault(x => x.StartsWith("--drmloadpath="));
             if (drmLoadPathParameter != null)
             {
-                string newLoadPath;
-                newLoadPath = drmLoadPathParameter.Substring("--drmloadpath=".Length);
+                string newLoadPath = drmLoadPathParameter.Substring("--drmloadpath=".Length);
                 // An empty value or a folder that doesn't exist leaves the extra load path unset.
                 if (!string.IsNullOrEmpty(newLoadPath) && Directory.Exists(newLoadPath))
                 {

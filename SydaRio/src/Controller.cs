@@ -1668,8 +1668,7 @@ namespace SydaRio
             // SFTPException gives false; other exceptions reach the caller.
             try
             {
-                string lines;
-                lines = this.ExecuteBrSshCommandRedirect(SudoPrefix + "/etc/config-tools/terminate_codesys 15; echo $?", 20 * 1000);
+                string lines = this.ExecuteBrSshCommandRedirect(SudoPrefix + "/etc/config-tools/terminate_codesys 15; echo $?", 20 * 1000);
                 int? code = this.GetExitCode(lines);
                 if (code != 0)
                 {
@@ -2049,8 +2048,7 @@ namespace SydaRio
                     }
                 }
 
-                string prefer;
-                prefer = "3";
+                string prefer = "3";
                 // If active is "3" or "1" it is kept. Otherwise "1" is chosen when
                 // get_possible_runtimes lists it, else "3".
                 if (active != "3" && active != "1")
