@@ -538,7 +538,7 @@ namespace SydaRio
                         zipFile.Comment = new TargetSystemString() { OrderNumber = this.Information.Identification.OrderNumber, SoftwareVersion = this.Information.Identification.SoftwareVersion }.ToString();
                         // Without a target directory, the ZIP goes to the temp folder, named after
                         // DisplayAddress.
-                        this.FilePath = string.IsNullOrEmpty(targetDirectory) ? Path.Combine(Path.GetTempPath(), $"{this.DisplayAddress}{".zip"}") : this.GetMatchingFilePath(overwriteZipFile, targetDirectory, true);
+                        this.FilePath = string.IsNullOrEmpty(targetDirectory) ? Path.Combine(Path.GetTempPath(), $"{this.DisplayAddress}.zip") : this.GetMatchingFilePath(overwriteZipFile, targetDirectory, true);
                         // Drive letters become placeholder folders in the archive; e.g.
                         // "A:/PLC/x.bin" is stored as "{$DriveA}/PLC/x.bin".
                         string localDriveReplacement = this.HasDrives ? "{$DriveA}" : "/";
@@ -590,7 +590,7 @@ namespace SydaRio
                     // Folder mode: the default location is under LocalApplicationData, and the
                     // folder name keeps the ".zip" suffix.
                     this.FilePath = string.IsNullOrEmpty(targetDirectory) ?
-                        Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OBLERIO Software\\SydaRio"), $"{this.DisplayAddress}{".zip"}")
+                        Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OBLERIO Software\\SydaRio"), $"{this.DisplayAddress}.zip")
                         : this.GetMatchingFilePath(overwriteZipFile, targetDirectory, false);
 
                     if (downloaded.Count > 0 && !Directory.Exists(this.FilePath))
