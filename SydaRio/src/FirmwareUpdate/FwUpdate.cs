@@ -117,7 +117,7 @@ namespace SydaRio.FirmwareUpdate
             {
                 // A reply code of -1 is treated as a command result rather than a connection
                 // failure, and the message is returned as the output.
-                if ((int)e.ReplyCode != -1)
+                if (e.ReplyCode != -1)
                 {
                     CheckHostKeyMismatch(e);
                     throw new ControllerCommunicationException("Error opening connection", e) { MaybeReboot = true };
