@@ -326,9 +326,9 @@ namespace SydaRio.FirmwareUpdate
             if (text == null) text = info.State.ToString();
 
             // The result ends in ": 42%" with a percentage, otherwise in a period.
-            string num = info.HasPercentage ? string.Format(": {0}%", info.Percentage) : ".";
+            string suffix = info.HasPercentage ? string.Format(": {0}%", info.Percentage) : ".";
 
-            return text + num;
+            return text + suffix;
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace SydaRio.Properties
             pSupportedCultures = new List<CultureInfo>();
             if (!bFoundInstalledCultures)
             {
-                CultureInfo info = new CultureInfo("");
+                CultureInfo culture = new CultureInfo("");
                 string location = Assembly.GetExecutingAssembly().Location;
                 // The invariant culture is always listed first and stands for the default
                 // resources used as the last fallback.
@@ -30,15 +30,15 @@ namespace SydaRio.Properties
                 {
                     try
                     {
-                        DirectoryInfo info3 = new DirectoryInfo(directory);
+                        DirectoryInfo directoryInfo = new DirectoryInfo(directory);
                         // Folder names that are not culture names throw CultureNotFoundException,
                         // an ArgumentException, and are skipped.
-                        info = CultureInfo.GetCultureInfo(info3.Name);
+                        culture = CultureInfo.GetCultureInfo(directoryInfo.Name);
                         // A culture counts only if its folder holds this assembly's satellite
                         // file, named after the assembly plus ".resources.dll".
-                        if (info3.GetFiles(Path.GetFileNameWithoutExtension(location) + ".resources.dll").Length != 0)
+                        if (directoryInfo.GetFiles(Path.GetFileNameWithoutExtension(location) + ".resources.dll").Length != 0)
                         {
-                            pSupportedCultures.Add(info);
+                            pSupportedCultures.Add(culture);
                         }
                     }
                     catch (ArgumentException)

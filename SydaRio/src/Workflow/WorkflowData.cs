@@ -286,9 +286,9 @@ namespace SydaRio.Workflow
             // Files inside selected directories are listed with paths relative to that directory,
             // so a selected folder containing "PLC/default.prg" is found too.
             var directories = files.Where(file => Package.IsDirectory(file.Path.Path));
-            var dproject = directories.SelectMany(dir => Package.GetSubFilePaths(dir.Path.Path), (dir, sub) => new LocalFileObject(sub, dir.Path.CreateNew(sub).SubtractRoot(dir.Path).ToString(), false));
+            var directoryFiles = directories.SelectMany(dir => Package.GetSubFilePaths(dir.Path.Path), (dir, sub) => new LocalFileObject(sub, dir.Path.CreateNew(sub).SubtractRoot(dir.Path).ToString(), false));
 
-            foreach (var file in dproject)
+            foreach (var file in directoryFiles)
             {
                 if (IsDefaultPath(file.GetRemotePath(targetDirectory)))
                     yield return file;
