@@ -41,11 +41,11 @@ namespace DhcpDotNet
                         byte tmpOptLengt = 0;
                         byte[] tmpValue = null;
 
-                        if ( tmpOptId.Equals(0) ) {
+                        if ( tmpOptId.Equals((byte)Dhcpv4OptionIds.Pad) ) {
                             // Pad: a single byte without length or value.
                             continue;
                         }
-                        if ( !tmpOptId.Equals(255) ) {
+                        if ( !tmpOptId.Equals((byte)Dhcpv4OptionIds.End) ) {
                             tmpOptLengt = bReader.ReadByte();
                             // Near the end of the payload this can return fewer bytes than
                             // tmpOptLengt.
