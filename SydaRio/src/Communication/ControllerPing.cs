@@ -267,20 +267,20 @@ namespace SydaRio.Communication
             lock (_controllerProgress)
             {
                 // The resource key is chosen per event type; {0} in the text is the address.
-                string s = string.Format(Properties.Resources.ResourceManager.GetString(string.Format("SelectController_CommunicationEventType_{0}", type), Properties.Resources.Culture), address, type);
+                string text = string.Format(Properties.Resources.ResourceManager.GetString(string.Format("SelectController_CommunicationEventType_{0}", type), Properties.Resources.Culture), address, type);
 
-                ControllerProgress cp = _controllerProgress.FirstOrDefault(x => x.Address == address);
-                if (cp != null)
+                ControllerProgress existing = _controllerProgress.FirstOrDefault(x => x.Address == address);
+                if (existing != null)
                 {
-                    cp.Text = s;
+                    existing.Text = text;
                     // When an existing address is updated, the text shown stays that of the most
                     // recently added address.
                     ProgressText = _controllerProgress.Last().Text;
                 }
                 else
                 {
-                    _controllerProgress.Add(new ControllerProgress(address, s));
-                    ProgressText = s;
+                    _controllerProgress.Add(new ControllerProgress(address, text));
+                    ProgressText = text;
                 }
             }
 
@@ -332,9 +332,9 @@ namespace SydaRio.Communication
             }
         }
 
-        private void IdentifyNextDevice(object obj)
+        private void IdentifyNextDevice(object state)
         {
-            var entry = (PingEntry)obj;
+            var entry = (PingEntry)state;
 
             lock (_resultLock)
             {
@@ -352,7 +352,7 @@ namespace SydaRio.Communication
 
             IControllerInformation info;
             // First check, if the controller is an Oblerio one
-            EventHandler<CommunicationEventOccuredEventArgs> apc = (s, e) =>
+            EventHandler<CommunicationEventOccuredEventArgs> progressHandler = (s, e) =>
                 {
                     AddProgress(e.Source.Address, e.Type);
                 };
@@ -365,7 +365,7 @@ namespace SydaRio.Communication
 
             try
             {
-                comm.CommunicationEventOccured += apc;
+                comm.CommunicationEventOccured += progressHandler;
                 info = comm.Information;
                 info.ReadIdentification();
             }
@@ -375,7 +375,7 @@ namespace SydaRio.Communication
             }
             finally
             {
-                comm.CommunicationEventOccured -= apc;
+                comm.CommunicationEventOccured -= progressHandler;
                 RemoveProgress(comm.Address);
             }
 
@@ -401,7 +401,7 @@ namespace SydaRio.Communication
 
             try
             {
-                info.Communication.CommunicationEventOccured += apc;
+                info.Communication.CommunicationEventOccured += progressHandler;
                 AddProgress(info.Communication.Address, CommunicationEventType.ReadingInformation);
                 // onlyMissing is true, so the identification just read is reused.
                 info.ReadInformation(true, RequirePlc, RequireSecurity);
@@ -415,7 +415,7 @@ namespace SydaRio.Communication
             }
             finally
             {
-                info.Communication.CommunicationEventOccured -= apc;
+                info.Communication.CommunicationEventOccured -= progressHandler;
                 RemoveProgress(info.Communication.Address);
             }
 
@@ -468,11 +468,11 @@ namespace SydaRio.Communication
             }
         }
 
-        protected virtual void OnControllerResponded(ControllerViewItem c, bool controllerExists)
+        protected virtual void OnControllerResponded(ControllerViewItem controller, bool controllerExists)
         {
             if (ControllerResponded != null)
             {
-                ControllerResponded(this, new ControllerRespondedEventArgs(c, controllerExists));
+                ControllerResponded(this, new ControllerRespondedEventArgs(controller, controllerExists));
             }
         }
 

@@ -19,9 +19,9 @@ namespace SydaRio.Communication
     /// </summary>
     public class ControllerRespondedEventArgs : EventArgs
     {
-        public ControllerRespondedEventArgs(ControllerViewItem c, bool controllerExists)
+        public ControllerRespondedEventArgs(ControllerViewItem controller, bool controllerExists)
         {
-            Controller = c;
+            Controller = controller;
             ControllerExists = controllerExists;
         }
 
