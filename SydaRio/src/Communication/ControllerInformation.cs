@@ -129,8 +129,8 @@ namespace SydaRio.Communication
                 PlcPortAuthenticationState = PlcPortAuthenticationState.ProbablyEnabled;
                 if (isPfc || IsPcsSd)
                 {
-                    bool permissionChecked;
-                    if (Communication.CheckPortAuthentication(out permissionChecked) && permissionChecked)
+                    bool isEnabled;
+                    if (Communication.CheckPortAuthentication(out isEnabled) && isEnabled)
                     {
                         PlcPortAuthenticationState = PlcPortAuthenticationState.Enabled;
                     }
@@ -303,23 +303,23 @@ namespace SydaRio.Communication
                     }
                     else if (lines.Length >= 2)
                     {
-                        string s = lines.FirstOrDefault(x => x.StartsWith("S:") | x.StartsWith("SD card"));
-                        if (string.IsNullOrEmpty(s))
+                        string sdCardLine = lines.FirstOrDefault(x => x.StartsWith("S:") | x.StartsWith("SD card"));
+                        if (string.IsNullOrEmpty(sdCardLine))
                         {
                             SdCard = SdCard.Unknown;
                         }
                         else
                         {
                             SupportsExtendedFds = true;
-                            if (s.Contains("not supported"))
+                            if (sdCardLine.Contains("not supported"))
                             {
                                 SdCard = SdCard.NotSupported;
                             }
-                            else if (s.Contains("not available"))
+                            else if (sdCardLine.Contains("not available"))
                             {
                                 SdCard = SdCard.NotAvailable;
                             }
-                            else if (s.EndsWith("ytes"))
+                            else if (sdCardLine.EndsWith("ytes"))
                             {
                                 // Matches a line ending in "bytes" or "Bytes", meaning a card size
                                 // was reported.
@@ -360,7 +360,7 @@ namespace SydaRio.Communication
 
             string local = Path.Combine(Directory.GetCurrentDirectory(), fileName);
             string appData = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "OBLERIO Software", "SydaRio", fileName);
-            string desctop = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), fileName);
+            string besideAssembly = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), fileName);
 
             if (File.Exists(local))
             {
@@ -372,9 +372,9 @@ namespace SydaRio.Communication
                 files.Add(appData);
             }
 
-            if (File.Exists(desctop))
+            if (File.Exists(besideAssembly))
             {
-                files.Add(desctop);
+                files.Add(besideAssembly);
             }
 
             if (!files.Any())
