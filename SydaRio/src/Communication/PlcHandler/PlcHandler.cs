@@ -69,7 +69,7 @@ namespace SydaRio.Communication.PlcHandler
                 {
                     using (var reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(_iniLoadPath)))
                     {
-                        var resultPath = reader.ReadToEnd();
+                        var iniText = reader.ReadToEnd();
                         var user = "";
                         var password = "";
 
@@ -90,10 +90,10 @@ namespace SydaRio.Communication.PlcHandler
                         {
                             // Replaces every {address}, {user} and {password} placeholder in the
                             // template with its value.
-                            resultPath = resultPath.Replace("{" + rep.Key + "}", rep.Value);
+                            iniText = iniText.Replace("{" + rep.Key + "}", rep.Value);
                         }
 
-                        File.WriteAllText(path, resultPath);
+                        File.WriteAllText(path, iniText);
                     }
 
                     // protect from double creation: if we already have a _plc handler, delete the old one: it's not valid anymore
