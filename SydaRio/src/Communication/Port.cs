@@ -226,15 +226,15 @@ namespace SydaRio.Communication
             var doc = new HtmlDocument();
             doc.LoadHtml(input);
 
-            var s = doc.DocumentNode.SelectSingleNode($"//input[@name='{secondaryOptionName}']");
-            var p = doc.DocumentNode.SelectSingleNode("//input[@name='PLCAUTH']");
+            var secondaryInput = doc.DocumentNode.SelectSingleNode($"//input[@name='{secondaryOptionName}']");
+            var plcAuthInput = doc.DocumentNode.SelectSingleNode("//input[@name='PLCAUTH']");
 
-            if (p != null)
+            if (plcAuthInput != null)
             {
                 // Any CHECKED attribute value except the fallback counts as checked; a missing
                 // secondary input counts as off.
-                secondaryOptionEnabled = s != null && s.GetAttributeValue("CHECKED", "unchecked") != "unchecked";
-                plcAuthEnabled = p.GetAttributeValue("CHECKED", "unchecked") != "unchecked";
+                secondaryOptionEnabled = secondaryInput != null && secondaryInput.GetAttributeValue("CHECKED", "unchecked") != "unchecked";
+                plcAuthEnabled = plcAuthInput.GetAttributeValue("CHECKED", "unchecked") != "unchecked";
                 return true;
             }
 
