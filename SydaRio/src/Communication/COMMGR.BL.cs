@@ -104,13 +104,13 @@ namespace SydaRio.Communication
                                     where match.Success
                                     select match;
 
-                var match2 = prunedResults.FirstOrDefault();
-                if (match2 == null)
+                var sizeMatch = prunedResults.FirstOrDefault();
+                if (sizeMatch == null)
                 {
                     return Unknown;
                 }
 
-                return new DiskSpace(GetBytes(match2.Value, false), -1);
+                return new DiskSpace(GetBytes(sizeMatch.Value, false), -1);
             }
 
             // Device that supports SSH, e.g. 750-8212
@@ -175,7 +175,7 @@ namespace SydaRio.Communication
                     var document = new HtmlAgilityPack.HtmlDocument();
                     document.LoadHtml(responseReadToEnd);
 
-                    var q2 = from table in document.DocumentNode.SelectNodes("//table").Cast<HtmlAgilityPack.HtmlNode>()
+                    var cells = from table in document.DocumentNode.SelectNodes("//table").Cast<HtmlAgilityPack.HtmlNode>()
                              from row in table.SelectNodes("tr").Cast<HtmlAgilityPack.HtmlNode>()
                              from cell in row.SelectNodes("th|td").Cast<HtmlAgilityPack.HtmlNode>()
                              select new
@@ -189,7 +189,7 @@ namespace SydaRio.Communication
                     var nrowTotal = 0;
                     var ncolTotal = 0;
 
-                    var header = q2.FirstOrDefault(x => x.CellPath == "/html[1]/body[1]/div[3]/table[1]/tr[1]/th[2]");
+                    var header = cells.FirstOrDefault(x => x.CellPath == "/html[1]/body[1]/div[3]/table[1]/tr[1]/th[2]");
                     var hasHeaders = header != null && header.CellText != null && header.CellText.Contains("Total");
                     var isHeaderInKB = hasHeaders && header.CellText.Contains("kB");
 
@@ -218,8 +218,8 @@ namespace SydaRio.Communication
                         ncolTotal = 2;
                     }
 
-                    var free = q2.FirstOrDefault(x => x.CellPath == $"/html[1]/body[1]/div[3]/table[1]/tr[{nrowFree}]/td[{ncolFree}]");
-                    var total = q2.FirstOrDefault(x => x.CellPath == $"/html[1]/body[1]/div[3]/table[1]/tr[{nrowTotal}]/td[{ncolTotal}]");
+                    var free = cells.FirstOrDefault(x => x.CellPath == $"/html[1]/body[1]/div[3]/table[1]/tr[{nrowFree}]/td[{ncolFree}]");
+                    var total = cells.FirstOrDefault(x => x.CellPath == $"/html[1]/body[1]/div[3]/table[1]/tr[{nrowTotal}]/td[{ncolTotal}]");
 
                     if (free != null)
                     {
