@@ -176,8 +176,8 @@ namespace SydaRio.Communication.Ftp
                             if (info.NonDefaultLoginNotAccepted || info.CurrentState == SecurityManager.SecurityState.KeyMismatch)
                             {
                                 AcceptHostKeyChoice choice;
-                                var saved = CommunicationSettings.Security.Handle(info, out choice);
-                                if (!saved)
+                                var handled = CommunicationSettings.Security.Handle(info, out choice);
+                                if (!handled)
                                     choice = LoginHandler.QueryAcceptHostKey(Uri.Host);
 
                                 if (choice == AcceptHostKeyChoice.AcceptTemporarily || choice == AcceptHostKeyChoice.AcceptPermanently || choice == AcceptHostKeyChoice.AcceptAll)
@@ -414,9 +414,9 @@ namespace SydaRio.Communication.Ftp
                 if (zero)
                 {
                     // if file is empty and upload is already in it, nevermind :)
-                    var exp = GetDirectoryContents(targetDirectoryPath);
+                    var contents = GetDirectoryContents(targetDirectoryPath);
 
-                    if (exp != null && (exp.FirstOrDefault(x => x.Name.ToUpper().Equals(file.DestinationFileName.ToUpper())) != null))
+                    if (contents != null && (contents.FirstOrDefault(x => x.Name.ToUpper().Equals(file.DestinationFileName.ToUpper())) != null))
                         return FtpResult.Ok;
                 }
 
@@ -447,14 +447,14 @@ namespace SydaRio.Communication.Ftp
 						return false;
 					oldDir = targetDirectoryPath;
 				}
-				catch (FTPException ftp)
+				catch (FTPException ex)
 				{
-					Debug.WriteLine($"FTP Exception in TrySetDirectory: \"{ftp.Message}\" for path \"{targetDirectoryPath}\"");
+					Debug.WriteLine($"FTP Exception in TrySetDirectory: \"{ex.Message}\" for path \"{targetDirectoryPath}\"");
 					return false;
 				}
-				catch (SFTPException ftp)
+				catch (SFTPException ex)
 				{
-					Debug.WriteLine($"SFTP Exception in TrySetDirectory: \"{ftp.Message}\" for path \"{targetDirectoryPath}\"");
+					Debug.WriteLine($"SFTP Exception in TrySetDirectory: \"{ex.Message}\" for path \"{targetDirectoryPath}\"");
 					return false;
 				}
 			}
