@@ -166,7 +166,7 @@ namespace SydaRio.Communication.Dhcp
 
         private void SendAssignment(IPAddress ip, Dhcpv4Packet sourcePacket, DhcpMessageType messageType)
         {
-            var ack = new Dhcpv4Packet
+            var reply = new Dhcpv4Packet
             {
                 op = 2,
                 htype = 1,
@@ -183,7 +183,7 @@ namespace SydaRio.Communication.Dhcp
                     .ToArray()
             };
 
-            var bytes = ack.buildPacket();
+            var bytes = reply.buildPacket();
 
             // The send is not awaited, so send errors are not observed here.
             _client.SendAsync(bytes, bytes.Length, "255.255.255.255", 68);
