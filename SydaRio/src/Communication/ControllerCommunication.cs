@@ -721,9 +721,9 @@ namespace SydaRio.Communication
         {
             // The serial connection uses "RS232" and Ethernet uses "TCPIP". The controller is
             // addressed by the same Address that is used for the connection.
-            using (var s = new WBCComm(Type == ControllerConnectionType.Ethernet ? "TCPIP" : "RS232", Address, false, true))
+            using (var wbc = new WBCComm(Type == ControllerConnectionType.Ethernet ? "TCPIP" : "RS232", Address, false, true))
             {
-                return s.RestartController(Address, timeout) == Status.Ok;
+                return wbc.RestartController(Address, timeout) == Status.Ok;
             }
         }
 
@@ -936,9 +936,9 @@ namespace SydaRio.Communication
 
         public WbcControllerIdentification ReadWbcIdentification()
         {
-            using (var s = new WBCComm(Type == ControllerConnectionType.Ethernet ? "TCPIP" : "RS232", Address, false, false))
+            using (var wbc = new WBCComm(Type == ControllerConnectionType.Ethernet ? "TCPIP" : "RS232", Address, false, false))
             {
-                return s.GetControllerIdentification();
+                return wbc.GetControllerIdentification();
             }
         }
 

@@ -48,9 +48,9 @@ namespace SydaRio.Communication
 				{
 					try
 					{
-						var x = new SerialPort(port, 38400, Parity.None, 8);
-						x.Open();
-						x.Close();
+						var serialPort = new SerialPort(port, 38400, Parity.None, 8);
+						serialPort.Open();
+						serialPort.Close();
 					}
 					catch (Exception)
 					{

@@ -195,7 +195,7 @@ namespace SydaRio.Communication.Drm
             System.Threading.Interlocked.Increment(ref _active);
             // The input is enumerated once on the calling thread, so the task works on a fixed
             // snapshot.
-            var tmp = licenseData.ToList();
+            var licensesToWrite = licenseData.ToList();
             return Task.Factory.StartNew(() =>
             {
                 try
@@ -207,13 +207,13 @@ namespace SydaRio.Communication.Drm
                         _addLogEntry(LogEntryStatus.Info, Properties.Resources.Drm_LicenseCommunication_WritingLicenses);
                         // Only licenses without article info, or whose article is marked for
                         // display, are logged. Every license is still written.
-                        foreach (var x in tmp.Select(x => x.License).Where(x => x.ArticleInfo == null || x.ArticleInfo.Display))
+                        foreach (var x in licensesToWrite.Select(x => x.License).Where(x => x.ArticleInfo == null || x.ArticleInfo.Display))
                         {
                             _addLogEntry(LogEntryStatus.Info,
                                 string.Format("{0} ({1}) - {2}", x.ArticleNumber, x.ArticleInfo != null ? x.ArticleInfo.ArticleDescription : null,
                                     x.LicenseKey.ShortenLicenseKey()));
                         }
-                        foreach (var x in tmp)
+                        foreach (var x in licensesToWrite)
                         {
                             // The first failed write aborts the loop. Licenses written before it
                             // stay on the device.
@@ -247,7 +247,7 @@ namespace SydaRio.Communication.Drm
             System.Threading.Interlocked.Increment(ref _active);
             // The input is captured as a list before the task starts, for the same reason as in
             // the write method.
-            var tmp = licenses.ToList();
+            var licensesToRemove = licenses.ToList();
             return Task.Factory.StartNew(() =>
             {
                 try
@@ -256,7 +256,7 @@ namespace SydaRio.Communication.Drm
                     {
                         _addLogEntry(LogEntryStatus.Info, Properties.Resources.Drm_LicenseCommunication_RemovingLicenses);
                         // Hidden articles are left out of the log but are still removed.
-                        foreach (var x in tmp.Select(x => x.License).Where(x => x.ArticleInfo == null || x.ArticleInfo.Display))
+                        foreach (var x in licensesToRemove.Select(x => x.License).Where(x => x.ArticleInfo == null || x.ArticleInfo.Display))
                         {
                             _addLogEntry(LogEntryStatus.Info,
                                 string.Format("{0} ({1}) - {2}", x.ArticleNumber, x.ArticleInfo != null ? x.ArticleInfo.ArticleDescription : null,
@@ -265,7 +265,7 @@ namespace SydaRio.Communication.Drm
 
                         // All licenses are removed in a single call, identified only by their
                         // shortened keys.
-                        if (!_wbc.RemoveLicenses(tmp.Select(x => x.ShortenedLicenseKey)))
+                        if (!_wbc.RemoveLicenses(licensesToRemove.Select(x => x.ShortenedLicenseKey)))
                         {
                             throw new DeviceCommunicationException(_deviceId);
                         }
