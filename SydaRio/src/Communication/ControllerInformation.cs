@@ -424,11 +424,11 @@ namespace SydaRio.Communication
                 }
             }
 
-            BaseSeries = Identification == null ? BaseSeries.Unknown : (BaseSeries)Identification.BaseSeries;
-            RestoreIpSettingsMode = Identification == null ? RestoreIpSettingsMode.None : (RestoreIpSettingsMode)Identification.RestoreIpSettingsMode;
+            BaseSeries = Identification == null ? BaseSeries.Unknown : Identification.BaseSeries;
+            RestoreIpSettingsMode = Identification == null ? RestoreIpSettingsMode.None : Identification.RestoreIpSettingsMode;
             // SFTP is assumed for PFCs and for controllers using the cfg-file restore mode.
             SupportsSftp = Identification != null && ((BaseSeries == BaseSeries.Pfc) | (RestoreIpSettingsMode == RestoreIpSettingsMode.RestoreCfgFile));
-            BackupLocation = Identification == null ? BackupLocation.UseXml : (BackupLocation)Identification.BackupLocation;
+            BackupLocation = Identification == null ? BackupLocation.UseXml : Identification.BackupLocation;
         }
 
         public BackupRestoreSupport BackupRestoreSupport { get; private set; }
