@@ -347,9 +347,8 @@ namespace SydaRio.Communication
 
             using (UsePlc())
             {
-                IEnumerable<RemoteDeviceDirEntry> dirEntries;
                 // use plc also for old devices (firmware < 2)
-                dirEntries = _openPlc.GetDirectoryContents(dir);
+                var dirEntries = _openPlc.GetDirectoryContents(dir);
 
                 // This result is a lazy OrderBy. It is enumerated after the PLC handler has been
                 // closed, so it must not depend on the open handler.
@@ -363,9 +362,7 @@ namespace SydaRio.Communication
             {
                 // A non-null listing of the root "\\" counts as support for multiple directories.
                 // An empty but non-null listing also counts.
-                var result = (_openPlc.GetDirectoryContents("\\") != null);
-
-                return result;
+                return _openPlc.GetDirectoryContents("\\") != null;
             }
         }
 

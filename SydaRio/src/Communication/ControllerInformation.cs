@@ -180,8 +180,7 @@ namespace SydaRio.Communication
             // Test sftp connection for valid login
             else if (SupportsSftp && Communication.FtpSettings.UseSftpIfSupported && requireSecurity && !checkPfcSshStatus)
             {
-                // ReSharper disable once UnusedVariable
-                using (var srvMgr = Communication.UseFtp()) { }
+                using (Communication.UseFtp()) { }
             }
 
             if (checkPfcSshStatus)
@@ -341,8 +340,7 @@ namespace SydaRio.Communication
 
         private void ReadSdSftpDrives()
         {
-            // ReSharper disable once UnusedVariable
-            using (var srvMgr = Communication.UseFtp())
+            using (Communication.UseFtp())
             {
                 SdCard = Communication.DirectoryExists("/S:/") ? SdCard.Available : SdCard.NotSupported;
             }

@@ -104,7 +104,6 @@ namespace SydaRio.Communication
                     _pingEntries.Capacity = _pingEntries.Count + addresses.Count;
                     for (int i = 0; i < addresses.Count; i++)
                     {
-                        PingEntry pingEntry;
                         // Cancelling breaks only this entry's loop. Later entries are still built,
                         // but IsRunning stays false, so the method returns false.
                         if (IsCancelling)
@@ -114,7 +113,7 @@ namespace SydaRio.Communication
                             break;
                         }
                         
-                        pingEntry = new PingEntry {Ping = new Ping(), Address = IPAddress.Parse(addresses[i]), Comment = entry.Name };
+                        var pingEntry = new PingEntry {Ping = new Ping(), Address = IPAddress.Parse(addresses[i]), Comment = entry.Name };
                         pingEntry.Ping.PingCompleted += ping_Completed;
                         _pingEntries.Add(pingEntry);
                     }

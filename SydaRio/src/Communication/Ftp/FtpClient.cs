@@ -154,7 +154,7 @@ namespace SydaRio.Communication.Ftp
 
                     return true;
                 }
-                catch (FTPAuthenticationException faex)
+                catch (FTPAuthenticationException)
                 {
                     NotConnectedReason = FtpNotConnectedReason.NotAuthenticated;
                     OnLoginEventOccurred(false, Connection.ServerAddress, credentials.User);
@@ -163,7 +163,7 @@ namespace SydaRio.Communication.Ftp
                     LoginHandler.SetKnownGood(credentialType, Connection.ServerAddress, null);
                     credentials = LoginHandler.GetCredentials(credentialType, Connection.ServerAddress, LoginType.Ftp);
                 }
-                catch (SFTPAuthenticationException saex)
+                catch (SFTPAuthenticationException)
                 {
                     NotConnectedReason = FtpNotConnectedReason.NotAuthenticated;
                     bool fail = false;
