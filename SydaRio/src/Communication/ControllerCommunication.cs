@@ -347,9 +347,8 @@ namespace SydaRio.Communication
 
             using (UsePlc())
             {
-                IEnumerable<RemoteDeviceDirEntry> dirEntries;
                 // use plc also for old devices (firmware < 2)
-                dirEntries = _openPlc.GetDirectoryContents(dir);
+                var dirEntries = _openPlc.GetDirectoryContents(dir);
 
                 // This result is a lazy OrderBy. It is enumerated after the PLC handler has been
                 // closed, so it must not depend on the open handler.
@@ -363,9 +362,7 @@ namespace SydaRio.Communication
             {
                 // A non-null listing of the root "\\" counts as support for multiple directories.
                 // An empty but non-null listing also counts.
-                var result = (_openPlc.GetDirectoryContents("\\") != null);
-
-                return result;
+                return _openPlc.GetDirectoryContents("\\") != null;
             }
         }
 
@@ -721,9 +718,9 @@ namespace SydaRio.Communication
         {
             // The serial connection uses "RS232" and Ethernet uses "TCPIP". The controller is
             // addressed by the same Address that is used for the connection.
-            using (var s = new WBCComm(Type == ControllerConnectionType.Ethernet ? "TCPIP" : "RS232", Address, false, true))
+            using (var wbc = new WBCComm(Type == ControllerConnectionType.Ethernet ? "TCPIP" : "RS232", Address, false, true))
             {
-                return s.RestartController(Address, timeout) == Status.Ok;
+                return wbc.RestartController(Address, timeout) == Status.Ok;
             }
         }
 
@@ -936,9 +933,9 @@ namespace SydaRio.Communication
 
         public WbcControllerIdentification ReadWbcIdentification()
         {
-            using (var s = new WBCComm(Type == ControllerConnectionType.Ethernet ? "TCPIP" : "RS232", Address, false, false))
+            using (var wbc = new WBCComm(Type == ControllerConnectionType.Ethernet ? "TCPIP" : "RS232", Address, false, false))
             {
-                return s.GetControllerIdentification();
+                return wbc.GetControllerIdentification();
             }
         }
 

@@ -129,8 +129,8 @@ namespace SydaRio.Communication
                 PlcPortAuthenticationState = PlcPortAuthenticationState.ProbablyEnabled;
                 if (isPfc || IsPcsSd)
                 {
-                    bool permissionChecked;
-                    if (Communication.CheckPortAuthentication(out permissionChecked) && permissionChecked)
+                    bool isEnabled;
+                    if (Communication.CheckPortAuthentication(out isEnabled) && isEnabled)
                     {
                         PlcPortAuthenticationState = PlcPortAuthenticationState.Enabled;
                     }
@@ -180,8 +180,7 @@ namespace SydaRio.Communication
             // Test sftp connection for valid login
             else if (SupportsSftp && Communication.FtpSettings.UseSftpIfSupported && requireSecurity && !checkPfcSshStatus)
             {
-                // ReSharper disable once UnusedVariable
-                using (var srvMgr = Communication.UseFtp()) { }
+                using (Communication.UseFtp()) { }
             }
 
             if (checkPfcSshStatus)
@@ -303,23 +302,23 @@ namespace SydaRio.Communication
                     }
                     else if (lines.Length >= 2)
                     {
-                        string s = lines.FirstOrDefault(x => x.StartsWith("S:") | x.StartsWith("SD card"));
-                        if (string.IsNullOrEmpty(s))
+                        string sdCardLine = lines.FirstOrDefault(x => x.StartsWith("S:") | x.StartsWith("SD card"));
+                        if (string.IsNullOrEmpty(sdCardLine))
                         {
                             SdCard = SdCard.Unknown;
                         }
                         else
                         {
                             SupportsExtendedFds = true;
-                            if (s.Contains("not supported"))
+                            if (sdCardLine.Contains("not supported"))
                             {
                                 SdCard = SdCard.NotSupported;
                             }
-                            else if (s.Contains("not available"))
+                            else if (sdCardLine.Contains("not available"))
                             {
                                 SdCard = SdCard.NotAvailable;
                             }
-                            else if (s.EndsWith("ytes"))
+                            else if (sdCardLine.EndsWith("ytes"))
                             {
                                 // Matches a line ending in "bytes" or "Bytes", meaning a card size
                                 // was reported.
@@ -341,8 +340,7 @@ namespace SydaRio.Communication
 
         private void ReadSdSftpDrives()
         {
-            // ReSharper disable once UnusedVariable
-            using (var srvMgr = Communication.UseFtp())
+            using (Communication.UseFtp())
             {
                 SdCard = Communication.DirectoryExists("/S:/") ? SdCard.Available : SdCard.NotSupported;
             }
@@ -360,7 +358,7 @@ namespace SydaRio.Communication
 
             string local = Path.Combine(Directory.GetCurrentDirectory(), fileName);
             string appData = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "OBLERIO Software", "SydaRio", fileName);
-            string desctop = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), fileName);
+            string besideAssembly = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), fileName);
 
             if (File.Exists(local))
             {
@@ -372,9 +370,9 @@ namespace SydaRio.Communication
                 files.Add(appData);
             }
 
-            if (File.Exists(desctop))
+            if (File.Exists(besideAssembly))
             {
-                files.Add(desctop);
+                files.Add(besideAssembly);
             }
 
             if (!files.Any())
@@ -424,11 +422,11 @@ namespace SydaRio.Communication
                 }
             }
 
-            BaseSeries = Identification == null ? BaseSeries.Unknown : (BaseSeries)Identification.BaseSeries;
-            RestoreIpSettingsMode = Identification == null ? RestoreIpSettingsMode.None : (RestoreIpSettingsMode)Identification.RestoreIpSettingsMode;
+            BaseSeries = Identification == null ? BaseSeries.Unknown : Identification.BaseSeries;
+            RestoreIpSettingsMode = Identification == null ? RestoreIpSettingsMode.None : Identification.RestoreIpSettingsMode;
             // SFTP is assumed for PFCs and for controllers using the cfg-file restore mode.
             SupportsSftp = Identification != null && ((BaseSeries == BaseSeries.Pfc) | (RestoreIpSettingsMode == RestoreIpSettingsMode.RestoreCfgFile));
-            BackupLocation = Identification == null ? BackupLocation.UseXml : (BackupLocation)Identification.BackupLocation;
+            BackupLocation = Identification == null ? BackupLocation.UseXml : Identification.BackupLocation;
         }
 
         public BackupRestoreSupport BackupRestoreSupport { get; private set; }
