@@ -1373,9 +1373,9 @@ namespace SydaRio.ViewModels
 			if (GetFixedControllerAddresses().Any())
 			{
 				sb.AppendLine(Properties.Resources.SelectControllerViewModel_LockIconToolTip_ControllersToSelect);
-				foreach (var entry in GetFixedControllerAddresses().Distinct())
+				foreach (var address in GetFixedControllerAddresses().Distinct())
 				{
-					sb.AppendLine(String.Format("Controller {0}", entry));
+					sb.AppendLine(String.Format("Controller {0}", address));
 				}
 			}
 
@@ -2192,7 +2192,7 @@ namespace SydaRio.ViewModels
 			}
 		}
 
-		private void DoFindControllersViaFilter(params EthernetEntry[] entry)
+		private void DoFindControllersViaFilter(params EthernetEntry[] entries)
 		{
 			// The lock makes searches run one at a time. Each one waits on Finished until the ping
 			// signals completion, and then releases the busy flag.
@@ -2200,7 +2200,7 @@ namespace SydaRio.ViewModels
 			{
 				Ping.Finished = new CountdownEvent(1);
 				bool start = false;
-				var currentEntry = entry;
+				var currentEntry = entries;
 				System.Threading.Tasks.Task.Factory.StartNew(() => start = Ping.PreparePingExecution(currentEntry)).Wait();
 				if (start)
 				{
@@ -2382,11 +2382,11 @@ namespace SydaRio.ViewModels
 			var ipAddresses = securityRequired.Select(x => x.IpAddress).ToArray();
 			if (ipAddresses.Length>0)
 			{
-				var unsecure = finalAcceptanceMode ?
+				var choice = finalAcceptanceMode ?
 					DialogService.Instance.QueryRemainingHostKeys(ipAddresses) :
 					DialogService.Instance.QueryChangeHostKey(ipAddresses);
 
-				if (unsecure != AcceptHostKeyChoice.DisableSecurity)
+				if (choice != AcceptHostKeyChoice.DisableSecurity)
 				{
 					var reload = new List<ControllerViewItem>();
 					foreach (var viewItem in securityRequired)
@@ -2398,27 +2398,27 @@ namespace SydaRio.ViewModels
 						if (info == null && !finalAcceptanceMode && !viewItem.SecurityState.LoginSuccessful)
 						{
 							//Default user with default password
-							if (unsecure == AcceptHostKeyChoice.AcceptPermanently || unsecure == AcceptHostKeyChoice.AcceptTemporarily)
+							if (choice == AcceptHostKeyChoice.AcceptPermanently || choice == AcceptHostKeyChoice.AcceptTemporarily)
 							{
-								security.Accept(viewItem.IpAddress, null, unsecure == AcceptHostKeyChoice.AcceptPermanently);
+								security.Accept(viewItem.IpAddress, null, choice == AcceptHostKeyChoice.AcceptPermanently);
 								reload.Add(viewItem);
 							}
 						}
 						else if (info != null && IsLoginRequired && !finalAcceptanceMode && !viewItem.SecurityState.LoginSuccessful
-							&& (unsecure == AcceptHostKeyChoice.AcceptPermanently || unsecure == AcceptHostKeyChoice.AcceptTemporarily))
+							&& (choice == AcceptHostKeyChoice.AcceptPermanently || choice == AcceptHostKeyChoice.AcceptTemporarily))
 						{
 							//Default user with personalized password
-							security.Accept(viewItem.IpAddress, null, unsecure == AcceptHostKeyChoice.AcceptPermanently);
+							security.Accept(viewItem.IpAddress, null, choice == AcceptHostKeyChoice.AcceptPermanently);
 							reload.Add(viewItem);
 						}
 						else if (info != null)
 						{
 							//Default user or logged in user or no login and personalized password
-							if (unsecure == AcceptHostKeyChoice.AcceptPermanently || unsecure == AcceptHostKeyChoice.AcceptTemporarily)
+							if (choice == AcceptHostKeyChoice.AcceptPermanently || choice == AcceptHostKeyChoice.AcceptTemporarily)
 							{
-								security.Accept(viewItem.IpAddress, info.Key, unsecure == AcceptHostKeyChoice.AcceptPermanently);
+								security.Accept(viewItem.IpAddress, info.Key, choice == AcceptHostKeyChoice.AcceptPermanently);
 							}
-							else if (unsecure == AcceptHostKeyChoice.Deny)
+							else if (choice == AcceptHostKeyChoice.Deny)
 							{
 								security.Deny(viewItem.IpAddress, info.Key);
 							}
@@ -2441,7 +2441,7 @@ namespace SydaRio.ViewModels
 				}
 				// In final acceptance, only Deny cancels. Disabling security or accepting lets
 				// Accept continue.
-				return finalAcceptanceMode ? unsecure != AcceptHostKeyChoice.Deny : true;
+				return finalAcceptanceMode ? choice != AcceptHostKeyChoice.Deny : true;
 			}
 			else
 			{
@@ -2621,9 +2621,9 @@ namespace SydaRio.ViewModels
 			{
 				return true;
 			}
-			foreach (var controller in GetFixedControllerAddresses().Distinct())
+			foreach (var address in GetFixedControllerAddresses().Distinct())
 			{
-				if (!Controllers.Any(c => c.IsSelected && c.CurrentIpAddress == controller))
+				if (!Controllers.Any(c => c.IsSelected && c.CurrentIpAddress == address))
 				{
 					return false;
 				}
@@ -2641,47 +2641,47 @@ namespace SydaRio.ViewModels
 			set;
 		}
 
-		public void CheckControllerForConfigurationSettings(ControllerViewItem c)
+		public void CheckControllerForConfigurationSettings(ControllerViewItem controller)
 		{
-			if (c.Information != null)
+			if (controller.Information != null)
 			{
 				bool matches = true;
-				Limitations = new ControllerLimitations(Workflow.Data, c.Information);
+				Limitations = new ControllerLimitations(Workflow.Data, controller.Information);
 
 				var isSupported = Limitations.IsControllerSeriesSupported();
 
 				if (isSupported)
 				{
-					matches = Limitations.MatchesLimitations() && !c.MacAddressHasError;
+					matches = Limitations.MatchesLimitations() && !controller.MacAddressHasError;
 				}
 
-				c.CanSelect = isSupported && matches;
+				controller.CanSelect = isSupported && matches;
 
 				// A controller that cannot be selected is unchecked, unless its address is fixed.
 				// Fixed entries stay checked so they can be reported as not connected.
-				if (!c.CanSelect && !GetFixedControllerAddresses().Any(x => x == c.CurrentIpAddress))
+				if (!controller.CanSelect && !GetFixedControllerAddresses().Any(x => x == controller.CurrentIpAddress))
 				{
-					c.IsSelected = false;
+					controller.IsSelected = false;
 				}
 
-				c.Status = isSupported ? (matches ? MatchStatus.Match : MatchStatus.NoMatch) : MatchStatus.NotSupported;
+				controller.Status = isSupported ? (matches ? MatchStatus.Match : MatchStatus.NoMatch) : MatchStatus.NotSupported;
 
 				if (Mode == SelectControllerMode.Update || Mode == SelectControllerMode.InstallApplication)
 				{
-					if (c.BaseSeries != BaseSeries.Pfc)
+					if (controller.BaseSeries != BaseSeries.Pfc)
 					{
-						c.Status = MatchStatus.NotSupported;
-						c.CanSelect = false;
-						c.IsSelected = false;
+						controller.Status = MatchStatus.NotSupported;
+						controller.CanSelect = false;
+						controller.IsSelected = false;
 					}
 				}
 				if(Mode==SelectControllerMode.SynchronizeLicenses)
 				{
-					if (c.BaseSeries != BaseSeries.Pfc)
+					if (controller.BaseSeries != BaseSeries.Pfc)
 					{
-						c.Status = MatchStatus.NotSupported;
-						c.CanSelect = false;
-						c.IsSelected = false;
+						controller.Status = MatchStatus.NotSupported;
+						controller.CanSelect = false;
+						controller.IsSelected = false;
 					}
 				}
 			}
@@ -2689,9 +2689,9 @@ namespace SydaRio.ViewModels
 			{
 				// A controller without information stays checked only if its address is fixed, and
 				// it can never be selected.
-				c.IsSelected = GetFixedControllerAddresses().Any(x => x == c.CurrentIpAddress);
-				c.CanSelect = false;
-				c.Status = MatchStatus.NoMatch;
+				controller.IsSelected = GetFixedControllerAddresses().Any(x => x == controller.CurrentIpAddress);
+				controller.CanSelect = false;
+				controller.Status = MatchStatus.NoMatch;
 			}
 		}
 
