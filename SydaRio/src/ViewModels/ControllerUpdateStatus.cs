@@ -237,8 +237,7 @@ namespace SydaRio.ViewModels
                 FirmwareRelatedDeviceInfo firmwareRelatedDeviceInfo = CreateDiagnosticsService().GetFirmwareRelatedDeviceInfos();
                 if (firmwareRelatedDeviceInfo != null && firmwareRelatedDeviceInfo.FirmwareVersion != null)
                 {
-                    var firmwareVersion = firmwareRelatedDeviceInfo.FirmwareVersion.Trim();
-                    VersionText = firmwareVersion;
+                    VersionText = firmwareRelatedDeviceInfo.FirmwareVersion.Trim();
                 }
                 else
                 {

@@ -1153,9 +1153,7 @@ namespace SydaRio.ViewModels
 
 			UpdateButtons();
 
-			bool unlocked = IsUnlocked;
-
-			if ((!CanSelectCom || IsOffline) && !unlocked)
+			if ((!CanSelectCom || IsOffline) && !IsUnlocked)
 			{
 				// Fixed address lists holding only "*" or empty entries behave like no list at
 				// all.
@@ -2200,8 +2198,7 @@ namespace SydaRio.ViewModels
 			{
 				Ping.Finished = new CountdownEvent(1);
 				bool start = false;
-				var currentEntry = entries;
-				System.Threading.Tasks.Task.Factory.StartNew(() => start = Ping.PreparePingExecution(currentEntry)).Wait();
+				System.Threading.Tasks.Task.Factory.StartNew(() => start = Ping.PreparePingExecution(entries)).Wait();
 				if (start)
 				{
 					System.Threading.Tasks.Task.Factory.StartNew(() => Ping.StartPing());
