@@ -384,9 +384,9 @@ namespace SydaRio.ViewModels
                     {
                         // A numeric exit code is shown as its ConfigToolError text, and a
                         // non-numeric one is shown as is. Other failures show their message.
-                        int tmp;
+                        int exitCode;
                         MessageBox.Show(String.Format("Error retrieving log: {0}",
-                            int.TryParse(ex.ExitCode, out tmp) ? ((ConfigToolError)tmp).ToPrettyString() : ex.ExitCode),
+                            int.TryParse(ex.ExitCode, out exitCode) ? ((ConfigToolError)exitCode).ToPrettyString() : ex.ExitCode),
                             Resources.MessageBox_Caption_Error, MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                     catch (Exception ex)
