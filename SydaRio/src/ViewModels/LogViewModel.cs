@@ -1059,17 +1059,17 @@ namespace SydaRio.ViewModels
             settings.HighestFtpPort = Workflow.Data.Configuration.FtpSection.HighestPort.ToString();
         }
 
-        Controller CreateController(string x) => new Controller(Workflow.Data.CommunicationSettings) { Address = x, ConnectionType = ControllerConnectionType.Ethernet };
+        Controller CreateController(string address) => new Controller(Workflow.Data.CommunicationSettings) { Address = address, ConnectionType = ControllerConnectionType.Ethernet };
 
         /// <summary>
         /// Files inside the package ZIP get an empty root; other files are resolved next to the
         /// package file.
         /// </summary>
-        FileObject CreateUploadFileObject(string x) => LocalFileSystemModel.CreateRoot(Workflow.Data.Package.ContainsInZip(x) ? "" : System.IO.Path.GetDirectoryName(Workflow.Data.Package.Path)
-            , x);
+        FileObject CreateUploadFileObject(string path) => LocalFileSystemModel.CreateRoot(Workflow.Data.Package.ContainsInZip(path) ? "" : System.IO.Path.GetDirectoryName(Workflow.Data.Package.Path)
+            , path);
 
-        FileObject CreateInstallFileObject(string x) => LocalFileSystemModel.CreateRoot(Workflow.Data.Package.ContainsInZip(x) ? "" : System.IO.Path.GetDirectoryName(Workflow.Data.Package.Path)
-            , x);
+        FileObject CreateInstallFileObject(string path) => LocalFileSystemModel.CreateRoot(Workflow.Data.Package.ContainsInZip(path) ? "" : System.IO.Path.GetDirectoryName(Workflow.Data.Package.Path)
+            , path);
 
         void SelectUploadFiles()
         {
@@ -1082,6 +1082,6 @@ namespace SydaRio.ViewModels
             }
         }
 
-        ControllerSequence CreateSequenceForController(Controller x) => CreateSequence(x);
+        ControllerSequence CreateSequenceForController(Controller controller) => CreateSequence(controller);
     }
 }
