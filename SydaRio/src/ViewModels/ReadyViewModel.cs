@@ -114,17 +114,17 @@ namespace SydaRio.ViewModels
             var someControllerRequiresPortAuthenticationAutomatically = Workflow.Data.Controllers?.Any(x => x.Communication.AutomaticallyDisablePortAuthentication) ?? false;
             // Controllers without Information or Identification are left out of the series and
             // firmware checks, but they are still listed by ShowSelectedControllers.
-            var controllers = Workflow.Data.Controllers?
+            var identifications = Workflow.Data.Controllers?
                 .Where(x => x.Information != null && x.Information.Identification != null)
                 .Select(x => x.Information.Identification)
                 .ToList()
                 ?? new List<WbcControllerIdentification>();
-            var containsControllerWithPfc = controllers.Any(i => i.BaseSeries == BaseSeries.Pfc);
-            var containsControllerWithCodesys2Active = controllers.Any(i => i.BaseSeries == BaseSeries.Pfc && i.RuntimeSupport.HasFlag(RuntimeSupport.Codesys2Active));
-            var containsControllerWithNoPfc = controllers.Any(i => i.BaseSeries != BaseSeries.Pfc);
+            var containsControllerWithPfc = identifications.Any(i => i.BaseSeries == BaseSeries.Pfc);
+            var containsControllerWithCodesys2Active = identifications.Any(i => i.BaseSeries == BaseSeries.Pfc && i.RuntimeSupport.HasFlag(RuntimeSupport.Codesys2Active));
+            var containsControllerWithNoPfc = identifications.Any(i => i.BaseSeries != BaseSeries.Pfc);
             // A controller that restores IP settings from a cfg file counts as old firmware, which
             // triggers the runtime restart warning for a full backup.
-            var containsOldFirmware = controllers.Any(i => i.RestoreIpSettingsMode == RestoreIpSettingsMode.RestoreCfgFile);
+            var containsOldFirmware = identifications.Any(i => i.RestoreIpSettingsMode == RestoreIpSettingsMode.RestoreCfgFile);
 
             // The Count check only short-circuits; the result is true only if at least one command
             // is selected.
