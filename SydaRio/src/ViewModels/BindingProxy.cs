@@ -24,7 +24,7 @@ namespace SydaRio.ViewModels
 
         public object Data
         {
-            get { return (object) GetValue(DataProperty); }
+            get { return GetValue(DataProperty); }
             set { SetValue(DataProperty, value); }
         }
     }

@@ -110,7 +110,7 @@ namespace SydaRio.ViewModels
         {
             foreach (var entry in list)
             {
-                entry.IsCommandSelected = ((PlcCommand)command).HasFlag(entry.Command);
+                entry.IsCommandSelected = command.HasFlag(entry.Command);
             }
         }
 

@@ -164,7 +164,7 @@ namespace SydaRio.ViewModels
                 // file.
                 foreach (FileSystemTreeViewItem item in RootItems)
                 {
-                    FileSystemTreeViewItem fileSystemItem = ((FileSystemTreeViewItem)item).FindItemForPath(file);
+                    FileSystemTreeViewItem fileSystemItem = item.FindItemForPath(file);
                     if (fileSystemItem != null)
                     {
                         fileSystemItem.IsSelected = true;
