@@ -383,8 +383,7 @@ namespace SydaRio.ViewModels
             // kept in workflow data by Accept.
             if (SydaRioPageViewModel.IsOffline)
                 {        
-                    string selectedPath = Model.SelectedPath;
-                    AddSelectedBackupFile(selectedPath);
+                    AddSelectedBackupFile(Model.SelectedPath);
 
                 }
             

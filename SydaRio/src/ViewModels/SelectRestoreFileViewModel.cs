@@ -180,8 +180,7 @@ namespace SydaRio.ViewModels
         {
             if (SydaRioPageViewModel.IsOffline)
             {
-                var activeFile = Model.SelectedPath;
-                AddSelectedBackupFile(activeFile);
+                AddSelectedBackupFile(Model.SelectedPath);
             }
         }
 

@@ -68,8 +68,7 @@ namespace SydaRio.ViewModels {
 
         public override void CommitSelections() {
             if(SydaRioPageViewModel.IsOffline) {
-                string asd = Model.SelectedPath;
-                AddSelectedFile(asd);
+                AddSelectedFile(Model.SelectedPath);
             }
         }
 
