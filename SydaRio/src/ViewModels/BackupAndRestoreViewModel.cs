@@ -62,10 +62,10 @@ namespace SydaRio.ViewModels
                 OnPropertyChanged("IsFileListVisible");
                 // All() is true for an empty sequence, so a configuration with no backup file
                 // names counts as "all empty" and leaves selection enabled.
-                bool anyEmpty = Workflow.Data.Configuration.BackupRestoreSection.GetBackupFileNames().All(x => string.IsNullOrEmpty(x));
+                bool allEmpty = Workflow.Data.Configuration.BackupRestoreSection.GetBackupFileNames().All(x => string.IsNullOrEmpty(x));
                 // Selection is allowed when the page is unlocked, when every configured backup
                 // name is empty, or when the configuration lists no backup entries at all.
-                CanSelect = IsUnlocked || anyEmpty || GetConfigurationEntries().Count() == 0;
+                CanSelect = IsUnlocked || allEmpty || GetConfigurationEntries().Count() == 0;
 
                 Controllers.Clear();
                 Controllers.AddRange(Workflow.Data.Controllers);
@@ -254,10 +254,10 @@ namespace SydaRio.ViewModels
             {
                 foreach (var file in Workflow.Data.BackupAndRestoreFiles)
                 {
-                    var display = file.Path.Path;
-                    if (!string.IsNullOrEmpty(display))
+                    var path = file.Path.Path;
+                    if (!string.IsNullOrEmpty(path))
                     {
-                        var item = tvi.FindItemForPath(display);
+                        var item = tvi.FindItemForPath(path);
                         if (item != null)
                         {
                             item.File.IsSelected = true;
@@ -285,9 +285,9 @@ namespace SydaRio.ViewModels
                 {
                     Workflow.Data.BackupAndRestoreFiles = new List<FileObject>();
                 }
-                foreach (var @file in Model.SelectedItems)
+                foreach (var file in Model.SelectedItems)
                 {
-                    Workflow.Data.BackupAndRestoreFiles.Add(@file);
+                    Workflow.Data.BackupAndRestoreFiles.Add(file);
                 }
             }
             Model.Dispose();

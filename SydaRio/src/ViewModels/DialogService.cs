@@ -66,8 +66,8 @@ namespace SydaRio.ViewModels
                 model.RememberLogin = RememberLogin;
                 // Dialog must only be created by UI thread 
                 DoDispatched(() => {
-                    var w = new LoginDialog() { DataContext = model };
-                    if (w.ShowDialog() == true)
+                    var dlg = new LoginDialog() { DataContext = model };
+                    if (dlg.ShowDialog() == true)
                         res = new Credentials(model.User ?? "", model.Password ?? "");
                 });
                 // Read back after the dialog so the checkbox state carries over to the next login
@@ -194,11 +194,11 @@ namespace SydaRio.ViewModels
                 SelectedFileName = candidates.FirstOrDefault(x => x == Settings.Default.LastSelectedConfigurationFile) ?? candidates.First(),
                 UseSelectedFile = true
             };
-            bool? d = null;
-            DoDispatched(() => d = new SelectConfigurationFileDialog() { DataContext = vm }.ShowDialog());
+            bool? dialogResult = null;
+            DoDispatched(() => dialogResult = new SelectConfigurationFileDialog() { DataContext = vm }.ShowDialog());
 
             // Only an explicit cancel aborts; a null result is treated like confirmation.
-            if (d == false)
+            if (dialogResult == false)
             {
                 return false;
             }

@@ -603,11 +603,11 @@ namespace SydaRio.ViewModels
                 {
                     // The parent folder is selected in the tree so that the content list shows the
                     // file.
-                    FileSystemTreeViewItem deselectedFileSystemItem = fileSystemItem.File.Parent != null ? item.FindItemForPath(fileSystemItem.File.Parent.Path.Path) : null;
-                    if (deselectedFileSystemItem != null)
+                    FileSystemTreeViewItem parentFileSystemItem = fileSystemItem.File.Parent != null ? item.FindItemForPath(fileSystemItem.File.Parent.Path.Path) : null;
+                    if (parentFileSystemItem != null)
                     {
-                        deselectedFileSystemItem.IsSelected = true;
-                        SelectedDirectory = deselectedFileSystemItem;
+                        parentFileSystemItem.IsSelected = true;
+                        SelectedDirectory = parentFileSystemItem;
                     }
 
                     fileSystemItem.IsSelectedInList = true;
