@@ -73,7 +73,7 @@ namespace SydaRio.ViewModels
 		/// <summary>
 		/// All has every button flag set, 0x1F.
 		/// </summary>
-		All = 0x01 | 0x02 | 0x04 | 0x08 | 0x10
+		All = Back | Next | Cancel | Finish | BackToMainMenu
 	}
 
 	public interface IDialogService

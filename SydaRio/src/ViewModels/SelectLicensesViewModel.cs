@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Oblerio.DRM.Client.Contract.LicenseManagement;
 using SydaRio.Communication.Drm;
+using SydaRio.ConfigurationFile.LicensesSection;
 using SydaRio.Data;
 using SydaRio.Drm;
 using SydaRio.Properties;
@@ -95,9 +96,9 @@ namespace SydaRio.ViewModels
       UpdateLicenseKeysInformation();
 
       // Any target other than 0 maps to the second storage entry.
-      SelectedStorageIndex = Workflow.Data.Configuration.LicensesSection.Target == 0
-        ? 0
-        : 1;
+      SelectedStorageIndex = Workflow.Data.Configuration.LicensesSection.Target == LicenseTarget.Flash
+        ? LicenseTarget.Flash
+        : LicenseTarget.SdCard;
 
       // Like the other pages' choices, the storage can be changed unless the configuration locks it.
       CanSelectStorage = !Workflow.Data.Configuration.LicensesSection.IsEntryLocked("Target");
