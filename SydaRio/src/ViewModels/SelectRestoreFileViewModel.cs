@@ -164,7 +164,7 @@ namespace SydaRio.ViewModels
                 // file.
                 foreach (FileSystemTreeViewItem item in RootItems)
                 {
-                    FileSystemTreeViewItem fileSystemItem = ((FileSystemTreeViewItem)item).FindItemForPath(file);
+                    FileSystemTreeViewItem fileSystemItem = item.FindItemForPath(file);
                     if (fileSystemItem != null)
                     {
                         fileSystemItem.IsSelected = true;
@@ -180,8 +180,7 @@ namespace SydaRio.ViewModels
         {
             if (SydaRioPageViewModel.IsOffline)
             {
-                var activeFile = Model.SelectedPath;
-                AddSelectedBackupFile(activeFile);
+                AddSelectedBackupFile(Model.SelectedPath);
             }
         }
 
@@ -604,11 +603,11 @@ namespace SydaRio.ViewModels
                 {
                     // The parent folder is selected in the tree so that the content list shows the
                     // file.
-                    FileSystemTreeViewItem deselectedFileSystemItem = fileSystemItem.File.Parent != null ? item.FindItemForPath(fileSystemItem.File.Parent.Path.Path) : null;
-                    if (deselectedFileSystemItem != null)
+                    FileSystemTreeViewItem parentFileSystemItem = fileSystemItem.File.Parent != null ? item.FindItemForPath(fileSystemItem.File.Parent.Path.Path) : null;
+                    if (parentFileSystemItem != null)
                     {
-                        deselectedFileSystemItem.IsSelected = true;
-                        SelectedDirectory = deselectedFileSystemItem;
+                        parentFileSystemItem.IsSelected = true;
+                        SelectedDirectory = parentFileSystemItem;
                     }
 
                     fileSystemItem.IsSelectedInList = true;
