@@ -48,7 +48,7 @@ namespace SydaRio.ViewModels.FileSystem
         /// <param name="absolutePath">The absolute path.</param>
         /// <param name="relativePath">The relative path.</param>
         /// <param name="isDirectory">if set to <c>true</c> [is directory].</param>
-        public FileObject(string absolutePath, string relativePath, bool? isDirectory) : this((FilePath)new LocalFilePath(absolutePath), (FilePath)new LocalFilePath(relativePath), isDirectory)
+        public FileObject(string absolutePath, string relativePath, bool? isDirectory) : this(new LocalFilePath(absolutePath), new LocalFilePath(relativePath), isDirectory)
         {
         }
 
