@@ -221,8 +221,7 @@ namespace SydaRio.ViewModels.Sequences
 
       foreach (var file in defaultFiles)
         {
-        var rfc = new RemoteFilePath(file.Key);
-        uploadfiles.Add((new RemoteFilePath("/PLC")).Append(rfc.GetFileName()).ToRemoteString(), file.Value);
+        uploadfiles.Add((new RemoteFilePath("/PLC")).Append(new RemoteFilePath(file.Key).GetFileName()).ToRemoteString(), file.Value);
         }
 
       this.Controller.UploadBackupFiles(uploadfiles, false, CancellationToken);
