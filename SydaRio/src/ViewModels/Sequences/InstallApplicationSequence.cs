@@ -267,7 +267,7 @@ namespace SydaRio.ViewModels.Sequences
                     CreateLogEntry(LogEntryStatus.Info, Resources.LogViewModel_EntryText_FirmwareVersionOk);
 
                     // When no update is needed, this waits delay slots 0 to 2. That keeps the same
-                    // number of delays as the update path, and matches d = 3 in DoExecute.
+                    // number of delays as the update path, and matches delayCount = 3 in DoExecute.
                     for (int i = 0; i < 3; i++)
                     {
                         WaitDelay(i);
@@ -467,10 +467,10 @@ namespace SydaRio.ViewModels.Sequences
 
             RestoreRetainFile = !string.IsNullOrEmpty(Data.Configuration.InstallApplicationSection.RetainDataFile);
 
-            // d counts delay slots already used. It is set to 3 once the firmware check passes,
+            // delayCount counts delay slots already used. It is set to 3 once the firmware check passes,
             // because VerifyFirmware's matching branch waits slots 0 to 2. The later steps
             // continue from slot 3, and the finally block waits any slots still left.
-            int d = 0;
+            int delayCount = 0;
 
             Progress = 0;
 
@@ -488,7 +488,7 @@ namespace SydaRio.ViewModels.Sequences
                     VerifyFirmware();
 
                     //firmware version is ok (now or after firmware update)
-                    d = 3;
+                    delayCount = 3;
                 }
 
                 using (UnlockSshIfRequired(true))
@@ -551,7 +551,7 @@ namespace SydaRio.ViewModels.Sequences
                 
                     // Uses delay slot 3 before the port state is read. Slot 4 follows after the
                     // reboot.
-                    WaitDelay(d++);
+                    WaitDelay(delayCount++);
                     Controller.Communication.SecuredPorts.ReadIoCheckPortState();
                     Controller.Communication.SecuredPorts.IoCheckPort.CanUnlock = true;
 
@@ -568,7 +568,7 @@ namespace SydaRio.ViewModels.Sequences
 
                         Progress = 80;
 
-                        WaitDelay(d++);
+                        WaitDelay(delayCount++);
 
                         //after reboot
                         SynchronizeLicenses();
@@ -592,11 +592,11 @@ namespace SydaRio.ViewModels.Sequences
             finally
             {
                 // Runs on success, failure and cancel alike. Any WaitDelay steps not yet consumed
-                // (d up to DelayCount, 5) are waited out here, so the total number of delays is
+                // (delayCount up to DelayCount, 5) are waited out here, so the total number of delays is
                 // the same whichever step threw.
                 Progress = 100;
 
-                for (int i = d; i < DelayCount; i++)
+                for (int i = delayCount; i < DelayCount; i++)
                 {
                     WaitDelay(i);
                 }
