@@ -268,7 +268,7 @@ namespace SydaRio.ViewModels.Sequences
 
                     // When no update is needed, this waits delay slots 0 to 2. That keeps the same
                     // number of delays as the update path, and matches delayCount = 3 in DoExecute.
-                    for (int i = 0; i < 3; i++)
+                    for (int i = 0; i < UpdateControllerSequence.DelayCount; i++)
                     {
                         WaitDelay(i);
                     }
@@ -488,7 +488,7 @@ namespace SydaRio.ViewModels.Sequences
                     VerifyFirmware();
 
                     //firmware version is ok (now or after firmware update)
-                    delayCount = 3;
+                    delayCount = UpdateControllerSequence.DelayCount;
                 }
 
                 using (UnlockSshIfRequired(true))
