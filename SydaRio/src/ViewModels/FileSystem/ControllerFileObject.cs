@@ -31,15 +31,15 @@ namespace SydaRio.ViewModels.FileSystem
             });
 
             // A null result is treated as an empty folder, and null entries are skipped.
-            IEnumerable<RemoteDeviceDirEntry> childB = _communication.GetDirectoryContents(Path.Path);
+            IEnumerable<RemoteDeviceDirEntry> entries = _communication.GetDirectoryContents(Path.Path);
 
-            if (childB != null)
+            if (entries != null)
             {
-                foreach(RemoteDeviceDirEntry i in childB)
+                foreach(RemoteDeviceDirEntry entry in entries)
                 {
-                    if (i != null)
+                    if (entry != null)
                     {
-                        ControllerFileObject cfo = new ControllerFileObject(this, i.Name, _model, _communication, i.IsDirectory);
+                        ControllerFileObject cfo = new ControllerFileObject(this, entry.Name, _model, _communication, entry.IsDirectory);
                         // Each child is added in its own dispatched call, so the tree fills in one
                         // entry at a time.
                         FileSystemModel.DoDispatched(() =>

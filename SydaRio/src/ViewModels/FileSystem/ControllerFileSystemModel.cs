@@ -30,7 +30,7 @@ namespace SydaRio.ViewModels.FileSystem
       {
         return true;
       }
-      bool canChange = false;
+      bool showSdRoot = false;
       IsBusy = true;
       // Pfc devices expose a single root "/"; all others get the internal drive A:\ plus S:\ as a
       // second candidate.
@@ -39,7 +39,7 @@ namespace SydaRio.ViewModels.FileSystem
       FileObject sdRoot = paths.Length > 1 ? new ControllerFileObject( null, paths[ 1 ], this, Controller.Communication, true ) : null;
 
       // The memory card root is listed only when its directory actually exists on the controller.
-      canChange = sdRoot != null && Controller.Communication.DirectoryExists( sdRoot.Path.Path );
+      showSdRoot = sdRoot != null && Controller.Communication.DirectoryExists( sdRoot.Path.Path );
 
       // The collection is replaced on the dispatcher thread, and IsBusy is cleared only after the
       // roots are added.
@@ -48,7 +48,7 @@ namespace SydaRio.ViewModels.FileSystem
         {
           DirectoryRoots.Clear();
           DirectoryRoots.Add( root );
-          if ( canChange )
+          if ( showSdRoot )
           {
             DirectoryRoots.Add( sdRoot );
           }

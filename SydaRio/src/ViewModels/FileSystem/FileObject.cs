@@ -92,9 +92,9 @@ namespace SydaRio.ViewModels.FileSystem
                 {
                     // Children forward IsSelected with themselves as sender. The event bubbles
                     // through every ancestor up to the model that subscribed the root.
-                    foreach (INotifyPropertyChanged i in e.NewItems)
+                    foreach (INotifyPropertyChanged child in e.NewItems)
                     {
-                        i.PropertyChanged += child_PropertyChanged;
+                        child.PropertyChanged += child_PropertyChanged;
                     }
                 }
             };

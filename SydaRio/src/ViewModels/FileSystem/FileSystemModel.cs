@@ -43,9 +43,9 @@ namespace SydaRio.ViewModels.FileSystem
             {
                 if (e.Action == NotifyCollectionChangedAction.Add)
                 {
-                    foreach (INotifyPropertyChanged i in e.NewItems)
+                    foreach (INotifyPropertyChanged root in e.NewItems)
                     {
-                        i.PropertyChanged += file_PropertyChanged;
+                        root.PropertyChanged += file_PropertyChanged;
                     }
                 }
             };

@@ -552,11 +552,11 @@ namespace SydaRio.ViewModels.FileSystem
                                 {
                                     foreach (FileObject child in File.Children)
                                     {
-                                        FileSystemTreeViewItem cc = FindItemForPath(child.Path.Path);
-                                        if (cc != null)
+                                        FileSystemTreeViewItem childItem = FindItemForPath(child.Path.Path);
+                                        if (childItem != null)
                                         {
-                                            cc.IsSelected = true;
-                                            cc.File.IsSelected = true;
+                                            childItem.IsSelected = true;
+                                            childItem.File.IsSelected = true;
                                             OnPropertyChanged(nameof(IsSelected));
                                         }
                                     }
@@ -575,7 +575,7 @@ namespace SydaRio.ViewModels.FileSystem
         /// <returns>FileSystemTreeViewItem</returns>
         public FileSystemTreeViewItem FindItemForPath(string path)
         {
-            bool isVirtualRoot = File is LocalFileObject iev && iev.IsVirtualDirectory && iev.IsRoot;
+            bool isVirtualRoot = File is LocalFileObject localFile && localFile.IsVirtualDirectory && localFile.IsRoot;
 
             // A null path is only accepted by a virtual root, which then returns itself. Every
             // other item needs a non-null path.
@@ -690,11 +690,11 @@ namespace SydaRio.ViewModels.FileSystem
                     {
                         // The view item is matched by FileObject reference. A file without a view
                         // item is ignored.
-                        FileSystemTreeViewItem sti = Children.OfType<FileSystemTreeViewItem>().FirstOrDefault(
+                        FileSystemTreeViewItem childItem = Children.OfType<FileSystemTreeViewItem>().FirstOrDefault(
                             x => x.File == item);
-                        if (sti != null)
+                        if (childItem != null)
                         {
-                            Children.Remove(sti);
+                            Children.Remove(childItem);
                         }
                     }
                 });

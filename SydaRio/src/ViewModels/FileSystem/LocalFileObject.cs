@@ -89,8 +89,8 @@ namespace SydaRio.ViewModels.FileSystem
                 {
                     // The filter is a ';'-separated list of suffixes matched case-sensitively,
                     // e.g. ".txt;.csv". A null filter shows all files.
-                    var ex = _fileFilter.Split(';');
-                    files = files.Where(path => ex.Any(path.EndsWith));
+                    var suffixes = _fileFilter.Split(';');
+                    files = files.Where(path => suffixes.Any(path.EndsWith));
                 }
                 foreach (var f in files.OrderBy(x => x))
                     Children.Add(new LocalFileObject(this, System.IO.Path.GetFileName(f), false, _fileFilter));
@@ -102,13 +102,13 @@ namespace SydaRio.ViewModels.FileSystem
 
         public override FileObject CreateChild(string path, bool? isDirectory)
         {
-            var d = Children.FirstOrDefault(x => x.Name == path);
-            if (d != null)
+            var existing = Children.FirstOrDefault(x => x.Name == path);
+            if (existing != null)
             {
                 // An existing child keeps its kind unless a new one is given; when both are
                 // unknown it becomes a directory.
-                d.IsDirectory = isDirectory ?? d.IsDirectory ?? true;
-                return d;
+                existing.IsDirectory = isDirectory ?? existing.IsDirectory ?? true;
+                return existing;
             }
             var lfo = new LocalFileObject(this, path, isDirectory, _fileFilter);
             Children.Add(lfo);

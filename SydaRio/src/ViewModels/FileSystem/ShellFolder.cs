@@ -68,7 +68,7 @@ namespace SydaRio.ViewModels.FileSystem
                     if (fetched == IntPtr.Zero)
                         break;
                     _internal.GetDisplayNameOf(pidl, Shell32.ESHGDN.SHGDN_NORMAL, out Shell32.STRRET strRet);
-                    var folder = Marshal.PtrToStringAuto(strRet.data.pStr);
+                    var displayName = Marshal.PtrToStringAuto(strRet.data.pStr);
                     Marshal.FreeCoTaskMem(strRet.data.pOleStr);
                     // The FORPARSING name gives the absolute path used to spot known folders that
                     // are already listed.
@@ -79,7 +79,7 @@ namespace SydaRio.ViewModels.FileSystem
                     _internal.BindToObject(pidl, IntPtr.Zero, ref Shell32.Guid_IShellFolder.IID_IShellFolder, out Shell32.IShellFolder subfolder);
                     returnedFolders.Add(new ShellFolder(this, subfolder, Shell32.ILCombine(_pidl, pidl))
                     {
-                        DisplayName = folder,
+                        DisplayName = displayName,
                         AbsolutePath = absFolder
                     });
                     // ILCombine made a copy, so the relative pidl from the enumerator is freed.
@@ -116,12 +116,12 @@ namespace SydaRio.ViewModels.FileSystem
                             desktop.BindToObject(pidl, IntPtr.Zero, ref Shell32.Guid_IShellFolder.IID_IShellFolder, out Shell32.IShellFolder folder);
 
                             desktop.GetDisplayNameOf(pidl, Shell32.ESHGDN.SHGDN_NORMAL, out strRet);
-                            var val = Marshal.PtrToStringAuto(strRet.data.pStr);
+                            var displayName = Marshal.PtrToStringAuto(strRet.data.pStr);
                             Marshal.FreeCoTaskMem(strRet.data.pOleStr);
 
                             sortLater.Add(new ShellFolder(this, folder, pidl)
                             {
-                                DisplayName = val,
+                                DisplayName = displayName,
                                 AbsolutePath = absFolder
                             });
                         }
