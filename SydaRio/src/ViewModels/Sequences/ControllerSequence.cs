@@ -218,11 +218,11 @@ namespace SydaRio.ViewModels.Sequences
                     {
                         // A RebootTimeout of zero means "not configured", and 120 seconds is used
                         // instead.
-                        var timeSpam = Data.Configuration.InstallApplicationSection.RebootTimeout;
+                        var rebootTimeout = Data.Configuration.InstallApplicationSection.RebootTimeout;
                         if (Controller.Reboot(
-                            timeSpam == TimeSpan.Zero
+                            rebootTimeout == TimeSpan.Zero
                                 ? TimeSpan.FromSeconds(120)
-                                : timeSpam, true))
+                                : rebootTimeout, true))
                         {
                             CreateLogEntry(LogEntryStatus.Success,
                                 string.Format(Resources.LogViewModel_EntryText_SendingCommandSuccess, commandEntry.Text));
