@@ -93,7 +93,7 @@ namespace Oblerio.WBCCommNET
 		{
 			m_nodeScanner = new CNodeHandler75x();
 			m_SyncMutex = new Mutex();
-			m_bIsWriteAccess = new bool[0xff];
+			m_bIsWriteAccess = new bool[MAX_MODULE_COUNT];
 			// Keys come from Module1.MakeServiceIndex(group, id). Add throws on a duplicate key.
 			_serviceHandlerIndexs = new Dictionary<int, ServiceHandler>();
 			_serviceHandlerIndexs.Add(0x101, new ServiceHandler(StubSwitchWriteAccess));
@@ -329,14 +329,14 @@ namespace Oblerio.WBCCommNET
 					uint dwError = m_nodeScanner.GetLastError();
 					// Scanner error 0x20800001 still yields a module list. resultList is filled,
 					// then the call returns false with that code recorded.
-					if (flag || (!flag && dwError == 0x20800001))
+					if (flag || (!flag && dwError == CNodeTerminalInformation.ERROR_SCAN_INCOMPLETE))
 					{
 						flag = m_nodeScanner.FillNodeInformation(resultList);
 					}
 
 					if (flag)
 					{
-						if (dwError == 0x20800001)
+						if (dwError == CNodeTerminalInformation.ERROR_SCAN_INCOMPLETE)
 						{
 							SetLastError(dwError);
 							flag = false;
@@ -356,7 +356,7 @@ namespace Oblerio.WBCCommNET
 			else
 			{
 				// Same code IsConnected records; IsConnected(0) has already set it.
-				m_dwLastError = 0x202008ca;
+				m_dwLastError = OBLERIO.CConnectionBase.ERROR_NOT_CONNECTED;
 			}
 			bool result = flag;
 			return result;
@@ -514,7 +514,7 @@ namespace Oblerio.WBCCommNET
 		/// </summary>
 		private void DisableWriteAccessOnCompleteNode([MarshalAs(UnmanagedType.U1)] bool bOnline)
 		{
-			for (int i = 0; i < 0xff; i++)
+			for (int i = 0; i < MAX_MODULE_COUNT; i++)
 			{
 				if (m_bIsWriteAccess[i] && bOnline)
 				{
@@ -568,7 +568,7 @@ namespace Oblerio.WBCCommNET
 			}
 			if (!flag)
 			{
-				m_dwLastError = 0x202008ca;
+				m_dwLastError = OBLERIO.CConnectionBase.ERROR_NOT_CONNECTED;
 			}
 			bool result = flag;
 			return result;

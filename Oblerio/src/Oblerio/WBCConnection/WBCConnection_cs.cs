@@ -36,7 +36,7 @@ namespace Oblerio.WBCConnection
             // sentinel, so the object reads as disconnected before Init runs.
             this.m_ConnectionPtr = null;
             this.m_ServicePtr = null;
-            this.m_nModulePosition = 4294967295U;
+            this.m_nModulePosition = NO_MODUL;
             this.m_usCommunicationTimeout = usCommTimeout;
             this.m_usRestartTimeout = usRestartTimeout;
             this.m_usConnectRetries = usConnectRetries;
@@ -72,7 +72,7 @@ namespace Oblerio.WBCConnection
             {
                 // A new position is taken only from the disconnected state. The caller must call
                 // Disconnect first to switch modules.
-                if (this.m_nModulePosition != 4294967295U)
+                if (this.m_nModulePosition != NO_MODUL)
                 {
                     this.SetLastError(538970315U);
                     result = false;
@@ -89,7 +89,7 @@ namespace Oblerio.WBCConnection
                         this.SetLastError(539017474U);
                         // On a failed check the position is reset to the sentinel, so a failed
                         // Connect always leaves the object disconnected.
-                        this.m_nModulePosition = 4294967295U;
+                        this.m_nModulePosition = NO_MODUL;
                     }
 
                     result = bResult;
@@ -103,7 +103,7 @@ namespace Oblerio.WBCConnection
         {
             // This only forgets the module position. It does not close the transport and always
             // returns true; closing is done by Close.
-            this.m_nModulePosition = 4294967295U;
+            this.m_nModulePosition = NO_MODUL;
             bool result = true;
             return result;
         }
@@ -113,7 +113,7 @@ namespace Oblerio.WBCConnection
             int result;
             // Passing the sentinel value never counts as connected, even while the object is
             // disconnected and ModulePos also returns the sentinel.
-            if ((nModulePos == this.ModulePos() && (4294967295U != this.ModulePos())))
+            if ((nModulePos == this.ModulePos() && (NO_MODUL != this.ModulePos())))
             {
                 result = 1;
             }
@@ -197,7 +197,7 @@ namespace Oblerio.WBCConnection
         private uint SetLastError()
         {
             // This overload always stores one fixed code for the calling thread and returns it.
-            m_dwLastError = 538968064U;
+            m_dwLastError = OBLERIO.CConnectionBase.ERROR_GENERAL;
             uint dwLast = m_dwLastError;
             return dwLast;
         }
