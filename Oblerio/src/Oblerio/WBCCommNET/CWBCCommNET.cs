@@ -143,29 +143,25 @@ namespace Oblerio.WBCCommNET
 		public virtual bool ReadRegister(uint nTable, uint nStartReg, ushort[] awRegister)
 		{
 			// Uses the connection's current module position.
-			bool result = ReadRegister(this.ModulePos(), nTable, nStartReg, awRegister);
-			return result;
+			return ReadRegister(this.ModulePos(), nTable, nStartReg, awRegister);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool WriteRegister(uint nTable, uint nStartReg, ushort[] awRegister)
 		{
-			bool result = WriteRegister(this.ModulePos(), nTable, nStartReg, awRegister);
-			return result;
+			return WriteRegister(this.ModulePos(), nTable, nStartReg, awRegister);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool ReadParamChannel(ushort nStartAddr, ushort[] awRegister)
 		{
-			bool result = ReadParamChannel(this.ModulePos(), nStartAddr, awRegister);
-			return result;
+			return ReadParamChannel(this.ModulePos(), nStartAddr, awRegister);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool WriteParamChannel(ushort nStartAddr, ushort[] awRegister)
 		{
-			bool result = WriteParamChannel(this.ModulePos(), nStartAddr, awRegister);
-			return result;
+			return WriteParamChannel(this.ModulePos(), nStartAddr, awRegister);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -184,8 +180,7 @@ namespace Oblerio.WBCCommNET
 				// ProcessImageAccessTimeOver.
 				m_uiLastProcessImageAccess = Module1.GetTickCount();
 			}
-			bool result = flag;
-			return result;
+			return flag;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -200,8 +195,7 @@ namespace Oblerio.WBCCommNET
 			{
 				m_uiLastProcessImageAccess = Module1.GetTickCount();
 			}
-			bool result = flag;
-			return result;
+			return flag;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -216,8 +210,7 @@ namespace Oblerio.WBCCommNET
 			{
 				m_uiLastProcessImageAccess = Module1.GetTickCount();
 			}
-			bool result = flag;
-			return result;
+			return flag;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -253,8 +246,7 @@ namespace Oblerio.WBCCommNET
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool IsCoDeSysV3Supported()
 		{
-			bool result = IsRuntimeSystemSupported(0x3);
-			return result;
+			return IsRuntimeSystemSupported(0x3);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -265,17 +257,15 @@ namespace Oblerio.WBCCommNET
 			// after the switch, so true means the device confirmed runtime id 3.
 			if (!IsCoDeSysV3Active())
 			{
-				bool flag;
 				ushort runtimeSystem = 3;
 				if (SetActiveRuntimeSystem(runtimeSystem) && IsCoDeSysV3Active())
 				{
-					flag = true;
+					result = true;
 				}
 				else
 				{
-					flag = false;
+					result = false;
 				}
-				result = flag;
 			}
 			else
 			{
@@ -286,13 +276,11 @@ namespace Oblerio.WBCCommNET
 
 		public virtual uint GetLastError()
 		{
-			uint result;
 			// Read-and-clear: a second call returns 0 until another failure is recorded. The field
 			// is per thread, so an error set on one thread is not visible on another.
 			uint dwLastError = m_dwLastError;
 			this.ResetLastError();
-			result = dwLastError;
-			return result;
+			return dwLastError;
 		}
 
         public virtual void ResetLastError()
@@ -315,16 +303,14 @@ namespace Oblerio.WBCCommNET
 					InitBeginModuleIdentificationDelegate();
 					InitModuleFoundDelegate();
 					
-					bool flag3;
 					if (m_nodeScanner.Initialize(m_ConnectionPtr) && m_nodeScanner.DoNodeScan())
 					{
-						flag3 = true;
+						flag = true;
 					}
 					else
 					{
-						flag3 = false;
+						flag = false;
 					}
-					flag = flag3;
 
 					uint dwError = m_nodeScanner.GetLastError();
 					// Scanner error 0x20800001 still yields a module list. resultList is filled,
@@ -358,8 +344,7 @@ namespace Oblerio.WBCCommNET
 				// Same code IsConnected records; IsConnected(0) has already set it.
 				m_dwLastError = OBLERIO.CConnectionBase.ERROR_NOT_CONNECTED;
 			}
-			bool result = flag;
-			return result;
+			return flag;
 		}
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -367,8 +352,7 @@ namespace Oblerio.WBCCommNET
 		{
 			m_nodeScanner.CancelScanning();
 			// Returns true whether or not a scan is running.
-			const bool result = true;
-			return result;
+			return true;
 		}
 
         [SpecialName]
@@ -398,8 +382,7 @@ namespace Oblerio.WBCCommNET
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool ExecuteCommand(byte cmdId, byte reqRegNo, byte rspRegNo, out byte responseStatus)
 		{
-			bool result = ExecuteCommand(this.ModulePos(), cmdId, reqRegNo, rspRegNo, out responseStatus);
-			return result;
+			return ExecuteCommand(this.ModulePos(), cmdId, reqRegNo, rspRegNo, out responseStatus);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -407,15 +390,13 @@ namespace Oblerio.WBCCommNET
 		{
 			// A group and id pair not registered in Init throws KeyNotFoundException. The stub
 			// both checks the buffer's length and writes its results into it.
-			bool result = _serviceHandlerIndexs[Module1.MakeServiceIndex(serviceGroup, serviceId)](inOutData);
-			return result;
+			return _serviceHandlerIndexs[Module1.MakeServiceIndex(serviceGroup, serviceId)](inOutData);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool IsAutoControlMode()
 		{
-			bool result = m_bAutoControlMode;
-			return result;
+			return m_bAutoControlMode;
 		}
 
 		public virtual void SetAutoControlMode([MarshalAs(UnmanagedType.U1)] bool bEnable)
@@ -426,8 +407,7 @@ namespace Oblerio.WBCCommNET
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool IsControlMode()
 		{
-			bool result = m_bIsControlMode;
-			return result;
+			return m_bIsControlMode;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -447,14 +427,12 @@ namespace Oblerio.WBCCommNET
 					m_bIsControlMode = false;
 				}
 			}
-			bool result = m_bIsControlMode;
-			return result;
+			return m_bIsControlMode;
 		}
 
 		public virtual uint GetChannelCount(uint nModulePos)
 		{
 			ushort[] awRegister;
-			ushort[] awData = null;
 			awRegister = null;
 			uint result;
 			// Position 0 is the coupler, which has no channels.
@@ -462,9 +440,8 @@ namespace Oblerio.WBCCommNET
 			{
 				throw new ArgumentException(string.Format("\nGetChannelCount() only works for I/O modules!\nField bus coupler does not have channels!", new object[0]));
 			}
-			awData = new ushort[1];
-			awData[0] = 0;
-			awRegister = awData;
+			awRegister = new ushort[1];
+			awRegister[0] = 0;
 			// Register 11 of table 0 holds the channel count in its high byte, e.g. 0x0410 gives
 			// 4. The word is preset to 0 before the read.
 			ReadRegister(nModulePos, 0, 11, awRegister);
@@ -481,8 +458,7 @@ namespace Oblerio.WBCCommNET
 			{
 				m_bIsWriteAccess[(int)modulePos] = WriteAccess(modulePos, true);
 			}
-			bool result = m_bIsWriteAccess[(int)modulePos];
-			return result;
+			return m_bIsWriteAccess[(int)modulePos];
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -503,9 +479,7 @@ namespace Oblerio.WBCCommNET
 				}
 				m_bIsWriteAccess[(int)modulePos] = flag;
 			}
-			bool flag2 = !m_bIsWriteAccess[(int)modulePos];
-			bool result = flag2;
-			return result;
+			return !m_bIsWriteAccess[(int)modulePos];
 		}
 
 		/// <summary>
@@ -538,14 +512,12 @@ namespace Oblerio.WBCCommNET
 
 		private CServiceBase ServicePtr()
 		{
-			CServiceBase result = m_ConnectionPtr.ServiceHandler();
-			return result;
+			return m_ConnectionPtr.ServiceHandler();
 		}
 
 		private uint ModulePos()
 		{
-			uint result = m_ConnectionPtr.ModulePos();
-			return result;
+			return m_ConnectionPtr.ModulePos();
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -570,8 +542,7 @@ namespace Oblerio.WBCCommNET
 			{
 				m_dwLastError = OBLERIO.CConnectionBase.ERROR_NOT_CONNECTED;
 			}
-			bool result = flag;
-			return result;
+			return flag;
 		}
 
 		private void CheckFBCModulePos(uint modulePos, string sMethodName)
@@ -711,11 +682,9 @@ namespace Oblerio.WBCCommNET
 		/// </summary>
 		private CModuleInfo GetModuleDetails(int pos)
 		{
-			List<CModuleInfo> list = null;
-			list = new List<CModuleInfo>(new List<CModuleInfo>());
+			List<CModuleInfo> list = new List<CModuleInfo>();
 			CModuleInfo result;
-			bool flag = m_nodeScanner.FillNodeInformation(list);
-			if (flag && (pos < list.Count))
+			if (m_nodeScanner.FillNodeInformation(list) && (pos < list.Count))
 			{
 				result = list[pos];
 			}
@@ -729,15 +698,13 @@ namespace Oblerio.WBCCommNET
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool StubRestartFBC(byte[] inOutData)
 		{
-			bool result = RestartFBC();
-			return result;
+			return RestartFBC();
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool StubTerminalBusReset(byte[] inOutData)
 		{
-			bool result = TerminalBusReset();
-			return result;
+			return TerminalBusReset();
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -768,15 +735,13 @@ namespace Oblerio.WBCCommNET
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool StubResetFBCToFactoryDefaults(byte[] inOutData)
 		{
-			bool result = ResetFBCToFactoryDefaults();
-			return result;
+			return ResetFBCToFactoryDefaults();
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool StubSaveFBCParameter(byte[] inOutData)
 		{
-			bool result = SaveFBCParameter();
-			return result;
+			return SaveFBCParameter();
 		}
 		
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -884,8 +849,7 @@ namespace Oblerio.WBCCommNET
 		{
 			Module1.DummyBody(inOutData);
 			// No length check here; the buffer is passed on unchanged.
-			bool result = ReadBasicFbcIdentification(inOutData);
-			return result;
+			return ReadBasicFbcIdentification(inOutData);
 		}
 
         public void Dispose()

@@ -37,14 +37,12 @@ namespace Oblerio.WBCConnection
 
         public virtual bool Close()
         {
-            bool result = this.m_ConnectionPtr.Close();
-            return result;
+            return this.m_ConnectionPtr.Close();
         }
 
         public virtual bool IsOpen()
         {
-            bool result = this.m_ConnectionPtr.IsOpen();
-            return result;
+            return this.m_ConnectionPtr.IsOpen();
         }
 
         /// <summary>
@@ -52,8 +50,7 @@ namespace Oblerio.WBCConnection
         /// </summary>
         private bool CheckConnection()
         {
-            bool result = this.m_ServicePtr.Request(0, "PING") != null;
-            return result;
+            return this.m_ServicePtr.Request(0, "PING") != null;
         }
 
         private void SetLastError(uint dwError)

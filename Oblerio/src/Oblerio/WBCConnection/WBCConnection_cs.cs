@@ -104,8 +104,7 @@ namespace Oblerio.WBCConnection
             // This only forgets the module position. It does not close the transport and always
             // returns true; closing is done by Close.
             this.m_nModulePosition = NO_MODUL;
-            bool result = true;
-            return result;
+            return true;
         }
         [return: MarshalAs(UnmanagedType.U1)]
         public virtual bool IsConnected(uint nModulePos)
@@ -122,14 +121,12 @@ namespace Oblerio.WBCConnection
                 result = 0;
             }
 
-            bool bConnected = result != 0;
-            return bConnected;
+            return result != 0;
         }
         [return: MarshalAs(UnmanagedType.U1)]
         public virtual bool Reconnect()
         {
             uint result;
-            bool bResult;
             // The position is captured before Disconnect, because Disconnect resets it to the
             // sentinel. The && chain stops at the first step that fails, which can leave the link
             // closed or disconnected.
@@ -143,63 +140,53 @@ namespace Oblerio.WBCConnection
                 result = 0;
             }
 
-            bResult = result != 0;
-            return bResult;
+            return result != 0;
         }
         public CServiceBase ServiceHandler()
         {
             // This returns the raw native pointer. It is not owned by the caller and becomes
             // invalid once the object is disposed.
-            CServiceBase result = this.m_ServicePtr;
-            return result;
+            return this.m_ServicePtr;
         }
         public virtual uint ModulePos()
         {
-            uint result = this.m_nModulePosition;
-            return result;
+            return this.m_nModulePosition;
         }
         public virtual uint GetLastError()
         {
-            uint result;
             // Reading the error also clears it to 0, so a second call on the same thread returns 0
             // unless a new error was set in between.
             uint dwLast = m_dwLastError;
             m_dwLastError = 0U;
-            result = dwLast;
-            return result;
+            return dwLast;
         }
         [return: MarshalAs(UnmanagedType.U1)]
         public static bool Ping(string sAddress, string sMacFilter)
         {
             // The third argument chooses the lookup mode. These overloads pass 0 for an address,
             // and the PingByName overloads pass 1 for a name. An empty string means no MAC filter.
-            bool result = Ping(sAddress, sMacFilter, 0);
-            return result;
+            return Ping(sAddress, sMacFilter, 0);
         }
         [return: MarshalAs(UnmanagedType.U1)]
         public static bool Ping(string sAddress)
         {
-            bool result = Ping(sAddress, "", 0);
-            return result;
+            return Ping(sAddress, "", 0);
         }
         [return: MarshalAs(UnmanagedType.U1)]
         public static bool PingByName(string sName, string sMacFilter)
         {
-            bool result = Ping(sName, sMacFilter, 1);
-            return result;
+            return Ping(sName, sMacFilter, 1);
         }
         [return: MarshalAs(UnmanagedType.U1)]
         public static bool PingByName(string sName)
         {
-            bool result = Ping(sName, "", 1);
-            return result;
+            return Ping(sName, "", 1);
         }
         private uint SetLastError()
         {
             // This overload always stores one fixed code for the calling thread and returns it.
             m_dwLastError = OBLERIO.CConnectionBase.ERROR_GENERAL;
-            uint dwLast = m_dwLastError;
-            return dwLast;
+            return m_dwLastError;
         }
         private void OutputDebugMessage0(string sMessage)
         {
@@ -305,8 +292,7 @@ namespace Oblerio.NodeTerminalInformation75x
         {
             // This returns the live list, not a copy, so changes made by the caller alter this
             // object.
-            List<string> result = this.m_vecArticleNumber;
-            return result;
+            return this.m_vecArticleNumber;
         }
         public virtual void Description(string val)
         {
@@ -314,8 +300,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public virtual string Description()
         {
-            string result = this.m_strDescription;
-            return result;
+            return this.m_strDescription;
         }
         public virtual void FirmwareVersion(string val)
         {
@@ -323,8 +308,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public virtual string FirmwareVersion()
         {
-            string result = this.m_strFirmwareVersion;
-            return result;
+            return this.m_strFirmwareVersion;
         }
         public virtual void HardwareVersion(string val)
         {
@@ -332,8 +316,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public virtual string HardwareVersion()
         {
-            string result = this.m_strHardwareVersion;
-            return result;
+            return this.m_strHardwareVersion;
         }
         public virtual void SubbusId(uint val)
         {
@@ -341,8 +324,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public virtual uint SubbusId()
         {
-            uint result = this.m_nSubbusId;
-            return result;
+            return this.m_nSubbusId;
         }
         public virtual void InputLength(uint val)
         {
@@ -350,8 +332,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public virtual uint InputLength()
         {
-            uint result = this.m_nInputLength;
-            return result;
+            return this.m_nInputLength;
         }
         public virtual void InputOffset(uint val)
         {
@@ -359,8 +340,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public virtual uint InputOffset()
         {
-            uint result = this.m_nInputOffset;
-            return result;
+            return this.m_nInputOffset;
         }
         public virtual void OutputLength(uint val)
         {
@@ -368,8 +348,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public virtual uint OutputLength()
         {
-            uint result = this.m_nOutputLength;
-            return result;
+            return this.m_nOutputLength;
         }
         public virtual void OutputOffset(uint val)
         {
@@ -377,8 +356,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public virtual uint OutputOffset()
         {
-            uint result = this.m_nOutputOffset;
-            return result;
+            return this.m_nOutputOffset;
         }
     }
 
@@ -404,8 +382,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public string FirmwareloaderVersion()
         {
-            string result = this.m_strFirmwareloaderVersion;
-            return result;
+            return this.m_strFirmwareloaderVersion;
         }
         public void FirmwareloaderIndex(string val)
         {
@@ -413,8 +390,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public string FirmwareloaderIndex()
         {
-            string result = this.m_strFirmwareloaderIndex;
-            return result;
+            return this.m_strFirmwareloaderIndex;
         }
         public void HardwareSwitchValue(uint val)
         {
@@ -422,8 +398,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public uint HardwareSwitchValue()
         {
-            uint result = this.m_nHardwareSwitchValue;
-            return result;
+            return this.m_nHardwareSwitchValue;
         }
         public void FreeInputLength(uint val)
         {
@@ -431,8 +406,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public uint FreeInputLength()
         {
-            uint result = this.m_nFreeInputLength;
-            return result;
+            return this.m_nFreeInputLength;
         }
         public void FreeOutputLength(uint val)
         {
@@ -440,8 +414,7 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public uint FreeOutputLength()
         {
-            uint result = this.m_nFreeOutputLength;
-            return result;
+            return this.m_nFreeOutputLength;
         }
     }
 
@@ -464,8 +437,7 @@ namespace Oblerio.NodeTerminalInformation75x
         [return: MarshalAs(UnmanagedType.U1)]
         public bool Diagnosis()
         {
-            bool result = this.m_bDiagnosis;
-            return result;
+            return this.m_bDiagnosis;
         }
     }
 
@@ -505,19 +477,15 @@ namespace Oblerio.NodeTerminalInformation75x
         }
         public unsafe uint GetLastError()
         {
-            uint result;
             // A cached nonzero error is kept. Only while it is 0 is the scanner's error field
             // copied in. After that the value sticks, because nothing here
             // resets it.
             if (((this.m_dwLastError == 0U) && (this.m_pNodeScanner != null)))
             {
-                uint errVal = this.m_pNodeScanner.ErrorCode;
-
-                this.m_dwLastError = errVal;
+                this.m_dwLastError = this.m_pNodeScanner.ErrorCode;
             }
 
-            result = this.m_dwLastError;
-            return result;
+            return this.m_dwLastError;
         }
         public unsafe void CancelScanning()
         {

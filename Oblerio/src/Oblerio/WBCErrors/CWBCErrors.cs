@@ -35,8 +35,7 @@ namespace Oblerio.WBCErrors
 
 		public virtual uint ErrorCode()
 		{
-			uint result = m_dwErrorCode;
-			return result;
+			return m_dwErrorCode;
 		}
 
 		public virtual void ShortDescription(string val)
@@ -46,8 +45,7 @@ namespace Oblerio.WBCErrors
 
 		public virtual string ShortDescription()
 		{
-			string result = m_strShortDescription;
-			return result;
+			return m_strShortDescription;
 		}
 
 		public virtual void LongDescription(string val)
@@ -57,8 +55,7 @@ namespace Oblerio.WBCErrors
 
 		public virtual string LongDescription()
 		{
-			string result = m_strLongDescription;
-			return result;
+			return m_strLongDescription;
 		}
 
 		public virtual void LCID(uint val)
@@ -68,8 +65,7 @@ namespace Oblerio.WBCErrors
 
 		public virtual uint LCID()
 		{
-			uint result = m_nLCID;
-			return result;
+			return m_nLCID;
 		}
 	}
 
@@ -99,8 +95,7 @@ namespace Oblerio.WBCErrors
 		{
 			// CodeBase is a file URI, and Uri.LocalPath turns it into a path. The result is the
 			// folder holding the assembly file, not the current directory.
-			string installDir = Path.GetDirectoryName(new Uri(base.GetType().Assembly.CodeBase).LocalPath);
-			return installDir;
+			return Path.GetDirectoryName(new Uri(base.GetType().Assembly.CodeBase).LocalPath);
 		}
 
 		[HandleProcessCorruptedStateExceptions]
