@@ -446,7 +446,7 @@ namespace Oblerio.WBCCommNET
 			// 4. The word is preset to 0 before the read.
 			ReadRegister(nModulePos, 0, 11, awRegister);
 			result = (ushort) (awRegister[0] >> 8);
-			result = (uint)(result & 0xff);
+			result = result & 0xff;
 			return result;
 		}
 
@@ -718,7 +718,7 @@ namespace Oblerio.WBCCommNET
 			{
 				throw new ArgumentOutOfRangeException("inOutData");
 			}
-			awReg = new ushort[(int) (inOutData.Length / 2)];
+			awReg = new ushort[inOutData.Length / 2];
 			bool result = ReadFBCStates(awReg);
 			if (result)
 			{
@@ -774,7 +774,7 @@ namespace Oblerio.WBCCommNET
 				throw new ArgumentOutOfRangeException("inOutData");
 			}
 			// Same layout as StubReadFBCStates: Length / 2 words, low byte first.
-			awReg = new ushort[(int) (inOutData.Length / 2)];
+			awReg = new ushort[inOutData.Length / 2];
 			bool result = ReadSDCardStatus(awReg);
 			if (result)
 			{
