@@ -438,7 +438,7 @@ namespace Oblerio.WBCCommNET
 			// Position 0 is the coupler, which has no channels.
 			if (IsFBC(nModulePos))
 			{
-				throw new ArgumentException(string.Format("\nGetChannelCount() only works for I/O modules!\nField bus coupler does not have channels!", new object[0]));
+				throw new ArgumentException("\nGetChannelCount() only works for I/O modules!\nField bus coupler does not have channels!");
 			}
 			awRegister = new ushort[1];
 			awRegister[0] = 0;
@@ -875,7 +875,6 @@ namespace Oblerio.WBCCommNET
 			CWBCCommNET.NUMOF_IPADDRESS_OBJECTS = 4;
 			CWBCCommNET.NUMOF_FBCIDENT_OBJECTS = 14;
 			CWBCCommNET.MAX_MODULE_COUNT = 0xff;
-			return;
 		}
 
 
