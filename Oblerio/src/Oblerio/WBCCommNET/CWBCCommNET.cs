@@ -169,48 +169,48 @@ namespace Oblerio.WBCCommNET
 		{
 			// This may switch the node to control mode first, and a failed switch skips the read
 			// and returns false. It always addresses position 0, not ModulePos().
-			bool flag = this.AutoControlMode();
-			if (flag)
+			bool result = this.AutoControlMode();
+			if (result)
 			{
-				flag = ReadRegister(0, m_uiProcessInputTable, nOffset, awData);
+				result = ReadRegister(0, m_uiProcessInputTable, nOffset, awData);
 			}
-			if (flag)
+			if (result)
 			{
 				// Only successful accesses refresh the idle timer checked by
 				// ProcessImageAccessTimeOver.
 				m_uiLastProcessImageAccess = Module1.GetTickCount();
 			}
-			return flag;
+			return result;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool ReadProcessOutput(uint nOffset, ushort[] awData)
 		{
-			bool flag = this.AutoControlMode();
-			if (flag)
+			bool result = this.AutoControlMode();
+			if (result)
 			{
-				flag = ReadRegister(0, m_uiProcessOutputTable, nOffset, awData);
+				result = ReadRegister(0, m_uiProcessOutputTable, nOffset, awData);
 			}
-			if (flag)
+			if (result)
 			{
 				m_uiLastProcessImageAccess = Module1.GetTickCount();
 			}
-			return flag;
+			return result;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool WriteProcessOutput(uint nOffset, ushort[] awData)
 		{
-			bool flag = this.AutoControlMode();
-			if (flag)
+			bool result = this.AutoControlMode();
+			if (result)
 			{
-				flag = WriteRegister(0, m_uiProcessOutputTable, nOffset, awData);
+				result = WriteRegister(0, m_uiProcessOutputTable, nOffset, awData);
 			}
-			if (flag)
+			if (result)
 			{
 				m_uiLastProcessImageAccess = Module1.GetTickCount();
 			}
-			return flag;
+			return result;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -219,8 +219,8 @@ namespace Oblerio.WBCCommNET
 			bool result;
 			// Preset to 0xffff so the value never matches runtime id 3 unless the device reports
 			// it.
-			ushort result2 = 0xffff;
-			if (GetActiveRuntimeSystem(ref result2) && (result2 == 3))
+			ushort usSystem = 0xffff;
+			if (GetActiveRuntimeSystem(ref usSystem) && (usSystem == 3))
 			{
 				result = true;
 			}
@@ -291,8 +291,8 @@ namespace Oblerio.WBCCommNET
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool Scan(IList<CModuleInfo> resultList)
 		{
-			bool flag = this.IsConnected(0);
-			if (flag)
+			bool result = this.IsConnected(0);
+			if (result)
 			{
 				// Serializes scans. Releasing in finally keeps the mutex from staying held if the
 				// scanner throws, and WaitOne and ReleaseMutex stay on the same thread, as Mutex
@@ -305,27 +305,27 @@ namespace Oblerio.WBCCommNET
 					
 					if (m_nodeScanner.Initialize(m_ConnectionPtr) && m_nodeScanner.DoNodeScan())
 					{
-						flag = true;
+						result = true;
 					}
 					else
 					{
-						flag = false;
+						result = false;
 					}
 
 					uint dwError = m_nodeScanner.GetLastError();
 					// Scanner error 0x20800001 still yields a module list. resultList is filled,
 					// then the call returns false with that code recorded.
-					if (flag || (!flag && dwError == CNodeTerminalInformation.ERROR_SCAN_INCOMPLETE))
+					if (result || (!result && dwError == CNodeTerminalInformation.ERROR_SCAN_INCOMPLETE))
 					{
-						flag = m_nodeScanner.FillNodeInformation(resultList);
+						result = m_nodeScanner.FillNodeInformation(resultList);
 					}
 
-					if (flag)
+					if (result)
 					{
 						if (dwError == CNodeTerminalInformation.ERROR_SCAN_INCOMPLETE)
 						{
 							SetLastError(dwError);
-							flag = false;
+							result = false;
 						}
 					}
 					else
@@ -344,7 +344,7 @@ namespace Oblerio.WBCCommNET
 				// Same code IsConnected records; IsConnected(0) has already set it.
 				m_dwLastError = OBLERIO.CConnectionBase.ERROR_NOT_CONNECTED;
 			}
-			return flag;
+			return result;
 		}
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -360,22 +360,20 @@ namespace Oblerio.WBCCommNET
 		{
 			// Copying to a local means a concurrent remove between the null check and the call
 			// cannot cause a NullReferenceException.
-			BeginModuleIdentificationDelegate delegate2 = null;
-			delegate2 = m_eventBeginModuleIdentification;
-			if (delegate2 != null)
+			BeginModuleIdentificationDelegate handler = m_eventBeginModuleIdentification;
+			if (handler != null)
 			{
-				delegate2(value0, value1);
+				handler(value0, value1);
 			}
 		}
 
         [SpecialName]
 		protected void raise_eventModuleFound(int value0, CModuleInfo value1)
 		{
-			ModuleFoundDelegate delegate2 = null;
-			delegate2 = m_eventModuleFound;
-			if (delegate2 != null)
+			ModuleFoundDelegate handler = m_eventModuleFound;
+			if (handler != null)
 			{
-				delegate2(value0, value1);
+				handler(value0, value1);
 			}
 		}
 
@@ -464,20 +462,20 @@ namespace Oblerio.WBCCommNET
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool DisableWriteAccess(uint modulePos)
 		{
-			bool flag;
+			bool bIsWriteAccess;
 			if (this.IsConnected(modulePos))
 			{
 				// The stored flag means write access is still held, so it is set only when
 				// disabling fails. The return value is its inverse.
 				if (!WriteAccess(modulePos, false))
 				{
-					flag = true;
+					bIsWriteAccess = true;
 				}
 				else
 				{
-					flag = false;
+					bIsWriteAccess = false;
 				}
-				m_bIsWriteAccess[(int)modulePos] = flag;
+				m_bIsWriteAccess[(int)modulePos] = bIsWriteAccess;
 			}
 			return !m_bIsWriteAccess[(int)modulePos];
 		}
@@ -526,23 +524,23 @@ namespace Oblerio.WBCCommNET
 			// Fallback: an I/O module counts as reachable through the coupler at position 0, and
 			// the coupler through the connection's current module position. Any failure records
 			// 0x202008ca.
-			bool flag = m_ConnectionPtr.IsConnected(nModulePos);
-			if (!flag)
+			bool result = m_ConnectionPtr.IsConnected(nModulePos);
+			if (!result)
 			{
 				if (IsIOM(nModulePos))
 				{
-					flag = m_ConnectionPtr.IsConnected(0);
+					result = m_ConnectionPtr.IsConnected(0);
 				}
 				else
 				{
-					flag = m_ConnectionPtr.IsConnected(this.ModulePos());
+					result = m_ConnectionPtr.IsConnected(this.ModulePos());
 				}
 			}
-			if (!flag)
+			if (!result)
 			{
 				m_dwLastError = OBLERIO.CConnectionBase.ERROR_NOT_CONNECTED;
 			}
-			return flag;
+			return result;
 		}
 
 		private void CheckFBCModulePos(uint modulePos, string sMethodName)
@@ -657,22 +655,21 @@ namespace Oblerio.WBCCommNET
 
 		private void RaiseBeginModuleIdentificationEvent(int value0, int value1)
 		{
-			BeginModuleIdentificationDelegate delegate2 = null;
-			delegate2 = m_eventBeginModuleIdentification;
-			if (delegate2 != null)
+			BeginModuleIdentificationDelegate handler = m_eventBeginModuleIdentification;
+			if (handler != null)
 			{
-				delegate2(value0, value1);
+				handler(value0, value1);
 			}
 		}
 		
 		private void RaiseModuleFoundEvent(int pos)
 		{
-			ModuleFoundDelegate delegate2 = null;
-			CModuleInfo mInfor = this.GetModuleDetails(pos);
-			delegate2 = m_eventModuleFound;
-			if (delegate2 != null)
+			ModuleFoundDelegate handler = null;
+			CModuleInfo moduleInfo = this.GetModuleDetails(pos);
+			handler = m_eventModuleFound;
+			if (handler != null)
 			{
-				delegate2(pos, mInfor);
+				handler(pos, moduleInfo);
 			}
 		}
 
