@@ -134,19 +134,19 @@ namespace SydaRio.Pages
         private void resetUpdateStateHyperlink_Click(object sender, RoutedEventArgs e)
         {
             // The hyperlink's DataContext is the status object of its row.
-            ControllerUpdateStatus val = (e.OriginalSource as FrameworkContentElement).DataContext as ControllerUpdateStatus;
-            if (val != null)
+            ControllerUpdateStatus status = (e.OriginalSource as FrameworkContentElement).DataContext as ControllerUpdateStatus;
+            if (status != null)
             {
-                val.QueueReset();
+                status.QueueReset();
             }
         }
 
         private void downloadLogHyperlink_Click(object sender, RoutedEventArgs e)
         {
-            ControllerUpdateStatus val = (e.OriginalSource as FrameworkContentElement).DataContext as ControllerUpdateStatus;
-            if (val != null)
+            ControllerUpdateStatus status = (e.OriginalSource as FrameworkContentElement).DataContext as ControllerUpdateStatus;
+            if (status != null)
             {
-                val.QueueFetchLog();
+                status.QueueFetchLog();
             }
         }
 
@@ -163,10 +163,10 @@ namespace SydaRio.Pages
             // Only a double click re-runs the security handling.
             if (e.ClickCount == 2)
             {
-                ControllerSecurityStatus val = (sender as FrameworkElement).DataContext as ControllerSecurityStatus;
-                if (val != null)
+                ControllerSecurityStatus status = (sender as FrameworkElement).DataContext as ControllerSecurityStatus;
+                if (status != null)
                 {
-                    val.HandleAgain();
+                    status.HandleAgain();
                 }
             }
         }
