@@ -93,7 +93,7 @@ namespace Oblerio.WBCCommNET
 		{
 			m_nodeScanner = new CNodeHandler75x();
 			m_SyncMutex = new Mutex();
-			m_bIsWriteAccess = new bool[0xff];
+			m_bIsWriteAccess = new bool[MAX_MODULE_COUNT];
 			// Keys come from Module1.MakeServiceIndex(group, id). Add throws on a duplicate key.
 			_serviceHandlerIndexs = new Dictionary<int, ServiceHandler>();
 			_serviceHandlerIndexs.Add(0x101, new ServiceHandler(StubSwitchWriteAccess));
@@ -143,29 +143,25 @@ namespace Oblerio.WBCCommNET
 		public virtual bool ReadRegister(uint nTable, uint nStartReg, ushort[] awRegister)
 		{
 			// Uses the connection's current module position.
-			bool result = ReadRegister(this.ModulePos(), nTable, nStartReg, awRegister);
-			return result;
+			return ReadRegister(this.ModulePos(), nTable, nStartReg, awRegister);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool WriteRegister(uint nTable, uint nStartReg, ushort[] awRegister)
 		{
-			bool result = WriteRegister(this.ModulePos(), nTable, nStartReg, awRegister);
-			return result;
+			return WriteRegister(this.ModulePos(), nTable, nStartReg, awRegister);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool ReadParamChannel(ushort nStartAddr, ushort[] awRegister)
 		{
-			bool result = ReadParamChannel(this.ModulePos(), nStartAddr, awRegister);
-			return result;
+			return ReadParamChannel(this.ModulePos(), nStartAddr, awRegister);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool WriteParamChannel(ushort nStartAddr, ushort[] awRegister)
 		{
-			bool result = WriteParamChannel(this.ModulePos(), nStartAddr, awRegister);
-			return result;
+			return WriteParamChannel(this.ModulePos(), nStartAddr, awRegister);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -173,50 +169,47 @@ namespace Oblerio.WBCCommNET
 		{
 			// This may switch the node to control mode first, and a failed switch skips the read
 			// and returns false. It always addresses position 0, not ModulePos().
-			bool flag = this.AutoControlMode();
-			if (flag)
+			bool result = this.AutoControlMode();
+			if (result)
 			{
-				flag = ReadRegister(0, m_uiProcessInputTable, nOffset, awData);
+				result = ReadRegister(0, m_uiProcessInputTable, nOffset, awData);
 			}
-			if (flag)
+			if (result)
 			{
 				// Only successful accesses refresh the idle timer checked by
 				// ProcessImageAccessTimeOver.
 				m_uiLastProcessImageAccess = Module1.GetTickCount();
 			}
-			bool result = flag;
 			return result;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool ReadProcessOutput(uint nOffset, ushort[] awData)
 		{
-			bool flag = this.AutoControlMode();
-			if (flag)
+			bool result = this.AutoControlMode();
+			if (result)
 			{
-				flag = ReadRegister(0, m_uiProcessOutputTable, nOffset, awData);
+				result = ReadRegister(0, m_uiProcessOutputTable, nOffset, awData);
 			}
-			if (flag)
+			if (result)
 			{
 				m_uiLastProcessImageAccess = Module1.GetTickCount();
 			}
-			bool result = flag;
 			return result;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool WriteProcessOutput(uint nOffset, ushort[] awData)
 		{
-			bool flag = this.AutoControlMode();
-			if (flag)
+			bool result = this.AutoControlMode();
+			if (result)
 			{
-				flag = WriteRegister(0, m_uiProcessOutputTable, nOffset, awData);
+				result = WriteRegister(0, m_uiProcessOutputTable, nOffset, awData);
 			}
-			if (flag)
+			if (result)
 			{
 				m_uiLastProcessImageAccess = Module1.GetTickCount();
 			}
-			bool result = flag;
 			return result;
 		}
 
@@ -226,8 +219,8 @@ namespace Oblerio.WBCCommNET
 			bool result;
 			// Preset to 0xffff so the value never matches runtime id 3 unless the device reports
 			// it.
-			ushort result2 = 0xffff;
-			if (GetActiveRuntimeSystem(ref result2) && (result2 == 3))
+			ushort usSystem = 0xffff;
+			if (GetActiveRuntimeSystem(ref usSystem) && (usSystem == 3))
 			{
 				result = true;
 			}
@@ -253,8 +246,7 @@ namespace Oblerio.WBCCommNET
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool IsCoDeSysV3Supported()
 		{
-			bool result = IsRuntimeSystemSupported(0x3);
-			return result;
+			return IsRuntimeSystemSupported(0x3);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -265,17 +257,15 @@ namespace Oblerio.WBCCommNET
 			// after the switch, so true means the device confirmed runtime id 3.
 			if (!IsCoDeSysV3Active())
 			{
-				bool flag;
 				ushort runtimeSystem = 3;
 				if (SetActiveRuntimeSystem(runtimeSystem) && IsCoDeSysV3Active())
 				{
-					flag = true;
+					result = true;
 				}
 				else
 				{
-					flag = false;
+					result = false;
 				}
-				result = flag;
 			}
 			else
 			{
@@ -286,13 +276,11 @@ namespace Oblerio.WBCCommNET
 
 		public virtual uint GetLastError()
 		{
-			uint result;
 			// Read-and-clear: a second call returns 0 until another failure is recorded. The field
 			// is per thread, so an error set on one thread is not visible on another.
 			uint dwLastError = m_dwLastError;
 			this.ResetLastError();
-			result = dwLastError;
-			return result;
+			return dwLastError;
 		}
 
         public virtual void ResetLastError()
@@ -303,8 +291,8 @@ namespace Oblerio.WBCCommNET
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool Scan(IList<CModuleInfo> resultList)
 		{
-			bool flag = this.IsConnected(0);
-			if (flag)
+			bool result = this.IsConnected(0);
+			if (result)
 			{
 				// Serializes scans. Releasing in finally keeps the mutex from staying held if the
 				// scanner throws, and WaitOne and ReleaseMutex stay on the same thread, as Mutex
@@ -315,31 +303,29 @@ namespace Oblerio.WBCCommNET
 					InitBeginModuleIdentificationDelegate();
 					InitModuleFoundDelegate();
 					
-					bool flag3;
 					if (m_nodeScanner.Initialize(m_ConnectionPtr) && m_nodeScanner.DoNodeScan())
 					{
-						flag3 = true;
+						result = true;
 					}
 					else
 					{
-						flag3 = false;
+						result = false;
 					}
-					flag = flag3;
 
 					uint dwError = m_nodeScanner.GetLastError();
 					// Scanner error 0x20800001 still yields a module list. resultList is filled,
 					// then the call returns false with that code recorded.
-					if (flag || (!flag && dwError == 0x20800001))
+					if (result || (!result && dwError == CNodeTerminalInformation.ERROR_SCAN_INCOMPLETE))
 					{
-						flag = m_nodeScanner.FillNodeInformation(resultList);
+						result = m_nodeScanner.FillNodeInformation(resultList);
 					}
 
-					if (flag)
+					if (result)
 					{
-						if (dwError == 0x20800001)
+						if (dwError == CNodeTerminalInformation.ERROR_SCAN_INCOMPLETE)
 						{
 							SetLastError(dwError);
-							flag = false;
+							result = false;
 						}
 					}
 					else
@@ -356,9 +342,8 @@ namespace Oblerio.WBCCommNET
 			else
 			{
 				// Same code IsConnected records; IsConnected(0) has already set it.
-				m_dwLastError = 0x202008ca;
+				m_dwLastError = OBLERIO.CConnectionBase.ERROR_NOT_CONNECTED;
 			}
-			bool result = flag;
 			return result;
 		}
 
@@ -367,8 +352,7 @@ namespace Oblerio.WBCCommNET
 		{
 			m_nodeScanner.CancelScanning();
 			// Returns true whether or not a scan is running.
-			const bool result = true;
-			return result;
+			return true;
 		}
 
         [SpecialName]
@@ -376,30 +360,27 @@ namespace Oblerio.WBCCommNET
 		{
 			// Copying to a local means a concurrent remove between the null check and the call
 			// cannot cause a NullReferenceException.
-			BeginModuleIdentificationDelegate delegate2 = null;
-			delegate2 = m_eventBeginModuleIdentification;
-			if (delegate2 != null)
+			BeginModuleIdentificationDelegate handler = m_eventBeginModuleIdentification;
+			if (handler != null)
 			{
-				delegate2(value0, value1);
+				handler(value0, value1);
 			}
 		}
 
         [SpecialName]
 		protected void raise_eventModuleFound(int value0, CModuleInfo value1)
 		{
-			ModuleFoundDelegate delegate2 = null;
-			delegate2 = m_eventModuleFound;
-			if (delegate2 != null)
+			ModuleFoundDelegate handler = m_eventModuleFound;
+			if (handler != null)
 			{
-				delegate2(value0, value1);
+				handler(value0, value1);
 			}
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool ExecuteCommand(byte cmdId, byte reqRegNo, byte rspRegNo, out byte responseStatus)
 		{
-			bool result = ExecuteCommand(this.ModulePos(), cmdId, reqRegNo, rspRegNo, out responseStatus);
-			return result;
+			return ExecuteCommand(this.ModulePos(), cmdId, reqRegNo, rspRegNo, out responseStatus);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -407,15 +388,13 @@ namespace Oblerio.WBCCommNET
 		{
 			// A group and id pair not registered in Init throws KeyNotFoundException. The stub
 			// both checks the buffer's length and writes its results into it.
-			bool result = _serviceHandlerIndexs[Module1.MakeServiceIndex(serviceGroup, serviceId)](inOutData);
-			return result;
+			return _serviceHandlerIndexs[Module1.MakeServiceIndex(serviceGroup, serviceId)](inOutData);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool IsAutoControlMode()
 		{
-			bool result = m_bAutoControlMode;
-			return result;
+			return m_bAutoControlMode;
 		}
 
 		public virtual void SetAutoControlMode([MarshalAs(UnmanagedType.U1)] bool bEnable)
@@ -426,8 +405,7 @@ namespace Oblerio.WBCCommNET
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool IsControlMode()
 		{
-			bool result = m_bIsControlMode;
-			return result;
+			return m_bIsControlMode;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -447,29 +425,26 @@ namespace Oblerio.WBCCommNET
 					m_bIsControlMode = false;
 				}
 			}
-			bool result = m_bIsControlMode;
-			return result;
+			return m_bIsControlMode;
 		}
 
 		public virtual uint GetChannelCount(uint nModulePos)
 		{
 			ushort[] awRegister;
-			ushort[] awData = null;
 			awRegister = null;
 			uint result;
 			// Position 0 is the coupler, which has no channels.
 			if (IsFBC(nModulePos))
 			{
-				throw new ArgumentException(string.Format("\nGetChannelCount() only works for I/O modules!\nField bus coupler does not have channels!", new object[0]));
+				throw new ArgumentException("\nGetChannelCount() only works for I/O modules!\nField bus coupler does not have channels!");
 			}
-			awData = new ushort[1];
-			awData[0] = 0;
-			awRegister = awData;
+			awRegister = new ushort[1];
+			awRegister[0] = 0;
 			// Register 11 of table 0 holds the channel count in its high byte, e.g. 0x0410 gives
 			// 4. The word is preset to 0 before the read.
 			ReadRegister(nModulePos, 0, 11, awRegister);
 			result = (ushort) (awRegister[0] >> 8);
-			result = (uint)(result & 0xff);
+			result = result & 0xff;
 			return result;
 		}
 
@@ -481,31 +456,28 @@ namespace Oblerio.WBCCommNET
 			{
 				m_bIsWriteAccess[(int)modulePos] = WriteAccess(modulePos, true);
 			}
-			bool result = m_bIsWriteAccess[(int)modulePos];
-			return result;
+			return m_bIsWriteAccess[(int)modulePos];
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool DisableWriteAccess(uint modulePos)
 		{
-			bool flag;
+			bool bIsWriteAccess;
 			if (this.IsConnected(modulePos))
 			{
 				// The stored flag means write access is still held, so it is set only when
 				// disabling fails. The return value is its inverse.
 				if (!WriteAccess(modulePos, false))
 				{
-					flag = true;
+					bIsWriteAccess = true;
 				}
 				else
 				{
-					flag = false;
+					bIsWriteAccess = false;
 				}
-				m_bIsWriteAccess[(int)modulePos] = flag;
+				m_bIsWriteAccess[(int)modulePos] = bIsWriteAccess;
 			}
-			bool flag2 = !m_bIsWriteAccess[(int)modulePos];
-			bool result = flag2;
-			return result;
+			return !m_bIsWriteAccess[(int)modulePos];
 		}
 
 		/// <summary>
@@ -514,7 +486,7 @@ namespace Oblerio.WBCCommNET
 		/// </summary>
 		private void DisableWriteAccessOnCompleteNode([MarshalAs(UnmanagedType.U1)] bool bOnline)
 		{
-			for (int i = 0; i < 0xff; i++)
+			for (int i = 0; i < MAX_MODULE_COUNT; i++)
 			{
 				if (m_bIsWriteAccess[i] && bOnline)
 				{
@@ -538,14 +510,12 @@ namespace Oblerio.WBCCommNET
 
 		private CServiceBase ServicePtr()
 		{
-			CServiceBase result = m_ConnectionPtr.ServiceHandler();
-			return result;
+			return m_ConnectionPtr.ServiceHandler();
 		}
 
 		private uint ModulePos()
 		{
-			uint result = m_ConnectionPtr.ModulePos();
-			return result;
+			return m_ConnectionPtr.ModulePos();
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -554,23 +524,22 @@ namespace Oblerio.WBCCommNET
 			// Fallback: an I/O module counts as reachable through the coupler at position 0, and
 			// the coupler through the connection's current module position. Any failure records
 			// 0x202008ca.
-			bool flag = m_ConnectionPtr.IsConnected(nModulePos);
-			if (!flag)
+			bool result = m_ConnectionPtr.IsConnected(nModulePos);
+			if (!result)
 			{
 				if (IsIOM(nModulePos))
 				{
-					flag = m_ConnectionPtr.IsConnected(0);
+					result = m_ConnectionPtr.IsConnected(0);
 				}
 				else
 				{
-					flag = m_ConnectionPtr.IsConnected(this.ModulePos());
+					result = m_ConnectionPtr.IsConnected(this.ModulePos());
 				}
 			}
-			if (!flag)
+			if (!result)
 			{
-				m_dwLastError = 0x202008ca;
+				m_dwLastError = OBLERIO.CConnectionBase.ERROR_NOT_CONNECTED;
 			}
-			bool result = flag;
 			return result;
 		}
 
@@ -686,22 +655,21 @@ namespace Oblerio.WBCCommNET
 
 		private void RaiseBeginModuleIdentificationEvent(int value0, int value1)
 		{
-			BeginModuleIdentificationDelegate delegate2 = null;
-			delegate2 = m_eventBeginModuleIdentification;
-			if (delegate2 != null)
+			BeginModuleIdentificationDelegate handler = m_eventBeginModuleIdentification;
+			if (handler != null)
 			{
-				delegate2(value0, value1);
+				handler(value0, value1);
 			}
 		}
 		
 		private void RaiseModuleFoundEvent(int pos)
 		{
-			ModuleFoundDelegate delegate2 = null;
-			CModuleInfo mInfor = this.GetModuleDetails(pos);
-			delegate2 = m_eventModuleFound;
-			if (delegate2 != null)
+			ModuleFoundDelegate handler = null;
+			CModuleInfo moduleInfo = this.GetModuleDetails(pos);
+			handler = m_eventModuleFound;
+			if (handler != null)
 			{
-				delegate2(pos, mInfor);
+				handler(pos, moduleInfo);
 			}
 		}
 
@@ -711,11 +679,9 @@ namespace Oblerio.WBCCommNET
 		/// </summary>
 		private CModuleInfo GetModuleDetails(int pos)
 		{
-			List<CModuleInfo> list = null;
-			list = new List<CModuleInfo>(new List<CModuleInfo>());
+			List<CModuleInfo> list = new List<CModuleInfo>();
 			CModuleInfo result;
-			bool flag = m_nodeScanner.FillNodeInformation(list);
-			if (flag && (pos < list.Count))
+			if (m_nodeScanner.FillNodeInformation(list) && (pos < list.Count))
 			{
 				result = list[pos];
 			}
@@ -729,15 +695,13 @@ namespace Oblerio.WBCCommNET
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool StubRestartFBC(byte[] inOutData)
 		{
-			bool result = RestartFBC();
-			return result;
+			return RestartFBC();
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool StubTerminalBusReset(byte[] inOutData)
 		{
-			bool result = TerminalBusReset();
-			return result;
+			return TerminalBusReset();
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -751,7 +715,7 @@ namespace Oblerio.WBCCommNET
 			{
 				throw new ArgumentOutOfRangeException("inOutData");
 			}
-			awReg = new ushort[(int) (inOutData.Length / 2)];
+			awReg = new ushort[inOutData.Length / 2];
 			bool result = ReadFBCStates(awReg);
 			if (result)
 			{
@@ -768,15 +732,13 @@ namespace Oblerio.WBCCommNET
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool StubResetFBCToFactoryDefaults(byte[] inOutData)
 		{
-			bool result = ResetFBCToFactoryDefaults();
-			return result;
+			return ResetFBCToFactoryDefaults();
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool StubSaveFBCParameter(byte[] inOutData)
 		{
-			bool result = SaveFBCParameter();
-			return result;
+			return SaveFBCParameter();
 		}
 		
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -809,7 +771,7 @@ namespace Oblerio.WBCCommNET
 				throw new ArgumentOutOfRangeException("inOutData");
 			}
 			// Same layout as StubReadFBCStates: Length / 2 words, low byte first.
-			awReg = new ushort[(int) (inOutData.Length / 2)];
+			awReg = new ushort[inOutData.Length / 2];
 			bool result = ReadSDCardStatus(awReg);
 			if (result)
 			{
@@ -884,8 +846,7 @@ namespace Oblerio.WBCCommNET
 		{
 			Module1.DummyBody(inOutData);
 			// No length check here; the buffer is passed on unchanged.
-			bool result = ReadBasicFbcIdentification(inOutData);
-			return result;
+			return ReadBasicFbcIdentification(inOutData);
 		}
 
         public void Dispose()
@@ -911,7 +872,6 @@ namespace Oblerio.WBCCommNET
 			CWBCCommNET.NUMOF_IPADDRESS_OBJECTS = 4;
 			CWBCCommNET.NUMOF_FBCIDENT_OBJECTS = 14;
 			CWBCCommNET.MAX_MODULE_COUNT = 0xff;
-			return;
 		}
 
 
