@@ -20,7 +20,7 @@ namespace SydaRio
             foreach (var item in range) self.Add(item);
         }
 
-        internal static void Save2(this Settings self) {
+        internal static void SaveUnlessLogTemp(this Settings self) {
             // Runs started with /logtemp never persist settings.
             if (!Environment.GetCommandLineArgs().Contains("/logtemp")) self.Save();
         }

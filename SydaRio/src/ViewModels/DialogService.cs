@@ -204,7 +204,7 @@ namespace SydaRio.ViewModels
             }
             // Keeps the previous setting if nothing was selected.
             Settings.Default.LastSelectedConfigurationFile = vm.SelectedFileName ?? Settings.Default.LastSelectedConfigurationFile;
-            Settings.Default.Save2();
+            Settings.Default.SaveUnlessLogTemp();
             // A null path with true means the user chose not to use any configuration file.
             path = vm.UseSelectedFile ? vm.SelectedFileName : null;
 

@@ -210,7 +210,7 @@ namespace SydaRio.ViewModels
 			// Every consent change is pushed to the DRM object and saved, even when only the
 			// license or professional flag changed.
 			_drm.AllowOnline = _acceptOnline;
-			Properties.Settings.Default.Save2();
+			Properties.Settings.Default.SaveUnlessLogTemp();
 		}
 
 		public bool CanAdd

@@ -44,7 +44,7 @@ namespace SydaRio.ViewModels
             // History is trimmed to the allowed count and stripped of empty entries before being
             // persisted.
             Properties.Settings.Default.SelectedApplicationFilesHistory.AddRange(RemoveEmptyEntries(HistoryItems).Select(x => x).ToArray());
-            Properties.Settings.Default.Save2();
+            Properties.Settings.Default.SaveUnlessLogTemp();
         }
 
       

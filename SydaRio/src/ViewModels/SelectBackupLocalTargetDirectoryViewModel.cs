@@ -291,7 +291,7 @@ namespace SydaRio.ViewModels
             CorrectNumberOfHistoryEntries(HistoryItems);
             Properties.Settings.Default.SelectedBackupFilesHistory.Clear();
             Properties.Settings.Default.SelectedBackupFilesHistory.AddRange(RemoveEmptyEntries(HistoryItems).Select(x => x).ToArray());
-            Properties.Settings.Default.Save2();
+            Properties.Settings.Default.SaveUnlessLogTemp();
         }
 
        

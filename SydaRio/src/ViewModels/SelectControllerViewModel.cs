@@ -1826,7 +1826,7 @@ namespace SydaRio.ViewModels
 				// persisted it.
 				Properties.Settings.Default.EthernetEntryHistory.Clear();
 				Properties.Settings.Default.EthernetEntryHistory.AddRange(EthernetEntries.Select(x => x.ToString()).ToArray());
-				Extensions.Save2(Properties.Settings.Default);
+				Extensions.SaveUnlessLogTemp(Properties.Settings.Default);
 
 				var sourceControllerForClone = Workflow.Data.SourceControllerForClone;
 				if (Workflow.Data.Controllers != null && Workflow.Data.Controllers.Count() > 0)

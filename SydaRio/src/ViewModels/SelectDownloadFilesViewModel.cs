@@ -387,7 +387,7 @@ namespace SydaRio.ViewModels
         {
             Settings.Default.SelectedDownloadFiles.Clear();
             Settings.Default.SelectedDownloadFiles.AddRange(HistoryItems.Select(x => x).ToArray());
-            Settings.Default.Save2();
+            Settings.Default.SaveUnlessLogTemp();
         }
     }
 }

@@ -337,7 +337,7 @@ namespace SydaRio.ViewModels {
             // to its allowed size.
             Settings.Default.SelectLocalTargetDirectoryHistory.AddRange(RemoveInvalidEntries(HistoryItems).Select(x => x).ToArray());
 
-            Settings.Default.Save2();
+            Settings.Default.SaveUnlessLogTemp();
         }
 
         private List<String> RemoveInvalidEntries(System.Collections.ObjectModel.ObservableCollection<String> entries) {

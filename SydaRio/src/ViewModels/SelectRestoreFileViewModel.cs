@@ -538,7 +538,7 @@ namespace SydaRio.ViewModels
             // The history is trimmed and emptied before being saved, and the stored list is then
             // fully replaced.
             Settings.Default.SelectedRestoreFilesHistory.AddRange(RemoveEmptyEntries(HistoryItems).Select(x => x).ToArray());
-            Settings.Default.Save2();
+            Settings.Default.SaveUnlessLogTemp();
         }
 
         protected override void ReloadSelections()

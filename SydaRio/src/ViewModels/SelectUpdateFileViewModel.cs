@@ -77,7 +77,7 @@ namespace SydaRio.ViewModels {
             Properties.Settings.Default.SelectedRestoreFilesHistory.Clear();
             Properties.Settings.Default.SelectedRestoreFilesHistory.AddRange(RemoveEmptyEntries(HistoryItems).Select(x => x).ToArray());
 
-            Properties.Settings.Default.Save2();
+            Properties.Settings.Default.SaveUnlessLogTemp();
         }
 
         private static bool TryParseVersion(string s, out Version version, out int firmwareIndex) {
