@@ -328,7 +328,7 @@ namespace SydaRio.ViewModels
 
                 else if (Model.SelectedItems != null && Model.SelectedItems.Count > 0)
                 {
-                    SelectedFiles.AddRange(Model.SelectedItems.Select(file => file));
+                    SelectedFiles.AddRange(Model.SelectedItems);
                 }
 
                 // Only with the step selected do the chosen files become the backup list;

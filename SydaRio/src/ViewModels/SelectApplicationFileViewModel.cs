@@ -43,7 +43,7 @@ namespace SydaRio.ViewModels
             Properties.Settings.Default.SelectedApplicationFilesHistory.Clear();
             // History is trimmed to the allowed count and stripped of empty entries before being
             // persisted.
-            Properties.Settings.Default.SelectedApplicationFilesHistory.AddRange(RemoveEmptyEntries(HistoryItems).Select(x => x).ToArray());
+            Properties.Settings.Default.SelectedApplicationFilesHistory.AddRange(RemoveEmptyEntries(HistoryItems).ToArray());
             Properties.Settings.Default.SaveUnlessLogTemp();
         }
 

@@ -290,7 +290,7 @@ namespace SydaRio.ViewModels
         {
             CorrectNumberOfHistoryEntries(HistoryItems);
             Properties.Settings.Default.SelectedBackupFilesHistory.Clear();
-            Properties.Settings.Default.SelectedBackupFilesHistory.AddRange(RemoveEmptyEntries(HistoryItems).Select(x => x).ToArray());
+            Properties.Settings.Default.SelectedBackupFilesHistory.AddRange(RemoveEmptyEntries(HistoryItems).ToArray());
             Properties.Settings.Default.SaveUnlessLogTemp();
         }
 

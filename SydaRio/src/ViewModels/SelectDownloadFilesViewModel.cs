@@ -352,7 +352,7 @@ namespace SydaRio.ViewModels
                     }
                     if (Model.SelectedItems != null && Model.SelectedItems.Count > 0)
                     {
-                        foreach (var file in Model.SelectedItems.Select(file => file))
+                        foreach (var file in Model.SelectedItems)
                         {
                             Workflow.Data.SelectedDownloadFiles.Add(file);
                         }
@@ -386,7 +386,7 @@ namespace SydaRio.ViewModels
         private void SaveDownloadHistoryItems()
         {
             Settings.Default.SelectedDownloadFiles.Clear();
-            Settings.Default.SelectedDownloadFiles.AddRange(HistoryItems.Select(x => x).ToArray());
+            Settings.Default.SelectedDownloadFiles.AddRange(HistoryItems.ToArray());
             Settings.Default.SaveUnlessLogTemp();
         }
     }

@@ -335,7 +335,7 @@ namespace SydaRio.ViewModels {
             Settings.Default.SelectLocalTargetDirectoryHistory.Clear();
             // "/", "..." and empty entries are never persisted, after the history has been trimmed
             // to its allowed size.
-            Settings.Default.SelectLocalTargetDirectoryHistory.AddRange(RemoveInvalidEntries(HistoryItems).Select(x => x).ToArray());
+            Settings.Default.SelectLocalTargetDirectoryHistory.AddRange(RemoveInvalidEntries(HistoryItems).ToArray());
 
             Settings.Default.SaveUnlessLogTemp();
         }

@@ -477,8 +477,8 @@ namespace SydaRio.ViewModels
             }
 
             string displayControllersForNoDiskSpace = "";
-            var hasErrorWithNotEnoughDiskSpace = _controllersWithMissingDiskSpace.Count > 0 ? true : false;
-            var hasMultipleControllers = Workflow.Data.Controllers.Count > 1 ? true : false;
+            var hasErrorWithNotEnoughDiskSpace = _controllersWithMissingDiskSpace.Count > 0;
+            var hasMultipleControllers = Workflow.Data.Controllers.Count > 1;
 
 
             if (hasErrorWithNotEnoughDiskSpace || _hasMissingSdCard || _hasErrorGettingDiskSpaceInformation)
@@ -537,7 +537,7 @@ namespace SydaRio.ViewModels
             Settings.Default.SelectedRestoreFilesHistory.Clear();
             // The history is trimmed and emptied before being saved, and the stored list is then
             // fully replaced.
-            Settings.Default.SelectedRestoreFilesHistory.AddRange(RemoveEmptyEntries(HistoryItems).Select(x => x).ToArray());
+            Settings.Default.SelectedRestoreFilesHistory.AddRange(RemoveEmptyEntries(HistoryItems).ToArray());
             Settings.Default.SaveUnlessLogTemp();
         }
 

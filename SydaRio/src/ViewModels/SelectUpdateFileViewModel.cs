@@ -75,7 +75,7 @@ namespace SydaRio.ViewModels {
             CorrectNumberOfHistoryEntries(HistoryItems);
 
             Properties.Settings.Default.SelectedRestoreFilesHistory.Clear();
-            Properties.Settings.Default.SelectedRestoreFilesHistory.AddRange(RemoveEmptyEntries(HistoryItems).Select(x => x).ToArray());
+            Properties.Settings.Default.SelectedRestoreFilesHistory.AddRange(RemoveEmptyEntries(HistoryItems).ToArray());
 
             Properties.Settings.Default.SaveUnlessLogTemp();
         }
