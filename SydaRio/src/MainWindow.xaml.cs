@@ -192,8 +192,8 @@ namespace SydaRio
         private void UnlockButton_Click(object sender, RoutedEventArgs e)
         {
             // Unlock acts only if Ctrl is held at the moment of the click.
-            bool isUnlocked = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
-            if (isUnlocked)
+            bool isCtrlDown = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
+            if (isCtrlDown)
             {
                 (this.Workflow.CurrentModel as SydaRioPageViewModel).Unlock();
             }
